@@ -1,0 +1,8 @@
+namespace Actor.World
+{
+    public enum IncidentTerminalKind
+    {
+        Cooling,
+        Security,
+    }
+}

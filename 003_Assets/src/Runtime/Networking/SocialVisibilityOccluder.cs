@@ -1,0 +1,7 @@
+using UnityEngine;
+
+namespace Actor.Networking
+{
+    [RequireComponent(typeof(Collider2D)), DisallowMultipleComponent]
+    public sealed class SocialVisibilityOccluder : MonoBehaviour { }
+}

@@ -1,0 +1,7 @@
+namespace Actor.Characters
+{
+    public enum InteractionState
+    {
+        None,
+    }
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace Actor.World
+{
+    public enum CooperativeTerminalKind
+    {
+        Diagnostic,
+        Calibration,
+    }
+}
