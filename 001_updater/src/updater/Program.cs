@@ -106,7 +106,7 @@ internal static class FordUpdater
         catch (ArgumentException) { return null; }
         try
         {
-            if (candidate.StartTime.ToUniversalTime().Ticks != start)
+            if (Math.Abs(candidate.StartTime.ToUniversalTime().Ticks - start) > TimeSpan.TicksPerSecond / 20)
                 throw new InvalidOperationException("Предыдущий игровой процесс уже сменился.");
             return candidate;
         }
@@ -293,6 +293,8 @@ internal static class FordUpdater
                 if (written != entry.Length) throw new InvalidDataException("Неполный файл в архиве.");
                 budget -= written;
             }
+            if (!OperatingSystem.IsWindows() && ((entry.ExternalAttributes >> 16) & 0x1FF) != 0)
+                File.SetUnixFileMode(target, (UnixFileMode)((entry.ExternalAttributes >> 16) & 0x1FF));
         }
     }
 
