@@ -216,8 +216,8 @@ namespace Actor.Networking {
                 var match = spawned.GetComponent<NetworkSocialMatch>();
                 if (match != null) {
                     ++report.foreignComponentSamples;
-                    if (match.Own.Assigned || match.Own.Alignment != SocialAlignment.None
-                        || match.Own.Duty != DutyKind.None || match.Own.Life != SocialLife.Alive
+                    if (match.Own.Assigned || match.Own.Alignment != SocialAlignment.Unspecified
+                        || match.Own.Duty != CrewRole.Unspecified || match.Own.Life != SocialLife.Alive
                         || match.Own.ActorId.Length > 0 || match.Tasks.Tasks.Count > 0
                         || match.Tasks.RecipientActorId.Length > 0 || match.TaskWork.RecipientActorId.Length > 0
                         || match.TaskWork.WorkId.Length > 0 || match.Waiting.RecipientActorId.Length > 0
@@ -260,7 +260,7 @@ namespace Actor.Networking {
             var investigation = target.GetComponent<NetworkInvestigation>();
             if (investigation != null) {
                 var view = investigation.CaptureOwnView();
-                if (investigation.Role.ActorId.Length > 0 || investigation.Role.Role != PlayerRole.None
+                if (investigation.Role.ActorId.Length > 0 || investigation.Role.Role != CrewRole.Unspecified
                     || investigation.Roster.Entries.Count > 0 || view.Diagnostic != null || view.Security != null
                     || investigation.DiagnosticEvidenceCount > 0 || investigation.SecurityEvidenceCount > 0)
                     ++report.legacyInvestigationSamples;

@@ -207,10 +207,10 @@ namespace Actor.Networking
                     ? SocialMatchSession.Current?.Eliminated(
                         AuthoritativeActorId) ?? false
                     : IsOwner && GetComponent<NetworkSocialMatch>()
-                        .Own.Life is QuabeTra.ActorProtocol.V1.SocialLife.Moved or
-                            QuabeTra.ActorProtocol.V1.SocialLife.Timeout or
-                            QuabeTra.ActorProtocol.V1.SocialLife.Disqualified or
-                            QuabeTra.ActorProtocol.V1.SocialLife.Cheating;
+                        .Own.Life is QuabeTra.ActorProtocol.V1.SocialLife.Spectator or
+                            QuabeTra.ActorProtocol.V1.SocialLife.Disconnected or
+                            QuabeTra.ActorProtocol.V1.SocialLife.Ejected or
+                            QuabeTra.ActorProtocol.V1.SocialLife.Dead;
                 GetComponent<CapsuleCollider2D>().isTrigger = eliminated;
                 if (IsClient && IsOwner && visual != null)
                     visual.gameObject.SetActive(!eliminated);

@@ -24,7 +24,7 @@ namespace Actor.Networking
                 camera.OrthographicSize < 1 || camera.OrthographicSize > 5 || !float.IsFinite(camera.Aspect) || camera.Aspect < .75f || camera.Aspect > 2 ||
                 value.Actors.Count > 6 || value.Bodies.Count > 6 || value.Facts.Count > 96 || value.RevokedEvidenceIds.Count > 96 ||
                 !ValidCameraTargets(value) ||
-                (!value.Terminal && ((value.FinalPlayers.Count > 0) || value.WinningSide != WinningSide.Unspecified || value.WinReason.Length > 0) ||
+                (!value.Terminal && ((value.FinalPlayers.Count > 0) || value.WinningSide != SocialAlignment.Unspecified || value.WinReason.Length > 0) ||
                     value.Terminal != (value.Phase == SocialPhase.GameOver))) return false;
             foreach (var actor in value.Actors) if (!BroadcastObserverRules.Id(actor.ActorId) || !JoinTicketCodec.IsPlayerNameValid(actor.DisplayName) ||
                 !float.IsFinite(actor.X) || !float.IsFinite(actor.Y) || !float.IsFinite(actor.VelocityX) || !float.IsFinite(actor.VelocityY) ||

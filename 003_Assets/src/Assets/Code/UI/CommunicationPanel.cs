@@ -245,15 +245,15 @@ namespace Actor.UI
             if (payload is not MessageDeliveryResultEvent receiptEvent) return;
             var message = sent.FirstOrDefault(s => s.Correlation == receiptEvent.CorrelationId);
             if (message == null) return;
-            if (receiptEvent.Stage == MessageDeliveryStage.Accepted
+            if (receiptEvent.Stage == MessageDeliveryStage.ServerAccepted
                 && receiptEvent.ServerUnixMs > 0)
                 message.AcceptedAtUnixMs = receiptEvent.ServerUnixMs;
             if (receiptEvent.MessageId.Length > 0)
                 message.MessageId = receiptEvent.MessageId;
             message.Status = receiptEvent.Stage switch
             {
-                MessageDeliveryStage.Accepted => "Server accepted",
-                MessageDeliveryStage.Delivered => "Receiving client acknowledged",
+                MessageDeliveryStage.ServerAccepted => "Server accepted",
+                MessageDeliveryStage.ClientReceived => "Receiving client acknowledged",
                 MessageDeliveryStage.Rejected => "Rejected: " + receiptEvent.ReasonCode,
                 _ => "Pending"
             };

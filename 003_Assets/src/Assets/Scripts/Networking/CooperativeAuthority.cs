@@ -75,7 +75,7 @@ namespace Actor.Networking
                     if (item.Value.Sender != removed)
                     {
                         MessageDeliveryResultEvent failed = item.Value.Receipt.Clone();
-                        failed.Stage = MessageDeliveryStage.Failed;
+                        failed.Stage = MessageDeliveryStage.Rejected;
                         failed.ReasonCode = "recipient_disconnected";
                         CacheReceipt(item.Value.Sender, item.Value.Correlation, failed);
                         deliveries.Add(new Delivery(item.Value.Sender, failed));
@@ -114,7 +114,7 @@ namespace Actor.Networking
             foreach (KeyValuePair<string, Pending> item in pending.Where(x => x.Value.Expires <= now).ToArray())
             {
                 MessageDeliveryResultEvent failed = item.Value.Receipt.Clone();
-                failed.Stage = MessageDeliveryStage.Failed;
+                failed.Stage = MessageDeliveryStage.Rejected;
                 failed.ReasonCode = "client_ack_timeout";
                 CacheReceipt(item.Value.Sender, item.Value.Correlation, failed);
                 deliveries.Add(new Delivery(item.Value.Sender, failed));
@@ -203,7 +203,7 @@ namespace Actor.Networking
             if (message.Authorization && actor == task.TechnicianActorId && message.Task == task.TaskId && Active) authorizationDelivered = true;
             if (message.Recipients.Count != 0) return deliveries;
             MessageDeliveryResultEvent receipt = message.Receipt.Clone();
-            receipt.Stage = MessageDeliveryStage.Delivered;
+            receipt.Stage = MessageDeliveryStage.ClientReceived;
             receipt.ReasonCode = "client_received";
             receipt.ServerUnixMs = now;
             pending.Remove(messageId);
@@ -338,7 +338,7 @@ namespace Actor.Networking
         private static string Bound(string value) { return value.Length > MaxPending ? value.Substring(0, MaxPending) : value; }
         private IMessage Rejection(IMessage command, string correlation, string reason, long now)
         {
-            if (command is SendMessageCommand send) return new MessageDeliveryResultEvent { CorrelationId = Bound(correlation), AcceptedByServer = false, ReasonCode = reason, Stage = MessageDeliveryStage.Failed, ServerUnixMs = now, RecipientActorId = Bound(send.RecipientActorId), TaskId = Bound(send.TaskId), MatchId = match };
+            if (command is SendMessageCommand send) return new MessageDeliveryResultEvent { CorrelationId = Bound(correlation), AcceptedByServer = false, ReasonCode = reason, Stage = MessageDeliveryStage.Rejected, ServerUnixMs = now, RecipientActorId = Bound(send.RecipientActorId), TaskId = Bound(send.TaskId), MatchId = match };
             if (command is InspectDiagnosticCommand) return new DiagnosticResultEvent { CorrelationId = Bound(correlation), TaskId = Bound(TaskId(command)), Accepted = false, ReasonCode = reason, Sensitive = true, MatchId = match };
             return new CalibrationResultEvent { CorrelationId = Bound(correlation), Action = Action(command), Accepted = false, ReasonCode = reason, TaskId = Bound(TaskId(command)), Status = task.Status, ServerRevision = task.ServerRevision, MatchId = match };
         }

@@ -166,7 +166,7 @@ namespace Actor.Networking
         }
         internal void MessageReceipt(MessageDeliveryResultEvent receipt)
         {
-            if (receipt.Stage != MessageDeliveryStage.RecipientReceived ||
+            if (receipt.Stage != MessageDeliveryStage.ClientReceived ||
                 !receipt.AcceptedByServer || authority == null ||
                 !pending.TryGetValue(receipt.MessageId, out var message))
                 return;

@@ -50,7 +50,7 @@ namespace Actor.Networking{
    else if(message is IncidentActionResultEvent other){LastAction=other.ReasonCode;CountRejected(other.Accepted);}PermittedEvent?.Invoke(message);}
  void CountRejected(bool accepted){if(!accepted)RejectedActionsCount++;}
  void ApplyRole(OwnRoleObservation role){if(role==null||role.ActorId!=Self||role.ServerRevision<Role.ServerRevision)return;if(role.Role!=Role.Role){view.ClearEvidence();view.ExpiresAtUnixMs=0;}Role=role;}
- void ApplyState(CoolingStateObservation state){if(state==null||state.ServerRevision<Cooling.ServerRevision)return;Cooling=state;bool closed=view.IncidentId!=state.IncidentId||state.IncidentStatus is IncidentStatus.PendingCrewReview or IncidentStatus.Escalated or IncidentStatus.Resolved;if(closed){view.ClearEvidence();view.ExpiresAtUnixMs=0;}}
+ void ApplyState(CoolingStateObservation state){if(state==null||state.ServerRevision<Cooling.ServerRevision)return;Cooling=state;bool closed=view.IncidentId!=state.IncidentId||state.IncidentStatus is IncidentStatus.Failed or IncidentStatus.Expired or IncidentStatus.Resolved;if(closed){view.ClearEvidence();view.ExpiresAtUnixMs=0;}}
  static string MatchOf(IMessage value)=>value switch{OwnRoleObservation x=>x.MatchId,DutyRosterObservation x=>x.MatchId,CoolingStateObservation x=>x.MatchId,OwnInvestigationViewObservation x=>x.MatchId,RoleResultEvent x=>x.MatchId,IncidentStartedEvent x=>x.State?.MatchId,IncidentChangedEvent x=>x.State?.MatchId,DiagnosticEvidenceEvent x=>x.MatchId,SecurityEvidenceEvent x=>x.MatchId,RepairResultEvent x=>x.MatchId,InvestigationResultEvent x=>x.MatchId,IncidentActionResultEvent x=>x.MatchId,_=>""};
  public override void OnNetworkDespawn(){if(LocalOwner==this)LocalOwner=null;Role=new();Roster=new();Cooling=new();view=new();}
 }

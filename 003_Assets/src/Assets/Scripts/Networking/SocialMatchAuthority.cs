@@ -747,7 +747,7 @@ namespace Actor.Networking
             if (now < work.NotBefore) return Result(command, false, "task_step_not_ready", false, work);
             var expected = work.Mechanic == SocialTaskMechanic.CircuitCalibration
                 ? CalibrationChoice(work)
-                : (work.SampleB > work.SampleA ? SocialTaskChoice.RaiseCone : work.SampleB < work.SampleA ? SocialTaskChoice.LowerCone : SocialTaskChoice.HoldCone);
+                : (work.SampleB > work.SampleA ? SocialTaskChoice.Rising : work.SampleB < work.SampleA ? SocialTaskChoice.Falling : SocialTaskChoice.Stable);
             if (command.Choice != expected)
             {
                 work.Attempts++;
@@ -1163,7 +1163,7 @@ namespace Actor.Networking
                 SocialSabotageCommand c => Identifier(c.TerminalEntityId),
                 SocialRepairEmergencyCommand c => Identifier(c.EmergencyId),
                 SocialCancelWorkCommand c => Identifier(c.WorkId),
-                SocialTaskStepCommand c => Identifier(c.WorkId) && c.StepRevision > 0 && c.Choice > SocialTaskChoice.Unspecified && c.Choice <= SocialTaskChoice.LowerCone,
+                SocialTaskStepCommand c => Identifier(c.WorkId) && c.StepRevision > 0 && c.Choice > SocialTaskChoice.Unspecified && c.Choice <= SocialTaskChoice.Falling,
                 _ => true
             };
         }

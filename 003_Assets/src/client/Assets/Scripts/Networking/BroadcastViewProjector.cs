@@ -222,7 +222,7 @@ namespace Actor.Networking
             var fact = new BroadcastEditorialFact
             {
                 EvidenceId = eventId, Version = 1,
-                Kind = predicate == "discussion-claim" ? BroadcastFactKind.SocialClaim : BroadcastFactKind.PublicEvent,
+                Kind = predicate == "discussion-claim" ? BroadcastFactKind.PlayerClaim : BroadcastFactKind.Observation,
                 SourceEventId = eventId, Predicate = predicate, ObservedAtUnixMs = at,
                 RetentionExpiresAtUnixMs = at + 300000, Priority = (uint)Math.Clamp(priority, 0, 3),
                 TopicKey = predicate + ":" + actor + ":" + target, Text = text, RoomId = room,
@@ -368,7 +368,7 @@ namespace Actor.Networking
                     MeetingId = meeting.MeetingId, EjectedActorId = meeting.EjectedActorId,
                     Resolution = meeting.Resolution
                 };
-                if (state.Phase is SocialPhase.DiscussionRound or SocialPhase.VotingReveal)
+                if (state.Phase is SocialPhase.Discussion or SocialPhase.Voting)
                     view.Meeting.Participants.Add(meeting.Participants.Take(6).Select(p => p.Clone()));
                 view.Meeting.Result.Add(meeting.Result.Take(7).Select(p => p.Clone()));
             }

@@ -64,8 +64,8 @@ namespace Actor.Networking
                     if(message.ExpiresAtUnixMs<=System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())return;
                     long count=MessageCount+1;MessageCount=count;Inbox.Enqueue(message);while(Inbox.Count>64)Inbox.Dequeue();LastMessageId=message.MessageId;
                     LastMessageSender=message.SenderActorId;LastMessageTask=message.TaskId;latencyTotal+=System.Math.Clamp(System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()-message.ServerUnixMs,0,300_000);LastAction="Message from "+DisplayName(message.SenderActorId);break;
-                case MessageDeliveryResultEvent receipt:if(receipt.Stage==MessageDeliveryStage.Accepted){long accepted=ServerAcceptedCount+1;ServerAcceptedCount=accepted;}
-                    if(receipt.Stage==MessageDeliveryStage.Delivered){long delivered=ClientReceivedCount+1;ClientReceivedCount=delivered;}
+                case MessageDeliveryResultEvent receipt:if(receipt.Stage==MessageDeliveryStage.ServerAccepted){long accepted=ServerAcceptedCount+1;ServerAcceptedCount=accepted;}
+                    if(receipt.Stage==MessageDeliveryStage.ClientReceived){long delivered=ClientReceivedCount+1;ClientReceivedCount=delivered;}
                     if(receipt.Stage==MessageDeliveryStage.Rejected){long rejected=RejectedCount+1;RejectedCount=rejected;}
                     LastAction=receipt.ReasonCode+" · "+receipt.Stage;break;
                 case DiagnosticResultEvent diagnostic:{long diagnostics=DiagnosticCount+1;DiagnosticCount=diagnostics;if(diagnostic.Accepted&&diagnostic.TaskId==TaskState.TaskId&&diagnostic.ServerRevision>=taskStateRevision&&(TaskState.Status==CalibrationStatus.AwaitingAuthorization||TaskState.Status==CalibrationStatus.AwaitingDiagnostic)

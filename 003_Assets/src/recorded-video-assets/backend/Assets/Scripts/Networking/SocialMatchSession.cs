@@ -209,8 +209,8 @@ namespace Actor.Networking
                     new SocialMatchAuthority.TaskDefinition
                     {
                         Id = terminal.TaskId, TerminalId = terminal.EntityId,
-                        Mechanic = terminal.RoomId == "engineering" ? SocialTaskMechanic.EngineeringConduit
-                            : terminal.RoomId == "security" ? SocialTaskMechanic.SecuritySentinel : SocialTaskMechanic.ResearchDiagnostic
+                        Mechanic = terminal.RoomId == "engineering" ? SocialTaskMechanic.CircuitCalibration
+                            : terminal.RoomId == "security" ? SocialTaskMechanic.SensorObservation : SocialTaskMechanic.MaintenanceHold
                     }).ToArray();
                 authority.SetWorld(terminals, tasks);
                 var deliveries = authority.Refresh(participants, Now);
@@ -235,7 +235,7 @@ namespace Actor.Networking
 
         public bool CanMove(string actor) => authority?.CanMove(actor) == true;
         internal bool Eliminated(string actor) => authority != null
-            && authority.OwnState(actor).Life is SocialLife.Disconnected or SocialLife.Removed or SocialLife.Detained or SocialLife.Ejected;
+            && authority.OwnState(actor).Life is SocialLife.Disconnected or SocialLife.Dead or SocialLife.Spectator or SocialLife.Ejected;
 
         internal void Request(string actor, IMessage command)
         {
