@@ -86,8 +86,12 @@ namespace UnityEngine.StandIn
             if (index < 0) throw new ArgumentException($"Unknown scene '{scene}'; registered: {string.Join(", ", scenes.Select(s => s.name))}");
 
             var init = new List<(RuntimeInitializeLoadType when, MethodInfo method)>();
-            Type[] types;
-            try { types = game.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
+            // The game's scripts and the Unity packages it uses (Unity.*), as Unity runs the methods of every script assembly.
+            static Type[] Types(Assembly assembly)
+            {
+                try { return assembly.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
+            }
+            var types = game.GetReferencedAssemblies().Where(n => n.Name.StartsWith("Unity.")).Select(Assembly.Load).Append(game).SelectMany(Types);
             foreach (Type type in types.Where(t => !t.ContainsGenericParameters))
                 foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     if (method.GetCustomAttribute<RuntimeInitializeOnLoadMethodAttribute>() is { } attribute && method.GetParameters().Length == 0)
