@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
-using Actor.Auth;
-using Actor.Models;
 using Actor.Networking;
 using Unity.Netcode;
 using UnityEngine;

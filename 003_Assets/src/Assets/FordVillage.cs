@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Actor.App;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
@@ -59,7 +58,7 @@ namespace Actor.Presentation
                 var torch = jobTorches[(int)stage.place];
                 if (torch != null && !torch.lit) SetTorchLit(torch, true);
             }
-            if (stage.work == JobWork.Deliver && card.trade == 3 && stage.place is JobPlace.Miller or JobPlace.Baker) RestockVillageOven(JobWaypoint(stage));
+            if (stage.work == JobWork.Deliver && card.trade == 3 && stage.place is JobPlace.Bakehouse or JobPlace.EastBakehouse) RestockVillageOven(JobWaypoint(stage));
             card.readyAt = 0f;
             var order = OrderFor(card);
             if (++card.stage == order.stops.Length)
@@ -476,7 +475,7 @@ namespace Actor.Presentation
                 string value = order.price.ToString(); HudText(row.xMax - 28f - HudMeasure(value, 16), row.y + 7f, value, coins >= order.price ? HudGold : HudMuted, 16);
                 DrawMarketHearthArt("Trade", row.xMax - 26f, row.y + 5f);
             }
-            var previous = MarketPrevious(panel), later = MarketNext(panel); HudPanel(previous); HudPanel(later);
+            Rect previous = MarketPrevious(panel), later = MarketNext(panel); HudPanel(previous); HudPanel(later);
             HudCenter(previous.center.x, previous.y + 2f, "<", previous.Contains(pointer) ? HudGold : HudMuted);
             HudCenter(later.center.x, later.y + 2f, ">", later.Contains(pointer) ? HudGold : HudMuted);
             if (Time.timeSinceLevelLoad < messageUntil && !string.IsNullOrEmpty(runeMessage)) HudCenter(panel.center.x, previous.y + 2f, FitInk(runeMessage, panel.width - 98f), HudJade);

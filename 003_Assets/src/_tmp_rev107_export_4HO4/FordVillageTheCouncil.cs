@@ -37,7 +37,7 @@ public sealed partial class FordVillage
         if (keys == null && !MobileTouchActive) return;
         CloseCouncilDraft();
         councilDraft = opening;
-        if (OpenPhoneKeyboard(opening, "Реплика у костра", CouncilDraftLimit, multiline: false))
+        if (OpenPhoneKeyboard(opening, "Реплика у костра", CouncilDraftLimit, code: false))
         {
             phoneCouncil = true;
             councilTextKeyFrame = Time.frameCount;
@@ -143,7 +143,7 @@ public sealed partial class FordVillage
             || !ReferenceEquals(councilHudOwner, CouncilLocalSeat))
         {
             CloseCouncilDraft();
-            councilChoice = CouncilBallotPending;
+            councilChoice = Uncast;
             councilWaitForVoice = 0f;
             councilHudPhase = councilPhase;
             councilHudOwner = CouncilLocalSeat;
@@ -202,26 +202,26 @@ public sealed partial class FordVillage
                     BeginCouncilDraft(keys, CouncilAccusationText(named));
             }
         }
-        if (councilPhase == CouncilPhase.Voting && youth != null && youth.ballot == CouncilBallotPending)
+        if (councilPhase == CouncilPhase.Voting && youth != null && youth.ballot == Uncast)
         {
             var tray = CouncilTray(w, h, CouncilSeats.Count);
             if (keys != null)
                 for (int i = 0; i < CouncilSeats.Count && i < 9; i++)
                     if (keys[Key.Digit1 + i].wasPressedThisFrame
                         && !ReferenceEquals(CouncilSeats[i], youth)) councilChoice = i;
-            if (keys?.digit0Key.wasPressedThisFrame == true) councilChoice = CouncilAbstain;
+            if (keys?.digit0Key.wasPressedThisFrame == true) councilChoice = Abstain;
             if (pressed)
                 for (int i = 0; i <= CouncilSeats.Count; i++)
                 {
                     if (!CouncilCard(tray, CouncilSeats.Count, i).Contains(pointer)) continue;
-                    int seat = i == CouncilSeats.Count ? CouncilAbstain : i;
+                    int seat = i == CouncilSeats.Count ? Abstain : i;
                     if (seat >= 0 && ReferenceEquals(CouncilSeats[seat], youth)) return true;
                     if (councilChoice == seat) CouncilVote(seat);
                     else councilChoice = seat;
                     return true;
                 }
             if (confirm || (pressed && CouncilCastButton(tray).Contains(pointer)))
-                if (councilChoice != CouncilBallotPending) CouncilVote(councilChoice);
+                if (councilChoice != Uncast) CouncilVote(councilChoice);
         }
         return true;
     }
@@ -441,18 +441,18 @@ public sealed partial class FordVillage
         int seats = CouncilSeats.Count;
         var tray = CouncilTray(w, h, seats);
         var youth = CouncilLocalSeat;
-        var mark = youth != null && youth.ballot != CouncilBallotPending ? youth.ballot : councilChoice;
+        var mark = youth != null && youth.ballot != Uncast ? youth.ballot : councilChoice;
         // CouncilBallotPending not CouncilAbstain in both: the honest observer seat
         // also answers CouncilAbstain (-1) and would be shown as having cast.
-        bool decided = youth == null || youth.ballot != CouncilBallotPending;
+        bool decided = youth == null || youth.ballot != Uncast;
         HudPanel(tray);
         int cast = 0;
         for (int i = 0; i <= seats; i++)
         {
             bool white = i == seats;
             var seat = white ? null : CouncilSeats[i];
-            if (seat != null && seat.ballot != CouncilBallotPending) cast++;
-            int value = white ? CouncilAbstain : i;
+            if (seat != null && seat.ballot != Uncast) cast++;
+            int value = white ? Abstain : i;
             bool mine = seat != null && ReferenceEquals(seat, youth);
             var card = CouncilCard(tray, seats, i);
             bool chosen = mark == value;
@@ -484,7 +484,7 @@ public sealed partial class FordVillage
             }
         }
         var cast_ = CouncilCastButton(tray);
-        bool sealable = !decided && mark != CouncilBallotPending;
+        bool sealable = !decided && mark != Uncast;
         Bar(cast_.x, cast_.y, cast_.width, cast_.height, sealable ? HudLeather : HudSocket);
         if (sealable)
         {
@@ -499,7 +499,7 @@ public sealed partial class FordVillage
         DrawCouncilStamp(5, tray.x + 6f, cast_.y - 1f);
         string result = cast + " / " + seats;
         HudText(tray.x + 30f, cast_.y + 1f, result, HudGold, 16);
-        string state = decided ? "Ждём остальных" : mark == CouncilBallotPending ? "Кому отдать камень?" : mark < 0 ? "Оставить всех" : "За изгнание · " + CouncilSeats[mark].name;
+        string state = decided ? "Ждём остальных" : mark == Uncast ? "Кому отдать камень?" : mark < 0 ? "Оставить всех" : "За изгнание · " + CouncilSeats[mark].name;
         float stateLeft = tray.x + BatCooldown + HudMeasure(result, 16);
         HudText(stateLeft, cast_.y + 1f, FitInk(state, cast_.x - stateLeft - 6f), HudMuted, 16);
     }
@@ -513,7 +513,7 @@ public sealed partial class FordVillage
         if (condemned == null) DrawCouncilStamp(6, band.x + 15f, band.y + 16f);
         else DrawCouncilFace(condemned, CouncilVerdictPortrait(band));
         int white = 0;
-        foreach (var seat in CouncilSeats) if (seat.ballot == CouncilAbstain) white++;
+        foreach (var seat in CouncilSeats) if (seat.ballot == Abstain) white++;
         string headline = condemned == null ? "Деревня оставляет всех"
             : "Изгнание · " + condemned.name;
         float verdictText = band.x + PatrolChaseSpeed;

@@ -7,7 +7,6 @@ using Actor.Sdk;
 using Unity.Netcode;
 using Unity.Collections;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.UI;
 using Random = System.Random;
 #if UNITY_IOS && !UNITY_EDITOR
 using System.Runtime.CompilerServices;

@@ -24,48 +24,17 @@ namespace Actor.Presentation
         const int PocketPitch = 42;
         const int BeltWidth = 206;
 
-        readonly static Color32 HudInk = new Color32(8, 5, 3, 255);
-        readonly static Color32 HudPanelBase = new Color32(28, 15, 8, 255);
-        readonly static Color32 HudLeather = new Color32(76, 39, 17, 255);
-        readonly static Color32 HudRim = new Color32(116, 58, 20, 255);
-        readonly static Color32 HudPaper = new Color32(246, 216, 124, 255);
-        readonly static Color32 HudMuted = new Color32(176, 111, 62, 255);
-        readonly static Color32 HudGold = new Color32(255, 223, 105, 255);
-        readonly static Color32 HudJade = new Color32(34, 218, 112, 255);
-        readonly static Color32 HudSocket = new Color32(12, 6, 3, 255);
 
-        static readonly string[] WindNames =
-        {
-            "l", "ul", "u", "ur", "r", "dr", "d", "dl",
-            "l", "ul", "u", "ur", "r", "dr", "d", "dl",
-        };
 
-        static readonly int[] PocketStamps =
-        {
-            0,  0,  0,  0,  0,  0,  1,  1,  1,  1,  1,
-            2,  2,  2,  1,  2,  2,  0,  0,  1,  1,  0,
-            2,  2,  2,  1,  2,  2,  2,  2,  1,  2,  2,
-            2,  2,  2,  1,  2,  2,  10, 10, 10, 2,  2,
-            3,  3,  4,  5,  5,  6,  7,  7,  8,  9,  9,
-            3,  3,  4,  5,  5,  7,  7,  7,  8,  9,  9,
-            3,  3,  4,  6,  6,  7,  8,  8,  8,  9,  9,
-            11, 11, 11, 10, 10, 10, 11, 11, 11, 9,  9,
-            11, 1,  1,  10, 1,  1,  10, 1,  1,  9,  9,
-            11, 1,  1,  1,  10, 11, 11, 11, 9,  9,  9,
-        };
 
         static HearthAlphabet lettering;
         static Texture2D letterAtlas;
-        static readonly Dictionary<char, int> glyphs = new Dictionary<char, int>();
 
         #endregion
 
         #region Fitting
 
-        static readonly Dictionary<string, Fitting> fittings = new Dictionary<string, Fitting>();
         static Texture2D fittingsInk;
-        static readonly string[] FaceFittings = { "mouth", "nose", "beard", "ears" };
-        static readonly string[] GearFittings = { "coat", "shin" };
 
         Vector2 hudPress;
         float pocketHighlight;
@@ -76,10 +45,6 @@ namespace Actor.Presentation
 
         #region Folio
 
-        static readonly Color32 FolioPaper;
-        static readonly Color32 FolioInk;
-        static readonly Color32 FolioRust;
-        static readonly Color32 FolioRule;
         SpriteRenderer targetSeal;
         bool satchelReady;
         FordGameUpdate gameUpdate;
@@ -130,11 +95,10 @@ namespace Actor.Presentation
         #region Online.Menu
 
         bool onlineMenu;
-        LobbyField writingField = LobbyField.Address;
+        LobbyField writingField = LobbyField.None;
         Keyboard lobbyKeyboard;
         int lobbyPage;
         bool netHasWeather;
-        static readonly string[] NetSpecies;
         bool netFaunaInitialized;
         int netAnimalOrigin;
         TouchScreenKeyboard phoneKeyboard;
@@ -154,8 +118,6 @@ namespace Actor.Presentation
         const float VoteSeconds = 18f;
         const float VerdictSeconds = 6f;
         const float HuntStarts = 0.82f;
-        static readonly string[][] CouncilNames;
-        static readonly string[] CouncilAlibis;
         CouncilPhase councilPhase;
         CouncilSeat CouncilCondemned;
         Resident councilCaller;
@@ -178,16 +140,10 @@ namespace Actor.Presentation
         Keyboard councilPen;
         CouncilPhase councilHudPhase;
         CouncilSeat councilHudOwner;
-        static readonly string[] ReplyLabels;
-        static readonly string[] ReplyWords;
-        static readonly string[] ReplyIcons;
         Rect councilFlameBounds;
-        static readonly Color32[] CouncilSeals;
-        static readonly Vector2 councilFireAt;
         const int CouncilBearings = 128;
         const float CouncilBayPitch = 44f;
         const float CouncilRowPitch = 43f;
-        static readonly Vector2 CouncilFrontBay;
         CouncilSheet ringSheet, fireSheet, deckSheet, postSheet, beamSheet, leverSheet, memorySheet;
         SpriteRenderer councilRing;
         SpriteRenderer councilFlame;
@@ -203,12 +159,6 @@ namespace Actor.Presentation
 
         #region Work
 
-        static readonly string[] TradeNames;
-        static readonly string[] Workshops;
-        static readonly string[] TradePlaces;
-        static readonly string[] WorkTitles;
-        static readonly string[] Instructions;
-        static readonly string[] HerbNames;
         Worksite workTarget = Worksite.None;
         Vector2 bridgePivot;
         SpriteRenderer bridgeArt;
@@ -228,8 +178,6 @@ namespace Actor.Presentation
 
         #region Jobs
 
-        static readonly (string, Vector2)[] VillageJobSites;
-        static readonly VillageOrder[][] VillageJobBook;
         const byte JobCommand = 49;
         const byte VillageExtensionVersion = 177;
         const int DailyOrderLimit = 2;
@@ -245,10 +193,6 @@ namespace Actor.Presentation
         const byte NetMarketCommand = 50;
         const int StartingCoins = 3;
         const float MarketReach = 34f;
-        static readonly Vector2 WitchStallAt;
-        static readonly MarketOrder[] WitchStock;
-        static readonly MarketOrder[] EngineerRecipes;
-        static readonly Vector2[][] SalvageSites;
         MarketKeeper witchKeeper;
         MarketKeeper engineerKeeper;
         MarketKeeper openMarket;
@@ -259,8 +203,6 @@ namespace Actor.Presentation
         const int MarketRows = 4;
         const int RecipeSlotWidth = 36;
         const int RecipeSlotPitch = 39;
-        static readonly Dictionary<string, Sprite> marketHudInks = new Dictionary<string, Sprite>();
-        static readonly HashSet<string> marketHudNames = new HashSet<string>();
         int marketPage;
 
         #endregion
@@ -276,9 +218,6 @@ namespace Actor.Presentation
         const float SunStunSeconds = 0.85f;
         const float SunSlowSeconds = 4.2f;
         bool vampireNight;
-        static readonly string[] RoostNames;
-        static readonly Vector2[] RoostPositions;
-        static readonly Vector2[] BatLensPaths;
 
         #endregion
 
@@ -292,16 +231,12 @@ namespace Actor.Presentation
         double lastMotionPacket;
         double lastMotionAckTime;
         bool motionSpawned;
-        static readonly string[] NetIdle;
-        static readonly string[] NetWalk;
-        static readonly string[] NetRun;
 
         #endregion
 
         #region Net
 
         FordNetSession net;
-        static readonly float NetSightRadius;
         BinaryWriter netWriter;
         int netRound, netSerial;
         int netLocalSequence, netSnapshotSequence;
@@ -327,21 +262,6 @@ namespace Actor.Presentation
 
         const float PatrolPairGap = 24f;
         const float PatrolSpawnGap = 105f;
-        static readonly PatrolRoute[] PatrolRoutes =
-        {
-            new PatrolRoute(0.00f, PatrolBay.CrossUp,    200f, PatrolBay.BracketDown),
-            new PatrolRoute(0.08f, PatrolBay.ShrineDown, 240f, PatrolBay.HearthLeft),
-            new PatrolRoute(0.16f, PatrolBay.EngineLeft, 280f, PatrolBay.StillRight),
-            new PatrolRoute(0.24f, PatrolBay.AutoUp,     220f, PatrolBay.GuildDown),
-            new PatrolRoute(0.32f, PatrolBay.LensDown,   200f, PatrolBay.GraveyardUp),
-            new PatrolRoute(0.40f, PatrolBay.LensRight,  250f, PatrolBay.GuildRight),
-            new PatrolRoute(0.48f, PatrolBay.StillLeft,  280f, PatrolBay.EngineRight),
-            new PatrolRoute(0.56f, PatrolBay.HearthUp,   200f, PatrolBay.UrnLeft),
-            new PatrolRoute(0.64f, PatrolBay.BracketUp,  240f, PatrolBay.LensRight),
-            new PatrolRoute(0.72f, PatrolBay.RationLeft, 280f, PatrolBay.EngineUp),
-            new PatrolRoute(0.83f, PatrolBay.GraveyardUp, 200f, PatrolBay.HearthDown),
-            new PatrolRoute(0.92f, PatrolBay.CrossRight, 250f, PatrolBay.AutoLeft),
-        };
 
         float patrolAlertAt = -1000f;
 
@@ -351,10 +271,6 @@ namespace Actor.Presentation
 
         const int SightEdges = 18;
         const float SightRefresh = 0.09f;
-        static readonly Color32 SightWash = new Color32(238, 190, 54, 32);
-        static readonly Color32 SightThread = new Color32(255, 224, 102, 216);
-        static readonly Color32 AimWash = new Color32(214, 58, 38, 64);
-        static readonly Color32 AimThread = new Color32(255, 86, 56, 255);
 
         int nextStain;
         float nextBloodSample;
@@ -405,13 +321,7 @@ namespace Actor.Presentation
 
         const int BoardWidth = 466, BoardHeight = 198;
         Texture2D workInstruments, workbenches;
-        static readonly Color32 WorkPlank = new Color32(43, 24, 17, 255);
-        static readonly Color32 WorkHoney = new Color32(248, 189, 71, 255);
-        static readonly Color32 WorkBronze = new Color32(214, 110, 39, 255);
-        static readonly Color32 WorkRiver = new Color32(35, 218, 183, 255);
-        static readonly Color32 WorkCarve = new Color32(255, 198, 127, 255);
 
-        static readonly int[] ToolCells = { 58, 70, 82, 94, 107 };
 
         #endregion
 
@@ -427,10 +337,8 @@ namespace Actor.Presentation
 
         FordFlatVillage flatView;
         MaterialPropertyBlock bendProperties;
-        static readonly int BendId = Shader.PropertyToID("_FordVillageBend");
         float lastSceneryTime;
 
-        static readonly string[] Professions;
         Layout map;
         [SerializeField, HideInInspector] Transform renderedVillage;
         SpriteRenderer player;
@@ -445,9 +353,6 @@ namespace Actor.Presentation
         Sprite trackedPose;
         bool trackedFlip;
 
-        static readonly int PoseTextureId = Shader.PropertyToID("_PoseTex");
-        static readonly int PoseAnchorId = Shader.PropertyToID("_PoseAnchor");
-        static readonly int PoseRectId = Shader.PropertyToID("_PoseRect");
 
         #endregion
 
@@ -455,9 +360,6 @@ namespace Actor.Presentation
 
         public TextAsset villageGeometry;
         public Texture2D joinery;
-        static readonly int SourceFrameId;
-        static readonly int SolidViewId;
-        static readonly int FlipSolidId;
         public Texture2D lightOwners;
 
         int torchCount;
@@ -465,10 +367,6 @@ namespace Actor.Presentation
         Fixture nearestTorch;
         GUIStyle torchPrompt;
 
-        static readonly int SkyId = Shader.PropertyToID("_FordSkyTone");
-        static readonly int ViewerId = Shader.PropertyToID("_FordViewerPos");
-        static readonly int TorchLightsId = Shader.PropertyToID("_FordTorchLights");
-        static readonly int TorchCountId = Shader.PropertyToID("_FordTorchCount");
         #endregion
 
         #region Actions
@@ -490,15 +388,12 @@ namespace Actor.Presentation
         string runeMessage;
         float messageUntil;
         GUIStyle journeyText;
-        static readonly string[] CompassNames = { "N", "NE", "E", "SE", "S", "SW", "W", "NW" };
-        static readonly string[] FlatCompassNames = { "W", "NW", "N", "NE", "E", "SE", "S", "SW" };
         Vector2? facadeRoot;
 
         [SerializeField, HideInInspector] int quarterTurn;
         float viewAngle, turnStart, turnTarget, turnVelocity, initialTurnVelocity;
         float viewSin;
 
-        static readonly int ViewAxesId = Shader.PropertyToID("_FordViewAxes");
         public Shader weatherShader;
         public AudioClip thunderClip;
         AudioSource thunder;
@@ -509,13 +404,9 @@ namespace Actor.Presentation
         SpriteRenderer weatherVeil;
         float nextStrike = 4f, strikeSeed, airSeed = 0.41f;
         Vector2 strikeGround;
-        static readonly int AirId = Shader.PropertyToID("_FordAir");
-        static readonly int StrikeId = Shader.PropertyToID("_FordStrike");
 
         int nextAnimalIdentity;
 
-        static readonly string[] BirdNames = { "crow", "jackdaw" };
-        static readonly Vector2Int[] TrailSteps;
         byte[] trail;
         int trailWidth, trailHeight;
         int searchId;
@@ -524,8 +415,6 @@ namespace Actor.Presentation
         int[] visited;
         float nextWildSpawn;
 
-        static readonly int WildLightsId = Shader.PropertyToID("_FordWildLights");
-        static readonly int WildCountId = Shader.PropertyToID("_FordWildLightCount");
 
         #endregion
 

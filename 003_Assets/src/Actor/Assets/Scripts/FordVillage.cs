@@ -344,10 +344,10 @@ namespace Actor.Presentation
         private readonly HashSet<Resident> netInSight = new();
         private readonly List<Vector2> netHomes = new();
         private readonly List<int> netHomeTrades = new();
-        private readonly Dictionary<int, (float budget, int slot)> netPacketBudget = new();
+        private readonly Dictionary<int, (float window, int count)> netPacketBudget = new();
         private readonly Dictionary<int, int> netLastCommand = new();
         private readonly MemoryStream netBuffer = new(4096);
-        private readonly Dictionary<int, (string text, float until)> netNotices = new();
+        private readonly Dictionary<int, (string text, float time)> netNotices = new();
         private readonly HashSet<int> netUrgent = new();
         private readonly float[] netLastSent = new float[9];
         private readonly List<PatrolGuard> patrols = new(12);

@@ -26,7 +26,7 @@ namespace Actor.Presentation
                 case ProofStage.EatBread: ProofPlace(seat, flatView.StartAt); Owner(seat).bag.RestorePocket(4, FordItem.Bread, 1); Owner(seat).bag.RestoreSelection(4); break;
                 case ProofStage.ShootBolt: ProofPlace(seat, flatView.StartAt); ProofPlace(victim, DropSpot(seat.at, Vector2.right, BatCooldown)); ProofPlace(visitor, DropSpot(seat.at, Vector2.left, 35f)); Owner(seat).bag.RestorePocket(4, FordItem.Crossbow, 1); Owner(seat).bag.RestorePocket(3, FordItem.Bolt, 1); Owner(seat).bag.RestoreSelection(4); break;
                 case ProofStage.CastTrackingSalt:
-                case ProofStage.LayTrap: ProofPlace(seat, flatView.StartAt); ProofPlace(visitor, DropSpot(seat.at, Vector2.right, TalkSeconds)); Owner(seat).bag.RestorePocket(4, next == ProofStage.LayTrap ? FordItem.Trap : FordItem.TrackingSalt, 1); Owner(seat).bag.RestoreSelection(4); qa.subject = NetResidentId(visitor); break;
+                case ProofStage.LayTrap: ProofPlace(seat, flatView.StartAt); ProofPlace(visitor, DropSpot(seat.at, Vector2.right, TalkSeconds)); Owner(seat).bag.RestorePocket(4, next == ProofStage.LayTrap ? FordItem.Snare : FordItem.WispSalt, 1); Owner(seat).bag.RestoreSelection(4); qa.subject = NetResidentId(visitor); break;
                 case ProofStage.TriggerTrap: qa.subject = NetResidentId(visitor); if (watchSnares.Count > 0) ProofPlace(visitor, watchSnares[watchSnares.Count - 1].at); break;
                 case ProofStage.CollectOne: case ProofStage.CollectTwo: case ProofStage.CollectThree:
                     qa.actor = rivalPeer; Owner(visitor).snareEnd = 0; qa.index = stones.FindIndex(s => s.phase == StonePhase.Charged);

@@ -595,7 +595,7 @@ namespace Actor.Presentation
                 int chosen = -1, eligible = 0;
                 for (int index = 0; index < stones.Count; index++)
                 {
-                    if (wildMap.sites[index].zone != districts[choice] || stones[index].phase != StonePhase.Inert)
+                    if (wildMap.sites[index].zone != districts[choice] || stones[index].phase != StonePhase.Dormant)
                         continue;
                     if (flatView && CouncilReservedForGathering(wildMap.sites[index].Point))
                         continue;

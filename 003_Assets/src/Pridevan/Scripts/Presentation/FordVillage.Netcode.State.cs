@@ -104,7 +104,7 @@ namespace Actor.Presentation
                 }
                 Stone stone = stones[si];
                 w.Write((byte)((int)stone.phase | (stone.debris ? 8 : 0)));
-                if (stone.phase != StonePhase.Whole)
+                if (stone.phase != StonePhase.Dormant)
                     w.Write(now - stone.since);
             }
             NetWriteGround(w, now, viewpoint, recipient);
@@ -257,13 +257,13 @@ namespace Actor.Presentation
                 {
                     byte value = r.ReadByte();
                     var phase = (StonePhase)(value & 7);
-                    float since = phase == StonePhase.Whole ? -20f : now - r.ReadSingle();
+                    float since = phase == StonePhase.Dormant ? -20f : now - r.ReadSingle();
                     if (i >= stones.Count) continue;
                     Stone stone = stones[i];
                     stone.phase = phase;
                     stone.since = since;
                     stone.debris = (value & 8) != 0;
-                    if (stone.figure && phase == StonePhase.Whole) stone.figure.enabled = false;
+                    if (stone.figure && phase == StonePhase.Dormant) stone.figure.enabled = false;
                     if (stone.remains) stone.remains.enabled = stone.debris;
                 }
                 IndexSolidAltars();

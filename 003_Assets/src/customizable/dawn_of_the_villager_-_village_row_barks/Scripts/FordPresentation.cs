@@ -337,7 +337,7 @@ namespace Actor.Presentation
                     Bar(shelf + i * 37, y + 38f - 6f, 1f, 5f, corner);
                 }
             }
-            if (InspectingPocket && ItemAt(hudPointerSlot) != FordItem.Nothing)
+            if (InspectingPocket && ItemAt(hudPointerSlot) != FordItem.None)
             {
                 FordItem inspected = ItemAt(hudPointerSlot);
                 FloatingCaption(belt.center.x, belt.y - TalkSeconds, ItemName(inspected) + " · " + ItemVerb(inspected), HudPaper, belt.width + 88f);
@@ -345,7 +345,7 @@ namespace Actor.Presentation
 
             if (carriesWolfMark)
                 DrawSeal(belt, pointer);
-            if (hudDragged && hudPointerSlot >= 0 && ItemAt(hudPointerSlot) != FordItem.Nothing)
+            if (hudDragged && hudPointerSlot >= 0 && ItemAt(hudPointerSlot) != FordItem.None)
             {
                 float liftedY = MobileTouchActive
                     ? Mathf.Max(1f, pointer.y - 34f)
@@ -354,8 +354,8 @@ namespace Actor.Presentation
                 if (under < 0) Hover("Положить на землю", null);
             }
             else if (under >= 0)
-                Hover(ItemAt(under) == FordItem.Nothing ? "Пустой карман" : ItemName(ItemAt(under)),
-                      ItemAt(under) == FordItem.Nothing ? null : ItemVerb(ItemAt(under)) + " · " + (ActiveSlot == under ? "Нажмите, чтобы убрать" : "Нажмите, чтобы взять"));
+                Hover(ItemAt(under) == FordItem.None ? "Пустой карман" : ItemName(ItemAt(under)),
+                      ItemAt(under) == FordItem.None ? null : ItemVerb(ItemAt(under)) + " · " + (ActiveSlot == under ? "Нажмите, чтобы убрать" : "Нажмите, чтобы взять"));
 
             if (!InspectingPocket) DrawConditions(w, belt, pointer);
         }
@@ -483,7 +483,7 @@ namespace Actor.Presentation
                 if (VillageJobNear)
                     Offer("M", "Book", VillageJobPrompt);
 
-                if (held != FordItem.Nothing && !wolfForm)
+                if (held != FordItem.None && !wolfForm)
                 {
                     bool timedUse = UseRadius(held) > 0f;
                     Resident hu = Owner(localResident).focus;

@@ -290,7 +290,7 @@ namespace Actor.Presentation
                 HealTrade => FordItem.Bandage,
                 MillTrade => FordItem.Flour,
                 HuntTrade => FordItem.WispSalt,
-                _ => work.timberBow ? FordItem.CrossBow : FordItem.Snare
+                _ => work.timberBow ? FordItem.Crossbow : FordItem.Snare
             };
             HudIcon(322, 11, product, 1);
             if (work.bench.trade == HealTrade) HudIcon(347, 11, FordItem.WispSalt, 1);
@@ -545,7 +545,7 @@ namespace Actor.Presentation
                 HudFill(new Rect(x + 33, 57, 3, 31), WorkPlank);
             }
             HudFill(new Rect(left, 88, 144, 4), WorkBronze);
-            HudIcon(334, 19, work.timberBow ? FordItem.CrossBow : FordItem.Snare, 2);
+            HudIcon(334, 19, work.timberBow ? FordItem.Crossbow : FordItem.Snare, 2);
             for (int clamp = 0; clamp < 2; clamp++)
             {
                 HudFill(new Rect(337 + clamp * 22, 73, 13, 6), WorkBronze);

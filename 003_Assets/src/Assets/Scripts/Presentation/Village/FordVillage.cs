@@ -132,7 +132,7 @@ public sealed partial class FordVillage : MonoBehaviour
 
     private static readonly string[] HerbNames = new string[] { "Полынь", "Рябина", "Дягиль" };
 
-    private static readonly (string, Vector2)[] VillageJobSites = new (string, Vector2)[]
+    private static readonly (string title, Vector2)[] VillageJobSites = new (string, Vector2)[]
     {
         ("Масляный двор", new Vector2(659f, 631f)),
         ("Западный масляный двор", new Vector2(343f, 1103f)),

@@ -246,6 +246,7 @@ namespace Actor.Presentation
         }
         sealed class Worksite
         {
+            public const Worksite None = null;
             public int trade, orders, flour;
             public Vector2 door;
             public float ready;
@@ -363,6 +364,7 @@ namespace Actor.Presentation
                 area = Rect.MinMaxRect(left, top, right, bottom);
                 this.points = points;
             }
+            public bool Contains(Vector2 at) => area.Contains(at);
         }
         sealed class PatrolGuard
         {

@@ -139,6 +139,7 @@ namespace Actor.Presentation
         [System.FlagsAttribute]
         private enum CraftButtons: byte
         {
+            None = 0,
             Left = 1,
             Right = 2,
             Up = 4,
@@ -151,6 +152,7 @@ namespace Actor.Presentation
         [System.FlagsAttribute]
         private enum CraftHeld: byte
         {
+            None = 0,
             Left = 1,
             Right = 2,
             Pour = 4,
@@ -300,6 +302,7 @@ namespace Actor.Presentation
             Hare = 0,
             Bird = 1,
             Firefly = 2,
+            Squirrel = 3,
         }
 
         private enum StonePhase: int
@@ -360,6 +363,7 @@ namespace Actor.Presentation
             Controls = 1,
             Close = 2,
             Help = 3,
+            River = 4,
         }
     }
 }
