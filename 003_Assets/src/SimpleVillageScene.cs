@@ -514,7 +514,7 @@ namespace Actor.Presentation
                         travel = travel,
                         ink = ink,
                         hop = species == Species.Bird ? drawing.Find("Hop") : null,
-                        gather = species == Species.Firefly ? drawing.Find("Gather") : null,
+                        gather = species is Species.Firefly or Species.Hare ? drawing.Find("Gather") : null,
                         home = at,
                         at = at,
                         destination = at,
