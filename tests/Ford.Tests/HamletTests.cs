@@ -11,13 +11,13 @@ public class HamletTests
 {
     const string Hamlet = "Ford Orbit/Ford hamlet/";
 
-    // Runs the player on the hamlet; returns the printed lines and each scene dump (path -> line).
-    static (string[] lines, List<Dictionary<string, string>> dumps) Play(int frames, string keys)
+    // Runs the player on a scene (the hamlet unless named); returns the printed lines and each scene dump (path -> line).
+    internal static (string[] lines, List<Dictionary<string, string>> dumps) Play(int frames, string keys, string scene = "FordOrbit", string root = "Ford Orbit")
     {
         var script = Path.GetTempFileName();
         File.WriteAllText(script, keys);
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"), "--scene", "FordOrbit",
+        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"), "--scene", scene,
             "--frames", frames.ToString(), "--keys", script, "-batchmode" }) start.ArgumentList.Add(arg);
         using var player = Process.Start(start);
         var lines = player.StandardOutput.ReadToEnd().Split('\n');
@@ -28,7 +28,7 @@ public class HamletTests
         foreach (var line in lines.Where(l => l.StartsWith("[scene] ")))
         {
             var path = line[8..line.IndexOf(" active=")];
-            if (path == "Ford Orbit") dumps.Add(new());
+            if (path == root) dumps.Add(new());
             dumps[^1].TryAdd(path, line);
         }
         return (lines, dumps);
