@@ -47,6 +47,29 @@ public class VillageTests
     }
 
     [Fact]
+    public void TheTravellerTakesDropsAndPicksUpFromTheSatchel()
+    {
+        // 2 takes the bread pocket in hand, B drops it on the road, Z picks it up again.
+        var (lines, _) = HamletTests.Play(37, "5 dump\n10 down Digit2\n11 up Digit2\n15 dump\n20 down B\n21 up B\n25 dump\n30 down Z\n31 up Z\n35 dump",
+            "FordVillage", "Main Camera");
+        var dumps = string.Join("\n", lines).Split("[scene] Main Camera ").Skip(1).ToArray();
+        bool Holds(string dump) => dump.Split('\n').Any(l => l.Contains("/В руке active") && !l.Contains(" hidden ") && l.Contains("sprite=Bread"));
+        bool Lies(string dump) => dump.Contains("/Ржаной хлеб active=true");
+        Assert.Equal(new[] { false, true, false, false }, dumps.Select(Holds));
+        Assert.Equal(new[] { false, false, true, false }, dumps.Select(Lies));
+    }
+
+    [Fact]
+    public void F2BringsASecondTravellerWhoTakesTheKeys()
+    {
+        var dumps = Play(82, "5 dump\n10 down F2\n11 up F2\n15 dump\n20 down D\n80 up D\n81 dump");
+        Assert.False(dumps[0].ContainsKey(Drawings + "Спутник"));
+        Assert.StartsWith("Baker_", Sprite(dumps[1], "Спутник"));
+        Assert.True(Position(dumps[2], "Спутник")[0] - Position(dumps[1], "Спутник")[0] > 2f, "D walks the second traveller");
+        Assert.Equal(Position(dumps[1], "Traveller"), Position(dumps[2], "Traveller"));
+    }
+
+    [Fact]
     public void TheSatchelStacksFillsPocketsAndTakesAllOrNothing()
     {
         var bag = new FordSatchel();
