@@ -22,14 +22,14 @@ public class VillageTests
     [Fact]
     public void TheVillageIsBuiltFromItsLayoutAndTheTravellerWalks()
     {
-        var dumps = Play(142, "5 dump\n10 down D\n70 up D\n75 dump\n80 down W\n140 up W\n141 dump");
+        var dumps = Play(142, "5 dump\n10 down W\n70 up W\n75 dump\n80 down D\n140 up D\n141 dump");
         foreach (var path in new[] { "River valley", "Belfry", "Watermill", "RepairBridge", "Baker", "OilTorch", "Traveller" })
             Assert.True(dumps[0].ContainsKey(Drawings + path), path);
         Assert.Equal("Lamplighter_IdleSouth_0", Sprite(dumps[0], "Traveller"));
-        float[] start = Position(dumps[0], "Traveller"), east = Position(dumps[1], "Traveller"), north = Position(dumps[2], "Traveller");
-        Assert.True(east[0] - start[0] > 2f, "D walks east");
-        Assert.True(north[1] - east[1] > 2f, "W walks north");
-        Assert.StartsWith("Lamplighter_IdleNorth", Sprite(dumps[2], "Traveller"));
+        float[] start = Position(dumps[0], "Traveller"), north = Position(dumps[1], "Traveller"), east = Position(dumps[2], "Traveller");
+        Assert.True(north[1] - start[1] > 2f, "W walks north");
+        Assert.True(east[0] - north[0] > 2f, "D walks east");
+        Assert.StartsWith("Lamplighter_IdleEast", Sprite(dumps[2], "Traveller"));
     }
 
     [Fact]
@@ -62,11 +62,27 @@ public class VillageTests
     [Fact]
     public void F2BringsASecondTravellerWhoTakesTheKeys()
     {
-        var dumps = Play(82, "5 dump\n10 down F2\n11 up F2\n15 dump\n20 down D\n80 up D\n81 dump");
+        var dumps = Play(82, "5 dump\n10 down F2\n11 up F2\n15 dump\n20 down W\n80 up W\n81 dump");
         Assert.False(dumps[0].ContainsKey(Drawings + "Спутник"));
         Assert.StartsWith("Baker_", Sprite(dumps[1], "Спутник"));
-        Assert.True(Position(dumps[2], "Спутник")[0] - Position(dumps[1], "Спутник")[0] > 2f, "D walks the second traveller");
+        Assert.True(Position(dumps[2], "Спутник")[1] - Position(dumps[1], "Спутник")[1] > 2f, "W walks the second traveller");
         Assert.Equal(Position(dumps[1], "Traveller"), Position(dumps[2], "Traveller"));
+    }
+
+    [Fact]
+    public void TheMarkedTravellerTakesThreeRunesAndBecomesTheWolfOnlyAtNight()
+    {
+        // Space at the east, west and south altars beside the start; T by day is refused; N three times to night, then T.
+        var (lines, _) = HamletTests.Play(232, "10 down D\n35 up D\n40 down Space\n41 up Space\n45 down A\n95 up A\n100 down Space\n101 up Space\n"
+            + "105 down D\n130 up D\n135 down S\n170 up S\n175 down Space\n176 up Space\n177 down T\n178 up T\n179 dump\n"
+            + "180 down N\n181 up N\n183 down N\n184 up N\n186 down N\n187 up N\n190 down T\n191 up T\n230 dump", "FordVillage", "Main Camera");
+        var dumps = string.Join("\n", lines).Split("[scene] Main Camera ").Skip(1).ToArray();
+        int Emptied(string dump) => dump.Split('\n').Count(l => l.Contains("/Рунный алтарь active") && l.Contains("sprite=RuneCairn_Empty"));
+        string Body(string dump) => dump.Split('\n').First(l => l.Contains("/Traveller active")).Split(" sprite=")[1];
+        Assert.Equal(2, Emptied(dumps[0]));
+        Assert.StartsWith("Lamplighter_", Body(dumps[0]));
+        Assert.Equal(3, Emptied(dumps[1]));
+        Assert.StartsWith("Werewolf_", Body(dumps[1]));
     }
 
     [Fact]
