@@ -44,6 +44,20 @@ public class VillageTests
         Assert.StartsWith("LampPost_Unlit", Sprite(dumps[0], "LampPost"));
         Assert.StartsWith("LampPost_Lit", Sprite(dumps[1], "LampPost"));
         Assert.StartsWith("Baker_", Sprite(dumps[1], "Traveller"));
+        Assert.Contains(" hidden ", dumps[0][Drawings + "Night air"]);
+        Assert.DoesNotContain(" hidden ", dumps[1][Drawings + "Night air"]);
+    }
+
+    [Fact]
+    public void GustsBendTheTreesAndTheBirdsHop()
+    {
+        var keys = string.Join("\n", Enumerable.Range(1, 71).Select(i => i * 10 + " dump"));
+        var (lines, _) = HamletTests.Play(722, keys, "FordVillage", "Main Camera");
+        var shown = lines.Where(l => l.StartsWith("[scene] ")).Select(l => l.Split(" sprite=").Last().Split(' ')[0]).ToHashSet();
+        Assert.Contains("Oak_Calm_0", shown);
+        Assert.Contains(shown, s => s.StartsWith("Oak_GustEast") || s.StartsWith("Oak_GustWest"));
+        Assert.Contains(shown, s => s.StartsWith("Magpie_Hop") || s.StartsWith("Robin_Hop") || s.StartsWith("Tit_Hop"));
+        Assert.Contains(shown, s => s.StartsWith("Glowworm_Drift"));
     }
 
     [Fact]
