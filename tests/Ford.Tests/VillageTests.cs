@@ -99,6 +99,41 @@ public class VillageTests
         Assert.StartsWith("Werewolf_", Body(dumps[1]));
     }
 
+    // Runs a key script of Keys/ to its last frame; returns the text of each scene dump.
+    static string[] PlayScript(string name)
+    {
+        var keys = System.IO.File.ReadAllText(System.IO.Path.Combine(System.AppContext.BaseDirectory, "Keys", name + ".keys"));
+        int last = keys.Split('\n', System.StringSplitOptions.RemoveEmptyEntries).Max(l => int.Parse(l.Split(' ')[0]));
+        var (lines, _) = HamletTests.Play(last + 2, keys, "FordVillage", "Main Camera");
+        return string.Join("\n", lines).Split("[scene] Main Camera ").Skip(1).ToArray();
+    }
+
+    static bool Shows(string dump, string path, string sprite) =>
+        dump.Split('\n').Any(l => l.Contains(path) && !l.Contains(" hidden ") && l.Contains(" sprite=" + sprite));
+
+    // Each trade at its bench (the bench's answer is dealt at random; each script tries them in turn): the work done shows.
+    [Theory]
+    [InlineData("carpenter", "/RepairBridge ", "RepairBridge_Repaired")]
+    [InlineData("lamplighter", "/OilTorch active=true pos=(21.88, -20.03", "OilTorch_Lit")]
+    [InlineData("baker", "/Ржаной хлеб ", "Bread")]
+    [InlineData("herbalist", "/Льняная повязка ", "Bandage")]
+    [InlineData("bellkeeper", "/В руке ", "WispSalt")]
+    [InlineData("miller", "/В руке ", "Flour")]
+    public void EachTradeFinishesItsWorkAtTheBench(string trade, string path, string sprite)
+    {
+        var dumps = PlayScript(trade);
+        Assert.False(Shows(dumps[0], path, sprite), "before the bench");
+        Assert.True(Shows(dumps[^1], path, sprite), "after the bench");
+    }
+
+    [Fact]
+    public void AJointSetInTheWrongPlaceLeavesTheBridgeBroken()
+    {
+        var dumps = PlayScript("carpenter_wrong");
+        Assert.True(Shows(dumps[^1], "/RepairBridge ", "RepairBridge_Broken"));
+        Assert.True(Shows(dumps[^1], "/Traveller ", "Carpenter_Work"), "the bench stays open");
+    }
+
     [Fact]
     public void TheSatchelStacksFillsPocketsAndTakesAllOrNothing()
     {
