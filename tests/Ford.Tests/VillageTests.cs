@@ -103,7 +103,7 @@ public class VillageTests
     static string[] PlayScript(string name)
     {
         var keys = System.IO.File.ReadAllText(System.IO.Path.Combine(System.AppContext.BaseDirectory, "Keys", name + ".keys"));
-        int last = keys.Split('\n', System.StringSplitOptions.RemoveEmptyEntries).Max(l => int.Parse(l.Split(' ')[0]));
+        int last = keys.Split('\n').Where(l => l.Length > 0 && char.IsDigit(l[0])).Max(l => int.Parse(l.Split(' ')[0]));
         var (lines, _) = HamletTests.Play(last + 2, keys, "FordVillage", "Main Camera");
         return string.Join("\n", lines).Split("[scene] Main Camera ").Skip(1).ToArray();
     }
@@ -132,6 +132,46 @@ public class VillageTests
         var dumps = PlayScript("carpenter_wrong");
         Assert.True(Shows(dumps[^1], "/RepairBridge ", "RepairBridge_Broken"));
         Assert.True(Shows(dumps[^1], "/Traveller ", "Carpenter_Work"), "the bench stays open");
+    }
+
+    static string Place(string dump, string path) => dump.Split('\n').First(l => l.Contains(path)).Split("pos=")[1].Split(')')[0];
+
+    [Fact]
+    public void TheBellCallsTheCouncilAtDuskAndItsBallotExilesOne()
+    {
+        // F3 starts the watch; C at the belfry door is refused by day and rings at dusk; at the fire Глеб is accused in
+        // speech by both travellers (F2 hands the voice over) and each casts a ballot.
+        var dumps = PlayScript("council");
+        Assert.True(Shows(dumps[1], "/Belfry ", "Belfry_Still"), "no council by day");
+        Assert.False(Shows(dumps[1], "/У совещательного огня", ""));
+        Assert.True(Shows(dumps[3], "/Belfry ", "Belfry_Ring"));
+        Assert.True(Shows(dumps[4], "/У совещательного огня · Carpenter ", ""), "the village gathers at the fire");
+        Assert.True(Shows(dumps[7], "/Помост · изгнанник ", "Remembered"), "the verdict exiles one");
+    }
+
+    [Fact]
+    public void AnOrderFromTheJobsBookPaysItsReward()
+    {
+        // The bell keeper drops his bread, walks the stops of each of his eight orders (one was dealt at random; the oil he
+        // holds goes once the order that wants it has had its turn), then looks in each pocket.
+        var dumps = PlayScript("jobs");
+        var rewards = new[] { "Copper", "Glass", "Cloth", "WispSalt", "SilverDust", "Bread", "Oil" };
+        Assert.Contains(dumps[^5..], dump => rewards.Any(reward => Shows(dump, "/В руке ", reward)));
+    }
+
+    [Fact]
+    public void TheMarketSellsMakesAndSalvagesByDayAndIsShutAtNight()
+    {
+        // Enter at the witch's counter opens her stall (walking stops), a click buys cloth; the engineer makes it into
+        // bandages; F5 empties the salvage box. At night Enter opens nothing and W walks on.
+        var dumps = PlayScript("market");
+        Assert.Equal(Place(dumps[1], "/Traveller "), Place(dumps[2], "/Traveller "));
+        Assert.True(Shows(dumps[3], "/В руке ", "Cloth"));
+        Assert.True(Shows(dumps[5], "/В руке ", "Bandage"));
+        Assert.False(Shows(dumps[0], "/Утиль ", "SalvageBoxEmpty"));
+        Assert.True(Shows(dumps[7], "/Утиль ", "SalvageBoxEmpty"));
+        var night = PlayScript("market_night");
+        Assert.NotEqual(Place(night[0], "/Traveller "), Place(night[1], "/Traveller "));
     }
 
     [Fact]
