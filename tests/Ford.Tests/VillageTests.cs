@@ -61,16 +61,16 @@ public class VillageTests
     }
 
     [Fact]
-    public void TheTravellerTakesDropsAndPicksUpFromTheSatchel()
+    public void TheTravellerTakesDropsPicksUpAndEatsFromTheSatchel()
     {
-        // 2 takes the bread pocket in hand, B drops it on the road, Z picks it up again.
-        var (lines, _) = HamletTests.Play(37, "5 dump\n10 down Digit2\n11 up Digit2\n15 dump\n20 down B\n21 up B\n25 dump\n30 down Z\n31 up Z\n35 dump",
-            "FordVillage", "Main Camera");
+        // 2 takes the bread pocket in hand, B drops it on the road, Z picks it up again; 2 and X eat it, and 2 finds the pocket empty.
+        var (lines, _) = HamletTests.Play(62, "5 dump\n10 down Digit2\n11 up Digit2\n15 dump\n20 down B\n21 up B\n25 dump\n30 down Z\n31 up Z\n35 dump\n"
+            + "40 down Digit2\n41 up Digit2\n45 down X\n46 up X\n55 down Digit2\n56 up Digit2\n60 dump", "FordVillage", "Main Camera");
         var dumps = string.Join("\n", lines).Split("[scene] Main Camera ").Skip(1).ToArray();
         bool Holds(string dump) => dump.Split('\n').Any(l => l.Contains("/В руке active") && !l.Contains(" hidden ") && l.Contains("sprite=Bread"));
         bool Lies(string dump) => dump.Contains("/Ржаной хлеб active=true");
-        Assert.Equal(new[] { false, true, false, false }, dumps.Select(Holds));
-        Assert.Equal(new[] { false, false, true, false }, dumps.Select(Lies));
+        Assert.Equal(new[] { false, true, false, false, false }, dumps.Select(Holds));
+        Assert.Equal(new[] { false, false, true, false, false }, dumps.Select(Lies));
     }
 
     [Fact]
