@@ -174,6 +174,85 @@ public class VillageTests
         Assert.NotEqual(Place(night[0], "/Traveller "), Place(night[1], "/Traveller "));
     }
 
+    static string[] Lines(string dump, string path) => dump.Split('\n').Where(l => l.Contains(path)).ToArray();
+
+    [Fact]
+    public void TrackingSaltLeavesTheMarkedResidentsPrints()
+    {
+        // Z picks up the salt lying by the start, 4 takes it in hand, X casts it at the baker walking nearby.
+        var dumps = PlayScript("salt");
+        Assert.True(Shows(dumps[0], "/В руке ", "WispSalt"));
+        Assert.True(dumps.Skip(1).SelectMany(d => Lines(d, "/След на земле ")).Select(l => l.Split("pos=")[1][..14]).Distinct().Count() >= 2,
+            "the prints follow his walk");
+    }
+
+    [Fact]
+    public void ASnareHoldsWhoeverStepsInIt()
+    {
+        // The traveller lays the snare ahead (4, X), walks off and back onto it, and can't walk away for its seven seconds.
+        var dumps = PlayScript("snare");
+        Assert.True(Shows(dumps[0], "/Верёвочная петля ", "Петля расставлена"));
+        Assert.True(Shows(dumps[2], "/Верёвочная петля ", "Петля стянулась"));
+        Assert.Equal(Place(dumps[2], "/Traveller "), Place(dumps[3], "/Traveller "));
+        Assert.NotEqual(Place(dumps[3], "/Traveller "), Place(dumps[4], "/Traveller "));
+    }
+
+    [Fact]
+    public void ABoltFromTheCrossbowHoldsTheOneItHits()
+    {
+        // The bolts and the crossbow picked up; F2 brings a companion, whom the first traveller shoots (numpad 5, O);
+        // the companion can't walk for the bolt's four seconds.
+        var dumps = PlayScript("bolt");
+        Assert.Contains(dumps.Skip(2).Take(5), d => Shows(d, "/Тупой болт ", "Тупой болт в полёте"));
+        Assert.Equal(Place(dumps[1], "/Спутник "), Place(dumps[8], "/Спутник "));
+        Assert.NotEqual(Place(dumps[8], "/Спутник "), Place(dumps[9], "/Спутник "));
+    }
+
+    [Fact]
+    public void TheWolfWoundsAResidentAndABandageRescuesHim()
+    {
+        // Three runes, night and T; the wolf lunges (Space) at the bell keeper; F2's companion bandages him (R).
+        var dumps = PlayScript("wolf_rescue");
+        bool Wounded(string dump) => Shows(dump, "/BellKeeper ", "BellKeeper_Wounded");
+        Assert.StartsWith("Werewolf_", Lines(dumps[1], "/Traveller ")[0].Split("sprite=")[1]);
+        Assert.False(Wounded(dumps[1]));
+        Assert.Contains(dumps.Skip(2).Take(4), Wounded);
+        Assert.Contains(dumps.Skip(7).Take(4), d => Shows(d, "/Спутник ", "Baker_Rescue"));
+        Assert.False(Wounded(dumps[^1]));
+    }
+
+    // A watch of two travellers (F2, then LeftShift+F3: a duel, so the watch runs on night after night). The patrol is
+    // called at random (a quarter of the nights) at dusk: each of 25 days walks into the first patrol route after the
+    // briefing, dumping and pressing R (a wound from a guard's bolt is bandaged) through the patrol.
+    static string PatrolKeys(int days)
+    {
+        var keys = new List<string> { "5 down F2", "7 up F2", "20 down LeftShift", "22 down F3", "24 up F3", "26 up LeftShift", "60 dump" };
+        for (int day = 0; day < days; day++)
+        {
+            int start = 22 + day * 10800;
+            keys.Add($"{start + 4700} dump");
+            keys.Add($"{start + 5330} down W");
+            keys.Add($"{start + 5800} up W");
+            for (int frame = start + 5600; frame < start + 9200; frame += 12) keys.Add($"{frame} dump");
+            for (int frame = start + 5652; frame < start + 9300; frame += 60) { keys.Add($"{frame} down R"); keys.Add($"{frame + 2} up R"); }
+        }
+        return string.Join("\n", keys.OrderBy(k => int.Parse(k.Split(' ')[0])));
+    }
+
+    [Fact]
+    public void ThePatrolCalledAtDuskWalksItsRoutesAndShootsWhomItSees()
+    {
+        var keys = PatrolKeys(25);
+        var (lines, _) = HamletTests.Play(22 + 25 * 10800, keys, "FordVillage", "Main Camera");
+        var dumps = string.Join("\n", lines).Split("[scene] Main Camera ").Skip(1).ToArray();
+        Assert.Contains(dumps, d => Shows(d, "/Звонарь дружины ", "BellKeeper_Work"));
+        var guards = dumps.SelectMany(d => Lines(d, "/Дружинник ")).ToArray();
+        Assert.True(guards.Select(l => l.Split("pos=")[1][..14]).Distinct().Count() > 10, "the guards walk their routes");
+        Assert.Contains(guards, l => l.Contains("sprite=WatchGuard_Aim"));
+        Assert.Contains(dumps, d => Shows(d, "/Болт дружины ", "Тупой болт в полёте"));
+        Assert.Contains(dumps, d => Shows(d, "/Traveller ", "Baker_Rescue"));
+    }
+
     [Fact]
     public void TheSatchelStacksFillsPocketsAndTakesAllOrNothing()
     {
