@@ -108,6 +108,14 @@ public class VillageTests
         return string.Join("\n", lines).Split("[scene] Main Camera ").Skip(1).ToArray();
     }
 
+    // The same, by the frame each dump was taken at.
+    static Dictionary<int, string> PlayScriptByFrame(string name)
+    {
+        var keys = System.IO.File.ReadAllLines(System.IO.Path.Combine(System.AppContext.BaseDirectory, "Keys", name + ".keys"));
+        var frames = keys.Where(l => l.EndsWith(" dump") && char.IsDigit(l[0])).Select(l => int.Parse(l.Split(' ')[0])).OrderBy(f => f);
+        return frames.Zip(PlayScript(name)).ToDictionary(p => p.First, p => p.Second);
+    }
+
     static bool Shows(string dump, string path, string sprite) =>
         dump.Split('\n').Any(l => l.Contains(path) && !l.Contains(" hidden ") && l.Contains(" sprite=" + sprite));
 
@@ -251,6 +259,82 @@ public class VillageTests
         Assert.Contains(guards, l => l.Contains("sprite=WatchGuard_Aim"));
         Assert.Contains(dumps, d => Shows(d, "/Болт дружины ", "Тупой болт в полёте"));
         Assert.Contains(dumps, d => Shows(d, "/Traveller ", "Baker_Rescue"));
+    }
+
+    // Watches of two travellers (F2, LeftShift+F3: a duel; half the nights are a vampire's): both take the east, west and
+    // south runes (only the marked one gets them); at night T with each (F2 between; it is refused during a change, so the
+    // keys stay with the monster); three lunges end the watch at dawn; the monster walks to the ferry roost and presses X,
+    // then tries the roost the fire seats are near (where a patrol night puts the travellers).
+    static string BatKeys(int watches)
+    {
+        var keys = new List<string> { "5 down F2", "7 up F2" };
+        void Key(int frame, string key, int hold = 1) { keys.Add($"{frame} down {key}"); keys.Add($"{frame + hold} up {key}"); }
+        int Walk(int frame, string key, int hold) { Key(frame, key, hold); return frame + hold + 3; }
+        int Runes(int f, int east)
+        {
+            f = Walk(f, "D", east); Key(f, "Space"); f += 5;
+            f = Walk(f, "A", 50); Key(f, "Space"); f += 5;
+            f = Walk(f, "D", 25); f = Walk(f, "S", 35); Key(f, "Space");
+            return f + 5;
+        }
+        for (int watch = 0; watch < watches; watch++)
+        {
+            int start = 22 + watch * 10800;
+            keys.Add($"{start - 2} down LeftShift"); Key(start, "F3", 2); keys.Add($"{start + 4} up LeftShift");
+            int f = Runes(start + 60, 25) + 5;
+            Key(f, "F2", 2);
+            Runes(f + 10, 11);
+            f = start + 5450;
+            Key(f, "T"); f += 150;
+            Key(f, "F2", 2); f += 10; Key(f, "T"); f += 5; Key(f, "F2", 2); f += 155;
+            Key(f, "Space"); f += 75;
+            f = Walk(f, "D", 3); f = Walk(f, "S", 13); Key(f, "Space"); f += 75;
+            f = Walk(f, "W", 26); Key(f, "Space"); f += 75;
+            f = Walk(f, "S", 13);
+            f = Walk(f, "D", 175); f = Walk(f, "W", 13) + 5;
+            Key(f, "X");
+            for (int g = f + 2; g < f + 160; g += 6) keys.Add($"{g} dump");
+            f = Walk(f + 165, "D", 55); f = Walk(f, "W", 20) + 5;
+            Key(f, "X");
+            for (int g = f + 2; g < f + 160; g += 6) keys.Add($"{g} dump");
+        }
+        return string.Join("\n", keys.OrderBy(k => int.Parse(k.Split(' ')[0])));
+    }
+
+    [Fact]
+    public void TheVampireFliesAsABatFromRoostToRoost()
+    {
+        var (lines, _) = HamletTests.Play(22 + 14 * 10800, BatKeys(14), "FordVillage", "Main Camera");
+        var dumps = string.Join("\n", lines).Split("[scene] Main Camera ").Skip(1).ToArray();
+        Assert.Contains(dumps, d => Shows(d, "/Стая у переправы", "BatFlight_Flight"));
+        Assert.Contains(dumps, d => Shows(d, "/Traveller ", "Vampire_"));
+    }
+
+    [Fact]
+    public void TheMarketRefusesARecipeWithoutItsIngredientsAndABuyWithoutCoins()
+    {
+        // The bandage dropped, the engineer's bandages (a cloth and a coin) are refused; at the witch, cloth (2 of the 3
+        // coins) is bought and resin (2) refused; back at the engineer the bandages are made. After each step digits 1-5
+        // take each pocket in hand in turn.
+        var dumps = PlayScript("market_rules");
+        bool Holds(int dump, string item) => Shows(dumps[dump], "/В руке ", item);
+        Assert.False(Holds(4, ""), "no bandages without cloth");
+        Assert.True(Holds(10, "Cloth"));
+        Assert.False(Holds(11, "") || Holds(12, ""), "no resin for the last coin");
+        Assert.True(Holds(16, "Bandage"));
+    }
+
+    [Fact]
+    public void TheCouncilExilesNobodyWhenAllAbstainAndRefusesAVoteForOneself()
+    {
+        // A duel watch (no wolf among the residents to accuse anyone): with every ballot blank nobody is exiled; when a
+        // traveller votes for his own seat the ballot isn't cast, and the verdict waits for the other one's vote.
+        var none = PlayScriptByFrame("council_none");
+        Assert.False(Shows(none[5500], "/Помост · изгнанник ", "Remembered"));
+        Assert.True(Shows(none[5860], "/Carpenter ", "Carpenter_"), "Глеб stays");
+        var self = PlayScriptByFrame("council_self");
+        Assert.False(Shows(self[5680], "/Помост · изгнанник ", "Remembered"));
+        Assert.True(Shows(self[5740], "/Помост · изгнанник ", "Remembered"));
     }
 
     [Fact]
