@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Actor.Presentation;
@@ -335,6 +336,42 @@ public class VillageTests
         var self = PlayScriptByFrame("council_self");
         Assert.False(Shows(self[5680], "/Помост · изгнанник ", "Remembered"));
         Assert.True(Shows(self[5740], "/Помост · изгнанник ", "Remembered"));
+    }
+
+    // A duel watch (F2, F2, LeftShift+F3) whose lamplighter stands at (x, y) every night from before the patrol's release
+    // (a first patrol night releases at 5338 + 10800 d) to the next dawn: S to the south edge, A to the west edge, then D
+    // and W for fixed counts (1.3 px a frame).
+    static string SentryKeys(float x, float y, int days)
+    {
+        int east = (int)MathF.Round((x - 3.5f) / 1.3f), north = (int)MathF.Round((1274.2f - y) / 1.3f);
+        var keys = new List<string> { "10 down F2", "12 up F2", "20 down F2", "22 up F2", "30 down LeftShift", "32 down F3", "34 up F3", "36 up LeftShift",
+            "60 down S", "90 up S", "93 down D", "150 up D" };
+        void Stand(int start)
+        {
+            keys.AddRange(new[] { $"{start} down S", $"{start + 450} up S", $"{start + 453} down A", $"{start + 1353} up A",
+                $"{start + 1356} down D", $"{start + 1356 + east} up D", $"{start + 1359 + east} down W", $"{start + 1359 + east + north} up W" });
+        }
+        Stand(160);
+        for (int day = 0; day < days; day++)
+        {
+            int release = 5338 + day * 10800;
+            Stand(release - 150);
+            for (int frame = release - 700; frame < release + 4700; frame += 60) keys.Add($"{frame} dump");
+        }
+        return string.Join("\n", keys.OrderBy(k => int.Parse(k.Split(' ')[0])));
+    }
+
+    // The guards of a patrol night see 100 px ahead in a 48° cone, inside their route's bounds: one standing by the third
+    // route is seen, shot and wounded; one just outside its bounds never is.
+    [Theory]
+    [InlineData(968f, 880f, true)]
+    [InlineData(968f, 920f, false)]
+    public void APatrolShootsOnlyWhomItsRouteLetsItSee(float x, float y, bool seen)
+    {
+        var (lines, _) = HamletTests.Play(5338 + 29 * 10800 + 4702, SentryKeys(x, y, 30), "FordVillage", "Main Camera");
+        var dumps = string.Join("\n", lines).Split("[scene] Main Camera ").Skip(1).ToArray();
+        Assert.Contains(dumps, d => Shows(d, "/Звонарь дружины ", "BellKeeper_Work"));
+        Assert.Equal(seen, dumps.Any(d => Shows(d, "/Traveller ", "Lamplighter_Wounded")));
     }
 
     [Fact]
