@@ -72,7 +72,7 @@ namespace Scenes
             return new Village.Drawing { name = entry.name, still = Frame(entry.name), motions = motions.ToArray() };
         }
 
-        // Where one can walk (red): all the map but a border.
+        // Where one can walk (red): the whole map (the village keeps off its own border).
         static Texture2D Paths(int width, int height)
         {
             var paths = new Texture2D(width, height, TextureFormat.RGBA32, false) { name = "Paths" };
