@@ -35,6 +35,16 @@ static class Program
                 Engine.RegisterScene(type.Name, build.CreateDelegate<Action>());
         if (keys != null) InputScript.Load(keys);
         InputScript.DumpRequested += Engine.DumpScene;
+        // --realtime: frames keep to the clock (a frame's time has passed before the next starts), as a player's do.
+        if (Array.IndexOf(args, "--realtime") >= 0)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            Engine.FrameEnd += () =>
+            {
+                double ahead = Time.realtimeSinceStartupAsDouble - clock.Elapsed.TotalSeconds;
+                if (ahead > 0) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(ahead));
+            };
+        }
         Engine.FrameEnd += () => { if (Time.frameCount == dumpAt) Engine.DumpScene(); };
         Engine.Boot(game, scene);
         return Engine.Run(frames);

@@ -29,7 +29,7 @@ public class HamletTests
         {
             var path = line[8..line.IndexOf(" active=")];
             if (path == root) dumps.Add(new());
-            dumps[^1].TryAdd(path, line);
+            if (dumps.Count > 0) dumps[^1].TryAdd(path, line);
         }
         return (lines, dumps);
     }

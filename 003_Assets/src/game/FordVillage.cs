@@ -40,7 +40,7 @@ namespace Actor.Presentation
                 NetAnimal tracked;
                 if (!netAnimals.TryGetValue(id, out tracked))
                 {
-                    Species kind = species == 0 ? Species.Bird : species == 4 ? Species.Squirrel : Species.Hare;
+                    Species kind = species == 0 ? Species.Hare : species == 4 ? Species.Firefly : Species.Bird;
                     Drawing art = library[NetSpecies[species]];
                     Animal animal = new Animal { species = kind, at = at, idle = art.Find(kind == Species.Bird ? "Perch" : kind == Species.Hare ? "Listen" : "Drift"), travel = art.Find(kind == Species.Bird ? "Flight" : kind == Species.Hare ? "Bound" : "Drift"), hop = art.Find("Hop"), gather = art.Find("Gather") };
                     animal.ink = Place(NetSpecies[species], animal.idle.frames[0], at);

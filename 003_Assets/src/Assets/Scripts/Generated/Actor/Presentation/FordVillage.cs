@@ -302,7 +302,6 @@ namespace Actor.Presentation
             Hare = 0,
             Bird = 1,
             Firefly = 2,
-            Squirrel = 3,
         }
 
         private enum StonePhase: int
