@@ -7,6 +7,7 @@ using System.Linq;
 using Xunit;
 
 // The Ford hamlet as the player runs it: a key script in, the printed scene and OnGUI text out.
+[Collection("players")]
 public class HamletTests
 {
     const string Hamlet = "Ford Orbit/Ford hamlet/";

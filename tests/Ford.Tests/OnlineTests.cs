@@ -8,7 +8,9 @@ using System.Threading.Tasks;
 using Xunit;
 
 // The village online as players play it: the rooms stand-in, the headless world it starts for a room, and two players
-// (their own processes, keeping to the clock) on the rooms page of the HUD.
+// (their own processes, keeping to the clock) on the rooms page of the HUD. It shares the machine with no other player
+// test, so that each process keeps to the clock.
+[Collection("players")]
 public class OnlineTests
 {
     // F4 opens the rooms page; the name field is cleared of its default and filled in.
@@ -50,12 +52,12 @@ public class OnlineTests
             Assert.StartsWith("rooms on", rooms.StandardOutput.ReadLine());
             string server = $"http://127.0.0.1:{port}";
             // Ilya names a room and creates it (he joins it); D walks him east; then he leaves (F4, Leave).
-            using var ilya = Player(server, 1610, Named("Ilya") + "180 mouse 530 509\n181 mousedown left\n182 mouseup left\n185 text Brod\n"
-                + "240 mouse 874 509\n241 mousedown left\n242 mouseup left\n900 down Escape\n901 up Escape\n950 dump\n1000 down D\n1100 up D\n1400 dump\n"
-                + "1500 down F4\n1501 up F4\n1550 mouse 640 145\n1551 mousedown left\n1552 mouseup left\n1600 dump\n");
+            using var ilya = Player(server, 2510, Named("Ilya") + "180 mouse 530 509\n181 mousedown left\n182 mouseup left\n185 text Brod\n"
+                + "240 mouse 874 509\n241 mousedown left\n242 mouseup left\n1500 down Escape\n1501 up Escape\n1550 dump\n1600 down D\n1700 up D\n2200 dump\n"
+                + "2300 down F4\n2301 up F4\n2350 mouse 640 145\n2351 mousedown left\n2352 mouseup left\n2500 dump\n");
             // Marta refreshes the list, joins its first room and walks south (S).
-            using var marta = Player(server, 1410, Named("Marta") + "600 mouse 909 393\n601 mousedown left\n602 mouseup left\n"
-                + "700 mouse 640 339\n701 mousedown left\n702 mouseup left\n900 down Escape\n901 up Escape\n950 dump\n1200 down S\n1300 up S\n1400 dump\n");
+            using var marta = Player(server, 2210, Named("Marta") + "900 mouse 909 393\n901 mousedown left\n902 mouseup left\n"
+                + "1000 mouse 640 339\n1001 mousedown left\n1002 mouseup left\n1500 down Escape\n1501 up Escape\n1550 dump\n1800 down S\n1900 up S\n2200 dump\n");
             var seen = new[] { ilya, marta }.Select(p => Task.Run(() => p.StandardOutput.ReadToEnd())).ToArray();
             Task.WaitAll(seen);
             var ilyaDumps = seen[0].Result.Split("[scene] Main Camera ").Skip(1).ToArray();

@@ -5,6 +5,7 @@ using Actor.Presentation;
 using Xunit;
 
 // The village as the player runs it: a key script in, the printed scene out; and the satchel's rules.
+[Collection("players")]
 public class VillageTests
 {
     const string Drawings = "Ford Village/Village drawings/";
