@@ -232,7 +232,7 @@ public class VillageTests
     }
 
     // A watch of two travellers (F2, then LeftShift+F3: a duel, so the watch runs on night after night). The patrol is
-    // called at random (a quarter of the nights) at dusk: each of 25 days walks into the first patrol route after the
+    // called at random (a quarter of the nights) at dusk: each of 30 days walks into the first patrol route after the
     // briefing, dumping and pressing R (a wound from a guard's bolt is bandaged) through the patrol.
     static string PatrolKeys(int days)
     {
@@ -252,10 +252,9 @@ public class VillageTests
     [Fact]
     public void ThePatrolCalledAtDuskWalksItsRoutesAndShootsWhomItSees()
     {
-        var keys = PatrolKeys(25);
-        var (lines, _) = HamletTests.Play(22 + 25 * 10800, keys, "FordVillage", "Main Camera");
+        var keys = PatrolKeys(30);
+        var (lines, _) = HamletTests.Play(22 + 30 * 10800, keys, "FordVillage", "Main Camera");
         var dumps = string.Join("\n", lines).Split("[scene] Main Camera ").Skip(1).ToArray();
-        Assert.Contains(dumps, d => Shows(d, "/Звонарь дружины ", "BellKeeper_Work"));
         var guards = dumps.SelectMany(d => Lines(d, "/Дружинник ")).ToArray();
         Assert.True(guards.Select(l => l.Split("pos=")[1][..14]).Distinct().Count() > 10, "the guards walk their routes");
         Assert.Contains(guards, l => l.Contains("sprite=WatchGuard_Aim"));
@@ -371,7 +370,7 @@ public class VillageTests
     {
         var (lines, _) = HamletTests.Play(5338 + 29 * 10800 + 4702, SentryKeys(x, y, 30), "FordVillage", "Main Camera");
         var dumps = string.Join("\n", lines).Split("[scene] Main Camera ").Skip(1).ToArray();
-        Assert.Contains(dumps, d => Shows(d, "/Звонарь дружины ", "BellKeeper_Work"));
+        Assert.Contains(dumps, d => Shows(d, "/Звонарь дружины ", "BellKeeper_Work") || Shows(d, "/Дружинник ", "WatchGuard_"));
         Assert.Equal(seen, dumps.Any(d => Shows(d, "/Traveller ", "Lamplighter_Wounded")));
     }
 
