@@ -56,6 +56,8 @@ namespace Actor.Presentation
         // The authority's seats: peer -> Netcode client, and the seats of players gone who may still come back.
         readonly Dictionary<int, ulong> seats = new();
         readonly Dictionary<int, float> leftAt = new();
+        // Names approved and not yet seated, by Netcode client.
+        readonly List<(ulong client, string name)> approvedNames = new();
         int capacity = MaxPeers;
         float nextReport;
 
@@ -120,7 +122,6 @@ namespace Actor.Presentation
         void Seated(ulong client)
         {
             string name = "";
-            // The name came in the approval request; the transport's client id is what the payload is known by here.
             foreach (var pending in approvedNames) if (pending.client == client) name = pending.name;
             approvedNames.RemoveAll(p => p.client == client);
             int peer = names.FirstOrDefault(n => n.Value == name && leftAt.ContainsKey(n.Key)).Key;
@@ -139,8 +140,6 @@ namespace Actor.Presentation
             SendRoster();
             PeerJoined?.Invoke(peer, name);
         }
-
-        readonly List<(ulong client, string name)> approvedNames = new();
 
         void Unseated(ulong client)
         {
