@@ -51,9 +51,10 @@ public class OnlineTests
         {
             Assert.StartsWith("rooms on", rooms.StandardOutput.ReadLine());
             string server = $"http://127.0.0.1:{port}";
-            // Ilya names a room and creates it (he joins it); D walks him east; then he leaves (F4, Leave).
+            // Ilya names a room and creates it (he joins it); Z picks up the salt beside him, D walks him east; then he leaves
+            // (F4, Leave).
             using var ilya = Player(server, 2510, Named("Ilya") + "180 mouse 530 509\n181 mousedown left\n182 mouseup left\n185 text Brod\n"
-                + "240 mouse 874 509\n241 mousedown left\n242 mouseup left\n1500 down Escape\n1501 up Escape\n1550 dump\n1600 down D\n1700 up D\n2200 dump\n"
+                + "240 mouse 874 509\n241 mousedown left\n242 mouseup left\n1500 down Escape\n1501 up Escape\n1550 dump\n1560 down Z\n1561 up Z\n1600 down D\n1700 up D\n2200 dump\n"
                 + "2300 down F4\n2301 up F4\n2350 mouse 640 145\n2351 mousedown left\n2352 mouseup left\n2500 dump\n");
             // Marta refreshes the list, joins its first room and walks south (S).
             using var marta = Player(server, 2210, Named("Marta") + "900 mouse 909 393\n901 mousedown left\n902 mouseup left\n"
@@ -69,6 +70,10 @@ public class OnlineTests
                 Assert.NotEqual(Body(dumps[0], "Baker")[7..], Body(dumps[1], "Baker")[7..]);
             }
             Assert.Equal(Body(ilyaDumps[1], "Traveller"), Body(martaDumps[1], "Traveller"));
+            // His pick-up went to the room's world as a command, and its state took the salt off Marta's road too.
+            bool Salt(string dump) => dump.Split('\n').Any(l => l.Contains("/Соль блуждающих огней ") && l.Contains("sprite=WispSalt"));
+            Assert.True(Salt(martaDumps[0]));
+            Assert.False(Salt(martaDumps[1]));
             // Having left, Ilya's village is his own again, back at the start.
             Assert.Equal("(27.94, -22.31", Body(ilyaDumps[2], "Traveller"));
         }

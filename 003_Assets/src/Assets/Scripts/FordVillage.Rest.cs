@@ -8,11 +8,13 @@ namespace Actor.Presentation
         // The six trades, in the order of Professions and of the work-bench sheet.
         const int LampTrade = 0, BakeTrade = 1, HealTrade = 2, MillTrade = 3, HuntTrade = 4, BridgeTrade = 5;
 
-        // A guest's commands that have no arguments of the pockets or the council.
+        // A guest's keys as the authority's commands (NetReceiveCommand, NetAction): the same key does online what it does
+        // alone: F3 the watch, Tab the next trade, Z picks up, X uses the item on the focus, R rescues, Space works (a rune,
+        // a lunge), T changes shape, F the torch.
         static class NetInput
         {
-            public const byte ToggleFlat = 41, MarketAction = 42, EmoteAppearance = 43, AttackTarget = 44,
-                TankControl = 45, LeapForm = 46, TransferBatForm = 47, CarryPartner = 48;
+            public const byte ToggleFlat = 1, MarketAction = 14, EmoteAppearance = 5, AttackTarget = 6,
+                TankControl = 8, LeapForm = 7, TransferBatForm = 9, CarryPartner = 10;
         }
 
         // Moves a timer that was running when the council began on by the time the council held the village.
