@@ -12,6 +12,10 @@ public class VillageTests
 
     static List<Dictionary<string, string>> Play(int frames, string keys) => HamletTests.Play(frames, keys, "FordVillage", "Main Camera").dumps;
 
+    // The text of each scene dump, in order (where a path stands more than once, as the village's pieces of one kind do).
+    static string[] Dumps(int frames, string keys) =>
+        string.Join("\n", HamletTests.Play(frames, keys, "FordVillage", "Main Camera").lines).Split("[scene] Main Camera ").Skip(1).ToArray();
+
     static string Sprite(Dictionary<string, string> dump, string path) => dump[Drawings + path].Split(" sprite=")[1].Split(' ')[0];
 
     static float[] Position(Dictionary<string, string> dump, string path)
@@ -66,9 +70,8 @@ public class VillageTests
     public void TheTravellerTakesDropsPicksUpAndEatsFromTheSatchel()
     {
         // 2 takes the bread pocket in hand, B drops it on the road, Z picks it up again; 2 and X eat it, and 2 finds the pocket empty.
-        var (lines, _) = HamletTests.Play(62, "5 dump\n10 down Digit2\n11 up Digit2\n15 dump\n20 down B\n21 up B\n25 dump\n30 down Z\n31 up Z\n35 dump\n"
-            + "40 down Digit2\n41 up Digit2\n45 down X\n46 up X\n55 down Digit2\n56 up Digit2\n60 dump", "FordVillage", "Main Camera");
-        var dumps = string.Join("\n", lines).Split("[scene] Main Camera ").Skip(1).ToArray();
+        var dumps = Dumps(62, "5 dump\n10 down Digit2\n11 up Digit2\n15 dump\n20 down B\n21 up B\n25 dump\n30 down Z\n31 up Z\n35 dump\n"
+            + "40 down Digit2\n41 up Digit2\n45 down X\n46 up X\n55 down Digit2\n56 up Digit2\n60 dump");
         bool Holds(string dump) => dump.Split('\n').Any(l => l.Contains("/В руке active") && !l.Contains(" hidden ") && l.Contains("sprite=Bread"));
         bool Lies(string dump) => dump.Contains("/Ржаной хлеб active=true");
         Assert.Equal(new[] { false, true, false, false, false }, dumps.Select(Holds));
@@ -89,10 +92,9 @@ public class VillageTests
     public void TheMarkedTravellerTakesThreeRunesAndBecomesTheWolfOnlyAtNight()
     {
         // Space at the east, west and south altars beside the start; T by day is refused; N three times to night, then T.
-        var (lines, _) = HamletTests.Play(232, "10 down D\n35 up D\n40 down Space\n41 up Space\n45 down A\n95 up A\n100 down Space\n101 up Space\n"
+        var dumps = Dumps(232, "10 down D\n35 up D\n40 down Space\n41 up Space\n45 down A\n95 up A\n100 down Space\n101 up Space\n"
             + "105 down D\n130 up D\n135 down S\n170 up S\n175 down Space\n176 up Space\n177 down T\n178 up T\n179 dump\n"
-            + "180 down N\n181 up N\n183 down N\n184 up N\n186 down N\n187 up N\n190 down T\n191 up T\n230 dump", "FordVillage", "Main Camera");
-        var dumps = string.Join("\n", lines).Split("[scene] Main Camera ").Skip(1).ToArray();
+            + "180 down N\n181 up N\n183 down N\n184 up N\n186 down N\n187 up N\n190 down T\n191 up T\n230 dump");
         int Emptied(string dump) => dump.Split('\n').Count(l => l.Contains("/Рунный алтарь active") && l.Contains("sprite=RuneCairn_Empty"));
         string Body(string dump) => dump.Split('\n').First(l => l.Contains("/Traveller active")).Split(" sprite=")[1];
         Assert.Equal(2, Emptied(dumps[0]));
@@ -106,8 +108,7 @@ public class VillageTests
     {
         var keys = System.IO.File.ReadAllText(System.IO.Path.Combine(System.AppContext.BaseDirectory, "Keys", name + ".keys"));
         int last = keys.Split('\n').Where(l => l.Length > 0 && char.IsDigit(l[0])).Max(l => int.Parse(l.Split(' ')[0]));
-        var (lines, _) = HamletTests.Play(last + 2, keys, "FordVillage", "Main Camera");
-        return string.Join("\n", lines).Split("[scene] Main Camera ").Skip(1).ToArray();
+        return Dumps(last + 2, keys);
     }
 
     // The same, by the frame each dump was taken at.
@@ -253,8 +254,7 @@ public class VillageTests
     public void ThePatrolCalledAtDuskWalksItsRoutesAndShootsWhomItSees()
     {
         var keys = PatrolKeys(30);
-        var (lines, _) = HamletTests.Play(22 + 30 * 10800, keys, "FordVillage", "Main Camera");
-        var dumps = string.Join("\n", lines).Split("[scene] Main Camera ").Skip(1).ToArray();
+        var dumps = Dumps(22 + 30 * 10800, keys);
         var guards = dumps.SelectMany(d => Lines(d, "/Дружинник ")).ToArray();
         Assert.True(guards.Select(l => l.Split("pos=")[1][..14]).Distinct().Count() > 10, "the guards walk their routes");
         Assert.Contains(guards, l => l.Contains("sprite=WatchGuard_Aim"));
@@ -305,8 +305,7 @@ public class VillageTests
     [Fact]
     public void TheVampireFliesAsABatFromRoostToRoost()
     {
-        var (lines, _) = HamletTests.Play(22 + 14 * 10800, BatKeys(14), "FordVillage", "Main Camera");
-        var dumps = string.Join("\n", lines).Split("[scene] Main Camera ").Skip(1).ToArray();
+        var dumps = Dumps(22 + 14 * 10800, BatKeys(14));
         Assert.Contains(dumps, d => Shows(d, "/Стая у переправы", "BatFlight_Flight"));
         Assert.Contains(dumps, d => Shows(d, "/Traveller ", "Vampire_"));
     }
@@ -368,8 +367,7 @@ public class VillageTests
     [InlineData(968f, 920f, false)]
     public void APatrolShootsOnlyWhomItsRouteLetsItSee(float x, float y, bool seen)
     {
-        var (lines, _) = HamletTests.Play(5338 + 29 * 10800 + 4702, SentryKeys(x, y, 30), "FordVillage", "Main Camera");
-        var dumps = string.Join("\n", lines).Split("[scene] Main Camera ").Skip(1).ToArray();
+        var dumps = Dumps(5338 + 29 * 10800 + 4702, SentryKeys(x, y, 30));
         Assert.Contains(dumps, d => Shows(d, "/Звонарь дружины ", "BellKeeper_Work") || Shows(d, "/Дружинник ", "WatchGuard_"));
         Assert.Equal(seen, dumps.Any(d => Shows(d, "/Traveller ", "Lamplighter_Wounded")));
     }
