@@ -1,6 +1,6 @@
 // Stands in for the Ford rooms network (the server behind FordNetSession's room list): keeps the rooms, gives each a
 // six-letter code, and starts the headless world that serves it (the player with --ford-server) on a free loopback port.
-// FordRooms [--port 7780] --player <UnityPlayer.dll>
+// FordRooms [--port 7780] --player <UnityPlayer.dll> [-- <more arguments for each world>]
 //   GET  /rooms          {"rooms":[{code,name,players,capacity,ready,started}]}
 //   POST /rooms          {"name","capacity"} -> {"code","host","port"}
 //   GET  /rooms/<code>   {"code","host","port"}, or 404 when there is no such room
@@ -28,10 +28,13 @@ static class Program
 
     static readonly Dictionary<string, Room> rooms = new();
     static string player, server;
+    static string[] worldArguments = Array.Empty<string>();
 
     static int Main(string[] args)
     {
         int port = 7780;
+        int rest = Array.IndexOf(args, "--");
+        if (rest >= 0) { worldArguments = args[(rest + 1)..]; args = args[..rest]; }
         for (int i = 0; i + 1 < args.Length; i++)
             if (args[i] == "--port") port = int.Parse(args[++i]);
             else if (args[i] == "--player") player = Path.GetFullPath(args[++i]);
@@ -73,7 +76,7 @@ static class Program
             var room = new Room { Code = NewCode(), Name = name, Capacity = capacity, Port = FreePort() };
             var start = new ProcessStartInfo("dotnet") { UseShellExecute = false };
             foreach (string arg in new[] { player, "--scene", "FordVillage", "-batchmode", "-nographics", "--ford-server",
-                "--ford-room", room.Code, "--ford-port", room.Port.ToString(), "--ford-capacity", capacity.ToString() }) start.ArgumentList.Add(arg);
+                "--ford-room", room.Code, "--ford-port", room.Port.ToString(), "--ford-capacity", capacity.ToString() }.Concat(worldArguments)) start.ArgumentList.Add(arg);
             start.Environment["FORD_ROOMS_SERVER"] = server;
             room.World = Process.Start(start);
             rooms[room.Code] = room;

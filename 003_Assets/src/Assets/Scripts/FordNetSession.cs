@@ -36,7 +36,8 @@ namespace Actor.Presentation
         public readonly List<FordLobbyInfo> Rooms = new();
         public string RoomCode { get; private set; } = "";
         public bool Busy { get; private set; }
-        public string Status { get; private set; } = "";
+        /// <summary>What the rooms page tells the player; each new message also goes to the log.</summary>
+        public string Status { get => status; private set { if (value.Length > 0 && value != status) Debug.Log("FORD_ROOMS " + value); status = value; } }
         public int[] Peers { get; private set; } = Array.Empty<int>();
         public int LocalPeer { get; private set; }
         public int OwnerPeer { get; private set; }
@@ -59,7 +60,8 @@ namespace Actor.Presentation
         // Names approved and not yet seated, by Netcode client.
         readonly List<(ulong client, string name)> approvedNames = new();
         int capacity = MaxPeers;
-        float nextReport;
+        string status = "";
+        float nextReport, rejoinUntil;
 
         static string RoomsServer => Environment.GetEnvironmentVariable("FORD_ROOMS_SERVER") is { Length: > 0 } server ? server.TrimEnd('/') : null;
 
@@ -294,6 +296,11 @@ namespace Actor.Presentation
             manager.NetworkConfig.ConnectionData = Encoding.UTF8.GetBytes(playerName);
             manager.OnClientDisconnectCallback -= Dropped;
             manager.OnClientDisconnectCallback += Dropped;
+            StartClient();
+        }
+
+        void StartClient()
+        {
             if (!manager.StartClient()) { Forget("Не удалось войти в комнату"); return; }
             manager.CustomMessagingManager.RegisterNamedMessageHandler(Hello, (sender, reader) =>
             {
@@ -302,6 +309,7 @@ namespace Actor.Presentation
                 LocalPeer = peer;
                 OwnerPeer = owner;
                 IsClientReady = true;
+                rejoinUntil = 0f;
                 Busy = false;
                 Status = "";
             });
@@ -328,10 +336,26 @@ namespace Actor.Presentation
             manager.CustomMessagingManager.RegisterNamedMessageHandler(MotionMessage, (sender, reader) => { byte[] data = Payload(reader); MoveState?.Invoke(data, data.Length); });
         }
 
+        // A connection lost without a word from the world is tried again until the world would give the seat away.
         void Dropped(ulong client)
         {
             if (IsAuthority) return;
+            if (string.IsNullOrEmpty(manager.DisconnectReason) && (IsClientReady || rejoinUntil > Time.realtimeSinceStartup))
+            {
+                if (rejoinUntil == 0f) rejoinUntil = Time.realtimeSinceStartup + ExpirySeconds;
+                IsClientReady = false;
+                Busy = true;
+                Status = "Связь потеряна, возвращаемся в комнату " + RoomCode + "…";
+                StartCoroutine(Rejoin());
+                return;
+            }
             Forget(string.IsNullOrEmpty(manager.DisconnectReason) ? (IsClientReady ? "Связь с комнатой потеряна" : "Комната не отвечает") : manager.DisconnectReason);
+        }
+
+        IEnumerator Rejoin()
+        {
+            yield return new WaitForSecondsRealtime(1f);
+            if (rejoinUntil > 0f && !manager.IsListening) StartClient();
         }
 
         public void LeaveRoom()
@@ -344,6 +368,7 @@ namespace Actor.Presentation
 
         void Forget(string status)
         {
+            rejoinUntil = 0f;
             RoomCode = "";
             Busy = IsClientReady = RoundStarted = false;
             LocalPeer = OwnerPeer = 0;

@@ -109,7 +109,7 @@ namespace Actor.Presentation
                 case ProofStage.CollectTwo:
                 case ProofStage.CollectThree:
                     int rune = (int)qa.stage - (int)ProofStage.CollectOne + 1;
-                    var charge = !local && qa.stage == ProofStage.CollectTwo ? StonePhase.Dormant : StonePhase.Charged;
+                    var charge = !local && qa.stage == ProofStage.CollectTwo ? StonePhase.Dormant : StonePhase.Spent;
                     return qa.index >= 0 && stones[qa.index].phase == charge && (server ? netPoses[person].runes == rune : runeCount == (local ? rune : 0));
                 case ProofStage.ResumePrivateSeat:
                     return server ? qa.resumed && qa.resumeResident == NetPeerResident(qa.actor) && netPoses[person].runes == 3 : runeCount == (local ? 3 : 0) && carriesWolfMark == local && net.IsClientReady && net.Peers.Length == 2;

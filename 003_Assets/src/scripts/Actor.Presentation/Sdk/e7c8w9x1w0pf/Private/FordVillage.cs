@@ -581,7 +581,7 @@ namespace Actor.Presentation {
         }
         void NetAction(int peer, byte op, BinaryReader r) {
             if (CouncilActive) {
-                if (op == 4) {
+                if (op == 12) {
                     CouncilSpeak(r.ReadString());
                 }
                 if (op == 13) {
