@@ -2,7 +2,9 @@
 // UnityPlayer --scene <name> [--frames N] [--keys <file|->] [--dump-at N] [anything the scripts read]
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.StandIn;
@@ -27,6 +29,9 @@ static class Program
             return 2;
         }
 
+        // A player build keeps the game's assemblies in <name>_Data/Managed beside the player, as Unity's player does.
+        AssemblyLoadContext.Default.Resolving += (context, name) => Directory.GetDirectories(AppContext.BaseDirectory, "*_Data")
+            .Select(data => Path.Combine(data, "Managed", name.Name + ".dll")).Where(File.Exists).Select(context.LoadFromAssemblyPath).FirstOrDefault();
         Assembly game = Assembly.Load("Assembly-CSharp");
         Engine.ResourceRoots.Add(Path.Combine(Path.GetDirectoryName(game.Location), "Resources"));
         // Scenes are code: each static class of namespace Scenes builds one scene, named after the class.

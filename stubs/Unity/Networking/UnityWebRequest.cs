@@ -1,4 +1,4 @@
-// Stand-in for Unity's UnityEngine.Networking (UnityWebRequest, its async operation, download and upload handlers; written from the scripts' calls and Unity's public docs): the transfer runs on HttpClient in the background and completes on the main thread at the start of a frame.
+// Stand-in for Unity's UnityEngine.Networking (UnityWebRequest, its async operation, download, upload and certificate handlers; written from the scripts' calls and Unity's public docs): the transfer runs on HttpClient in the background and completes on the main thread at the start of a frame.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -32,6 +32,7 @@ namespace UnityEngine.Networking
         public string method { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public UploadHandler uploadHandler { get; set; }
+        public CertificateHandler certificateHandler { get; set; }
         public int timeout { get; set; }
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
         public Result result { get; private set; }
@@ -62,16 +63,20 @@ namespace UnityEngine.Networking
             if (timeout > 0) cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
             int chunk = downloadHandler?.ChunkSize ?? 64 * 1024;
             CancellationToken token = cancel.Token;
-            Task.Run(() => Transfer(message, chunk, token));
+            // A certificate handler decides on the server's certificate in place of the system's checks, as in Unity.
+            HttpClient via = certificateHandler is CertificateHandler pin ? new HttpClient(new SocketsHttpHandler
+                { SslOptions = { RemoteCertificateValidationCallback = (_, certificate, _, _) => certificate != null && pin.Validate(certificate.GetRawCertData()) } })
+                { Timeout = Timeout.InfiniteTimeSpan } : client;
+            Task.Run(() => Transfer(via, message, chunk, token));
             return operation;
         }
 
-        async Task Transfer(HttpRequestMessage message, int chunk, CancellationToken token)
+        async Task Transfer(HttpClient via, HttpRequestMessage message, int chunk, CancellationToken token)
         {
             bool answered = false;
             try
             {
-                using var response = await client.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, token);
+                using var response = await via.SendAsync(message, HttpCompletionOption.ResponseHeadersRead, token);
                 answered = true;
                 long code = (long)response.StatusCode, length = response.Content.Headers.ContentLength ?? -1;
                 string status = $"HTTP/{response.Version} {code} {response.ReasonPhrase}";
@@ -92,7 +97,7 @@ namespace UnityEngine.Networking
                 Post(() => Finish(Result.ConnectionError, e.HttpRequestError == HttpRequestError.NameResolutionError ? "Cannot resolve destination host" : "Cannot connect to destination host"));
             }
             catch (Exception e) when (e is IOException || e is HttpRequestException) { Post(() => Finish(Result.ConnectionError, "Failed to receive data")); }
-            finally { message.Dispose(); }
+            finally { message.Dispose(); if (via != client) via.Dispose(); }
         }
 
         void Post(Action step) => completions.Enqueue(() => { if (!done) step(); });
@@ -164,6 +169,12 @@ namespace UnityEngine.Networking
             Array.Copy(data, preallocated, count);
             return ReceiveData(preallocated, count);
         }
+    }
+
+    public class CertificateHandler
+    {
+        protected virtual bool ValidateCertificate(byte[] certificateData) => false;
+        internal bool Validate(byte[] certificateData) => ValidateCertificate(certificateData);
     }
 
     public class UploadHandler

@@ -22,6 +22,8 @@ namespace UnityEngine
         public static string unityVersion => "6000.4.0f1";
         public static RuntimePlatform platform =>
             OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
+        // The game's data folder: a player's `<name>_Data`, the folder above the game assembly's Managed folder (else the game assembly's own).
+        public static string dataPath { get; internal set; }
         // Where the player keeps its files (PlayerPrefs): UNITY_PERSISTENT_DATA_PATH, or a folder under the temp dir.
         public static string persistentDataPath =>
             Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH") is { Length: > 0 } path ? path : Path.Combine(Path.GetTempPath(), "unity-standin", "Bell at the Ford");

@@ -82,6 +82,8 @@ namespace UnityEngine.StandIn
             quitCode = 0;
             pendingScene = -1;
             Configure(Environment.GetCommandLineArgs());
+            string managed = Path.GetDirectoryName(game.Location);
+            Application.dataPath = Path.GetFileName(managed) == "Managed" ? Path.GetDirectoryName(managed) : managed;
             int index = SceneIndex(scene);
             if (index < 0) throw new ArgumentException($"Unknown scene '{scene}'; registered: {string.Join(", ", scenes.Select(s => s.name))}");
 
