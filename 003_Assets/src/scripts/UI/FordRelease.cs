@@ -2,7 +2,9 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -10,7 +12,8 @@ namespace Actor.Presentation
 {
     /// <summary>
     /// The released Windows client on the update server: its version document (version.json) and the release archive.
-    /// The server is FORD_UPDATE_SERVER when set, else the production one.
+    /// The server is FORD_UPDATE_SERVER when set (http://127.0.0.1:PORT here), else the production one, whose certificate must
+    /// come from the pinned root (FordProductionCertificate).
     /// </summary>
     internal static class FordRelease
     {
@@ -39,8 +42,30 @@ namespace Actor.Presentation
         internal static string Server =>
             Environment.GetEnvironmentVariable("FORD_UPDATE_SERVER") is { Length: > 0 } server ? server.TrimEnd('/') : ProductionServer;
 
-        internal static UnityWebRequest Json(string name) =>
-            new UnityWebRequest(Server + "/" + name) { downloadHandler = new DownloadHandlerBuffer(), timeout = 30 };
+        /// <summary>A document of the update server; over https its certificate must come from the pinned root (the document
+        /// names the archive and its digest, so the archive needs no pin of its own).</summary>
+        internal static UnityWebRequest Json(string name)
+        {
+            var request = new UnityWebRequest(Server + "/" + name) { downloadHandler = new DownloadHandlerBuffer(), timeout = 30 };
+            if (request.url.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) request.certificateHandler = new PinnedRoot();
+            return request;
+        }
+
+        private sealed class PinnedRoot : CertificateHandler
+        {
+            protected override bool ValidateCertificate(byte[] certificateData)
+            {
+                using (var root = X509Certificate2.CreateFromPem(FordProductionCertificate.CaPem))
+                using (var server = new X509Certificate2(certificateData))
+                using (var chain = new X509Chain())
+                {
+                    chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                    chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
+                    chain.ChainPolicy.ExtraStore.Add(root);
+                    return chain.Build(server) && chain.ChainElements[chain.ChainElements.Count - 1].Certificate.RawData.SequenceEqual(root.RawData);
+                }
+            }
+        }
 
         /// <summary>The package the version document offers for this platform, or null when the document is not valid.</summary>
         internal static Package ParseVersion(string text)
@@ -52,6 +77,7 @@ namespace Actor.Presentation
                 document.bytes <= 0 || document.sha256 == null || document.sha256.Length != 64 || !IsHex(document.sha256) ||
                 !Uri.TryCreate(new Uri(Server + "/"), document.url ?? "", out Uri url) || (url.Scheme != "https" && url.Scheme != "http"))
                 return null;
+            Debug.Log($"Update server offers {document.version}; this client is {Version}.");
             return new Package
             {
                 Available = offered <= System.Version.Parse(Version),
@@ -71,21 +97,27 @@ namespace Actor.Presentation
         internal static void CheckArchive(string file, Package package, string root)
         {
             var info = new FileInfo(file);
-            if (info.Length != package.Bytes) throw new InvalidDataException("Размер загрузки не совпадает с объявленным.");
+            if (info.Length != package.Bytes) throw Refused("Размер загрузки не совпадает с объявленным.");
             using (var stream = info.OpenRead())
             using (var sha = SHA256.Create())
                 if (!string.Equals(Convert.ToHexString(sha.ComputeHash(stream)), package.Sha256, StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidDataException("Контрольная сумма загрузки не совпадает.");
+                    throw Refused("Контрольная сумма загрузки не совпадает.");
             using (var archive = ZipFile.OpenRead(file))
             {
-                if (archive.Entries.Count == 0) throw new InvalidDataException("Архив обновления пуст.");
+                if (archive.Entries.Count == 0) throw Refused("Архив обновления пуст.");
                 foreach (ZipArchiveEntry entry in archive.Entries)
                 {
                     string name = entry.FullName.Replace('\\', '/');
                     if (!name.StartsWith(root + "/", StringComparison.Ordinal) || name.Contains("../") || Path.IsPathRooted(name))
-                        throw new InvalidDataException("Архив обновления устроен неверно.");
+                        throw Refused("Архив обновления устроен неверно.");
                 }
             }
+        }
+
+        private static InvalidDataException Refused(string reason)
+        {
+            Debug.LogWarning("Update refused: " + reason);
+            return new InvalidDataException(reason);
         }
     }
 }

@@ -12,22 +12,11 @@ namespace Actor.Presentation
     /// </summary>
     internal static class FordWindowsUpdateInstaller
     {
-        private static string InstallDirectory => Path.GetDirectoryName(Path.GetFullPath(Environment.ProcessPath));
+        // The install folder holds the player and its <name>_Data folder (Application.dataPath), read once on the main thread.
+        private static readonly string InstallDirectory = Path.GetDirectoryName(Application.dataPath);
+        private static readonly string Updater = Path.Combine(InstallDirectory, "FordUpdater.exe");
 
-        private static string Updater
-        {
-            get
-            {
-                foreach (string name in new[] { "FordUpdater.exe", "FordUpdater" })
-                {
-                    string path = Path.Combine(InstallDirectory, name);
-                    if (File.Exists(path)) return path;
-                }
-                return null;
-            }
-        }
-
-        internal static bool Supported => Updater != null;
+        internal static bool Supported => File.Exists(Updater);
 
         /// <summary>Where downloads wait for the updater: beside the install folder, which the updater replaces.</summary>
         internal static string WorkRoot => Path.Combine(Path.GetDirectoryName(InstallDirectory), "ford-updates");
@@ -52,6 +41,7 @@ namespace Actor.Presentation
             catch (Exception e) when (e is System.ComponentModel.Win32Exception or InvalidOperationException) { error = "Не удалось запустить программу обновления."; return false; }
             for (string line; (line = updater.StandardOutput.ReadLine()) != null;)
             {
+                if (line == "READY" || line.StartsWith("ERROR ", StringComparison.Ordinal)) UnityEngine.Debug.Log("FordUpdater: " + line);
                 if (line == "READY") return true;
                 if (line.StartsWith("ERROR ", StringComparison.Ordinal)) { error = line.Substring(6); return false; }
             }
