@@ -63,7 +63,11 @@ namespace Actor.Presentation
         string status = "";
         float nextReport, rejoinUntil;
 
-        static string RoomsServer => Environment.GetEnvironmentVariable("FORD_ROOMS_SERVER") is { Length: > 0 } server ? server.TrimEnd('/') : null;
+        // The rooms network: FORD_ROOMS_SERVER when set (the rooms stand-in on this machine, which also starts the worlds and
+        // hears their reports), else the production one, whose certificate must come from the pinned root.
+        const string ProductionRooms = "https://rooms.ford-village.example";
+        static string LocalRooms => Environment.GetEnvironmentVariable("FORD_ROOMS_SERVER") is { Length: > 0 } server ? server.TrimEnd('/') : null;
+        static string RoomsServer => LocalRooms ?? ProductionRooms;
 
         /// <summary>The session, made with the scene's first village; with --ford-server it serves the room at once. It outlives
         /// the scene (its NetworkManager is kept across loads), so the village reloaded in a room stays in it.</summary>
@@ -228,14 +232,15 @@ namespace Actor.Presentation
             foreach (int peer in leftAt.Where(l => Time.realtimeSinceStartup - l.Value > ExpirySeconds).Select(l => l.Key).ToArray())
             {
                 leftAt.Remove(peer);
+                Debug.Log($"FORD_ROOM {RoomCode} gives up the seat of {GetName(peer)}");
                 names.Remove(peer);
                 PeerExpired?.Invoke(peer);
             }
-            if (RoomsServer != null && Time.realtimeSinceStartup >= nextReport)
+            if (LocalRooms != null && Time.realtimeSinceStartup >= nextReport)
             {
                 nextReport = Time.realtimeSinceStartup + 2f;
                 string body = JsonUtility.ToJson(new WorldReport { players = seats.Count, started = RoundStarted });
-                var report = new UnityWebRequest(RoomsServer + "/rooms/" + RoomCode, "POST")
+                var report = new UnityWebRequest(LocalRooms + "/rooms/" + RoomCode, "POST")
                     { uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(body)), downloadHandler = new DownloadHandlerBuffer() };
                 report.SetRequestHeader("Content-Type", "application/json");
                 report.SendWebRequest().completed += _ => report.Dispose();
@@ -271,10 +276,10 @@ namespace Actor.Presentation
 
         IEnumerator Ask(string path, string method, string body, Action<string> answered, string refusal)
         {
-            if (RoomsServer == null) { Status = "Сеть комнат не настроена"; yield break; }
             Busy = true;
             Status = "Связываемся с сетью комнат…";
             using var request = new UnityWebRequest(RoomsServer + path, method) { downloadHandler = new DownloadHandlerBuffer(), timeout = 15 };
+            if (LocalRooms == null) request.certificateHandler = new FordRelease.PinnedRoot();
             if (body != null)
             {
                 request.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(body));
@@ -330,6 +335,7 @@ namespace Actor.Presentation
                 OwnerPeer = owner;
                 RoundStarted = started;
                 foreach (int gone in Peers.Except(peers)) PeerLeft?.Invoke(gone);
+                if (!peers.SequenceEqual(Peers)) Debug.Log("FORD_ROOM " + RoomCode + " players: " + string.Join(", ", peers.Select(GetName)));
                 Peers = peers;
             });
             manager.CustomMessagingManager.RegisterNamedMessageHandler(StateMessage, (sender, reader) => { byte[] data = Payload(reader); State?.Invoke(data, data.Length); });

@@ -51,7 +51,7 @@ namespace Actor.Presentation
             return request;
         }
 
-        private sealed class PinnedRoot : CertificateHandler
+        internal sealed class PinnedRoot : CertificateHandler
         {
             protected override bool ValidateCertificate(byte[] certificateData)
             {
