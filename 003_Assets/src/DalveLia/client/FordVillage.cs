@@ -286,7 +286,7 @@ namespace Actor.Presentation
                 else if (CraftNear)
                 {
                     proofCraftOrder = currentOrders;
-                    NetSendCommand(40, w => w.Write((byte)0));
+                    NetSendCommand(40, w => w.Write((byte)WorkMessage.River));
                 }
                 return;
             }
