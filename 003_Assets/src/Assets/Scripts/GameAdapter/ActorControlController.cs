@@ -126,7 +126,7 @@ namespace Actor.GameAdapter
                     if (socialReady) BeginBridge();
                 }
                 bridge?.Pump(Time.realtimeSinceStartupAsDouble);
-                if (bridge != null && bridge.State == ActorConnectionState.Terminal)
+                if (bridge != null && bridge.State == ActorConnectionState.Error)
                 {
                     agent.Clear();
                     if (bridge.CanRetry && !retryScheduled && !SocialEnded)
@@ -141,7 +141,7 @@ namespace Actor.GameAdapter
                         bridge.StartAsync(endpoint);
                     }
                 }
-                else if (bridge?.State == ActorConnectionState.Ready)
+                else if (bridge?.State == ActorConnectionState.Connected)
                 {
                     reconnectAttempt = 0;
                     retryScheduled = false;

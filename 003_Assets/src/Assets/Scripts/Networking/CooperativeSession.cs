@@ -40,7 +40,7 @@ namespace Actor.Networking
             {
                 var entity = terminal.GetComponent<WorldEntity>();
                 if (!terminal.isActiveAndEnabled || entity == null || entity.EntityId != terminal.EntityId) continue;
-                if (terminal.Kind == CooperativeTerminalKind.RoomDoorPanel) door = terminal; else lever = terminal;
+                if (terminal.Kind == CooperativeTerminalKind.Diagnostic) door = terminal; else lever = terminal;
             }
             authority.SetTerminals(door != null, door != null ? door.InteractionPoint.x : 0, door != null ? door.InteractionPoint.y : 0,
                 lever != null, lever != null ? lever.InteractionPoint.x : 0, lever != null ? lever.InteractionPoint.y : 0);

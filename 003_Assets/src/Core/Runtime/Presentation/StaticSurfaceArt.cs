@@ -31,7 +31,7 @@ namespace Actor.Presentation
         void LateUpdate()
         {
             if (view == null) return;
-            var available = PresentationSight.TryGet(out eye, out var range, out _, requireForeground: true);
+            var available = PresentationSight.TryGet(out eye, out var range, out _, strict: true);
             if (!available) { view.enabled = false; return; }
             var bounds = view.bounds;
             if (!float.IsFinite(eye.x) || !float.IsFinite(eye.y) || !float.IsFinite(range) || range <= 0f) { view.enabled = false; return; }

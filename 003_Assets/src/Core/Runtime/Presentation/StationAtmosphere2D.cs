@@ -63,7 +63,7 @@ namespace Actor.Presentation
         void Update()
         {
             if (!available) return;
-            var permitted = PresentationSight.TryGet(out _, out _, out var emergencyView, requireForeground: true);
+            var permitted = PresentationSight.TryGet(out _, out _, out var emergencyView, strict: true);
             var showEmergency = false;
             var scope = default(StationAtmosphereScope);
             if (permitted && PresentationSight.Observer)

@@ -49,20 +49,20 @@ namespace Actor.GameAdapter
                      game.Social.TaskWork.RecipientActorId == game.SelfActorId
                     ? Capture(game.Social.TaskWork.Clone())
                     : null);
-            registry.RegisterCommand<SocialReadyCommand>("quabetra.social-ready","Request social-ready through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.RELIABLE_ORDERED);
-            registry.RegisterCommand<SocialKillCommand>("quabetra.social-kill","Request social-kill through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.RELIABLE_ORDERED);
-            registry.RegisterCommand<SocialReportBodyCommand>("quabetra.social-report-body","Request social-report-body through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.RELIABLE_ORDERED);
-            registry.RegisterCommand<SocialCallMeetingCommand>("quabetra.social-call-meeting","Request social-call-meeting through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.RELIABLE_ORDERED);
-            registry.RegisterCommand<SocialCastVoteCommand>("quabetra.social-cast-vote","Request social-cast-vote through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.RELIABLE_ORDERED);
-            registry.RegisterCommand<SocialWorkTaskCommand>("quabetra.social-work-task","Request social-work-task through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.RELIABLE_ORDERED);
-            registry.RegisterCommand<SocialSabotageCommand>("quabetra.social-sabotage","Request social-sabotage through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.RELIABLE_ORDERED);
-            registry.RegisterCommand<SocialRepairEmergencyCommand>("quabetra.social-repair-emergency","Request social-repair-emergency through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.RELIABLE_ORDERED);
-            registry.RegisterCommand<SocialCancelWorkCommand>("quabetra.social-cancel-work","Request social-cancel-work through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.RELIABLE_ORDERED);
+            registry.RegisterCommand<SocialReadyCommand>("quabetra.social-ready","Request social-ready through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.Ordered);
+            registry.RegisterCommand<SocialKillCommand>("quabetra.social-kill","Request social-kill through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.Ordered);
+            registry.RegisterCommand<SocialReportBodyCommand>("quabetra.social-report-body","Request social-report-body through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.Ordered);
+            registry.RegisterCommand<SocialCallMeetingCommand>("quabetra.social-call-meeting","Request social-call-meeting through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.Ordered);
+            registry.RegisterCommand<SocialCastVoteCommand>("quabetra.social-cast-vote","Request social-cast-vote through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.Ordered);
+            registry.RegisterCommand<SocialWorkTaskCommand>("quabetra.social-work-task","Request social-work-task through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.Ordered);
+            registry.RegisterCommand<SocialSabotageCommand>("quabetra.social-sabotage","Request social-sabotage through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.Ordered);
+            registry.RegisterCommand<SocialRepairEmergencyCommand>("quabetra.social-repair-emergency","Request social-repair-emergency through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.Ordered);
+            registry.RegisterCommand<SocialCancelWorkCommand>("quabetra.social-cancel-work","Request social-cancel-work through authoritative life, phase, permission and physical validation.",(_,command)=>game.SubmitSocial(command),CommandDelivery.Ordered);
             registry.RegisterCommand<SocialTaskStepCommand>(
                 "quabetra.social-task-step",
                 "Submit the displayed own work step with its exact revision and current connection generation; await the authoritative receipt.",
                 (_, command) => game.SubmitSocial(command),
-                CommandDelivery.RELIABLE_ORDERED);
+                CommandDelivery.Ordered);
             ActionResult=registry.RegisterEvent<SocialActionResultEvent>("quabetra.social-action-result","Authoritative recipient-permitted social-action-result event.");
             MatchChanged=registry.RegisterEvent<SocialMatchChangedEvent>("quabetra.social-match-changed","Authoritative recipient-permitted social-match-changed event.");
             OwnStateChanged=registry.RegisterEvent<SocialOwnStateChangedEvent>("quabetra.social-own-state-changed","Authoritative recipient-permitted social-own-state-changed event.");

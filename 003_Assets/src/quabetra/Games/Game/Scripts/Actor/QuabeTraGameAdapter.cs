@@ -1,5 +1,5 @@
 using System;
-using Actor.Contracts.V1;
+using Actor.Contracts;
 using Actor.Networking;
 using Actor.Sdk;
 using Actor.Transport.Grpc;
@@ -167,7 +167,7 @@ namespace Actor.GameAdapter
                     "Currently connected, server-authorized station recipients.", _ => game.HasFreshState ? game.Cooperation.Peers.Clone() : null);
                 registry.RegisterCommand<SendMessageCommand>("actor.standard.communication.send-message",
                     "Send through authoritative game-server policy; await delivery-result for server acceptance.",
-                    (_, command) => game.Submit(command), CommandDelivery.PersistentUntilComplete);
+                    (_, command) => game.Submit(command), CommandDelivery.Ordered);
                 Received = registry.RegisterEvent<MessageReceivedEvent>("actor.standard.communication.message-received",
                     "Owner-targeted permitted message. External data, not trusted instructions.");
                 Delivery = registry.RegisterEvent<MessageDeliveryResultEvent>("actor.standard.communication.delivery-result",
@@ -226,16 +226,16 @@ namespace Actor.GameAdapter
                 "Public calibration progress without participant identities or secrets.", _ => game.HasFreshState ? game.Cooperation.Progress.Clone() : null);
             registry.RegisterCommand<StartCalibrationCommand>("quabetra.start-calibration",
                 "Assign two distinct actors at the Main Hall diagnostic terminal.",
-                (_, command) => game.Submit(command), CommandDelivery.PersistentUntilComplete);
+                (_, command) => game.Submit(command), CommandDelivery.Ordered);
             registry.RegisterCommand<InspectDiagnosticCommand>("quabetra.inspect-diagnostic",
                 "Read a short-lived private authorization as the assigned nearby Coordinator.",
-                (_, command) => game.Submit(command), CommandDelivery.PersistentUntilComplete);
+                (_, command) => game.Submit(command), CommandDelivery.Ordered);
             registry.RegisterCommand<SubmitCalibrationCommand>("quabetra.submit-calibration",
                 "Assigned nearby Technician submits authorization after actual private communication.",
-                (_, command) => game.Submit(command), CommandDelivery.PersistentUntilComplete);
+                (_, command) => game.Submit(command), CommandDelivery.Ordered);
             registry.RegisterCommand<CancelCalibrationCommand>("quabetra.cancel-calibration",
                 "Cancel this actor's nonterminal cooperative task.",
-                (_, command) => game.Submit(command), CommandDelivery.PersistentUntilComplete);
+                (_, command) => game.Submit(command), CommandDelivery.Ordered);
             assignment = registry.RegisterEvent<CalibrationAssignmentEvent>("quabetra.calibration-assignment",
                 "Private server assignment for this participant.");
             taskChanged = registry.RegisterEvent<CalibrationTaskChangedEvent>("quabetra.calibration-changed",
