@@ -51,6 +51,7 @@ namespace UnityEngine.StandIn
             [typeof(PlayerLoop.EarlyUpdate.UpdateInputManager)] = RaiseFrameBegin,
             [typeof(PlayerLoop.EarlyUpdate.ScriptRunDelayedStartupFrame)] = RunStarts,
             [typeof(PlayerLoop.FixedUpdate.ScriptRunBehaviourFixedUpdate)] = () => Send(m => m.FixedUpdate),
+            [typeof(PlayerLoop.FixedUpdate.Physics2DFixedUpdate)] = Rigidbody2D.Step,
             [typeof(PlayerLoop.Update.ScriptRunBehaviourUpdate)] = () => Send(m => m.Update),
             [typeof(PlayerLoop.Update.ScriptRunDelayedDynamicFrameRate)] = Coroutines.ResumeFrame,
             [typeof(PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate)] = () => Send(m => m.LateUpdate),

@@ -22,7 +22,7 @@ namespace UnityEngine
                     if (File.Exists(FilePath))
                         foreach (JsonProperty p in JsonDocument.Parse(File.ReadAllText(FilePath)).RootElement.EnumerateObject())
                             values[p.Name] = p.Value.ValueKind == JsonValueKind.String ? p.Value.GetString()
-                                : p.Value.GetRawText().Contains('.') || p.Value.GetRawText().Contains('E') ? p.Value.GetSingle() : p.Value.GetInt32();
+                                : p.Value.GetRawText().Contains('.') || p.Value.GetRawText().Contains('E') ? p.Value.GetSingle() : (object)p.Value.GetInt32();
                 }
                 catch (JsonException) { }
                 return values;

@@ -35,7 +35,8 @@ namespace UnityEngine
             return null;
         }
 
-        // An asset exists when its file does: text (.json/.txt/.bytes...), a picture (.png: a blank texture of its size) or a shader (.shader).
+        // An asset exists when its file does: text (.json/.txt/.bytes...), a picture (.png: a blank texture of its size), a
+        // ScriptableObject (.asset.json) or a shader (.shader).
         static Object Find(string file, Type type)
         {
             string name = Path.GetFileName(file);
@@ -53,6 +54,14 @@ namespace UnityEngine
                 Sprite sprite = Sprite.Create(texture, new Rect(0, 0, width, height), new Vector2(.5f, .5f), 100f);
                 sprite.name = name;
                 return sprite;
+            }
+            // A ScriptableObject asset (PanelSettings, a settings object): its serialized fields as JSON in <name>.asset.json.
+            if (File.Exists(file + ".asset.json") && typeof(ScriptableObject).IsAssignableFrom(type) && !type.IsAbstract)
+            {
+                ScriptableObject asset = ScriptableObject.CreateInstance(type);
+                JsonUtility.FromJsonOverwrite(File.ReadAllText(file + ".asset.json"), asset);
+                asset.name = name;
+                return asset;
             }
             if (File.Exists(file + ".shader") && type.IsAssignableFrom(typeof(Shader)))
             {

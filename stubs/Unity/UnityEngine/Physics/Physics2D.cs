@@ -69,6 +69,12 @@ namespace UnityEngine
     {
         public RigidbodyType2D bodyType { get; set; }
         public Vector2 linearVelocity { get; set; }
+        // The physics step: a moving body goes its velocity's way (nothing stops it: the stand-in has no collision response).
+        internal static void Step()
+        {
+            foreach (Rigidbody2D body in Object.Search<Rigidbody2D>(false))
+                if (body.bodyType != RigidbodyType2D.Static && body.linearVelocity != Vector2.zero) body.position += body.linearVelocity * Time.fixedDeltaTime;
+        }
         public Vector2 position
         {
             get => transform.position;
