@@ -10,6 +10,7 @@ using QuabeTra.ActorProtocol.V1;
 using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 
 namespace Actor.Networking
 {
@@ -23,7 +24,7 @@ namespace Actor.Networking
     public sealed class MatchSession : MonoBehaviour
     {
         [SerializeField] LobbyClientSettings settings;
-        [Serializable] sealed class ServerSetting { public string lobbyId = "", roomCode = "", gameMode = "SocialDeduction"; public int port = 7777, maxPlayers = 6; }
+        [Serializable] internal sealed class ServerSetting { public string lobbyId = "", roomCode = "", gameMode = "SocialDeduction"; public int port = 7777, maxPlayers = 6; }
 
         NetworkManager manager;
         UnityTransport transport;
@@ -35,7 +36,8 @@ namespace Actor.Networking
         readonly Dictionary<string, NetworkObject> bodies = new();
         readonly Dictionary<string, (ulong generation, double at)> issued = new();
         readonly HashSet<string> nonces = new();
-        string credential;
+        string credential, lobbyScene;
+        JoinInfo joining;
         bool serving;
 
         public LobbyClientSettings ClientSettings => settings;
@@ -66,12 +68,17 @@ namespace Actor.Networking
             manager.NetworkConfig.NetworkTransport = transport;
             manager.OnClientConnectedCallback += OnConnected;
             manager.OnClientDisconnectCallback += OnDisconnected;
+            lobbyScene = SceneManager.GetActiveScene().name;
+        }
+
+        void Start()
+        {
             string setting = Environment.GetEnvironmentVariable("ACTOR_GAME_SERVER");
             if (!string.IsNullOrEmpty(setting)) Serve(JsonUtility.FromJson<ServerSetting>(setting));
         }
 
         // --- the game server -------------------------------------------------------------------------
-        void Serve(ServerSetting setting)
+        internal void Serve(ServerSetting setting)
         {
             serving = true;
             secret = Secret(Environment.GetEnvironmentVariable("ACTOR_JOIN_SECRET"));
@@ -132,6 +139,7 @@ namespace Actor.Networking
 
         void Update()
         {
+            if (joining != null && SceneManager.GetActiveScene().name == settings.gameplayScene) StartClient();
             if (!serving || !manager.IsServer || GameMode != "SocialDeduction") return;
             double now = Time.realtimeSinceStartupAsDouble;
             foreach (var pair in approved)
@@ -151,13 +159,21 @@ namespace Actor.Networking
         // --- the client ------------------------------------------------------------------------------
         public void Connect(JoinInfo join)
         {
-            if (manager.IsListening) throw new InvalidOperationException("Already in a room. Leave it first.");
+            if (manager.IsListening || joining != null) throw new InvalidOperationException("Already in a room. Leave it first.");
             if (join == null || string.IsNullOrEmpty(join.joinTicket) || join.port <= 0 || join.port > 65535)
                 throw new InvalidOperationException("The lobby returned no usable admission.");
             MatchId = join.lobbyId; RoomCode = join.roomCode; GameMode = join.gameMode;
-            transport.SetConnectionData(join.host, (ushort)join.port);
-            manager.NetworkConfig.ConnectionData = Encoding.UTF8.GetBytes(join.joinTicket);
-            if (!manager.StartClient()) throw new InvalidOperationException("Could not connect to the game server.");
+            joining = join;
+            // The match scene comes first (its camera, station and prefabs), then the connection (Update).
+            if (SceneManager.GetActiveScene().name != settings.gameplayScene) SceneManager.LoadScene(settings.gameplayScene);
+        }
+
+        void StartClient()
+        {
+            transport.SetConnectionData(joining.host, (ushort)joining.port);
+            manager.NetworkConfig.ConnectionData = Encoding.UTF8.GetBytes(joining.joinTicket);
+            joining = null;
+            if (!manager.StartClient()) Disconnected?.Invoke("Could not connect to the game server.");
         }
 
         public void ConnectObserver(JoinInfo join, ObserverTicketClaims claims)
@@ -211,7 +227,10 @@ namespace Actor.Networking
             manager.Shutdown();
             IsReturningToLobby = false; IsBroadcastObserver = false;
             if (was) Disconnected?.Invoke("You left room " + RoomCode + ".");
+            ReturnToLobby();
         }
+
+        void ReturnToLobby() { if (SceneManager.GetActiveScene().name != lobbyScene) SceneManager.LoadScene(lobbyScene); }
 
         void OnConnected(ulong clientId)
         {
@@ -225,6 +244,7 @@ namespace Actor.Networking
                 if (IsReturningToLobby) return;
                 IsBroadcastObserver = false;
                 Disconnected?.Invoke(string.IsNullOrEmpty(manager.DisconnectReason) ? "The connection to the game server was lost." : manager.DisconnectReason);
+                ReturnToLobby();
                 return;
             }
             observers.Remove(clientId);

@@ -1,0 +1,192 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
+using Actor.Contracts;
+using Actor.Lobby;
+using Actor.Networking;
+using Unity.Netcode;
+using Unity.Netcode.Transports.UTP;
+using UnityEngine;
+using Xunit;
+
+// The arena as players play it: the lobby stand-in at the address the game's settings name, the game server it starts for
+// each room, and players (their own processes, keeping to the clock) on the lobby scene.
+[Collection("players")]
+public class ArenaTests
+{
+    const string Api = "http://127.0.0.1:5080/api/v1/lobbies";
+    static readonly HttpClient http = new();
+
+    sealed class Lobby : IDisposable
+    {
+        readonly Process process;
+        public Lobby()
+        {
+            var output = new DirectoryInfo(AppContext.BaseDirectory);
+            string dll = Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "ArenaLobby", "bin", output.Parent.Name, output.Name, "ArenaLobby.dll");
+            process = Process.Start(new ProcessStartInfo("dotnet")
+            {
+                ArgumentList = { dll, "--player", Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll") },
+                RedirectStandardOutput = true, UseShellExecute = false
+            });
+            Assert.StartsWith("lobby on", process.StandardOutput.ReadLine());
+            process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
+        }
+        public void Dispose() => process.Kill(true);
+    }
+
+    // A room made through the lobby API, once its game server is Ready.
+    static string Room(string mode)
+    {
+        var body = new StringContent($"{{\"displayName\":\"{mode} room\",\"gameMode\":\"{mode}\",\"maxPlayers\":{(mode == "Sandbox" ? 8 : 6)},\"gameVersion\":\"0.10.0\",\"protocolVersion\":\"4\"}}");
+        string code = (string)JsonNode.Parse(http.PostAsync(Api, body).Result.Content.ReadAsStringAsync().Result)["roomCode"];
+        for (int i = 0; i < 120 && (string)JsonNode.Parse(http.GetStringAsync(Api + "/" + code).Result)["status"] != "Ready"; i++) Thread.Sleep(250);
+        return code;
+    }
+
+    // A player on the lobby scene, with its own PlayerPrefs (the tutorial already seen).
+    static Task<string> Player(int frames, string keys, params string[] args)
+    {
+        string prefs = Directory.CreateTempSubdirectory().FullName, script = Path.Combine(prefs, "keys.txt");
+        File.WriteAllText(Path.Combine(prefs, "PlayerPrefs.json"), "{\"Arena.TutorialSeen\": 1}");
+        File.WriteAllText(script, keys);
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"), "--scene", "ArenaLobby", "--frames", frames.ToString(),
+            "--keys", script, "--realtime", "-batchmode" }.Concat(args)) start.ArgumentList.Add(arg);
+        start.Environment["UNITY_PERSISTENT_DATA_PATH"] = prefs;
+        var player = Process.Start(start);
+        return Task.Run(() => { string text = player.StandardOutput.ReadToEnd(); player.WaitForExit(); return text; });
+    }
+
+    static string Click(int frame, int x, int y) => $"{frame} mouse {x} {y}\n{frame + 1} mousedown left\n{frame + 2} mouseup left\n";
+
+    // The positions of the players' characters in each scene dump.
+    static Vector2[][] Players(string output) => output.Split("[scene] Main Camera ").Skip(1).Select(dump => dump.Split('\n')
+        .Where(l => l.StartsWith("[scene] Player(Clone) ")).Select(l => l.Split("pos=(")[1].Split(", ")).Select(p => new Vector2(float.Parse(p[0]), float.Parse(p[1]))).ToArray()).ToArray();
+
+    [Fact]
+    public void TheRoomListShowsTheLobbysRooms()
+    {
+        using var lobby = new Lobby();
+        string social = Room("SocialDeduction"), sandbox = Room("Sandbox");
+        string shown = Player(240, "").Result;
+        Assert.Contains($"[ui] {social} · Social · 0/6 · Ready", shown);
+        Assert.Contains($"[ui] {sandbox} · Sandbox · 0/8 · Ready", shown);
+    }
+
+    [Fact]
+    public void APlayerCreatesASocialRoomAndAnotherJoinsItByItsCode()
+    {
+        using var lobby = new Lobby();
+        var ann = Player(1500, Click(30, 640, 548));
+        string code = null;
+        for (int i = 0; i < 120 && code == null; i++, Thread.Sleep(250))
+            code = JsonNode.Parse(http.GetStringAsync(Api).Result)["lobbies"].AsArray().Select(l => (string)l["roomCode"]).FirstOrDefault();
+        Assert.NotNull(code);
+        // Bee names herself, types the code and joins by it (the list above holds Ann's room).
+        string name = Click(200, 640, 563) + string.Concat(Enumerable.Range(0, 6).Select(i => $"{204 + 2 * i} down Backspace\n{205 + 2 * i} up Backspace\n")) + "220 text Bee\n";
+        string bee = Player(900, name + Click(300, 640, 608) + $"304 text {code}\n" + Click(310, 640, 593)).Result;
+        Assert.Contains($"[ui] ROOM {code}  ·  Bee", bee);
+        Assert.Contains("[ui] ○ Bee", bee);
+        Assert.Contains("[ui] ○ Player", bee);
+        Assert.Contains($"[ui] ROOM {code}  ·  Player", ann.Result);
+    }
+
+    [Fact]
+    public void PlayersJoiningByAutoRoomWalkAndEachSeesTheOtherMove()
+    {
+        using var lobby = new Lobby();
+        string code = Room("Sandbox");
+        var ann = Player(700, "300 down W\n420 up W\n640 dump\n", "--auto-room", code, "--player-name", "Ann");
+        var bee = Player(700, "300 down D\n420 up D\n640 dump\n", "--auto-room", code, "--player-name", "Bee");
+        foreach (string seen in new[] { ann.Result, bee.Result })
+        {
+            // Ann went north, Bee east, as each of them sees both.
+            var at = Players(seen).Last();
+            Assert.Equal(2, at.Length);
+            Assert.Contains(at, p => p.y > 2 && Math.Abs(p.x) < .1f);
+            Assert.Contains(at, p => p.x > 2 && Math.Abs(p.y) < .1f);
+        }
+        // Each camera follows its own player.
+        Assert.Contains("[scene] Main Camera active=true pos=(0.00, 5.", ann.Result);
+        Assert.Contains("[scene] Main Camera active=true pos=(5.", bee.Result);
+    }
+
+    [Fact]
+    public void ABadRoomCodeOrPlayerNameShowsTheLobbysMessage()
+    {
+        using var lobby = new Lobby();
+        var lost = Player(300, "", "--auto-room", "ZZZZZZ", "--player-name", "Ann");
+        var unnamed = Player(300, "", "--auto-room", Room("Sandbox"), "--player-name", "A!");
+        Assert.Contains("[ui] No room has the code ZZZZZZ.", lost.Result);
+        Assert.Contains("[ui] Use 2–24 letters, numbers, spaces, dots, underscores or hyphens for your name.", unnamed.Result);
+    }
+
+    [Fact]
+    public void APlayerLeavesTheRoomAndTheOtherSeesItGo()
+    {
+        using var lobby = new Lobby();
+        string code = Room("Sandbox");
+        // Ann opens the menu and leaves; Bee looks before and after.
+        var ann = Player(500, Click(300, 640, 683) + Click(320, 640, 518), "--auto-room", code, "--player-name", "Ann");
+        var bee = Player(650, "250 dump\n600 dump\n", "--auto-room", code, "--player-name", "Bee");
+        Assert.Contains($"[ui] You left room {code}.", ann.Result);
+        Assert.Equal(new[] { 2, 1 }, Players(bee.Result).Select(p => p.Length));
+    }
+
+    // The admission MatchSession gives a game server: 002's signed join tickets, each fresh one once, in join order.
+    [Fact]
+    public void TheGameServerRefusesForgedExpiredAndReusedTicketsAndKeepsTheJoinOrder()
+    {
+        Environment.SetEnvironmentVariable("ACTOR_JOIN_SECRET", "arena test secret");
+        byte[] secret = MatchSession.Secret("arena test secret");
+        var settings = ScriptableObject.CreateInstance<LobbyClientSettings>();
+        string lobbyId = Guid.NewGuid().ToString("N");
+        var holder = new GameObject("Network Manager");
+        holder.SetActive(false);
+        var manager = holder.AddComponent<NetworkManager>();
+        holder.AddComponent<UnityTransport>();
+        var session = holder.AddComponent<MatchSession>();
+        typeof(MatchSession).GetField("settings", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(session, settings);
+        holder.SetActive(true);
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        session.Serve(new MatchSession.ServerSetting { lobbyId = lobbyId, roomCode = "ABCDEF", gameMode = "Sandbox", port = port, maxPlayers = 4 });
+        try
+        {
+            string Ticket(string name, long expiresIn, byte[] key) => JoinTicketCodec.Sign(JsonSerializer.Serialize(new JoinTicketClaims
+            {
+                lobbyId = lobbyId, playerName = name, gameVersion = settings.gameVersion, protocolVersion = settings.protocolVersion,
+                expiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + expiresIn, nonce = Guid.NewGuid().ToString("N"),
+                actorId = Guid.NewGuid().ToString("N"), connectionGeneration = 1, resumeCredentialId = ""
+            }, new JsonSerializerOptions { IncludeFields = true }), key);
+            bool Admit(ulong client, string ticket)
+            {
+                var response = new NetworkManager.ConnectionApprovalResponse();
+                manager.ConnectionApprovalCallback(new NetworkManager.ConnectionApprovalRequest { ClientNetworkId = client, Payload = Encoding.UTF8.GetBytes(ticket) }, response);
+                return response.Approved;
+            }
+            string ann = Ticket("Ann", 60, secret), bee = Ticket("Bee", 60, secret);
+            Assert.False(Admit(1, Ticket("Eve", 60, MatchSession.Secret("another secret"))));
+            Assert.False(Admit(2, Ticket("Old", -1, secret)));
+            Assert.True(Admit(3, ann));
+            Assert.False(Admit(4, ann));
+            Assert.True(Admit(5, bee));
+            Assert.Equal((0, 1, int.MaxValue), (session.ApprovedJoinOrder(3), session.ApprovedJoinOrder(5), session.ApprovedJoinOrder(4)));
+            Assert.True(session.TryGetApprovedPlayer(5, out var claims) && claims.playerName == "Bee");
+        }
+        finally { manager.Shutdown(); UnityEngine.Object.DestroyImmediate(holder); }
+    }
+}
