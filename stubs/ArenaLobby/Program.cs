@@ -111,7 +111,7 @@ static class Program
         };
         var start = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
         foreach (string arg in new[] { player, "--scene", scene, "-batchmode", "-nographics" }) start.ArgumentList.Add(arg);
-        start.Environment["ACTOR_GAME_SERVER"] = new JsonObject { ["lobbyId"] = room.Id, ["roomCode"] = room.Code, ["gameMode"] = mode, ["port"] = room.Port, ["maxPlayers"] = capacity }.ToJsonString();
+        start.Environment["ACTOR_GAME_SERVER"] = new JsonObject { ["lobbyId"] = room.Id, ["roomCode"] = room.Code, ["host"] = host, ["gameMode"] = mode, ["port"] = room.Port, ["maxPlayers"] = capacity }.ToJsonString();
         start.Environment["ACTOR_JOIN_SECRET"] = secretText;
         room.Server = Process.Start(start);
         room.Server.OutputDataReceived += (_, line) =>

@@ -19,53 +19,70 @@ using Unity.Netcode.Transports.UTP;
 using UnityEngine;
 using Xunit;
 
-// The arena as players play it: the lobby stand-in at the address the game's settings name, the game server it starts for
-// each room, and players (their own processes, keeping to the clock) on the lobby scene.
+// The arena as players play it: the lobby stand-in (on a free port, which a copy of the game's lobby settings names), the
+// game server it starts for each room, and players (their own processes, keeping to the clock) on the lobby scene.
 [Collection("players")]
 public class ArenaTests
 {
-    const string Api = "http://127.0.0.1:5080/api/v1/lobbies";
     static readonly HttpClient http = new();
 
+    // The lobby stand-in on a free port, and a copy of the player whose lobby settings name that port.
     sealed class Lobby : IDisposable
     {
         readonly Process process;
+        readonly string game = Directory.CreateTempSubdirectory().FullName;
+        public readonly string Api;
         public Lobby()
         {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
             var output = new DirectoryInfo(AppContext.BaseDirectory);
-            string dll = Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "ArenaLobby", "bin", output.Parent.Name, output.Name, "ArenaLobby.dll");
+            string stubs = Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs");
+            string player = Path.Combine(stubs, "UnityPlayer", "bin", output.Parent.Name, output.Name);
+            foreach (string file in Directory.EnumerateFiles(player, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(game, Path.GetRelativePath(player, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            string settings = Path.Combine(game, "Resources", "Arena", "LobbyClientSettings.asset.json");
+            File.WriteAllText(settings, File.ReadAllText(settings).Replace(":5080", ":" + port));
+            Api = $"http://127.0.0.1:{port}/api/v1/lobbies";
             process = Process.Start(new ProcessStartInfo("dotnet")
             {
-                ArgumentList = { dll, "--player", Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll") },
+                ArgumentList = { Path.Combine(stubs, "ArenaLobby", "bin", output.Parent.Name, output.Name, "ArenaLobby.dll"), "--port", port.ToString(),
+                    "--player", Path.Combine(game, "UnityPlayer.dll") },
                 RedirectStandardOutput = true, UseShellExecute = false
             });
             Assert.StartsWith("lobby on", process.StandardOutput.ReadLine());
             process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
         }
-        public void Dispose() => process.Kill(true);
-    }
+        public void Dispose() { process.Kill(true); Directory.Delete(game, true); }
 
-    // A room made through the lobby API, once its game server is Ready.
-    static string Room(string mode)
-    {
-        var body = new StringContent($"{{\"displayName\":\"{mode} room\",\"gameMode\":\"{mode}\",\"maxPlayers\":{(mode == "Sandbox" ? 8 : 6)},\"gameVersion\":\"0.10.0\",\"protocolVersion\":\"4\"}}");
-        string code = (string)JsonNode.Parse(http.PostAsync(Api, body).Result.Content.ReadAsStringAsync().Result)["roomCode"];
-        for (int i = 0; i < 120 && (string)JsonNode.Parse(http.GetStringAsync(Api + "/" + code).Result)["status"] != "Ready"; i++) Thread.Sleep(250);
-        return code;
-    }
+        // A room made through the lobby API, once its game server is Ready.
+        public string Room(string mode)
+        {
+            var body = new StringContent($"{{\"displayName\":\"{mode} room\",\"gameMode\":\"{mode}\",\"maxPlayers\":{(mode == "Sandbox" ? 8 : 6)},\"gameVersion\":\"0.10.0\",\"protocolVersion\":\"4\"}}");
+            string code = (string)JsonNode.Parse(http.PostAsync(Api, body).Result.Content.ReadAsStringAsync().Result)["roomCode"];
+            for (int i = 0; i < 120 && (string)JsonNode.Parse(http.GetStringAsync(Api + "/" + code).Result)["status"] != "Ready"; i++) Thread.Sleep(250);
+            return code;
+        }
 
-    // A player on the lobby scene, with its own PlayerPrefs (the tutorial already seen).
-    static Task<string> Player(int frames, string keys, params string[] args)
-    {
-        string prefs = Directory.CreateTempSubdirectory().FullName, script = Path.Combine(prefs, "keys.txt");
-        File.WriteAllText(Path.Combine(prefs, "PlayerPrefs.json"), "{\"Arena.TutorialSeen\": 1}");
-        File.WriteAllText(script, keys);
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"), "--scene", "ArenaLobby", "--frames", frames.ToString(),
-            "--keys", script, "--realtime", "-batchmode" }.Concat(args)) start.ArgumentList.Add(arg);
-        start.Environment["UNITY_PERSISTENT_DATA_PATH"] = prefs;
-        var player = Process.Start(start);
-        return Task.Run(() => { string text = player.StandardOutput.ReadToEnd(); player.WaitForExit(); return text; });
+        // A player on the lobby scene, with its own PlayerPrefs (the tutorial already seen).
+        public Task<string> Player(int frames, string keys, params string[] args)
+        {
+            string prefs = Directory.CreateTempSubdirectory().FullName, script = Path.Combine(prefs, "keys.txt");
+            File.WriteAllText(Path.Combine(prefs, "PlayerPrefs.json"), "{\"Arena.TutorialSeen\": 1}");
+            File.WriteAllText(script, keys);
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (var arg in new[] { Path.Combine(game, "UnityPlayer.dll"), "--scene", "ArenaLobby", "--frames", frames.ToString(),
+                "--keys", script, "--realtime", "-batchmode" }.Concat(args)) start.ArgumentList.Add(arg);
+            start.Environment["UNITY_PERSISTENT_DATA_PATH"] = prefs;
+            var player = Process.Start(start);
+            return Task.Run(() => { string text = player.StandardOutput.ReadToEnd(); player.WaitForExit(); Directory.Delete(prefs, true); return text; });
+        }
     }
 
     static string Click(int frame, int x, int y) => $"{frame} mouse {x} {y}\n{frame + 1} mousedown left\n{frame + 2} mouseup left\n";
@@ -78,8 +95,8 @@ public class ArenaTests
     public void TheRoomListShowsTheLobbysRooms()
     {
         using var lobby = new Lobby();
-        string social = Room("SocialDeduction"), sandbox = Room("Sandbox");
-        string shown = Player(240, "").Result;
+        string social = lobby.Room("SocialDeduction"), sandbox = lobby.Room("Sandbox");
+        string shown = lobby.Player(240, "").Result;
         Assert.Contains($"[ui] {social} · Social · 0/6 · Ready", shown);
         Assert.Contains($"[ui] {sandbox} · Sandbox · 0/8 · Ready", shown);
     }
@@ -88,14 +105,14 @@ public class ArenaTests
     public void APlayerCreatesASocialRoomAndAnotherJoinsItByItsCode()
     {
         using var lobby = new Lobby();
-        var ann = Player(1500, Click(30, 640, 548));
+        var ann = lobby.Player(1500, Click(30, 640, 548));
         string code = null;
         for (int i = 0; i < 120 && code == null; i++, Thread.Sleep(250))
-            code = JsonNode.Parse(http.GetStringAsync(Api).Result)["lobbies"].AsArray().Select(l => (string)l["roomCode"]).FirstOrDefault();
+            code = JsonNode.Parse(http.GetStringAsync(lobby.Api).Result)["lobbies"].AsArray().Select(l => (string)l["roomCode"]).FirstOrDefault();
         Assert.NotNull(code);
         // Bee names herself, types the code and joins by it (the list above holds Ann's room).
         string name = Click(200, 640, 563) + string.Concat(Enumerable.Range(0, 6).Select(i => $"{204 + 2 * i} down Backspace\n{205 + 2 * i} up Backspace\n")) + "220 text Bee\n";
-        string bee = Player(900, name + Click(300, 640, 608) + $"304 text {code}\n" + Click(310, 640, 593)).Result;
+        string bee = lobby.Player(900, name + Click(300, 640, 608) + $"304 text {code}\n" + Click(310, 640, 593)).Result;
         Assert.Contains($"[ui] ROOM {code}  ·  Bee", bee);
         Assert.Contains("[ui] ○ Bee", bee);
         Assert.Contains("[ui] ○ Player", bee);
@@ -106,9 +123,9 @@ public class ArenaTests
     public void PlayersJoiningByAutoRoomWalkAndEachSeesTheOtherMove()
     {
         using var lobby = new Lobby();
-        string code = Room("Sandbox");
-        var ann = Player(700, "300 down W\n420 up W\n640 dump\n", "--auto-room", code, "--player-name", "Ann");
-        var bee = Player(700, "300 down D\n420 up D\n640 dump\n", "--auto-room", code, "--player-name", "Bee");
+        string code = lobby.Room("Sandbox");
+        var ann = lobby.Player(700, "300 down W\n420 up W\n640 dump\n", "--auto-room", code, "--player-name", "Ann");
+        var bee = lobby.Player(700, "300 down D\n420 up D\n640 dump\n", "--auto-room", code, "--player-name", "Bee");
         foreach (string seen in new[] { ann.Result, bee.Result })
         {
             // Ann went north, Bee east, as each of them sees both.
@@ -126,8 +143,8 @@ public class ArenaTests
     public void ABadRoomCodeOrPlayerNameShowsTheLobbysMessage()
     {
         using var lobby = new Lobby();
-        var lost = Player(300, "", "--auto-room", "ZZZZZZ", "--player-name", "Ann");
-        var unnamed = Player(300, "", "--auto-room", Room("Sandbox"), "--player-name", "A!");
+        var lost = lobby.Player(300, "", "--auto-room", "ZZZZZZ", "--player-name", "Ann");
+        var unnamed = lobby.Player(300, "", "--auto-room", lobby.Room("Sandbox"), "--player-name", "A!");
         Assert.Contains("[ui] No room has the code ZZZZZZ.", lost.Result);
         Assert.Contains("[ui] Use 2–24 letters, numbers, spaces, dots, underscores or hyphens for your name.", unnamed.Result);
     }
@@ -136,10 +153,10 @@ public class ArenaTests
     public void APlayerLeavesTheRoomAndTheOtherSeesItGo()
     {
         using var lobby = new Lobby();
-        string code = Room("Sandbox");
+        string code = lobby.Room("Sandbox");
         // Ann opens the menu and leaves; Bee looks before and after.
-        var ann = Player(500, Click(300, 640, 683) + Click(320, 640, 518), "--auto-room", code, "--player-name", "Ann");
-        var bee = Player(650, "250 dump\n600 dump\n", "--auto-room", code, "--player-name", "Bee");
+        var ann = lobby.Player(500, Click(300, 640, 683) + Click(320, 640, 518), "--auto-room", code, "--player-name", "Ann");
+        var bee = lobby.Player(650, "250 dump\n600 dump\n", "--auto-room", code, "--player-name", "Bee");
         Assert.Contains($"[ui] You left room {code}.", ann.Result);
         Assert.Equal(new[] { 2, 1 }, Players(bee.Result).Select(p => p.Length));
     }
@@ -163,7 +180,7 @@ public class ArenaTests
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        session.Serve(new MatchSession.ServerSetting { lobbyId = lobbyId, roomCode = "ABCDEF", gameMode = "Sandbox", port = port, maxPlayers = 4 });
+        session.Serve(new MatchSession.ServerSetting { lobbyId = lobbyId, roomCode = "ABCDEF", host = "127.0.0.1", gameMode = "Sandbox", port = port, maxPlayers = 4 });
         try
         {
             string Ticket(string name, long expiresIn, byte[] key) => JoinTicketCodec.Sign(JsonSerializer.Serialize(new JoinTicketClaims

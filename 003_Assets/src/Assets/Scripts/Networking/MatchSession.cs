@@ -17,14 +17,14 @@ namespace Actor.Networking
     /// <summary>
     /// The arena's session, on the network manager's object. On a client it joins a room's game server with the lobby's join
     /// ticket as the connection payload, resumes with the credential that server issued, or joins as a broadcast observer.
-    /// On a game server (the setting ACTOR_GAME_SERVER, a JSON {lobbyId, roomCode, gameMode, port, maxPlayers}, and the secret
+    /// On a game server (the setting ACTOR_GAME_SERVER, a JSON {lobbyId, roomCode, host, gameMode, port, maxPlayers}, and the secret
     /// ACTOR_JOIN_SECRET it shares with the lobby) it admits players by their signed tickets, in join order, keeps a dropped
     /// player through the grace period and admits observers.
     /// </summary>
     public sealed class MatchSession : MonoBehaviour
     {
         [SerializeField] LobbyClientSettings settings;
-        [Serializable] internal sealed class ServerSetting { public string lobbyId = "", roomCode = "", gameMode = "SocialDeduction"; public int port = 7777, maxPlayers = 6; }
+        [Serializable] internal sealed class ServerSetting { public string lobbyId = "", roomCode = "", host = "", gameMode = "SocialDeduction"; public int port = 7777, maxPlayers = 6; }
 
         NetworkManager manager;
         UnityTransport transport;
@@ -84,9 +84,10 @@ namespace Actor.Networking
             secret = Secret(Environment.GetEnvironmentVariable("ACTOR_JOIN_SECRET"));
             MatchId = setting.lobbyId; RoomCode = setting.roomCode; GameMode = setting.gameMode;
             registry = new ResumeAdmissionRegistry(Mathf.Clamp(setting.maxPlayers, 2, 16), 60000);
-            transport.SetConnectionData("127.0.0.1", (ushort)setting.port);
+            transport.SetConnectionData(setting.host, (ushort)setting.port);
             manager.NetworkConfig.ConnectionApproval = true;
             manager.ConnectionApprovalCallback = Approve;
+            if (GameMode == "SocialDeduction") BroadcastSession.Ensure(manager);
             if (!manager.StartServer()) { Debug.LogError("ACTOR_GAME_SERVER port_unavailable " + setting.port); Application.Quit(9); return; }
             Debug.Log("ACTOR_GAME_SERVER listening room=" + RoomCode + " port=" + setting.port + " mode=" + GameMode);
         }
