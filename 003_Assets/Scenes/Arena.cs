@@ -1,7 +1,8 @@
 // What the arena's two scenes share (Unity keeps these as the NetworkManager object of ArenaLobby.unity and the Player
-// prefab): the network manager's object with MatchSession, the lobby settings (Resources/Arena/LobbyClientSettings), and the
-// player prefab with its network transform, character, motor, prediction, room membership, nameplate, animation view, input source and the
-// per-player network behaviours and UIs. Inspector fields are set as Unity's serializer would, before the objects wake.
+// prefab): the network manager's object with MatchSession (in the lobby also its menu and the operator's MultiplayerProbe),
+// the lobby settings (Resources/Arena/LobbyClientSettings), and the player prefab with its network transform, character,
+// motor, prediction, room membership, nameplate, animation view, input source and the per-player network behaviours and UIs.
+// Inspector fields are set as Unity's serializer would, before the objects wake.
 using System.Reflection;
 using Actor.Characters;
 using Actor.Lobby;
@@ -39,6 +40,7 @@ namespace Scenes
                 var view = holder.AddComponent<LobbyMenuView>();
                 var menu = holder.AddComponent<LobbyMenuController>();
                 Set(menu, "settings", Settings); Set(menu, "view", view); Set(menu, "session", session);
+                holder.AddComponent<MultiplayerProbe>();
             }
             holder.SetActive(true);
             return holder;

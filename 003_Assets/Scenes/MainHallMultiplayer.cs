@@ -47,14 +47,13 @@ namespace Scenes
             console.AddComponent<SignalConsole>();
             var match = new GameObject("Match");
             match.transform.SetParent(station.transform, false);
-            var body = Body();
-            Arena.Set(match.AddComponent<SocialMatchSession>(), "bodyPrefab", body);
+            Arena.Set(match.AddComponent<SocialMatchSession>(), "bodyPrefab", Body());
             match.AddComponent<CooperativeSession>();
             match.AddComponent<IncidentSession>();
             match.AddComponent<SocialKillPresentation>();
             station.SetActive(true);
 
-            Arena.Network(false).GetComponent<NetworkManager>().AddNetworkPrefab(body);
+            Arena.Network(false).GetComponent<NetworkManager>().AddNetworkPrefab(Body());
         }
 
         static void Room(GameObject station, string id, Rect area) => station.AddComponent<RoomVolume2D>().Configure(id, area);
@@ -88,12 +87,17 @@ namespace Scenes
             Arena.Set(terminal.GetComponent<WorldEntity>(), "roomId", terminal.RoomId);
         }
 
-        // The body left by an elimination (spawned by SocialMatchSession), kept out of the scene as a prefab.
+        static GameObject body;
+
+        // The body left by an elimination (spawned by SocialMatchSession), kept out of the scenes as a prefab (made once, as the
+        // network manager that registers it outlives the scene).
         static GameObject Body()
         {
+            if (body != null) return body;
             var prefabs = new GameObject("Match prefabs");
             prefabs.SetActive(false);
-            var body = new GameObject("Social Body");
+            Object.DontDestroyOnLoad(prefabs);
+            body = new GameObject("Social Body");
             body.transform.SetParent(prefabs.transform, false);
             body.AddComponent<NetworkObject>();
             Arena.Set(body.AddComponent<SocialVisibilityMember>(), "kind", SocialVisibilityKind.Body);

@@ -161,6 +161,35 @@ public class ArenaTests
         Assert.Equal(new[] { 2, 1 }, Players(bee.Result).Select(p => p.Length));
     }
 
+    [Fact]
+    public void APlayerWhoseConnectionDropsReconnectsToItsSeat()
+    {
+        using var lobby = new Lobby();
+        string code = lobby.Room("SocialDeduction");
+        int game = (int)JsonNode.Parse(http.GetStringAsync(lobby.Api + "/" + code).Result)["gamePort"];
+        // The player reaches the game server through a relay (MultiplayerProbe's --probe-relay-port) that drops the
+        // connection five seconds in; then the menu's Reconnect resumes with the credential the server issued.
+        var relay = new TcpListener(IPAddress.Loopback, 0);
+        relay.Start();
+        var dropped = Task.Run(() =>
+        {
+            using var near = relay.AcceptTcpClient();
+            using var far = new TcpClient("127.0.0.1", game);
+            _ = near.GetStream().CopyToAsync(far.GetStream());
+            _ = far.GetStream().CopyToAsync(near.GetStream());
+            Thread.Sleep(5000);
+        });
+        string probe = Path.GetTempFileName();
+        string seen = lobby.Player(1400, Click(840, 640, 623) + "1300 dump\n", "--probe-role", "P", "--probe-output", probe,
+            "--probe-relay-port", ((IPEndPoint)relay.LocalEndpoint).Port.ToString(), "--auto-room", code, "--player-name", "Ann").Result;
+        dropped.Wait();
+        relay.Stop();
+        File.Delete(probe);
+        int lost = seen.IndexOf("[ui] The connection to the game server was lost.");
+        Assert.True(lost > 0 && seen.IndexOf($"[ui] ROOM {code}  ·  Ann", lost) > lost);
+        Assert.Single(Players(seen).Last());
+    }
+
     // The admission MatchSession gives a game server: 002's signed join tickets, each fresh one once, in join order.
     [Fact]
     public void TheGameServerRefusesForgedExpiredAndReusedTicketsAndKeepsTheJoinOrder()
