@@ -143,6 +143,9 @@ namespace Actor.Networking
             if (joining != null && SceneManager.GetActiveScene().name == settings.gameplayScene) StartClient();
             if (!serving || !manager.IsServer || GameMode != "SocialDeduction") return;
             double now = Time.realtimeSinceStartupAsDouble;
+            // A dropped player's character goes once its grace period is over.
+            foreach (var kept in RetainedSocialPlayers.ToArray())
+                if (registry.Find(kept.AuthoritativeActorId) is { Connected: false } left && left.GraceUntil <= NowMs) { bodies.Remove(left.Actor); kept.NetworkObject.Despawn(true); }
             foreach (var pair in approved)
             {
                 var binding = registry.Find(pair.Value.actorId);
