@@ -190,9 +190,9 @@ public class ArenaTests
         Assert.Single(Players(seen).Last());
     }
 
-    // The admission MatchSession gives a game server: 002's signed join tickets, each fresh one once, in join order.
+    // The admission MatchSession gives a game server: 002's signed join tickets, each fresh one once, in join order; observer tickets.
     [Fact]
-    public void TheGameServerRefusesForgedExpiredAndReusedTicketsAndKeepsTheJoinOrder()
+    public void TheGameServerRefusesForgedExpiredAndReusedTicketsKeepsTheJoinOrderAndAdmitsAnObserver()
     {
         Environment.SetEnvironmentVariable("ACTOR_JOIN_SECRET", "arena test secret");
         byte[] secret = MatchSession.Secret("arena test secret");
@@ -209,7 +209,7 @@ public class ArenaTests
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        session.Serve(new MatchSession.ServerSetting { lobbyId = lobbyId, roomCode = "ABCDEF", host = "127.0.0.1", gameMode = "Sandbox", port = port, maxPlayers = 4 });
+        session.Serve(new MatchSession.ServerSetting { lobbyId = lobbyId, roomCode = "ABCDEF", host = "127.0.0.1", gameMode = "SocialDeduction", port = port, maxPlayers = 4 });
         try
         {
             string Ticket(string name, long expiresIn, byte[] key) => JoinTicketCodec.Sign(JsonSerializer.Serialize(new JoinTicketClaims
@@ -232,6 +232,16 @@ public class ArenaTests
             Assert.True(Admit(5, bee));
             Assert.Equal((0, 1, int.MaxValue), (session.ApprovedJoinOrder(3), session.ApprovedJoinOrder(5), session.ApprovedJoinOrder(4)));
             Assert.True(session.TryGetApprovedPlayer(5, out var claims) && claims.playerName == "Bee");
+            // A broadcast observer's ticket (the observer audience's own key) admits an observer, not a player, once.
+            string observer = ObserverTicketCodec.Sign(JsonSerializer.Serialize(new ObserverTicketClaims
+            {
+                audience = ObserverTicketCodec.Audience, lobbyId = lobbyId, broadcastSessionId = Guid.NewGuid().ToString("N"), observerId = Guid.NewGuid().ToString("N"),
+                gameVersion = settings.gameVersion, protocolVersion = settings.protocolVersion, expiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 30,
+                nonce = Guid.NewGuid().ToString("N"), connectionGeneration = 1
+            }, new JsonSerializerOptions { IncludeFields = true }), secret);
+            Assert.True(Admit(6, observer));
+            Assert.False(Admit(7, observer));
+            Assert.True(session.IsObserver(6) && !session.TryGetApprovedPlayer(6, out _));
         }
         finally { manager.Shutdown(); UnityEngine.Object.DestroyImmediate(holder); }
     }
