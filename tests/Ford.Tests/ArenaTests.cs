@@ -189,4 +189,35 @@ public class ArenaTests
         }
         finally { manager.Shutdown(); UnityEngine.Object.DestroyImmediate(holder); }
     }
+
+    // Sandbox: what a player's chat shows (the [ui] lines from T's sheet on).
+    static string Chat(string shown) => shown.Substring(shown.IndexOf("[ui] Station communications"));
+
+    [Fact]
+    public void InTheSandboxChatAStationAndADirectMessageReachTheirRecipientsAndTheSenderSeesEachStage()
+    {
+        using var lobby = new Lobby();
+        string code = Room("Sandbox");
+        // Ann opens the chat with T and clicks Send with nothing typed; then sends a station message and a direct one.
+        string keys = "300 down T\n301 up T\n" + Click(305, 640, 488) + Click(310, 640, 563) + Click(320, 640, 533) + "325 text all hands\n" + Click(330, 640, 503)
+            + Click(400, 640, 548) + Click(410, 640, 503) + "415 text hello\n" + Click(420, 640, 473);
+        var ann = Player(600, keys, "--auto-room", code, "--player-name", "Ann");
+        var bee = Player(600, "300 down T\n301 up T\n", "--auto-room", code, "--player-name", "Bee");
+        var cid = Player(600, "300 down T\n301 up T\n", "--auto-room", code, "--player-name", "Cid");
+        string sent = Chat(ann.Result);
+        Assert.Contains("[ui] [Send] @640,488 (disabled)", sent);
+        Assert.Equal(2, sent.Split("player claim · Pending").Length - 1);
+        Assert.Contains("[ui] You · station · player claim · Server accepted", sent);
+        Assert.Contains("[ui] You · station · player claim · Receiving client acknowledged", sent);
+        Assert.Contains("[ui] You · direct · player claim · Receiving client acknowledged", sent);
+        // The direct message went to the one the "To" field named, and only to them.
+        string to = sent.Split("[ui] To: ").Last().Split(' ')[0];
+        var others = new Dictionary<string, string> { ["Bee"] = Chat(bee.Result), ["Cid"] = Chat(cid.Result) };
+        Assert.Contains(to, others.Keys);
+        foreach (var (name, shown) in others)
+        {
+            Assert.Contains("[ui] Ann · station · player claim\n[ui] all hands", shown);
+            Assert.Equal(name == to, shown.Contains("[ui] Ann · direct · player claim\n[ui] hello"));
+        }
+    }
 }
