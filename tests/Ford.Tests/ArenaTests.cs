@@ -220,4 +220,25 @@ public class ArenaTests
             Assert.Equal(name == to, shown.Contains("[ui] Ann · direct · player claim\n[ui] hello"));
         }
     }
+
+    [Fact]
+    public void AtTheSignalConsoleARoutineNoticeAndAnUrgentRecallReachEveryoneAndOneTooSoonIsRefused()
+    {
+        using var lobby = new Lobby();
+        string code = Room("Sandbox");
+        // Ann and Bee walk to the console (west, then south), open it from E's choices; Ann sends a routine notice, Bee an urgent
+        // recall a third of a second later (refused), then again two seconds on.
+        string walk = "300 down A\n384 up A\n390 down S\n432 up S\n450 down E\n451 up E\n" + Click(480, 640, 548);
+        var ann = Player(800, walk + Click(490, 640, 548), "--auto-room", code, "--player-name", "Ann");
+        var bee = Player(800, walk + Click(510, 640, 533) + Click(700, 640, 533), "--auto-room", code, "--player-name", "Bee");
+        var cid = Player(800, "", "--auto-room", code, "--player-name", "Cid");
+        Assert.Contains("[ui] Station confirmed: Routine Notice", ann.Result);
+        Assert.Contains("[ui] Please wait two seconds between signals.", bee.Result);
+        Assert.Contains("[ui] Station confirmed: Urgent Recall", bee.Result);
+        foreach (string shown in new[] { ann.Result, bee.Result, cid.Result })
+        {
+            Assert.Contains("[ui] Station · routine notice\n[ui] Routine station status update.", shown);
+            Assert.Contains("[ui] Station · urgent recall\n[ui] All available personnel must return to Main Hall immediately.", shown);
+        }
+    }
 }
