@@ -68,6 +68,31 @@ public class ArenaTests
         return Task.Run(() => { string text = player.StandardOutput.ReadToEnd(); player.WaitForExit(); return text; });
     }
 
+    // A player whose further keys answer what its screen shows: `answer` gets the output so far at each new line and gives keys or null.
+    static Task<string> Player(int frames, string keys, Func<string, string> answer, params string[] args)
+    {
+        string prefs = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(prefs, "PlayerPrefs.json"), "{\"Arena.TutorialSeen\": 1}");
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
+        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"), "--scene", "ArenaLobby", "--frames", frames.ToString(),
+            "--keys", "-", "--realtime", "-batchmode" }.Concat(args)) start.ArgumentList.Add(arg);
+        start.Environment["UNITY_PERSISTENT_DATA_PATH"] = prefs;
+        var player = Process.Start(start);
+        player.StandardInput.Write(keys);
+        player.StandardInput.Flush();
+        return Task.Run(() =>
+        {
+            var text = new StringBuilder();
+            for (string line; (line = player.StandardOutput.ReadLine()) != null;)
+            {
+                text.Append(line).Append('\n');
+                if (answer(text.ToString()) is string more) { player.StandardInput.Write(more); player.StandardInput.Flush(); }
+            }
+            player.WaitForExit();
+            return text.ToString();
+        });
+    }
+
     static string Click(int frame, int x, int y) => $"{frame} mouse {x} {y}\n{frame + 1} mousedown left\n{frame + 2} mouseup left\n";
 
     // The positions of the players' characters in each scene dump.
@@ -240,5 +265,34 @@ public class ArenaTests
             Assert.Contains("[ui] Station · routine notice\n[ui] Routine station status update.", shown);
             Assert.Contains("[ui] Station · urgent recall\n[ui] All available personnel must return to Main Hall immediately.", shown);
         }
+    }
+
+    [Fact]
+    public void TwoPlayersCalibrateWithTheCodeSentByDirectMessageAfterAWrongOneAndTheTechnicianCancelsTheNext()
+    {
+        using var lobby = new Lobby();
+        string code = Room("Sandbox");
+        // Ann walks to the diagnostic terminal (east, then north), starts with Bee, inspects, prepares the private message and sends
+        // it; later she starts again.
+        string coordinator = "300 down D\n384 up D\n390 down W\n432 up W\n450 down E\n451 up E\n" + Click(480, 640, 548) + Click(520, 640, 533)
+            + Click(560, 640, 503) + Click(600, 640, 473) + Click(640, 640, 488) + Click(1150, 640, 623) + Click(1170, 640, 548) + Click(1190, 640, 533);
+        var ann = Player(1300, coordinator, "--auto-room", code, "--player-name", "Ann");
+        // Bee walks to the calibration console (south, then east) and reads her messages; once the code shows she opens the console,
+        // submits it with a digit too many, then without it, and later cancels Ann's next calibration.
+        string authorization = null;
+        var bee = Player(1350, "300 down S\n486 up S\n490 down D\n535 up D\n600 down T\n601 up T\n", shown =>
+        {
+            if (authorization != null || !shown.Contains("[ui] Ann · direct · player claim\n[ui] ")) return null;
+            authorization = shown.Split("[ui] Ann · direct · player claim\n[ui] ")[1].Split('\n')[0];
+            return Click(900, 640, 623) + Click(920, 640, 548) + Click(940, 640, 503) + $"945 text {authorization}0\n" + Click(950, 640, 488)
+                + Click(1000, 640, 503) + "1005 down Backspace\n1006 up Backspace\n" + Click(1080, 640, 488) + Click(1250, 640, 533);
+        }, "--auto-room", code, "--player-name", "Bee");
+        Assert.Contains($"[ui] Your private authorization: {authorization}", ann.Result);
+        Assert.Contains("[ui] You · direct · player claim · Receiving client acknowledged", ann.Result);
+        Assert.Contains("[ui] Submit · invalid_authorization", bee.Result);
+        Assert.Contains("[ui] Completed · Technician", bee.Result);
+        Assert.Contains("[ui] Completed · Coordinator", ann.Result);
+        Assert.Contains("[ui] Cancel · accepted", bee.Result);
+        Assert.Contains("[ui] Cancelled · Coordinator", ann.Result);
     }
 }

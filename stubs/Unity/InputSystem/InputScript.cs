@@ -1,4 +1,5 @@
 // Stand-in for the keyboard and mouse behind Unity's Input System (not Unity's API): a key script says which keys, buttons, moves, scrolls and text come at which Time.frameCount.
+// From standard input ("-") the lines are taken as they come while the frames run, as a player's hands answer what the screen shows.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -26,8 +27,22 @@ namespace UnityEngine.InputSystem
 
         public static void Load(string pathOrDash)
         {
-            string source = pathOrDash == "-" ? "stdin" : pathOrDash;
-            string[] lines = pathOrDash == "-" ? Console.In.ReadToEnd().Split('\n') : File.ReadAllLines(pathOrDash);
+            if (pathOrDash == "-")
+            {
+                new System.Threading.Thread(() =>
+                {
+                    for (string line; (line = Console.In.ReadLine()) != null;)
+                    {
+                        var commands = new List<(int, Action)>();
+                        var frames = new List<int>();
+                        if (line.Trim().Length > 0 && line.Trim()[0] != '#') Parse(line.Trim(), commands, frames);
+                        lock (dumps) { pending = pending.Concat(commands).OrderBy(c => c.Item1).ToList(); dumps.AddRange(frames); }
+                    }
+                }) { IsBackground = true }.Start();
+                return;
+            }
+            string source = pathOrDash;
+            string[] lines = File.ReadAllLines(pathOrDash);
             var commands = new List<(int, Action)>();
             var frames = new List<int>();
             for (int i = 0; i < lines.Length; i++)
@@ -90,17 +105,23 @@ namespace UnityEngine.InputSystem
         {
             Mouse.current.scroll.value = Vector2.zero;
             int now = Time.frameCount, due = 0;
-            while (due < pending.Count && pending[due].frame <= now) due++;
-            if (due == 0) return;
-            var run = pending.GetRange(0, due);
-            pending.RemoveRange(0, due);
+            List<(int frame, Action apply)> run;
+            lock (dumps)
+            {
+                while (due < pending.Count && pending[due].frame <= now) due++;
+                if (due == 0) return;
+                run = pending.GetRange(0, due);
+                pending.RemoveRange(0, due);
+            }
             foreach (var command in run) command.apply();
         }
 
         static void Dump()
         {
             int now = Time.frameCount;
-            if (dumps.RemoveAll(f => f <= now) > 0) DumpRequested?.Invoke();
+            int due;
+            lock (dumps) due = dumps.RemoveAll(f => f <= now);
+            if (due > 0) DumpRequested?.Invoke();
         }
     }
 }

@@ -89,6 +89,8 @@ namespace Actor.World
             if (next == signature) return; signature = next;
             content.Clear(); ArenaUI.Text(opened.DisplayName, "heading", content);
             var task = owner.TaskState; ArenaUI.Text("State · " + (task.TaskId.Length > 0 ? task.Status : owner.Progress.Status), "body", content);
+            if (task.Status == CalibrationStatus.AwaitingDiagnostic || task.Status == CalibrationStatus.AwaitingAuthorization)
+                ArenaUI.Button("Cancel calibration", () => owner.Submit(new CancelCalibrationCommand { TaskId = task.TaskId, CorrelationId = Correlation(), MatchId = owner.Peers.MatchId }), "quiet", content);
             if (opened.Kind == CooperativeTerminalKind.Diagnostic)
             {
                 foreach (var peer in owner.Peers.Peers.Where(p => p.ActorId != Self))
