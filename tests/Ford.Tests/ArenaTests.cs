@@ -295,4 +295,62 @@ public class ArenaTests
         Assert.Contains("[ui] Cancel · accepted", bee.Result);
         Assert.Contains("[ui] Cancelled · Coordinator", ann.Result);
     }
+
+    // The incident's settings for a room (ACTOR_INCIDENT_CONFIG_DIRECTORY/<match>.json, the match being the lobby's id): circuit alpha
+    // fails the given time after an engineer and a sheriff are on duty. The directory is set before the lobby starts its servers.
+    static readonly string Scenarios = Directory.CreateTempSubdirectory().FullName;
+    static void Scenario(string code, int delayMs)
+    {
+        string match = (string)JsonNode.Parse(http.GetStringAsync(Api + "/" + code).Result)["lobbyId"];
+        File.WriteAllText(Path.Combine(Scenarios, match + ".json"), $"{{\"seed\":1,\"naturalEnabled\":true,\"naturalDelayMs\":{delayMs},\"incidentTtlMs\":300000,\"repairDurationMs\":2000,\"activeCircuit\":\"alpha\"}}");
+    }
+
+    [Fact]
+    public void TheCoolingIncidentIsInvestigatedByTheEngineerAndTheSheriffAfterACrewOverride()
+    {
+        Environment.SetEnvironmentVariable("ACTOR_INCIDENT_CONFIG_DIRECTORY", Scenarios);
+        using var lobby = new Lobby();
+        string code = Room("Sandbox");
+        Scenario(code, 5000);
+        // Ann and Cid walk south to the cooling control and open it; Ann is the engineer, Cid stays crew and overrides circuit alpha.
+        // Once the cooling fails Ann inspects it, starts a repair, cancels it, repairs again, and sends her diagnostic to the sheriff.
+        string walk = "300 down S\n450 up S\n470 down E\n471 up E\n" + Click(490, 640, 548);
+        var ann = Player(1550, walk + Click(520, 640, 413) + Click(900, 640, 533) + Click(940, 640, 518) + Click(960, 640, 503) + Click(1000, 640, 518)
+            + Click(1160, 640, 488) + Click(1180, 640, 488), "--auto-room", code, "--player-name", "Ann");
+        var cid = Player(1550, walk + Click(520, 640, 428) + Click(600, 640, 473), "--auto-room", code, "--player-name", "Cid");
+        // Bee, at the security records beside her, is the sheriff; she reads the records, then her messages, and with the diagnostic's
+        // id typed in she cites Cid's adjustment of alpha and reports manual interference.
+        string evidence = null;
+        var bee = Player(1550, "300 down E\n301 up E\n" + Click(320, 640, 548) + Click(520, 640, 398) + Click(900, 640, 533) + "1100 down T\n1101 up T\n", shown =>
+        {
+            if (evidence != null || !shown.Contains("[ui] Diagnostic evidence ")) return null;
+            evidence = shown.Split("[ui] Diagnostic evidence ")[1].Split(' ')[0];
+            return Click(1400, 640, 623) + Click(1420, 640, 548) + Click(1440, 640, 518) + $"1445 text {evidence}\n" + Click(1460, 640, 443) + Click(1480, 640, 473);
+        }, "--auto-room", code, "--player-name", "Bee");
+        Assert.Contains("[ui] Engineer · cooling Failure · incident Active", ann.Result);
+        Assert.Contains($"[ui] Diagnostic {evidence} · circuit alpha", ann.Result);
+        Assert.Contains("[ui] Last · repair_started", ann.Result);
+        Assert.Contains("[ui] Last · cooling_restored", ann.Result);
+        Assert.Contains("[ui] You · direct · player claim · Receiving client acknowledged", ann.Result);
+        Assert.Contains("[ui] Crew · cooling Operational · incident None\n[ui] Last · accepted", cid.Result);
+        Assert.Contains("[ui] [✓ alpha · FlowAdjustment · Cid · confirmed]", bee.Result);
+        Assert.Contains("[ui] Last · report_validated", bee.Result);
+        foreach (string shown in new[] { bee.Result, cid.Result }) Assert.Contains("cooling Restored · incident Resolved", shown);
+    }
+
+    [Fact]
+    public void TheSheriffCancelsTheCoolingInvestigation()
+    {
+        Environment.SetEnvironmentVariable("ACTOR_INCIDENT_CONFIG_DIRECTORY", Scenarios);
+        using var lobby = new Lobby();
+        string code = Room("Sandbox");
+        Scenario(code, 1000);
+        // Both open the security records where they start; Ann goes on duty as the engineer, Bee as the sheriff, who cancels.
+        string open = "300 down E\n301 up E\n" + Click(320, 640, 548);
+        var ann = Player(700, open + Click(360, 640, 413), "--auto-room", code, "--player-name", "Ann");
+        var bee = Player(700, open + Click(360, 640, 398) + Click(550, 640, 443), "--auto-room", code, "--player-name", "Bee");
+        Assert.Contains("[ui] Sheriff · cooling Failure · incident Active", bee.Result);
+        Assert.Contains("[ui] Sheriff · cooling Failure · incident Cancelled\n[ui] Last · accepted", bee.Result);
+        Assert.Contains("[ui] Engineer · cooling Failure · incident Cancelled", ann.Result);
+    }
 }
