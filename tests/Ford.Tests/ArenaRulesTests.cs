@@ -181,6 +181,34 @@ public class ArenaRulesTests
         Assert.Equal("authorization_expired", Refusal(coordinator, new InspectDiagnosticCommand { CorrelationId = "r13", MatchId = Match, TaskId = task }, T0 + 300_000));
     }
 
+    [Fact]
+    public void AnEmptyMessageIsRejectedThreeWrongCodesFailTheCalibrationAndTheTechnicianMayCancel()
+    {
+        var coop = Calibration(out var coordinator, out var technician);
+        var empty = coop.Execute(coordinator, new SendMessageCommand { CorrelationId = "w0", MatchId = Match, ChannelId = "station", Text = " ", TtlMs = 60_000 }, T0);
+        Assert.Equal((MessageDeliveryStage.Rejected, "invalid_text"), (Last<MessageDeliveryResultEvent>(empty, coordinator).Stage, Last<MessageDeliveryResultEvent>(empty, coordinator).ReasonCode));
+        Assert.DoesNotContain(empty, d => d.Payload is MessageReceivedEvent);
+
+        coop.Execute(coordinator, new StartCalibrationCommand { CorrelationId = "w1", MatchId = Match, TechnicianActorId = technician }, T0);
+        var task = coop.StateFor(technician).TaskId;
+        var code = Last<DiagnosticResultEvent>(coop.Execute(coordinator, new InspectDiagnosticCommand { CorrelationId = "w2", MatchId = Match, TaskId = task }, T0), coordinator).AuthorizationCode;
+        var sent = coop.Execute(coordinator, new SendMessageCommand { CorrelationId = "w3", MatchId = Match, RecipientActorId = technician, ChannelId = "direct", Text = code, TtlMs = 60_000 }, T0);
+        coop.Acknowledge(technician, Last<MessageReceivedEvent>(sent, technician).MessageId, Match, T0);
+        CalibrationResultEvent Submit(string id, string value, long at) => Last<CalibrationResultEvent>(coop.Execute(technician, new SubmitCalibrationCommand { CorrelationId = id, MatchId = Match, TaskId = task, AuthorizationCode = value }, at), technician);
+        Assert.Equal("invalid_authorization", Submit("w4", code + "0", T0 + 1000).ReasonCode);
+        Assert.Equal(2u, coop.StateFor(technician).AttemptsRemaining);
+        Assert.Equal("attempt_cooldown", Submit("w5", code, T0 + 2000).ReasonCode);
+        Assert.Equal("invalid_authorization", Submit("w6", "0" + code.Substring(1), T0 + 3000).ReasonCode);
+        var last = Submit("w7", "", T0 + 5000);
+        Assert.Equal((CalibrationStatus.Failed, "attempts_exhausted"), (last.Status, coop.StateFor(coordinator).ReasonCode));
+
+        coop.Execute(coordinator, new StartCalibrationCommand { CorrelationId = "w8", MatchId = Match, TechnicianActorId = technician }, T0 + 6000);
+        var next = coop.StateFor(technician).TaskId;
+        var cancel = coop.Execute(technician, new CancelCalibrationCommand { CorrelationId = "w9", MatchId = Match, TaskId = next }, T0 + 6500);
+        Assert.True(Last<CalibrationResultEvent>(cancel, technician).Accepted);
+        Assert.Equal((CalibrationStatus.Cancelled, "participant_cancelled"), (coop.StateFor(coordinator).Status, coop.StateFor(coordinator).ReasonCode));
+    }
+
     // The engineer stands at the cooling panel in engineering, the sheriff at the security terminal in the main hall.
     static IncidentAuthority Incident(out string engineer, out string sheriff)
     {
@@ -273,6 +301,47 @@ public class ArenaRulesTests
         incident.Tick(T0 + 1000 + 300_000);
         Assert.Equal(IncidentStatus.Expired, incident.State().IncidentStatus);
         Assert.Null(incident.OwnView(engineer).Diagnostic);
+    }
+
+    [Fact]
+    public void ACrewOverrideOfTheFailingCircuitIsReportedAsManualInterferenceAndOnlyItsHoldersCancel()
+    {
+        var incident = Incident(out var engineer, out var sheriff);
+        var crew = Id();
+        incident.Refresh(new[]
+        {
+            new IncidentAuthority.Participant { Id = engineer, Name = "Engineer", Room = "engineering", X = -0.25, Y = -6.54 },
+            new IncidentAuthority.Participant { Id = sheriff, Name = "Sheriff", Room = "main-hall", X = -1, Y = -0.65 },
+            new IncidentAuthority.Participant { Id = crew, Name = "Crew", Room = "engineering", X = -0.25, Y = -6.54 }
+        }, T0);
+        string Refusal(string actor, IMessage command, long at) => Reason(incident.Execute(actor, command, at).Last(d => d.Recipient == actor).Payload);
+        incident.Execute(engineer, new SelectRoleCommand { CorrelationId = "m1", MatchId = Match, Role = CrewRole.Engineer }, T0);
+        incident.Execute(sheriff, new SelectRoleCommand { CorrelationId = "m2", MatchId = Match, Role = CrewRole.Sheriff }, T0);
+        Assert.Equal("accepted", Refusal(crew, new MaintenanceOverrideCommand { CorrelationId = "m3", MatchId = Match, CircuitRef = "alpha" }, T0 + 500));
+        incident.Tick(T0 + 1000);
+        var id = incident.IncidentId;
+
+        long at = T0 + 2000;
+        var diagnostic = Last<DiagnosticEvidenceEvent>(incident.Execute(engineer, new InspectCoolingCommand { CorrelationId = "m4", MatchId = Match, IncidentId = id }, at), engineer).Evidence;
+        var security = Last<SecurityEvidenceEvent>(incident.Execute(sheriff, new InspectSecurityRecordsCommand { CorrelationId = "m5", MatchId = Match, IncidentId = id }, at), sheriff).Evidence;
+        incident.OnDeliveredEvidence(engineer, sheriff, id, "Diagnostic " + diagnostic.Provenance.EvidenceId, at);
+        var adjustment = security.Records.Single(r => r.Action == AuditAction.FlowAdjustment);
+        Assert.Equal((crew, "alpha"), (adjustment.ActorId, adjustment.CircuitRef));
+        SubmitInvestigationReportCommand Report(string correlation, ProposedOrigin origin)
+        {
+            var report = new SubmitInvestigationReportCommand { CorrelationId = correlation, MatchId = Match, IncidentId = id, ProposedOrigin = origin };
+            report.SupportingEvidenceIds.Add(new[] { diagnostic.Provenance.EvidenceId, security.Provenance.EvidenceId, adjustment.RecordId });
+            return report;
+        }
+        Assert.Equal("report_not_supported", Refusal(sheriff, Report("m6", ProposedOrigin.MechanicalFailure), at));
+        Assert.Equal("report_cooldown", Refusal(sheriff, Report("m7", ProposedOrigin.ManualInterference), at + 1000));
+        Assert.Equal("report_validated", Refusal(sheriff, Report("m8", ProposedOrigin.ManualInterference), at + 2000));
+        Assert.True(incident.State().ReportValidated);
+
+        var cancel = new CancelInvestigationCommand { CorrelationId = "m9", MatchId = Match, IncidentId = id };
+        Assert.Equal("incident_participant_required", Refusal(crew, cancel, at + 2000));
+        Assert.Equal("accepted", Refusal(engineer, new CancelInvestigationCommand(cancel) { CorrelationId = "m10" }, at + 2000));
+        Assert.Equal((IncidentStatus.Cancelled, "participant_cancelled"), (incident.State().IncidentStatus, incident.State().ReasonCode));
     }
 
     // The observer's camera rests on the main hall (0, -0.94); a wall stands west of x = -1.5.
