@@ -61,6 +61,31 @@ public class ArenaTests
         }
         public void Dispose() { process.Kill(true); Directory.Delete(game, true); }
 
+        // A player whose further keys answer what its screen shows: `answer` gets the output so far at each new line and gives keys or null.
+        public Task<string> Player(int frames, string keys, Func<string, string> answer, params string[] args)
+        {
+            string prefs = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllText(Path.Combine(prefs, "PlayerPrefs.json"), "{\"Arena.TutorialSeen\": 1}");
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
+            foreach (var arg in new[] { Path.Combine(game, "UnityPlayer.dll"), "--scene", "ArenaLobby", "--frames", frames.ToString(),
+                "--keys", "-", "--realtime", "-batchmode" }.Concat(args)) start.ArgumentList.Add(arg);
+            start.Environment["UNITY_PERSISTENT_DATA_PATH"] = prefs;
+            var player = Process.Start(start);
+            player.StandardInput.Write(keys);
+            player.StandardInput.Flush();
+            return Task.Run(() =>
+            {
+                var text = new StringBuilder();
+                for (string line; (line = player.StandardOutput.ReadLine()) != null;)
+                {
+                    text.Append(line).Append('\n');
+                    if (answer(text.ToString()) is string more) { player.StandardInput.Write(more); player.StandardInput.Flush(); }
+                }
+                player.WaitForExit();
+                return text.ToString();
+            });
+        }
+
         // A room made through the lobby API, once its game server is Ready.
         public string Room(string mode)
         {
@@ -83,31 +108,6 @@ public class ArenaTests
             var player = Process.Start(start);
             return Task.Run(() => { string text = player.StandardOutput.ReadToEnd(); player.WaitForExit(); Directory.Delete(prefs, true); return text; });
         }
-    }
-
-    // A player whose further keys answer what its screen shows: `answer` gets the output so far at each new line and gives keys or null.
-    static Task<string> Player(int frames, string keys, Func<string, string> answer, params string[] args)
-    {
-        string prefs = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllText(Path.Combine(prefs, "PlayerPrefs.json"), "{\"Arena.TutorialSeen\": 1}");
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false };
-        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"), "--scene", "ArenaLobby", "--frames", frames.ToString(),
-            "--keys", "-", "--realtime", "-batchmode" }.Concat(args)) start.ArgumentList.Add(arg);
-        start.Environment["UNITY_PERSISTENT_DATA_PATH"] = prefs;
-        var player = Process.Start(start);
-        player.StandardInput.Write(keys);
-        player.StandardInput.Flush();
-        return Task.Run(() =>
-        {
-            var text = new StringBuilder();
-            for (string line; (line = player.StandardOutput.ReadLine()) != null;)
-            {
-                text.Append(line).Append('\n');
-                if (answer(text.ToString()) is string more) { player.StandardInput.Write(more); player.StandardInput.Flush(); }
-            }
-            player.WaitForExit();
-            return text.ToString();
-        });
     }
 
     static string Click(int frame, int x, int y) => $"{frame} mouse {x} {y}\n{frame + 1} mousedown left\n{frame + 2} mouseup left\n";
@@ -278,13 +278,13 @@ public class ArenaTests
     public void InTheSandboxChatAStationAndADirectMessageReachTheirRecipientsAndTheSenderSeesEachStage()
     {
         using var lobby = new Lobby();
-        string code = Room("Sandbox");
+        string code = lobby.Room("Sandbox");
         // Ann opens the chat with T and clicks Send with nothing typed; then sends a station message and a direct one.
         string keys = "300 down T\n301 up T\n" + Click(305, 640, 488) + Click(310, 640, 563) + Click(320, 640, 533) + "325 text all hands\n" + Click(330, 640, 503)
             + Click(400, 640, 548) + Click(410, 640, 503) + "415 text hello\n" + Click(420, 640, 473);
-        var ann = Player(600, keys, "--auto-room", code, "--player-name", "Ann");
-        var bee = Player(600, "300 down T\n301 up T\n", "--auto-room", code, "--player-name", "Bee");
-        var cid = Player(600, "300 down T\n301 up T\n", "--auto-room", code, "--player-name", "Cid");
+        var ann = lobby.Player(600, keys, "--auto-room", code, "--player-name", "Ann");
+        var bee = lobby.Player(600, "300 down T\n301 up T\n", "--auto-room", code, "--player-name", "Bee");
+        var cid = lobby.Player(600, "300 down T\n301 up T\n", "--auto-room", code, "--player-name", "Cid");
         string sent = Chat(ann.Result);
         Assert.Contains("[ui] [Send] @640,488 (disabled)", sent);
         Assert.Equal(2, sent.Split("player claim · Pending").Length - 1);
@@ -306,13 +306,13 @@ public class ArenaTests
     public void AtTheSignalConsoleARoutineNoticeAndAnUrgentRecallReachEveryoneAndOneTooSoonIsRefused()
     {
         using var lobby = new Lobby();
-        string code = Room("Sandbox");
+        string code = lobby.Room("Sandbox");
         // Ann and Bee walk to the console (west, then south), open it from E's choices; Ann sends a routine notice, Bee an urgent
         // recall a third of a second later (refused), then again two seconds on.
         string walk = "300 down A\n384 up A\n390 down S\n432 up S\n450 down E\n451 up E\n" + Click(480, 640, 548);
-        var ann = Player(800, walk + Click(490, 640, 548), "--auto-room", code, "--player-name", "Ann");
-        var bee = Player(800, walk + Click(510, 640, 533) + Click(700, 640, 533), "--auto-room", code, "--player-name", "Bee");
-        var cid = Player(800, "", "--auto-room", code, "--player-name", "Cid");
+        var ann = lobby.Player(800, walk + Click(490, 640, 548), "--auto-room", code, "--player-name", "Ann");
+        var bee = lobby.Player(800, walk + Click(510, 640, 533) + Click(700, 640, 533), "--auto-room", code, "--player-name", "Bee");
+        var cid = lobby.Player(800, "", "--auto-room", code, "--player-name", "Cid");
         Assert.Contains("[ui] Station confirmed: Routine Notice", ann.Result);
         Assert.Contains("[ui] Please wait two seconds between signals.", bee.Result);
         Assert.Contains("[ui] Station confirmed: Urgent Recall", bee.Result);
@@ -327,16 +327,16 @@ public class ArenaTests
     public void TwoPlayersCalibrateWithTheCodeSentByDirectMessageAfterAWrongOneAndTheTechnicianCancelsTheNext()
     {
         using var lobby = new Lobby();
-        string code = Room("Sandbox");
+        string code = lobby.Room("Sandbox");
         // Ann walks to the diagnostic terminal (east, then north), starts with Bee, inspects, prepares the private message and sends
         // it; later she starts again.
         string coordinator = "300 down D\n384 up D\n390 down W\n432 up W\n450 down E\n451 up E\n" + Click(480, 640, 548) + Click(520, 640, 533)
             + Click(560, 640, 503) + Click(600, 640, 473) + Click(640, 640, 488) + Click(1150, 640, 623) + Click(1170, 640, 548) + Click(1190, 640, 533);
-        var ann = Player(1300, coordinator, "--auto-room", code, "--player-name", "Ann");
+        var ann = lobby.Player(1300, coordinator, "--auto-room", code, "--player-name", "Ann");
         // Bee walks to the calibration console (south, then east) and reads her messages; once the code shows she opens the console,
         // submits it with a digit too many, then without it, and later cancels Ann's next calibration.
         string authorization = null;
-        var bee = Player(1350, "300 down S\n486 up S\n490 down D\n535 up D\n600 down T\n601 up T\n", shown =>
+        var bee = lobby.Player(1350, "300 down S\n486 up S\n490 down D\n535 up D\n600 down T\n601 up T\n", shown =>
         {
             if (authorization != null || !shown.Contains("[ui] Ann · direct · player claim\n[ui] ")) return null;
             authorization = shown.Split("[ui] Ann · direct · player claim\n[ui] ")[1].Split('\n')[0];
@@ -355,9 +355,9 @@ public class ArenaTests
     // The incident's settings for a room (ACTOR_INCIDENT_CONFIG_DIRECTORY/<match>.json, the match being the lobby's id): circuit alpha
     // fails the given time after an engineer and a sheriff are on duty. The directory is set before the lobby starts its servers.
     static readonly string Scenarios = Directory.CreateTempSubdirectory().FullName;
-    static void Scenario(string code, int delayMs)
+    static void Scenario(Lobby lobby, string code, int delayMs)
     {
-        string match = (string)JsonNode.Parse(http.GetStringAsync(Api + "/" + code).Result)["lobbyId"];
+        string match = (string)JsonNode.Parse(http.GetStringAsync(lobby.Api + "/" + code).Result)["lobbyId"];
         File.WriteAllText(Path.Combine(Scenarios, match + ".json"), $"{{\"seed\":1,\"naturalEnabled\":true,\"naturalDelayMs\":{delayMs},\"incidentTtlMs\":300000,\"repairDurationMs\":2000,\"activeCircuit\":\"alpha\"}}");
     }
 
@@ -366,18 +366,18 @@ public class ArenaTests
     {
         Environment.SetEnvironmentVariable("ACTOR_INCIDENT_CONFIG_DIRECTORY", Scenarios);
         using var lobby = new Lobby();
-        string code = Room("Sandbox");
-        Scenario(code, 5000);
+        string code = lobby.Room("Sandbox");
+        Scenario(lobby, code, 5000);
         // Ann and Cid walk south to the cooling control and open it; Ann is the engineer, Cid stays crew and overrides circuit alpha.
         // Once the cooling fails Ann inspects it, starts a repair, cancels it, repairs again, and sends her diagnostic to the sheriff.
         string walk = "300 down S\n450 up S\n470 down E\n471 up E\n" + Click(490, 640, 548);
-        var ann = Player(1550, walk + Click(520, 640, 413) + Click(900, 640, 533) + Click(940, 640, 518) + Click(960, 640, 503) + Click(1000, 640, 518)
+        var ann = lobby.Player(1550, walk + Click(520, 640, 413) + Click(900, 640, 533) + Click(940, 640, 518) + Click(960, 640, 503) + Click(1000, 640, 518)
             + Click(1160, 640, 488) + Click(1180, 640, 488), "--auto-room", code, "--player-name", "Ann");
-        var cid = Player(1550, walk + Click(520, 640, 428) + Click(600, 640, 473), "--auto-room", code, "--player-name", "Cid");
+        var cid = lobby.Player(1550, walk + Click(520, 640, 428) + Click(600, 640, 473), "--auto-room", code, "--player-name", "Cid");
         // Bee, at the security records beside her, is the sheriff; she reads the records, then her messages, and with the diagnostic's
         // id typed in she cites Cid's adjustment of alpha and reports manual interference.
         string evidence = null;
-        var bee = Player(1550, "300 down E\n301 up E\n" + Click(320, 640, 548) + Click(520, 640, 398) + Click(900, 640, 533) + "1100 down T\n1101 up T\n", shown =>
+        var bee = lobby.Player(1550, "300 down E\n301 up E\n" + Click(320, 640, 548) + Click(520, 640, 398) + Click(900, 640, 533) + "1100 down T\n1101 up T\n", shown =>
         {
             if (evidence != null || !shown.Contains("[ui] Diagnostic evidence ")) return null;
             evidence = shown.Split("[ui] Diagnostic evidence ")[1].Split(' ')[0];
@@ -399,12 +399,12 @@ public class ArenaTests
     {
         Environment.SetEnvironmentVariable("ACTOR_INCIDENT_CONFIG_DIRECTORY", Scenarios);
         using var lobby = new Lobby();
-        string code = Room("Sandbox");
-        Scenario(code, 1000);
+        string code = lobby.Room("Sandbox");
+        Scenario(lobby, code, 1000);
         // Both open the security records where they start; Ann goes on duty as the engineer, Bee as the sheriff, who cancels.
         string open = "300 down E\n301 up E\n" + Click(320, 640, 548);
-        var ann = Player(700, open + Click(360, 640, 413), "--auto-room", code, "--player-name", "Ann");
-        var bee = Player(700, open + Click(360, 640, 398) + Click(550, 640, 443), "--auto-room", code, "--player-name", "Bee");
+        var ann = lobby.Player(700, open + Click(360, 640, 413), "--auto-room", code, "--player-name", "Ann");
+        var bee = lobby.Player(700, open + Click(360, 640, 398) + Click(550, 640, 443), "--auto-room", code, "--player-name", "Bee");
         Assert.Contains("[ui] Sheriff · cooling Failure · incident Active", bee.Result);
         Assert.Contains("[ui] Sheriff · cooling Failure · incident Cancelled\n[ui] Last · accepted", bee.Result);
         Assert.Contains("[ui] Engineer · cooling Failure · incident Cancelled", ann.Result);
