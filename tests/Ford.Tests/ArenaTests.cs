@@ -55,7 +55,7 @@ public class ArenaTests
     }
 
     // A player on the lobby scene, with its own PlayerPrefs (the tutorial already seen).
-    static Task<string> Player(int frames, string keys, params string[] args)
+    internal static Task<string> Player(int frames, string keys, params string[] args)
     {
         string prefs = Directory.CreateTempSubdirectory().FullName, script = Path.Combine(prefs, "keys.txt");
         File.WriteAllText(Path.Combine(prefs, "PlayerPrefs.json"), "{\"Arena.TutorialSeen\": 1}");
@@ -68,7 +68,7 @@ public class ArenaTests
         return Task.Run(() => { string text = player.StandardOutput.ReadToEnd(); player.WaitForExit(); return text; });
     }
 
-    static string Click(int frame, int x, int y) => $"{frame} mouse {x} {y}\n{frame + 1} mousedown left\n{frame + 2} mouseup left\n";
+    internal static string Click(int frame, int x, int y) => $"{frame} mouse {x} {y}\n{frame + 1} mousedown left\n{frame + 2} mouseup left\n";
 
     // The positions of the players' characters in each scene dump.
     static Vector2[][] Players(string output) => output.Split("[scene] Main Camera ").Skip(1).Select(dump => dump.Split('\n')

@@ -186,6 +186,7 @@ namespace Actor.Networking
                     endpoints[character.AuthoritativeActorId] = endpoint;
                     actors[client.Key] = character.AuthoritativeActorId;
                 }
+                if (authority == null && participants.Count == 0) return;
                 Initialize(matchSession);
                 if (authority == null) return;
                 foreach (var retained in matchSession.RetainedSocialPlayers)
