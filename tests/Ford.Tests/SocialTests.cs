@@ -46,7 +46,9 @@ public class SocialTests
     }
 
     static string Click(int frame, int x, int y) => ArenaTests.Click(frame, x, y);
-    const string Ready = "300 mouse 640 563\n301 mousedown left\n302 mouseup left\n";
+    static string Key(int frame, string key, int frames = 1) => $"{frame} down {key}\n{frame + frames} up {key}\n";
+    // Walking covers about 2.5 units a second (60 frames); Ann's frame f is about Bee's f - 90, Cat's f - 180 and Dan's f - 270.
+    static readonly string Ready = Click(450, 640, 563);
 
     [Fact]
     public void EveryPlayerMarksReadyInBoardingAndTheMatchStartsWithRolesDealt()
@@ -60,5 +62,34 @@ public class SocialTests
         }
         Assert.Contains("[ui] Impostor", screens[0]);
         Assert.All(screens.Skip(1), screen => Assert.Matches(@"\[ui\] Crew( · (Engineer|Sheriff))?\n", screen));
+    }
+
+    // Bee steps east and Ann follows her, out of Cat's and Dan's sight (they went west): the only one offered is Bee, and Ann
+    // eliminates her. Cat comes back, reports the body, writes in the meeting; Cat votes for someone, Ann and Dan skip, so no one is
+    // ejected. Ann then eliminates Cat, and with one Crew left the Impostor reaches parity: every screen shows the summary. Cat
+    // returns to the rooms and Dan starts a new expedition.
+    [Fact]
+    public void AnImpostorEliminatesInSightACrewmateReportsTheMeetingVotesAndTheMatchEndsWithTheSummary()
+    {
+        var screens = Match(2400, out string settings,
+            Ready + Key(1040, "D", 54) + Key(1110, "E") + Click(1130, 640, 533) + Click(1700, 640, 548) + Click(1710, 640, 533) + Key(2100, "E") + Click(2120, 640, 533),
+            Ready + Key(810, "D", 60),
+            Ready + Key(720, "A", 120) + Key(980, "D", 180) + Key(1180, "E") + Click(1200, 640, 548) + Click(1260, 640, 488) + "1265 text Ann stood over Bee\n" +
+                Click(1275, 640, 458) + Click(1520, 640, 623) + Click(1530, 640, 608) + Click(1540, 640, 533) + Click(2040, 640, 368),
+            Ready + Key(630, "A", 120) + Click(1430, 640, 548) + Click(1440, 640, 533) + Click(1950, 640, 383));
+        Assert.Contains("[ui] [Eliminate nearby · Bee] @640,533\n[ui] Calibrate circuits", screens[0]);
+        Assert.Contains("[ui] kill completed", screens[0]);
+        Assert.Contains("[ui] [Report body · Bee] @640,548", screens[2]);
+        Assert.Contains("[ui] Ann stood over Bee", screens[3]);
+        foreach (var screen in new[] { screens[0], screens[2], screens[3] })
+            Assert.Matches(@"\[ui\] No one was ejected.\n\[ui\] Skip\n\[ui\] 2 votes\n\[ui\] (Ann|Cat|Dan)\n\[ui\] 1 vote\n", screen);
+        foreach (var screen in screens)
+        {
+            Assert.Contains("[ui] Impostor victory\n[ui] Impostor reached parity", screen);
+            Assert.Contains("[ui] 2 eliminations · 1 reports · 1 meetings · 3 ballots", screen);
+        }
+        Assert.Contains("[ui] You left room ", screens[2]);
+        Assert.Matches(@"\[ui\] Connecting to (\w{6})…\n(.*\n)*\[ui\] ROOM \1  ·  Dan", screens[3]);
+        Assert.Single(Directory.GetFiles(settings, "*.performance.json"));
     }
 }
