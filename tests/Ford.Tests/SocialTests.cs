@@ -92,4 +92,33 @@ public class SocialTests
         Assert.Matches(@"\[ui\] Connecting to (\w{6})…\n(.*\n)*\[ui\] ROOM \1  ·  Dan", screens[3]);
         Assert.Single(Directory.GetFiles(settings, "*.performance.json"));
     }
+
+    // Bee holds the maintenance panel; Cat calibrates the engineering circuits step by step (each step shows the circuit to
+    // select); Dan starts the sensor observation, cancels it, starts again and compares the samples (trying each answer in
+    // turn). Ann sabotages life support and Cat, done with her circuits, repairs it; then Bee calls a meeting at the console.
+    [Fact]
+    public void CrewWorkTheStationTasksTheImpostorSabotagesLifeSupportACrewmateRepairsItAndAMeetingIsCalledAtTheConsole()
+    {
+        var screens = Match(2200, out _,
+            Ready + Key(900, "A", 61) + Key(970, "S", 185) + Key(1160, "E") + Click(1500, 640, 533),
+            Ready + Key(810, "A", 97) + Key(910, "W", 40) + Key(960, "E") + Click(1000, 640, 518) + Key(1300, "D", 100) + Click(1900, 640, 548),
+            Ready + Key(720, "D", 61) + Key(790, "S", 117) + Key(920, "E") + Click(960, 640, 518) +
+                string.Concat(Enumerable.Range(0, 6).Select(i => Click(1000 + 50 * i, 640, 488 - 15 * (i % 3)))) + Key(1340, "A", 124) + Key(1470, "S", 62) + Click(1560, 640, 533),
+            Ready + Key(630, "D", 237) + Key(880, "W", 44) + Key(960, "E") + Click(1000, 640, 518) + Click(1080, 640, 458) + Click(1120, 640, 518) +
+                Click(1200, 640, 503) + Click(1240, 640, 488) + Click(1280, 640, 473));
+        Assert.Contains("[ui] Remain nearby · ", screens[1]);
+        Assert.Matches(@"Step 1 / 3\n\[ui\] Select the indicated circuit: \w+\n(.*\n)*.*Step 2 / 3\n(.*\n)*.*Step 3 / 3\n", screens[2]);
+        Assert.Contains("[ui] work cancelled", screens[3]);
+        Assert.Matches(@"Sensor sample A: \d+ · B: \d+\n", screens[3]);
+        Assert.Contains("[ui] Tasks 3/8", screens[0]);
+        Assert.Contains("[ui] sabotage started", screens[0]);
+        Assert.Matches(@"\[ui\] \[Repair life support\] @640,533\n(.*\n)*\[ui\] Work started. Stay near the panel.\n", screens[2]);
+        foreach (var screen in screens)
+        {
+            Assert.Contains("[ui] LIFE SUPPORT · 30s", screen);
+            // Repaired before the meeting: the emergency line goes, and the meeting is on every screen.
+            Assert.True(screen.LastIndexOf("[ui] LIFE SUPPORT") < screen.IndexOf("[ui] Emergency meeting"));
+        }
+        Assert.Contains("[ui] Crew assembly called.", screens[1]);
+    }
 }
