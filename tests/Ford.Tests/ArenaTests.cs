@@ -55,7 +55,8 @@ public class ArenaTests
     }
 
     // A player on the lobby scene, with its own PlayerPrefs (the tutorial already seen).
-    internal static Task<string> Player(int frames, string keys, params string[] args)
+    internal static Task<string> Player(int frames, string keys, params string[] args) => Player(frames, keys, out _, args);
+    internal static Task<string> Player(int frames, string keys, out Process player, params string[] args)
     {
         string prefs = Directory.CreateTempSubdirectory().FullName, script = Path.Combine(prefs, "keys.txt");
         File.WriteAllText(Path.Combine(prefs, "PlayerPrefs.json"), "{\"Arena.TutorialSeen\": 1}");
@@ -64,8 +65,8 @@ public class ArenaTests
         foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"), "--scene", "ArenaLobby", "--frames", frames.ToString(),
             "--keys", script, "--realtime", "-batchmode" }.Concat(args)) start.ArgumentList.Add(arg);
         start.Environment["UNITY_PERSISTENT_DATA_PATH"] = prefs;
-        var player = Process.Start(start);
-        return Task.Run(() => { string text = player.StandardOutput.ReadToEnd(); player.WaitForExit(); return text; });
+        var process = player = Process.Start(start);
+        return Task.Run(() => { string text = process.StandardOutput.ReadToEnd(); process.WaitForExit(); return text; });
     }
 
     internal static string Click(int frame, int x, int y) => $"{frame} mouse {x} {y}\n{frame + 1} mousedown left\n{frame + 2} mouseup left\n";

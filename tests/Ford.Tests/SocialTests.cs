@@ -22,7 +22,8 @@ public class SocialTests
 
     // The match: the lobby and its room, the fixture written as the room is made, then the four players a second and a half apart
     // (so the join order holds), each with its key script; their screens, and the summary directory.
-    static string[] Match(int frames, out string settings, params string[] keys)
+    static string[] Match(int frames, out string settings, params string[] keys) => Match(frames, out settings, null, keys);
+    static string[] Match(int frames, out string settings, Action<Process[]> meanwhile, params string[] keys)
     {
         settings = Directory.CreateTempSubdirectory().FullName;
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
@@ -39,8 +40,10 @@ public class SocialTests
             File.WriteAllText(Path.Combine(settings, (string)room["lobbyId"] + ".json"), "{\"seed\":7}");
             string code = (string)room["roomCode"];
             for (int i = 0; i < 120 && (string)JsonNode.Parse(http.GetStringAsync(Api + "/" + code).Result)["status"] != "Ready"; i++) Thread.Sleep(250);
-            return Names.Select((name, i) => { Thread.Sleep(i > 0 ? 1500 : 0); return ArenaTests.Player(frames, keys[i], "--auto-room", code, "--player-name", name); })
-                .ToArray().Select(player => player.Result).ToArray();
+            var players = new Process[4];
+            var screens = Names.Select((name, i) => { Thread.Sleep(i > 0 ? 1500 : 0); return ArenaTests.Player(frames, keys[i], out players[i], "--auto-room", code, "--player-name", name); }).ToArray();
+            meanwhile?.Invoke(players);
+            return screens.Select(screen => screen.Result).ToArray();
         }
         finally { lobby.Kill(true); }
     }
@@ -120,5 +123,25 @@ public class SocialTests
             Assert.True(screen.LastIndexOf("[ui] LIFE SUPPORT") < screen.IndexOf("[ui] Emergency meeting"));
         }
         Assert.Contains("[ui] Crew assembly called.", screens[1]);
+    }
+
+    // The player's connection to the game server drops: its sockets are destroyed (ss -K), as a lost network would close them.
+    static void Drop(Process player)
+    {
+        static string Ss(string args) { using var ss = Process.Start(new ProcessStartInfo("ss", args) { RedirectStandardOutput = true, UseShellExecute = false }); string text = ss.StandardOutput.ReadToEnd(); ss.WaitForExit(); return text; }
+        foreach (var line in Ss("-tnpH state established").Split('\n').Where(line => line.Contains($"pid={player.Id},")))
+            Ss($"-K sport = :{line.Split(' ', StringSplitOptions.RemoveEmptyEntries)[2].Split(':').Last()}");
+    }
+
+    // Bee's and Cat's connections drop in exploration (the grace is 8 s). Bee reconnects at once and is back in her seat, Crew as
+    // before; Cat tries after the grace and the game server refuses the seat.
+    [Fact]
+    public void APlayerWhoseConnectionDropsReconnectsWithinTheGraceAndKeepsHisSeatAndOneTooLateIsRefused()
+    {
+        var screens = Match(2000, out _, players => { Thread.Sleep(14500); Drop(players[1]); Drop(players[2]); },
+            Ready, Ready + Click(1200, 640, 623), Ready + Click(1800, 640, 623), Ready);
+        Assert.Matches(@"\[ui\] Crew\n(.*\n)*\[ui\] The connection to the game server was lost.\n(.*\n)*\[ui\] \[Try reconnect · credential \d+s\] @640,623\n(.*\n)*\[ui\] Explore\n\[ui\] Crew\n", screens[1]);
+        Assert.Contains("[ui] The seat could not be resumed.", screens[2]);
+        Assert.DoesNotContain("The seat could not be resumed.", screens[1]);
     }
 }

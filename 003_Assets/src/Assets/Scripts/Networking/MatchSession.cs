@@ -24,6 +24,13 @@ namespace Actor.Networking
     public sealed class MatchSession : MonoBehaviour
     {
         [SerializeField] LobbyClientSettings settings;
+        // A social seat is held for the match's reconnect grace (ACTOR_SOCIAL_CONFIG's ReconnectGraceMs, as SocialMatchSession reads it).
+        [Serializable] sealed class SocialSettings { public long ReconnectGraceMs = 30000; }
+        static long SocialGrace()
+        {
+            try { return Math.Clamp(JsonUtility.FromJson<SocialSettings>(Environment.GetEnvironmentVariable("ACTOR_SOCIAL_CONFIG") ?? "")?.ReconnectGraceMs ?? 30000, 1000, 120000); }
+            catch (ArgumentException) { return 30000; }
+        }
         [Serializable] internal sealed class ServerSetting { public string lobbyId = "", roomCode = "", gameMode = "SocialDeduction"; public int port = 7777, maxPlayers = 6; }
 
         NetworkManager manager;
@@ -83,7 +90,7 @@ namespace Actor.Networking
             serving = true;
             secret = Secret(Environment.GetEnvironmentVariable("ACTOR_JOIN_SECRET"));
             MatchId = setting.lobbyId; RoomCode = setting.roomCode; GameMode = setting.gameMode;
-            registry = new ResumeAdmissionRegistry(Mathf.Clamp(setting.maxPlayers, 2, 16), 60000);
+            registry = new ResumeAdmissionRegistry(Mathf.Clamp(setting.maxPlayers, 2, 16), GameMode == "SocialDeduction" ? SocialGrace() : 60000);
             transport.SetConnectionData("127.0.0.1", (ushort)setting.port);
             manager.NetworkConfig.ConnectionApproval = true;
             manager.ConnectionApprovalCallback = Approve;
