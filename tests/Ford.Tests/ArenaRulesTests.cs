@@ -108,6 +108,109 @@ public class ArenaRulesTests
         Assert.False(social.CanCommunicate(crew[0], crew[1], "discussion"));
     }
 
+    // A started match on one deck: the meeting console at 0, life support at 5, three maintenance panels at 10, 10.5 and 11;
+    // everyone placed by Move (0.2 apart unless given a place); sight is cut while `walls` says so.
+    sealed class Deck
+    {
+        internal bool walls;
+        internal readonly SocialMatchAuthority social;
+        internal readonly string[] ids = { "a", "b", "c", "d" };
+        internal readonly string impostor;
+        internal readonly string[] crew;
+        internal Deck(int taskThreshold = 8)
+        {
+            social = new SocialMatchAuthority(Match, new SocialMatchAuthority.Configuration { TaskThreshold = taskThreshold }, 7, (_, _, _) => !walls);
+            var places = new[] { ("meeting", 0.0), ("life-support", 5.0), ("task", 10.0), ("task", 10.5), ("task", 11.0) };
+            social.SetWorld(places.Select((p, i) => new SocialMatchAuthority.Terminal { Id = "t" + i, Room = "deck", Kind = p.Item1, X = p.Item2 }),
+                Enumerable.Range(2, 3).Select(i => new SocialMatchAuthority.TaskDefinition { Id = "task" + i, TerminalId = "t" + i }));
+            Move(T0);
+            foreach (var id in ids) social.Execute(id, new SocialReadyCommand { Context = Context(social, T0), Ready = true }, T0);
+            social.Tick(T0 + 1000);
+            impostor = ids.Single(id => social.OwnState(id).Alignment == SocialAlignment.Impostor);
+            crew = ids.Where(id => id != impostor).ToArray();
+        }
+        internal void Move(long at, params (string id, double x)[] places) => social.Refresh(ids.Select((id, i) => new SocialMatchAuthority.Participant
+            { Id = id, Name = id.ToUpper() + "name", Room = "deck", X = places.Where(p => p.id == id).Select(p => p.x).DefaultIfEmpty(0.2 * i).First(), JoinOrder = i }), at);
+        internal SocialActionResultEvent Do(string actor, IMessage command, long at) => Last<SocialActionResultEvent>(social.Execute(actor, command, at), actor);
+        internal void Vote(long at, params (string voter, string candidate)[] ballots)
+        {
+            foreach (var (voter, candidate) in ballots)
+                Assert.True(Do(voter, new SocialCastVoteCommand { Context = Context(social, at), MeetingId = social.Meeting(voter).MeetingId, CandidateActorId = candidate, Skip = candidate == "" }, at).Accepted);
+        }
+    }
+
+    [Fact]
+    public void TheImpostorEliminatesOnlyInSightAVoteTieOrASkipMajorityEjectsNoOneAndParityWins()
+    {
+        var deck = new Deck();
+        var (social, impostor, crew) = (deck.social, deck.impostor, deck.crew);
+        long at = T0 + 31_000;
+        deck.walls = true;
+        Assert.Equal("target_unavailable", deck.Do(impostor, new SocialKillCommand { Context = Context(social, at), TargetActorId = crew[0] }, at).ReasonCode);
+        deck.walls = false;
+        Assert.True(deck.Do(impostor, new SocialKillCommand { Context = Context(social, at), TargetActorId = crew[0] }, at).Completed);
+        Assert.True(deck.Do(crew[1], new SocialReportBodyCommand { Context = Context(social, at), BodyId = social.BodyStates().Single().BodyId }, at).Accepted);
+
+        // A tie between two candidates, with a skip beside them.
+        social.Tick(at += 90_000);
+        deck.Vote(at, (crew[1], crew[2]), (crew[2], crew[1]), (impostor, ""));
+        social.Tick(at += 60_000);
+        Assert.Equal(("no_ejection", ""), (social.Meeting(crew[1]).Resolution, social.Meeting(crew[1]).EjectedActorId));
+        social.Tick(at += 1000);
+
+        // A candidate with fewer ballots than the skips.
+        deck.Move(at, (crew[1], 0));
+        Assert.Equal("meeting_started", deck.Do(crew[1], new SocialCallMeetingCommand { Context = Context(social, at) }, at).ReasonCode);
+        social.Tick(at += 90_000);
+        deck.Vote(at, (crew[1], impostor), (crew[2], ""), (impostor, ""));
+        social.Tick(at += 60_000);
+        Assert.Equal("no_ejection", social.Meeting(crew[1]).Resolution);
+        Assert.Equal(SocialLife.Alive, social.OwnState(impostor).Life);
+        social.Tick(at += 1000);
+
+        at += 30_000;
+        deck.Move(at);
+        Assert.True(deck.Do(impostor, new SocialKillCommand { Context = Context(social, at), TargetActorId = crew[1] }, at).Completed);
+        Assert.True(social.IsTerminal);
+        Assert.Equal((SocialAlignment.Impostor, "parity"), (social.Summary().WinningSide, social.Summary().WinReason));
+    }
+
+    [Fact]
+    public void LifeSupportIsSabotagedAtItsTerminalAndRepairedThereUnrepairedTheImpostorWinsAndTheCrewWinsByTasks()
+    {
+        var deck = new Deck();
+        var (social, impostor, crew) = (deck.social, deck.impostor, deck.crew);
+        long at = T0 + 91_000;
+        Assert.Equal("sabotage_unavailable", deck.Do(impostor, new SocialSabotageCommand { Context = Context(social, at), TerminalEntityId = "t1" }, at).ReasonCode);
+        deck.Move(at, (impostor, 5));
+        Assert.Equal("sabotage_unavailable", deck.Do(crew[0], new SocialSabotageCommand { Context = Context(social, at), TerminalEntityId = "t1" }, at).ReasonCode);
+        Assert.Equal("sabotage_started", deck.Do(impostor, new SocialSabotageCommand { Context = Context(social, at), TerminalEntityId = "t1" }, at).ReasonCode);
+        var emergency = social.Emergency().EmergencyId;
+        Assert.Equal("repair_unavailable", deck.Do(crew[0], new SocialRepairEmergencyCommand { Context = Context(social, at), EmergencyId = emergency }, at).ReasonCode);
+        deck.Move(at, (impostor, 5), (crew[0], 5.2));
+        Assert.Equal("repair_unavailable", deck.Do(impostor, new SocialRepairEmergencyCommand { Context = Context(social, at), EmergencyId = emergency }, at).ReasonCode);
+        Assert.Equal("work_started", deck.Do(crew[0], new SocialRepairEmergencyCommand { Context = Context(social, at), EmergencyId = emergency }, at).ReasonCode);
+        deck.Move(at += 12_000, (impostor, 5), (crew[0], 5.2));
+        Assert.False(social.Emergency().Active);
+        Assert.Equal("sabotage_unavailable", deck.Do(impostor, new SocialSabotageCommand { Context = Context(social, at), TerminalEntityId = "t1" }, at).ReasonCode);
+
+        // The next sabotage, left alone, runs out.
+        at += 90_000;
+        deck.Move(at, (impostor, 5));
+        Assert.Equal("sabotage_started", deck.Do(impostor, new SocialSabotageCommand { Context = Context(social, at), TerminalEntityId = "t1" }, at).ReasonCode);
+        social.Tick(at + 150_000);
+        Assert.Equal((SocialAlignment.Impostor, "sabotage_expired"), (social.Summary().WinningSide, social.Summary().WinReason));
+
+        // Two panels held to the end win the crew a match that needs two tasks.
+        var tasks = new Deck(taskThreshold: 2);
+        at = T0 + 2000;
+        tasks.Move(at, (tasks.crew[0], 10), (tasks.crew[1], 11));
+        Assert.Equal("work_started", tasks.Do(tasks.crew[0], new SocialWorkTaskCommand { Context = Context(tasks.social, at), TaskId = "task2" }, at).ReasonCode);
+        Assert.Equal("work_started", tasks.Do(tasks.crew[1], new SocialWorkTaskCommand { Context = Context(tasks.social, at), TaskId = "task4" }, at).ReasonCode);
+        tasks.Move(at + 12_000, (tasks.crew[0], 10), (tasks.crew[1], 11));
+        Assert.Equal((SocialAlignment.Crew, "tasks_completed"), (tasks.social.Summary().WinningSide, tasks.social.Summary().WinReason));
+    }
+
     // The coordinator stands at the diagnostic panel in the main hall, the technician at the calibration lever in engineering.
     static CooperativeAuthority Calibration(out string coordinator, out string technician)
     {
