@@ -38,6 +38,7 @@ namespace Scenes
             {
                 var view = holder.AddComponent<LobbyMenuView>();
                 var menu = holder.AddComponent<LobbyMenuController>();
+                holder.AddComponent<MultiplayerProbe>();
                 Set(menu, "settings", Settings); Set(menu, "view", view); Set(menu, "session", session);
             }
             holder.SetActive(true);

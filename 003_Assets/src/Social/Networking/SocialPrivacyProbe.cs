@@ -217,7 +217,7 @@ namespace Actor.Networking {
                 if (match != null) {
                     ++report.foreignComponentSamples;
                     if (match.Own.Assigned || match.Own.Alignment != SocialAlignment.Unspecified
-                        || match.Own.Duty != CrewRole.Unspecified || match.Own.Life != SocialLife.Alive
+                        || match.Own.Duty != CrewRole.Unspecified || match.Own.Life != SocialLife.Unspecified
                         || match.Own.ActorId.Length > 0 || match.Tasks.Tasks.Count > 0
                         || match.Tasks.RecipientActorId.Length > 0 || match.TaskWork.RecipientActorId.Length > 0
                         || match.TaskWork.WorkId.Length > 0 || match.Waiting.RecipientActorId.Length > 0
