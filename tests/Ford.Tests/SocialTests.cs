@@ -63,8 +63,11 @@ public class SocialTests
             Assert.Contains("[ui] Readiness updated.", screen);
             Assert.Contains("[ui] Explore", screen);
         }
+        // The fixture's seed deals the same way every run.
         Assert.Contains("[ui] Impostor", screens[0]);
-        Assert.All(screens.Skip(1), screen => Assert.Matches(@"\[ui\] Crew( · (Engineer|Sheriff))?\n", screen));
+        Assert.Contains("[ui] Crew\n", screens[1]);
+        Assert.Contains("[ui] Crew · Sheriff", screens[2]);
+        Assert.Contains("[ui] Crew · Engineer", screens[3]);
     }
 
     // Bee steps east and Ann follows her, out of Cat's and Dan's sight (they went west): the only one offered is Bee, and Ann
