@@ -110,7 +110,22 @@ public class ArenaTests
         }
     }
 
-    static string Click(int frame, int x, int y) => $"{frame} mouse {x} {y}\n{frame + 1} mousedown left\n{frame + 2} mouseup left\n";
+    // A player on the lobby scene, with its own PlayerPrefs (the tutorial already seen).
+    internal static Task<string> Player(int frames, string keys, params string[] args) => Player(frames, keys, out _, args);
+    internal static Task<string> Player(int frames, string keys, out Process player, params string[] args)
+    {
+        string prefs = Directory.CreateTempSubdirectory().FullName, script = Path.Combine(prefs, "keys.txt");
+        File.WriteAllText(Path.Combine(prefs, "PlayerPrefs.json"), "{\"Arena.TutorialSeen\": 1}");
+        File.WriteAllText(script, keys);
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"), "--scene", "ArenaLobby", "--frames", frames.ToString(),
+            "--keys", script, "--realtime", "-batchmode" }.Concat(args)) start.ArgumentList.Add(arg);
+        start.Environment["UNITY_PERSISTENT_DATA_PATH"] = prefs;
+        var process = player = Process.Start(start);
+        return Task.Run(() => { string text = process.StandardOutput.ReadToEnd(); process.WaitForExit(); return text; });
+    }
+
+    internal static string Click(int frame, int x, int y) => $"{frame} mouse {x} {y}\n{frame + 1} mousedown left\n{frame + 2} mouseup left\n";
 
     // The positions of the players' characters in each scene dump.
     static Vector2[][] Players(string output) => output.Split("[scene] Main Camera ").Skip(1).Select(dump => dump.Split('\n')
