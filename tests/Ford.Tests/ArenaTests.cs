@@ -91,6 +91,45 @@ public class ArenaTests
     static Vector2[][] Players(string output) => output.Split("[scene] Main Camera ").Skip(1).Select(dump => dump.Split('\n')
         .Where(l => l.StartsWith("[scene] Player(Clone) ")).Select(l => l.Split("pos=(")[1].Split(", ")).Select(p => new Vector2(float.Parse(p[0]), float.Parse(p[1]))).ToArray()).ToArray();
 
+    // A player on the lobby scene with no lobby, keeping its PlayerPrefs in the given folder.
+    static string Alone(string prefs, int frames, string keys)
+    {
+        var output = new DirectoryInfo(AppContext.BaseDirectory);
+        string script = Path.Combine(prefs, "keys.txt");
+        File.WriteAllText(script, keys);
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+        foreach (var arg in new[] { Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "UnityPlayer", "bin", output.Parent.Name, output.Name, "UnityPlayer.dll"),
+            "--scene", "ArenaLobby", "--frames", frames.ToString(), "--keys", script, "-batchmode" }) start.ArgumentList.Add(arg);
+        start.Environment["UNITY_PERSISTENT_DATA_PATH"] = prefs;
+        using var player = Process.Start(start);
+        string text = player.StandardOutput.ReadToEnd();
+        player.WaitForExit();
+        return text;
+    }
+
+    // The lobby's "How to play" and "Settings": the tutorial read and closed, each setting changed (the menu's clicks sound
+    // through ArenaAudio), and all of it still so when the game starts again.
+    [Fact]
+    public void TheSettingsAndTheTutorialSeenAreKeptAcrossARestart()
+    {
+        string prefs = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            string first = Alone(prefs, 100, Click(10, 640, 533) + Click(20, 640, 368) + Click(30, 640, 518) + Click(40, 640, 458) + Click(50, 640, 398)
+                + Click(60, 640, 383) + Click(70, 640, 368) + Click(80, 640, 353) + Click(90, 960, 773));
+            Assert.Contains("[ui] Ready up with 4–6 players. Your assignment is private.", first);
+            Assert.Contains("[ui] [Got it] @640,368", first);
+            Assert.Contains("[audio] Click 0.8", first);
+            string again = Alone(prefs, 30, Click(10, 960, 867));
+            Assert.DoesNotContain("[ui] Welcome to QuabeTra", again);
+            foreach (string shown in new[] { "Master volume: 0.5", "Interface scale: 1.05", "[ ] Background blur", "[x] Reduced motion", "[x] Windowed", "Resolution: 1920 × 1080" })
+                Assert.Contains("[ui] " + shown + " @", again);
+            Assert.Contains("[audio] Click 0.5", again);
+            Assert.Contains("\"Arena.TutorialSeen\": 1", File.ReadAllText(Path.Combine(prefs, "PlayerPrefs.json")));
+        }
+        finally { Directory.Delete(prefs, true); }
+    }
+
     [Fact]
     public void TheRoomListShowsTheLobbysRooms()
     {

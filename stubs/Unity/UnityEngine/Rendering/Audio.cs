@@ -1,4 +1,5 @@
-// Stand-in for Unity's AudioSource, AudioClip and AudioListener, written from the scripts' calls and Unity's public docs: nothing is heard, a source counts as playing for its clip's length.
+// Stand-in for Unity's AudioSource, AudioClip and AudioListener, written from the scripts' calls and Unity's public docs: nothing is heard, a source counts as playing for its clip's length
+// and each sound started is printed ([audio] clip name and the volume it is heard at).
 using System;
 
 namespace UnityEngine
@@ -36,7 +37,9 @@ namespace UnityEngine
 
         private void Sound(AudioClip played, float delay)
         {
-            if (played && isActiveAndEnabled) until = Math.Max(until, Time.time + delay + played.length / Math.Max(Math.Abs(pitch), 1e-3f));
+            if (!played || !isActiveAndEnabled) return;
+            until = Math.Max(until, Time.time + delay + played.length / Math.Max(Math.Abs(pitch), 1e-3f));
+            StandIn.Engine.Output.WriteLine(FormattableString.Invariant($"[audio] {played.name} {volume * AudioListener.volume:0.##}"));
         }
         public void PlayDelayed(float delay) { Stop(); Sound(clip, Math.Max(0f, delay)); }
         public void PlayOneShot(AudioClip clip) => Sound(clip, 0f);
