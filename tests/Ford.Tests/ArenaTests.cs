@@ -92,14 +92,14 @@ public class ArenaTests
         .Where(l => l.StartsWith("[scene] Player(Clone) ")).Select(l => l.Split("pos=(")[1].Split(", ")).Select(p => new Vector2(float.Parse(p[0]), float.Parse(p[1]))).ToArray()).ToArray();
 
     // A player on the lobby scene with no lobby, keeping its PlayerPrefs in the given folder.
-    static string Alone(string prefs, int frames, string keys)
+    static string Alone(string prefs, int frames, string keys, params string[] args)
     {
         var output = new DirectoryInfo(AppContext.BaseDirectory);
         string script = Path.Combine(prefs, "keys.txt");
         File.WriteAllText(script, keys);
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
         foreach (var arg in new[] { Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "UnityPlayer", "bin", output.Parent.Name, output.Name, "UnityPlayer.dll"),
-            "--scene", "ArenaLobby", "--frames", frames.ToString(), "--keys", script, "-batchmode" }) start.ArgumentList.Add(arg);
+            "--scene", "ArenaLobby", "--frames", frames.ToString(), "--keys", script, "-batchmode" }.Concat(args)) start.ArgumentList.Add(arg);
         start.Environment["UNITY_PERSISTENT_DATA_PATH"] = prefs;
         using var player = Process.Start(start);
         string text = player.StandardOutput.ReadToEnd();
@@ -126,6 +126,24 @@ public class ArenaTests
                 Assert.Contains("[ui] " + shown + " @", again);
             Assert.Contains("[audio] Click 0.5", again);
             Assert.Contains("\"Arena.TutorialSeen\": 1", File.ReadAllText(Path.Combine(prefs, "PlayerPrefs.json")));
+        }
+        finally { Directory.Delete(prefs, true); }
+    }
+
+    // The operator's UI-compatibility probe: the lobby's menu left off, the two cards drawn, its frames timed without and with
+    // the backdrop blur, the captures and the report written. (The stand-in's screen captures are blank, so it does not pass.)
+    [Fact]
+    public void TheUICompatibilityProbeWritesItsReport()
+    {
+        string prefs = Directory.CreateTempSubdirectory().FullName, report = Path.Combine(prefs, "probe");
+        try
+        {
+            string shown = Alone(prefs, 300, "", "--ui-compat-probe", report);
+            Assert.Contains("[ui] NATIVE GLASS", shown);
+            Assert.DoesNotContain("[Create room]", shown);
+            var result = JsonNode.Parse(File.ReadAllText(Path.Combine(report, "compatibility.json")));
+            Assert.Equal(("actor.ui-compatibility.v1", 90, 90, ""), ((string)result["schema"], (int)result["baseline_frames"], (int)result["blur_frames"], (string)result["failure"]));
+            Assert.True(File.Exists(Path.Combine(report, "tinted-fallback.png")) && File.Exists(Path.Combine(report, "native-blur.png")));
         }
         finally { Directory.Delete(prefs, true); }
     }
