@@ -85,6 +85,55 @@ public class ArenaTests
         }
     }
 
+    static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    // The ACTOR runtime stand-in on a free port: the lines it prints, and commands typed into it.
+    sealed class Runtime : IDisposable
+    {
+        readonly Process process;
+        readonly List<string> lines = new();
+        public readonly string Endpoint;
+        public Runtime(string token)
+        {
+            var output = new DirectoryInfo(AppContext.BaseDirectory);
+            int port = FreePort();
+            Endpoint = "http://127.0.0.1:" + port;
+            process = Process.Start(new ProcessStartInfo("dotnet")
+            {
+                ArgumentList = { Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "ActorRuntime", "bin", output.Parent.Name, output.Name, "ActorRuntime.dll"),
+                    "--port", port.ToString(), "--token", token },
+                RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false
+            });
+            Assert.StartsWith("listening", process.StandardOutput.ReadLine());
+            Task.Run(() => { for (string line; (line = process.StandardOutput.ReadLine()) != null;) lock (lines) lines.Add(line); });
+            Task.Run(() => { for (string line; (line = process.StandardError.ReadLine()) != null;) lock (lines) lines.Add(line); });
+        }
+        public void Dispose() => process.Kill(true);
+        public string[] Lines { get { lock (lines) return lines.ToArray(); } }
+
+        // The first line (from the given one on) that starts with the given text and holds the others, within 30 s.
+        public (string line, int at) Await(string start, int from = 0, params string[] holds) =>
+            Await(l => l.StartsWith(start) && holds.All(l.Contains), from, $"'{start}' line with {string.Join(", ", holds)}");
+        public (string line, int at) Await(Func<string, bool> match, int from, string what)
+        {
+            for (int i = 0; i < 300; i++, Thread.Sleep(100))
+            {
+                var seen = Lines;
+                for (int at = from; at < seen.Length; at++)
+                    if (match(seen[at])) return (seen[at], at);
+            }
+            throw new TimeoutException($"the runtime printed no {what}: " + string.Join("\n", Lines.Where(l => !l.StartsWith("observation")).TakeLast(8)));
+        }
+        public void Send(string command) => process.StandardInput.WriteLine(command);
+    }
+
     static string Click(int frame, int x, int y) => $"{frame} mouse {x} {y}\n{frame + 1} mousedown left\n{frame + 2} mouseup left\n";
 
     // The positions of the players' characters in each scene dump.
@@ -216,6 +265,54 @@ public class ArenaTests
         var bee = lobby.Player(650, "250 dump\n600 dump\n", "--auto-room", code, "--player-name", "Bee");
         Assert.Contains($"[ui] You left room {code}.", ann.Result);
         Assert.Equal(new[] { 2, 1 }, Players(bee.Result).Select(p => p.Length));
+    }
+
+    // A player in a Social room hands his character to the ACTOR runtime with ControlModeView (Tab to it, Enter, then Tab to
+    // "ACTOR Runtime"; the social HUD lies over the toggle where no style sheet places it): the runtime gets the hello, the
+    // manifest and observations; its commands move the character and ready him; a message in boarding, a vote out of a
+    // meeting and a movement that is no number are refused; --actor-report writes the report.
+    [Fact]
+    public void APlayerHandsHisCharacterInASocialRoomToTheActorRuntime()
+    {
+        string token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
+        Environment.SetEnvironmentVariable("ACTOR_BRIDGE_TOKEN", token);
+        using var lobby = new Lobby();
+        using var runtime = new Runtime(token);
+        string report = Path.Combine(Directory.CreateTempSubdirectory().FullName, "actor.json");
+        string Keys(int frame, params string[] keys) => string.Concat(keys.Select((key, i) => $"{frame + 4 * i} down {key}\n{frame + 4 * i + 1} up {key}\n"));
+        var ann = lobby.Player(900, Keys(300, "Tab", "Tab", "Tab", "Enter", "Tab", "Tab", "Enter"), "--auto-room", lobby.Room("SocialDeduction"), "--player-name", "Ann",
+            "--actor-endpoint", runtime.Endpoint, "--actor-report", report);
+        Assert.StartsWith("hello { \"gameId\": \"quabetra\"", runtime.Await("hello").line);
+        var manifest = runtime.Await("manifest").line;
+        foreach (string capability in new[] { "actor.standard.transform2d", "actor.standard.motion2d", "actor.standard.locomotion2d",
+            "actor.standard.communication.send-message", "quabetra.room-membership", "quabetra.social-ready", "quabetra.social-cast-vote", "quabetra.social-task-step" })
+            Assert.Contains($"\"capabilityId\": \"{capability}\"", manifest);
+        var state = JsonNode.Parse(runtime.Await("observation", 0, "\"phase\": \"SOCIAL_PHASE_WAITING_FOR_PLAYERS\"").line.Substring("observation ".Length))["observations"].AsArray()
+            .First(o => (string)o["capabilityId"] == "quabetra.social-match")["payload"];
+        string match = (string)state["matchId"], context = $"\"context\": {{\"matchId\": \"{match}\", \"phaseRevision\": {(string)state["phaseRevision"]}, \"expiresAtUnixMs\": {DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 10000}, \"connectionGeneration\": 1, ";
+        int mark = runtime.Lines.Length;
+        runtime.Send("{\"capabilityId\": \"actor.standard.locomotion2d\", \"payload\": {\"desiredMoveX\": 1}}");
+        runtime.Await("command_result", mark, "\"commandId\": \"1\"", "COMMAND_STATUS_ACCEPTED");
+        // The character's x as the runtime observes it.
+        static float X(string observation) => (float)JsonNode.Parse(observation.Substring("observation ".Length))["observations"].AsArray()
+            .First(o => (string)o["capabilityId"] == "actor.standard.transform2d")["payload"]["x"];
+        runtime.Await(l => l.StartsWith("observation") && X(l) > 0.3f, mark, "move east");
+        runtime.Send("{\"capabilityId\": \"actor.standard.locomotion2d\", \"payload\": {\"desiredMoveX\": \"NaN\"}}");
+        runtime.Send($"{{\"capabilityId\": \"actor.standard.communication.send-message\", \"payload\": {{\"channelId\": \"proximity\", \"text\": \"hello crew\", \"correlationId\": \"m1\", \"matchId\": \"{match}\"}}}}");
+        runtime.Send($"{{\"capabilityId\": \"quabetra.social-ready\", \"payload\": {{{context}\"correlationId\": \"r1\"}}, \"ready\": true}}}}");
+        runtime.Send($"{{\"capabilityId\": \"quabetra.social-cast-vote\", \"payload\": {{{context}\"correlationId\": \"v1\"}}, \"skip\": true}}}}");
+        runtime.Await("command_result", mark, "\"commandId\": \"2\"", "COMMAND_STATUS_REJECTED", "InvalidMovement");
+        runtime.Await("event", mark, "delivery-result", "\"correlationId\": \"m1\"", "communication_unavailable");
+        runtime.Await("event", mark, "social-action-result", "\"correlationId\": \"r1\"", "\"accepted\": true", "ready_updated");
+        runtime.Await("event", mark, "social-action-result", "\"correlationId\": \"v1\"", "\"accepted\": false", "invalid_request");
+        string shown = ann.Result;
+        runtime.Await("closed");
+        Assert.Contains("[ui] [ACTOR Runtime ▾] @", shown);
+        Assert.Contains("[ui] Connected", shown);
+        var written = JsonNode.Parse(File.ReadAllText(report));
+        Assert.Equal(("Runtime", false, "WaitingForPlayers"), ((string)written["mode"], (bool)written["keyboardEnabled"], (string)written["socialPhase"]));
+        Assert.True((long)written["commands"] >= 5 && (long)written["observations"] > 0 && (float)written["position"]["x"] > 0.3f);
+        Directory.Delete(Path.GetDirectoryName(report), true);
     }
 
     // The admission MatchSession gives a game server: 002's signed join tickets, each fresh one once, in join order.

@@ -17,7 +17,7 @@ namespace Actor.UI
         private static void StartView()
         {
             if (!Actor.World.UICompatibilityProbe.Requested)
-                new GameObject("Control mode view").AddComponent<ControlModeView>();
+                DontDestroyOnLoad(new GameObject("Control mode view").AddComponent<ControlModeView>());
         }
 
         private void Update()
