@@ -134,6 +134,9 @@ public class ArenaTests
         public void Send(string command) => process.StandardInput.WriteLine(command);
     }
 
+    // Keys pressed one after another, four frames apart.
+    static string Keys(int frame, params string[] keys) => string.Concat(keys.Select((key, i) => $"{frame + 4 * i} down {key}\n{frame + 4 * i + 1} up {key}\n"));
+
     static string Click(int frame, int x, int y) => $"{frame} mouse {x} {y}\n{frame + 1} mousedown left\n{frame + 2} mouseup left\n";
 
     // The positions of the players' characters in each scene dump.
@@ -279,7 +282,6 @@ public class ArenaTests
         using var lobby = new Lobby();
         using var runtime = new Runtime(token);
         string report = Path.Combine(Directory.CreateTempSubdirectory().FullName, "actor.json");
-        string Keys(int frame, params string[] keys) => string.Concat(keys.Select((key, i) => $"{frame + 4 * i} down {key}\n{frame + 4 * i + 1} up {key}\n"));
         var ann = lobby.Player(900, Keys(300, "Tab", "Tab", "Tab", "Enter", "Tab", "Tab", "Enter"), "--auto-room", lobby.Room("SocialDeduction"), "--player-name", "Ann",
             "--actor-endpoint", runtime.Endpoint, "--actor-report", report);
         Assert.StartsWith("hello { \"gameId\": \"quabetra\"", runtime.Await("hello").line);
@@ -312,6 +314,38 @@ public class ArenaTests
         var written = JsonNode.Parse(File.ReadAllText(report));
         Assert.Equal(("Runtime", false, "WaitingForPlayers"), ((string)written["mode"], (bool)written["keyboardEnabled"], (string)written["socialPhase"]));
         Assert.True((long)written["commands"] >= 5 && (long)written["observations"] > 0 && (float)written["position"]["x"] > 0.3f);
+        Directory.Delete(Path.GetDirectoryName(report), true);
+    }
+
+    // A player who starts in a Sandbox room with --control-mode actor: the runtime's commands take a duty, send a station
+    // message (accepted, received) and inspect the cooling (refused, no incident); "Human" in ControlModeView takes the
+    // character back and the keys walk it.
+    [Fact]
+    public void APlayerStartsASandboxRoomUnderTheActorRuntimeAndTakesTheKeysBack()
+    {
+        string token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
+        Environment.SetEnvironmentVariable("ACTOR_BRIDGE_TOKEN", token);
+        using var lobby = new Lobby();
+        using var runtime = new Runtime(token);
+        string report = Path.Combine(Directory.CreateTempSubdirectory().FullName, "actor.json");
+        var bo = lobby.Player(1150, Keys(900, "Tab", "Tab", "Tab", "Enter", "Tab", "Enter") + "1000 down D\n1060 up D\n1100 dump\n", "--auto-room", lobby.Room("Sandbox"), "--player-name", "Bo",
+            "--control-mode", "actor", "--actor-endpoint", runtime.Endpoint, "--actor-report", report);
+        Assert.Contains("\"capabilityId\": \"quabetra.select-role\"", runtime.Await("manifest").line);
+        string match = (string)JsonNode.Parse(runtime.Await("observation", 0, "quabetra.own-role").line.Substring("observation ".Length))["observations"].AsArray()
+            .First(o => (string)o["capabilityId"] == "quabetra.own-role")["payload"]["matchId"];
+        int mark = runtime.Lines.Length;
+        runtime.Send($"{{\"capabilityId\": \"quabetra.select-role\", \"payload\": {{\"role\": \"CREW_ROLE_ENGINEER\", \"correlationId\": \"s1\", \"matchId\": \"{match}\"}}}}");
+        runtime.Send($"{{\"capabilityId\": \"quabetra.inspect-cooling\", \"payload\": {{\"correlationId\": \"i1\", \"matchId\": \"{match}\"}}}}");
+        runtime.Send($"{{\"capabilityId\": \"actor.standard.communication.send-message\", \"payload\": {{\"channelId\": \"station\", \"text\": \"hello station\", \"correlationId\": \"m1\", \"matchId\": \"{match}\", \"ttlMs\": 30000}}}}");
+        runtime.Await("event", mark, "quabetra.role-result", "\"correlationId\": \"s1\"", "\"accepted\": true", "CREW_ROLE_ENGINEER");
+        runtime.Await("event", mark, "quabetra.diagnostic-evidence", "\"correlationId\": \"i1\"", "\"accepted\": false", "incident_not_found");
+        runtime.Await("event", mark, "delivery-result", "\"correlationId\": \"m1\"", "server_accepted");
+        runtime.Await("event", mark, "message-received", "hello station");
+        string shown = bo.Result;
+        Assert.Contains("[ui] Choose local control", shown);
+        Assert.True(Players(shown).Last()[0].x > 2);
+        var written = JsonNode.Parse(File.ReadAllText(report));
+        Assert.Equal(("Human", true), ((string)written["mode"], (bool)written["keyboardEnabled"]));
         Directory.Delete(Path.GetDirectoryName(report), true);
     }
 
