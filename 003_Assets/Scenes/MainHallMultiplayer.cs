@@ -2,7 +2,7 @@
 // here the scene is code the player runs). The station: the main hall, engineering and security (their room volumes and the world
 // definition), the social terminals (meeting, tasks, life support), the cooperative, incident and signal terminals; the
 // session components (SocialMatchSession with its body prefab, CooperativeSession, IncidentSession, the kill presentation);
-// the camera that follows the local player; and the network manager's object (Arena.cs) when the lobby did not bring one:
+// the camera that follows the local player, the visibility fog; and the network manager's object (Arena.cs) when the lobby did not bring one:
 // a game server (ACTOR_GAME_SERVER) starts serving from it.
 using Actor.Networking;
 using Actor.Presentation;
@@ -20,6 +20,7 @@ namespace Scenes
             camera.AddComponent<Camera>().orthographic = true;
             camera.transform.position = new Vector3(0, 0, -10);
             camera.AddComponent<CameraFollow2D>();
+            new GameObject("Visibility Fog").AddComponent<SocialFogRenderer>();
 
             var station = new GameObject("Station");
             station.SetActive(false);

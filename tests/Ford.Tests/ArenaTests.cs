@@ -71,15 +71,19 @@ public class ArenaTests
         }
 
         // A player on the lobby scene, with its own PlayerPrefs (the tutorial already seen).
-        public Task<string> Player(int frames, string keys, params string[] args)
+        public Task<string> Player(int frames, string keys, params string[] args) => Start(frames, keys, new(), args.Prepend("-batchmode").ToArray());
+
+        // A player with more environment; without -batchmode it draws (a broadcast observer presents only what it draws).
+        public Task<string> Start(int frames, string keys, Dictionary<string, string> environment, params string[] args)
         {
             string prefs = Directory.CreateTempSubdirectory().FullName, script = Path.Combine(prefs, "keys.txt");
             File.WriteAllText(Path.Combine(prefs, "PlayerPrefs.json"), "{\"Arena.TutorialSeen\": 1}");
             File.WriteAllText(script, keys);
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
             foreach (var arg in new[] { Path.Combine(game, "UnityPlayer.dll"), "--scene", "ArenaLobby", "--frames", frames.ToString(),
-                "--keys", script, "--realtime", "-batchmode" }.Concat(args)) start.ArgumentList.Add(arg);
+                "--keys", script, "--realtime" }.Concat(args)) start.ArgumentList.Add(arg);
             start.Environment["UNITY_PERSISTENT_DATA_PATH"] = prefs;
+            foreach (var pair in environment) start.Environment[pair.Key] = pair.Value;
             var player = Process.Start(start);
             return Task.Run(() => { string text = player.StandardOutput.ReadToEnd(); player.WaitForExit(); Directory.Delete(prefs, true); return text; });
         }
@@ -347,6 +351,57 @@ public class ArenaTests
         var written = JsonNode.Parse(File.ReadAllText(report));
         Assert.Equal(("Human", true), ((string)written["mode"], (bool)written["keyboardEnabled"]));
         Directory.Delete(Path.GetDirectoryName(report), true);
+    }
+
+    // An observer ticket as the operator mints it: 002's ObserverTicketCodec with the lobby's join secret.
+    static string ObserverTicket(string lobbyId, long expiresIn, string secret) => ObserverTicketCodec.Sign(JsonSerializer.Serialize(new ObserverTicketClaims
+    {
+        audience = ObserverTicketCodec.Audience, lobbyId = lobbyId, broadcastSessionId = Guid.NewGuid().ToString("N"), observerId = Guid.NewGuid().ToString("N"),
+        gameVersion = "0.10.0", protocolVersion = "4", expiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + expiresIn, nonce = Guid.NewGuid().ToString("N"),
+        connectionGeneration = 1
+    }, new JsonSerializerOptions { IncludeFields = true }), MatchSession.Secret(secret));
+
+    // A broadcast observer of a Social room (--broadcast-observer --auto-room with ACTOR_OBSERVER_TICKET): it shows the
+    // server's view of the match and acknowledges what it presents; the runtime at --actor-endpoint sees the presented view
+    // and its quabetra.broadcast-select-view moves the camera to engineering; the probe picture and motion report are written.
+    [Fact]
+    public void ABroadcastObserverWatchesASocialMatchAndTheRuntimePicksTheView()
+    {
+        string token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
+        Environment.SetEnvironmentVariable("ACTOR_BRIDGE_TOKEN", token);
+        Environment.SetEnvironmentVariable("ACTOR_JOIN_SECRET", "arena test secret");
+        using var lobby = new Lobby();
+        using var runtime = new Runtime(token);
+        string code = lobby.Room("SocialDeduction"), files = Directory.CreateTempSubdirectory().FullName;
+        string lobbyId = (string)JsonNode.Parse(http.GetStringAsync(lobby.Api + "/" + code).Result)["lobbyId"];
+        var ann = lobby.Player(1500, "", "--auto-room", code, "--player-name", "Ann");
+        Thread.Sleep(3000);
+        var watched = lobby.Start(1300, "1250 dump\n", new Dictionary<string, string>
+        {
+            ["ACTOR_OBSERVER_TICKET"] = ObserverTicket(lobbyId, 55, "arena test secret"),
+            ["ACTOR_BROADCAST_PROBE_PNG"] = Path.Combine(files, "probe.png"), ["ACTOR_BROADCAST_MOTION_REPORT"] = Path.Combine(files, "motion.json")
+        }, "--broadcast-observer", "--auto-room", code, "--actor-endpoint", runtime.Endpoint);
+        Assert.Contains("\"capabilityId\": \"quabetra.broadcast-select-view\"", runtime.Await("manifest").line);
+        var presented = JsonNode.Parse(runtime.Await("observation", 0, "quabetra.broadcast-presented-view").line.Substring("observation ".Length));
+        var scope = presented["observations"].AsArray().First(o => (string)o["capabilityId"] == "quabetra.broadcast-presented-view")["payload"]["view"]["scope"];
+        // The server lets a view stay 8 s before it may be changed.
+        Thread.Sleep(9000);
+        int mark = runtime.Lines.Length;
+        runtime.Send($"{{\"capabilityId\": \"quabetra.broadcast-select-view\", \"payload\": {{\"scope\": {scope.ToJsonString()}, \"correlationId\": \"{Guid.NewGuid():N}\", " +
+            $"\"anchorId\": \"engineering\", \"expiresAtUnixMs\": {DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 4000}}}}}");
+        runtime.Await("event", mark, "quabetra.broadcast-view-selection-result", "\"accepted\": true", "view_selected", "\"viewEpoch\": \"2\"");
+        string shown = watched.Result;
+        Assert.Contains("[ui] Broadcast · WaitingForPlayers", shown);
+        Assert.Contains("[ui] View · main-hall", shown);
+        Assert.Contains("[ui] View · engineering", shown);
+        Assert.Contains("[scene] Main Camera active=true pos=(0.00, -6.54, -10.00)", shown);
+        Assert.Contains(" UTC · Observed · Ann · main-hall", shown);
+        var motion = JsonNode.Parse(File.ReadAllText(Path.Combine(files, "motion.json")));
+        Assert.Equal("actor.broadcast-motion.v1", (string)motion["schema"]);
+        Assert.True((long)motion["render"]["ack_completed"] > 0 && (long)motion["transport"]["client_views_accepted"] > 0);
+        Assert.True(new FileInfo(Path.Combine(files, "probe.png")).Length > 0);
+        ann.Wait();
+        Directory.Delete(files, true);
     }
 
     // The admission MatchSession gives a game server: 002's signed join tickets, each fresh one once, in join order.
