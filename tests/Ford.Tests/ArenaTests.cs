@@ -404,7 +404,8 @@ public class ArenaTests
         Directory.Delete(files, true);
     }
 
-    // The admission MatchSession gives a game server: 002's signed join tickets, each fresh one once, in join order.
+    // The admission MatchSession gives a Social game server: 002's signed join tickets, each fresh one once, in join order;
+    // and observer tickets, signed for this lobby, fresh and used once.
     [Fact]
     public void TheGameServerRefusesForgedExpiredAndReusedTicketsAndKeepsTheJoinOrder()
     {
@@ -423,7 +424,7 @@ public class ArenaTests
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        session.Serve(new MatchSession.ServerSetting { lobbyId = lobbyId, roomCode = "ABCDEF", host = "127.0.0.1", gameMode = "Sandbox", port = port, maxPlayers = 4 });
+        session.Serve(new MatchSession.ServerSetting { lobbyId = lobbyId, roomCode = "ABCDEF", host = "127.0.0.1", gameMode = "SocialDeduction", port = port, maxPlayers = 4 });
         try
         {
             string Ticket(string name, long expiresIn, byte[] key) => JoinTicketCodec.Sign(JsonSerializer.Serialize(new JoinTicketClaims
@@ -446,6 +447,13 @@ public class ArenaTests
             Assert.True(Admit(5, bee));
             Assert.Equal((0, 1, int.MaxValue), (session.ApprovedJoinOrder(3), session.ApprovedJoinOrder(5), session.ApprovedJoinOrder(4)));
             Assert.True(session.TryGetApprovedPlayer(5, out var claims) && claims.playerName == "Bee");
+            string watcher = ObserverTicket(lobbyId, 50, "arena test secret");
+            Assert.False(Admit(6, ObserverTicket(lobbyId, 50, "another secret")));
+            Assert.False(Admit(7, ObserverTicket(lobbyId, -1, "arena test secret")));
+            Assert.False(Admit(8, ObserverTicket(Guid.NewGuid().ToString("N"), 50, "arena test secret")));
+            Assert.True(Admit(9, watcher));
+            Assert.False(Admit(10, watcher));
+            Assert.True(session.IsObserver(9) && !session.IsObserver(10) && !session.TryGetApprovedPlayer(9, out _));
         }
         finally { manager.Shutdown(); UnityEngine.Object.DestroyImmediate(holder); }
     }
