@@ -32,6 +32,7 @@ public class ArenaTests
         readonly Process process;
         readonly string game = Directory.CreateTempSubdirectory().FullName;
         public readonly string Api;
+        public string Game => Path.Combine(game, "UnityPlayer.dll");
         public Lobby()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -147,15 +148,13 @@ public class ArenaTests
     static Vector2[][] Players(string output) => output.Split("[scene] Main Camera ").Skip(1).Select(dump => dump.Split('\n')
         .Where(l => l.StartsWith("[scene] Player(Clone) ")).Select(l => l.Split("pos=(")[1].Split(", ")).Select(p => new Vector2(float.Parse(p[0]), float.Parse(p[1]))).ToArray()).ToArray();
 
-    // A player on the lobby scene with no lobby, keeping its PlayerPrefs in the given folder.
-    static string Alone(string prefs, int frames, string keys, params string[] args)
+    // A player of the given lobby's game on the lobby scene, as fast as it runs, keeping its PlayerPrefs in the given folder.
+    static string Alone(Lobby lobby, string prefs, int frames, string keys, params string[] args)
     {
-        var output = new DirectoryInfo(AppContext.BaseDirectory);
         string script = Path.Combine(prefs, "keys.txt");
         File.WriteAllText(script, keys);
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-        foreach (var arg in new[] { Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "UnityPlayer", "bin", output.Parent.Name, output.Name, "UnityPlayer.dll"),
-            "--scene", "ArenaLobby", "--frames", frames.ToString(), "--keys", script, "-batchmode" }.Concat(args)) start.ArgumentList.Add(arg);
+        foreach (var arg in new[] { lobby.Game, "--scene", "ArenaLobby", "--frames", frames.ToString(), "--keys", script, "-batchmode" }.Concat(args)) start.ArgumentList.Add(arg);
         start.Environment["UNITY_PERSISTENT_DATA_PATH"] = prefs;
         using var player = Process.Start(start);
         string text = player.StandardOutput.ReadToEnd();
@@ -168,15 +167,16 @@ public class ArenaTests
     [Fact]
     public void TheSettingsAndTheTutorialSeenAreKeptAcrossARestart()
     {
+        using var lobby = new Lobby();
         string prefs = Directory.CreateTempSubdirectory().FullName;
         try
         {
-            string first = Alone(prefs, 100, Click(10, 640, 533) + Click(20, 640, 368) + Click(30, 640, 518) + Click(40, 640, 458) + Click(50, 640, 398)
+            string first = Alone(lobby, prefs, 100, Click(10, 640, 533) + Click(20, 640, 368) + Click(30, 640, 518) + Click(40, 640, 458) + Click(50, 640, 398)
                 + Click(60, 640, 383) + Click(70, 640, 368) + Click(80, 640, 353) + Click(90, 960, 773));
             Assert.Contains("[ui] Ready up with 4–6 players. Your assignment is private.", first);
             Assert.Contains("[ui] [Got it] @640,368", first);
             Assert.Contains("[audio] Click 0.8", first);
-            string again = Alone(prefs, 30, Click(10, 960, 867));
+            string again = Alone(lobby, prefs, 30, Click(10, 960, 867));
             Assert.DoesNotContain("[ui] Welcome to QuabeTra", again);
             foreach (string shown in new[] { "Master volume: 0.5", "Interface scale: 1.05", "[ ] Background blur", "[x] Reduced motion", "[x] Windowed", "Resolution: 1920 × 1080" })
                 Assert.Contains("[ui] " + shown + " @", again);
@@ -191,10 +191,11 @@ public class ArenaTests
     [Fact]
     public void TheUICompatibilityProbeWritesItsReport()
     {
+        using var lobby = new Lobby();
         string prefs = Directory.CreateTempSubdirectory().FullName, report = Path.Combine(prefs, "probe");
         try
         {
-            string shown = Alone(prefs, 300, "", "--ui-compat-probe", report);
+            string shown = Alone(lobby, prefs, 300, "", "--ui-compat-probe", report);
             Assert.Contains("[ui] NATIVE GLASS", shown);
             Assert.DoesNotContain("[Create room]", shown);
             var result = JsonNode.Parse(File.ReadAllText(Path.Combine(report, "compatibility.json")));
