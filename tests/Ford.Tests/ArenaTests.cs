@@ -278,7 +278,7 @@ public class ArenaTests
     // A player in a Social room hands his character to the ACTOR runtime with ControlModeView (Tab to it, Enter, then Tab to
     // "ACTOR Runtime"; the social HUD lies over the toggle where no style sheet places it): the runtime gets the hello, the
     // manifest and observations; its commands move the character and ready him; a message in boarding, a vote out of a
-    // meeting and a movement that is no number are refused; --actor-report writes the report.
+    // meeting and a movement that is no number are refused; observations come at the rate asked; --actor-report writes the report.
     [Fact]
     public void APlayerHandsHisCharacterInASocialRoomToTheActorRuntime()
     {
@@ -288,7 +288,7 @@ public class ArenaTests
         using var runtime = new Runtime(token);
         string report = Path.Combine(Directory.CreateTempSubdirectory().FullName, "actor.json");
         var ann = lobby.Player(900, Keys(300, "Tab", "Tab", "Tab", "Enter", "Tab", "Tab", "Enter"), "--auto-room", lobby.Room("SocialDeduction"), "--player-name", "Ann",
-            "--actor-endpoint", runtime.Endpoint, "--actor-report", report);
+            "--actor-endpoint", runtime.Endpoint, "--actor-report", report, "--actor-observation-rate", "5");
         Assert.StartsWith("hello { \"gameId\": \"quabetra\"", runtime.Await("hello").line);
         var manifest = runtime.Await("manifest").line;
         foreach (string capability in new[] { "actor.standard.transform2d", "actor.standard.motion2d", "actor.standard.locomotion2d",
@@ -314,6 +314,11 @@ public class ArenaTests
         runtime.Await("event", mark, "social-action-result", "\"correlationId\": \"v1\"", "\"accepted\": false", "invalid_request");
         string shown = ann.Result;
         runtime.Await("closed");
+        // Five observations a second: between the game's first and last heartbeat (one a second).
+        var seen = runtime.Lines.SkipWhile(l => !l.StartsWith("heartbeat")).ToList();
+        seen = seen.Take(seen.FindLastIndex(l => l.StartsWith("heartbeat"))).ToList();
+        double rate = seen.Count(l => l.StartsWith("observation")) / (double)seen.Count(l => l.StartsWith("heartbeat"));
+        Assert.InRange(rate, 3.5, 6.5);
         Assert.Contains("[ui] [ACTOR Runtime ▾] @", shown);
         Assert.Contains("[ui] Connected", shown);
         var written = JsonNode.Parse(File.ReadAllText(report));
