@@ -287,7 +287,7 @@ public class ArenaTests
         using var lobby = new Lobby();
         using var runtime = new Runtime(token);
         string report = Path.Combine(Directory.CreateTempSubdirectory().FullName, "actor.json");
-        var ann = lobby.Player(900, Keys(300, "Tab", "Tab", "Tab", "Enter", "Tab", "Tab", "Enter"), "--auto-room", lobby.Room("SocialDeduction"), "--player-name", "Ann",
+        var ann = lobby.Player(1000, Keys(420, "Tab", "Tab", "Tab", "Enter", "Tab", "Tab", "Enter"), "--auto-room", lobby.Room("SocialDeduction"), "--player-name", "Ann",
             "--actor-endpoint", runtime.Endpoint, "--actor-report", report, "--actor-observation-rate", "5");
         Assert.StartsWith("hello { \"gameId\": \"quabetra\"", runtime.Await("hello").line);
         var manifest = runtime.Await("manifest").line;
