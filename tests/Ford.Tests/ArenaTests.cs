@@ -32,6 +32,7 @@ public class ArenaTests
         readonly Process process;
         readonly string game = Directory.CreateTempSubdirectory().FullName;
         public readonly string Api;
+        public string Game => Path.Combine(game, "UnityPlayer.dll");
         public Lobby()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -96,15 +97,19 @@ public class ArenaTests
         }
 
         // A player on the lobby scene, with its own PlayerPrefs (the tutorial already seen).
-        public Task<string> Player(int frames, string keys, params string[] args)
+        public Task<string> Player(int frames, string keys, params string[] args) => Start(frames, keys, new(), args.Prepend("-batchmode").ToArray());
+
+        // A player with more environment; without -batchmode it draws (a broadcast observer presents only what it draws).
+        public Task<string> Start(int frames, string keys, Dictionary<string, string> environment, params string[] args)
         {
             string prefs = Directory.CreateTempSubdirectory().FullName, script = Path.Combine(prefs, "keys.txt");
             File.WriteAllText(Path.Combine(prefs, "PlayerPrefs.json"), "{\"Arena.TutorialSeen\": 1}");
             File.WriteAllText(script, keys);
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
             foreach (var arg in new[] { Path.Combine(game, "UnityPlayer.dll"), "--scene", "ArenaLobby", "--frames", frames.ToString(),
-                "--keys", script, "--realtime", "-batchmode" }.Concat(args)) start.ArgumentList.Add(arg);
+                "--keys", script, "--realtime" }.Concat(args)) start.ArgumentList.Add(arg);
             start.Environment["UNITY_PERSISTENT_DATA_PATH"] = prefs;
+            foreach (var pair in environment) start.Environment[pair.Key] = pair.Value;
             var player = Process.Start(start);
             return Task.Run(() => { string text = player.StandardOutput.ReadToEnd(); player.WaitForExit(); Directory.Delete(prefs, true); return text; });
         }
@@ -127,9 +132,119 @@ public class ArenaTests
 
     internal static string Click(int frame, int x, int y) => $"{frame} mouse {x} {y}\n{frame + 1} mousedown left\n{frame + 2} mouseup left\n";
 
+    static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    // The ACTOR runtime stand-in on a free port: the lines it prints, and commands typed into it.
+    sealed class Runtime : IDisposable
+    {
+        readonly Process process;
+        readonly List<string> lines = new();
+        public readonly string Endpoint;
+        public Runtime(string token)
+        {
+            var output = new DirectoryInfo(AppContext.BaseDirectory);
+            int port = FreePort();
+            Endpoint = "http://127.0.0.1:" + port;
+            process = Process.Start(new ProcessStartInfo("dotnet")
+            {
+                ArgumentList = { Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "ActorRuntime", "bin", output.Parent.Name, output.Name, "ActorRuntime.dll"),
+                    "--port", port.ToString(), "--token", token },
+                RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false
+            });
+            Assert.StartsWith("listening", process.StandardOutput.ReadLine());
+            Task.Run(() => { for (string line; (line = process.StandardOutput.ReadLine()) != null;) lock (lines) lines.Add(line); });
+            Task.Run(() => { for (string line; (line = process.StandardError.ReadLine()) != null;) lock (lines) lines.Add(line); });
+        }
+        public void Dispose() => process.Kill(true);
+        public string[] Lines { get { lock (lines) return lines.ToArray(); } }
+
+        // The first line (from the given one on) that starts with the given text and holds the others, within 30 s.
+        public (string line, int at) Await(string start, int from = 0, params string[] holds) =>
+            Await(l => l.StartsWith(start) && holds.All(l.Contains), from, $"'{start}' line with {string.Join(", ", holds)}");
+        public (string line, int at) Await(Func<string, bool> match, int from, string what)
+        {
+            for (int i = 0; i < 300; i++, Thread.Sleep(100))
+            {
+                var seen = Lines;
+                for (int at = from; at < seen.Length; at++)
+                    if (match(seen[at])) return (seen[at], at);
+            }
+            throw new TimeoutException($"the runtime printed no {what}: " + string.Join("\n", Lines.Where(l => !l.StartsWith("observation")).TakeLast(8)));
+        }
+        public void Send(string command) => process.StandardInput.WriteLine(command);
+    }
+
+    // Keys pressed one after another, four frames apart.
+    static string Keys(int frame, params string[] keys) => string.Concat(keys.Select((key, i) => $"{frame + 4 * i} down {key}\n{frame + 4 * i + 1} up {key}\n"));
+
+
     // The positions of the players' characters in each scene dump.
     static Vector2[][] Players(string output) => output.Split("[scene] Main Camera ").Skip(1).Select(dump => dump.Split('\n')
         .Where(l => l.StartsWith("[scene] Player(Clone) ")).Select(l => l.Split("pos=(")[1].Split(", ")).Select(p => new Vector2(float.Parse(p[0]), float.Parse(p[1]))).ToArray()).ToArray();
+
+    // A player of the given lobby's game on the lobby scene, as fast as it runs, keeping its PlayerPrefs in the given folder.
+    static string Alone(Lobby lobby, string prefs, int frames, string keys, params string[] args)
+    {
+        string script = Path.Combine(prefs, "keys.txt");
+        File.WriteAllText(script, keys);
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
+        foreach (var arg in new[] { lobby.Game, "--scene", "ArenaLobby", "--frames", frames.ToString(), "--keys", script, "-batchmode" }.Concat(args)) start.ArgumentList.Add(arg);
+        start.Environment["UNITY_PERSISTENT_DATA_PATH"] = prefs;
+        using var player = Process.Start(start);
+        string text = player.StandardOutput.ReadToEnd();
+        player.WaitForExit();
+        return text;
+    }
+
+    // The lobby's "How to play" and "Settings": the tutorial read and closed, each setting changed (the menu's clicks sound
+    // through ArenaAudio), and all of it still so when the game starts again.
+    [Fact]
+    public void TheSettingsAndTheTutorialSeenAreKeptAcrossARestart()
+    {
+        using var lobby = new Lobby();
+        string prefs = Directory.CreateTempSubdirectory().FullName;
+        try
+        {
+            string first = Alone(lobby, prefs, 100, Click(10, 640, 533) + Click(20, 640, 368) + Click(30, 640, 518) + Click(40, 640, 458) + Click(50, 640, 398)
+                + Click(60, 640, 383) + Click(70, 640, 368) + Click(80, 640, 353) + Click(90, 960, 773));
+            Assert.Contains("[ui] Ready up with 4–6 players. Your assignment is private.", first);
+            Assert.Contains("[ui] [Got it] @640,368", first);
+            Assert.Contains("[audio] Click 0.8", first);
+            string again = Alone(lobby, prefs, 30, Click(10, 960, 867));
+            Assert.DoesNotContain("[ui] Welcome to QuabeTra", again);
+            foreach (string shown in new[] { "Master volume: 0.5", "Interface scale: 1.05", "[ ] Background blur", "[x] Reduced motion", "[x] Windowed", "Resolution: 1920 × 1080" })
+                Assert.Contains("[ui] " + shown + " @", again);
+            Assert.Contains("[audio] Click 0.5", again);
+            Assert.Contains("\"Arena.TutorialSeen\": 1", File.ReadAllText(Path.Combine(prefs, "PlayerPrefs.json")));
+        }
+        finally { Directory.Delete(prefs, true); }
+    }
+
+    // The operator's UI-compatibility probe: the lobby's menu left off, the two cards drawn, its frames timed without and with
+    // the backdrop blur, the captures and the report written. (The stand-in's screen captures are blank, so it does not pass.)
+    [Fact]
+    public void TheUICompatibilityProbeWritesItsReport()
+    {
+        using var lobby = new Lobby();
+        string prefs = Directory.CreateTempSubdirectory().FullName, report = Path.Combine(prefs, "probe");
+        try
+        {
+            string shown = Alone(lobby, prefs, 300, "", "--ui-compat-probe", report);
+            Assert.Contains("[ui] NATIVE GLASS", shown);
+            Assert.DoesNotContain("[Create room]", shown);
+            var result = JsonNode.Parse(File.ReadAllText(Path.Combine(report, "compatibility.json")));
+            Assert.Equal(("actor.ui-compatibility.v1", 90, 90, ""), ((string)result["schema"], (int)result["baseline_frames"], (int)result["blur_frames"], (string)result["failure"]));
+            Assert.True(File.Exists(Path.Combine(report, "tinted-fallback.png")) && File.Exists(Path.Combine(report, "native-blur.png")));
+        }
+        finally { Directory.Delete(prefs, true); }
+    }
 
     [Fact]
     public void TheRoomListShowsTheLobbysRooms()
@@ -201,6 +316,141 @@ public class ArenaTests
         Assert.Equal(new[] { 2, 1 }, Players(bee.Result).Select(p => p.Length));
     }
 
+    // A player in a Social room hands his character to the ACTOR runtime with ControlModeView (Tab to it, Enter, then Tab to
+    // "ACTOR Runtime"; the social HUD lies over the toggle where no style sheet places it): the runtime gets the hello, the
+    // manifest and observations; its commands move the character and ready him; a message in boarding, a vote out of a
+    // meeting and a movement that is no number are refused; observations come at the rate asked; --actor-report writes the report.
+    [Fact]
+    public void APlayerHandsHisCharacterInASocialRoomToTheActorRuntime()
+    {
+        string token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
+        Environment.SetEnvironmentVariable("ACTOR_BRIDGE_TOKEN", token);
+        using var lobby = new Lobby();
+        using var runtime = new Runtime(token);
+        string report = Path.Combine(Directory.CreateTempSubdirectory().FullName, "actor.json");
+        var ann = lobby.Player(1000, Keys(420, "Tab", "Tab", "Tab", "Enter", "Tab", "Tab", "Enter"), "--auto-room", lobby.Room("SocialDeduction"), "--player-name", "Ann",
+            "--actor-endpoint", runtime.Endpoint, "--actor-report", report, "--actor-observation-rate", "5");
+        Assert.StartsWith("hello { \"gameId\": \"quabetra\"", runtime.Await("hello").line);
+        var manifest = runtime.Await("manifest").line;
+        foreach (string capability in new[] { "actor.standard.transform2d", "actor.standard.motion2d", "actor.standard.locomotion2d",
+            "actor.standard.communication.send-message", "quabetra.room-membership", "quabetra.social-ready", "quabetra.social-cast-vote", "quabetra.social-task-step" })
+            Assert.Contains($"\"capabilityId\": \"{capability}\"", manifest);
+        var state = JsonNode.Parse(runtime.Await("observation", 0, "\"phase\": \"SOCIAL_PHASE_WAITING_FOR_PLAYERS\"").line.Substring("observation ".Length))["observations"].AsArray()
+            .First(o => (string)o["capabilityId"] == "quabetra.social-match")["payload"];
+        string match = (string)state["matchId"], context = $"\"context\": {{\"matchId\": \"{match}\", \"phaseRevision\": {(string)state["phaseRevision"]}, \"expiresAtUnixMs\": {DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 10000}, \"connectionGeneration\": 1, ";
+        int mark = runtime.Lines.Length;
+        runtime.Send("{\"capabilityId\": \"actor.standard.locomotion2d\", \"payload\": {\"desiredMoveX\": 1}}");
+        runtime.Await("command_result", mark, "\"commandId\": \"1\"", "COMMAND_STATUS_ACCEPTED");
+        // The character's x as the runtime observes it.
+        static float X(string observation) => (float)JsonNode.Parse(observation.Substring("observation ".Length))["observations"].AsArray()
+            .First(o => (string)o["capabilityId"] == "actor.standard.transform2d")["payload"]["x"];
+        runtime.Await(l => l.StartsWith("observation") && X(l) > 0.3f, mark, "move east");
+        runtime.Send("{\"capabilityId\": \"actor.standard.locomotion2d\", \"payload\": {\"desiredMoveX\": \"NaN\"}}");
+        runtime.Send($"{{\"capabilityId\": \"actor.standard.communication.send-message\", \"payload\": {{\"channelId\": \"proximity\", \"text\": \"hello crew\", \"correlationId\": \"m1\", \"matchId\": \"{match}\"}}}}");
+        runtime.Send($"{{\"capabilityId\": \"quabetra.social-ready\", \"payload\": {{{context}\"correlationId\": \"r1\"}}, \"ready\": true}}}}");
+        runtime.Send($"{{\"capabilityId\": \"quabetra.social-cast-vote\", \"payload\": {{{context}\"correlationId\": \"v1\"}}, \"skip\": true}}}}");
+        runtime.Await("command_result", mark, "\"commandId\": \"2\"", "COMMAND_STATUS_REJECTED", "InvalidMovement");
+        runtime.Await("event", mark, "delivery-result", "\"correlationId\": \"m1\"", "communication_unavailable");
+        runtime.Await("event", mark, "social-action-result", "\"correlationId\": \"r1\"", "\"accepted\": true", "ready_updated");
+        runtime.Await("event", mark, "social-action-result", "\"correlationId\": \"v1\"", "\"accepted\": false", "invalid_request");
+        string shown = ann.Result;
+        runtime.Await("closed");
+        // Five observations a second: between the game's first and last heartbeat (one a second).
+        var seen = runtime.Lines.SkipWhile(l => !l.StartsWith("heartbeat")).ToList();
+        seen = seen.Take(seen.FindLastIndex(l => l.StartsWith("heartbeat"))).ToList();
+        double rate = seen.Count(l => l.StartsWith("observation")) / (double)seen.Count(l => l.StartsWith("heartbeat"));
+        Assert.InRange(rate, 3.5, 6.5);
+        Assert.Contains("[ui] [ACTOR Runtime ▾] @", shown);
+        Assert.Contains("[ui] Connected", shown);
+        var written = JsonNode.Parse(File.ReadAllText(report));
+        Assert.Equal(("Runtime", false, "WaitingForPlayers"), ((string)written["mode"], (bool)written["keyboardEnabled"], (string)written["socialPhase"]));
+        Assert.True((long)written["commands"] >= 5 && (long)written["observations"] > 0 && (float)written["position"]["x"] > 0.3f);
+        Directory.Delete(Path.GetDirectoryName(report), true);
+    }
+
+    // A player who starts in a Sandbox room with --control-mode actor: the runtime's commands take a duty, send a station
+    // message (accepted, received) and inspect the cooling (refused, no incident); "Human" in ControlModeView takes the
+    // character back and the keys walk it.
+    [Fact]
+    public void APlayerStartsASandboxRoomUnderTheActorRuntimeAndTakesTheKeysBack()
+    {
+        string token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
+        Environment.SetEnvironmentVariable("ACTOR_BRIDGE_TOKEN", token);
+        using var lobby = new Lobby();
+        using var runtime = new Runtime(token);
+        string report = Path.Combine(Directory.CreateTempSubdirectory().FullName, "actor.json");
+        var bo = lobby.Player(1150, Keys(900, "Tab", "Tab", "Tab", "Enter", "Tab", "Enter") + "1000 down D\n1060 up D\n1100 dump\n", "--auto-room", lobby.Room("Sandbox"), "--player-name", "Bo",
+            "--control-mode", "actor", "--actor-endpoint", runtime.Endpoint, "--actor-report", report);
+        Assert.Contains("\"capabilityId\": \"quabetra.select-role\"", runtime.Await("manifest").line);
+        string match = (string)JsonNode.Parse(runtime.Await("observation", 0, "quabetra.own-role").line.Substring("observation ".Length))["observations"].AsArray()
+            .First(o => (string)o["capabilityId"] == "quabetra.own-role")["payload"]["matchId"];
+        int mark = runtime.Lines.Length;
+        runtime.Send($"{{\"capabilityId\": \"quabetra.select-role\", \"payload\": {{\"role\": \"CREW_ROLE_ENGINEER\", \"correlationId\": \"s1\", \"matchId\": \"{match}\"}}}}");
+        runtime.Send($"{{\"capabilityId\": \"quabetra.inspect-cooling\", \"payload\": {{\"correlationId\": \"i1\", \"matchId\": \"{match}\"}}}}");
+        runtime.Send($"{{\"capabilityId\": \"actor.standard.communication.send-message\", \"payload\": {{\"channelId\": \"station\", \"text\": \"hello station\", \"correlationId\": \"m1\", \"matchId\": \"{match}\", \"ttlMs\": 30000}}}}");
+        runtime.Await("event", mark, "quabetra.role-result", "\"correlationId\": \"s1\"", "\"accepted\": true", "CREW_ROLE_ENGINEER");
+        runtime.Await("event", mark, "quabetra.diagnostic-evidence", "\"correlationId\": \"i1\"", "\"accepted\": false", "incident_not_found");
+        runtime.Await("event", mark, "delivery-result", "\"correlationId\": \"m1\"", "server_accepted");
+        runtime.Await("event", mark, "message-received", "hello station");
+        string shown = bo.Result;
+        Assert.Contains("[ui] Choose local control", shown);
+        Assert.True(Players(shown).Last()[0].x > 2);
+        var written = JsonNode.Parse(File.ReadAllText(report));
+        Assert.Equal(("Human", true), ((string)written["mode"], (bool)written["keyboardEnabled"]));
+        Directory.Delete(Path.GetDirectoryName(report), true);
+    }
+
+    // An observer ticket as the operator mints it: 002's ObserverTicketCodec with the lobby's join secret.
+    static string ObserverTicket(string lobbyId, long expiresIn, string secret) => ObserverTicketCodec.Sign(JsonSerializer.Serialize(new ObserverTicketClaims
+    {
+        audience = ObserverTicketCodec.Audience, lobbyId = lobbyId, broadcastSessionId = Guid.NewGuid().ToString("N"), observerId = Guid.NewGuid().ToString("N"),
+        gameVersion = "0.10.0", protocolVersion = "4", expiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + expiresIn, nonce = Guid.NewGuid().ToString("N"),
+        connectionGeneration = 1
+    }, new JsonSerializerOptions { IncludeFields = true }), MatchSession.Secret(secret));
+
+    // A broadcast observer of a Social room (--broadcast-observer --auto-room with ACTOR_OBSERVER_TICKET): it shows the
+    // server's view of the match and acknowledges what it presents; the runtime at --actor-endpoint sees the presented view
+    // and its quabetra.broadcast-select-view moves the camera to engineering; the probe picture and motion report are written.
+    [Fact]
+    public void ABroadcastObserverWatchesASocialMatchAndTheRuntimePicksTheView()
+    {
+        string token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
+        Environment.SetEnvironmentVariable("ACTOR_BRIDGE_TOKEN", token);
+        Environment.SetEnvironmentVariable("ACTOR_JOIN_SECRET", "arena test secret");
+        using var lobby = new Lobby();
+        using var runtime = new Runtime(token);
+        string code = lobby.Room("SocialDeduction"), files = Directory.CreateTempSubdirectory().FullName;
+        string lobbyId = (string)JsonNode.Parse(http.GetStringAsync(lobby.Api + "/" + code).Result)["lobbyId"];
+        var ann = lobby.Player(1500, "", "--auto-room", code, "--player-name", "Ann");
+        Thread.Sleep(3000);
+        var watched = lobby.Start(1300, "1250 dump\n", new Dictionary<string, string>
+        {
+            ["ACTOR_OBSERVER_TICKET"] = ObserverTicket(lobbyId, 55, "arena test secret"),
+            ["ACTOR_BROADCAST_PROBE_PNG"] = Path.Combine(files, "probe.png"), ["ACTOR_BROADCAST_MOTION_REPORT"] = Path.Combine(files, "motion.json")
+        }, "--broadcast-observer", "--auto-room", code, "--actor-endpoint", runtime.Endpoint);
+        Assert.Contains("\"capabilityId\": \"quabetra.broadcast-select-view\"", runtime.Await("manifest").line);
+        var presented = JsonNode.Parse(runtime.Await("observation", 0, "quabetra.broadcast-presented-view").line.Substring("observation ".Length));
+        var scope = presented["observations"].AsArray().First(o => (string)o["capabilityId"] == "quabetra.broadcast-presented-view")["payload"]["view"]["scope"];
+        // The server lets a view stay 8 s before it may be changed.
+        Thread.Sleep(9000);
+        int mark = runtime.Lines.Length;
+        runtime.Send($"{{\"capabilityId\": \"quabetra.broadcast-select-view\", \"payload\": {{\"scope\": {scope.ToJsonString()}, \"correlationId\": \"{Guid.NewGuid():N}\", " +
+            $"\"anchorId\": \"engineering\", \"expiresAtUnixMs\": {DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 4000}}}}}");
+        runtime.Await("event", mark, "quabetra.broadcast-view-selection-result", "\"accepted\": true", "view_selected", "\"viewEpoch\": \"2\"");
+        string shown = watched.Result;
+        Assert.Contains("[ui] Broadcast · WaitingForPlayers", shown);
+        Assert.Contains("[ui] View · main-hall", shown);
+        Assert.Contains("[ui] View · engineering", shown);
+        Assert.Contains("[scene] Main Camera active=true pos=(0.00, -6.54, -10.00)", shown);
+        Assert.Contains(" UTC · Observed · Ann · main-hall", shown);
+        var motion = JsonNode.Parse(File.ReadAllText(Path.Combine(files, "motion.json")));
+        Assert.Equal("actor.broadcast-motion.v1", (string)motion["schema"]);
+        Assert.True((long)motion["render"]["ack_completed"] > 0 && (long)motion["transport"]["client_views_accepted"] > 0);
+        Assert.True(new FileInfo(Path.Combine(files, "probe.png")).Length > 0);
+        ann.Wait();
+        Directory.Delete(files, true);
+    }
+
     [Fact]
     public void APlayerWhoseConnectionDropsReconnectsToItsSeat()
     {
@@ -230,7 +480,8 @@ public class ArenaTests
         Assert.Single(Players(seen).Last());
     }
 
-    // The admission MatchSession gives a game server: 002's signed join tickets, each fresh one once, in join order; observer tickets.
+    // The admission MatchSession gives a Social game server: 002's signed join tickets, each fresh one once, in join order;
+    // and observer tickets, signed for this lobby, fresh and used once.
     [Fact]
     public void TheGameServerRefusesForgedExpiredAndReusedTicketsKeepsTheJoinOrderAndAdmitsAnObserver()
     {
@@ -272,16 +523,13 @@ public class ArenaTests
             Assert.True(Admit(5, bee));
             Assert.Equal((0, 1, int.MaxValue), (session.ApprovedJoinOrder(3), session.ApprovedJoinOrder(5), session.ApprovedJoinOrder(4)));
             Assert.True(session.TryGetApprovedPlayer(5, out var claims) && claims.playerName == "Bee");
-            // A broadcast observer's ticket (the observer audience's own key) admits an observer, not a player, once.
-            string observer = ObserverTicketCodec.Sign(JsonSerializer.Serialize(new ObserverTicketClaims
-            {
-                audience = ObserverTicketCodec.Audience, lobbyId = lobbyId, broadcastSessionId = Guid.NewGuid().ToString("N"), observerId = Guid.NewGuid().ToString("N"),
-                gameVersion = settings.gameVersion, protocolVersion = settings.protocolVersion, expiresAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() + 30,
-                nonce = Guid.NewGuid().ToString("N"), connectionGeneration = 1
-            }, new JsonSerializerOptions { IncludeFields = true }), secret);
-            Assert.True(Admit(6, observer));
-            Assert.False(Admit(7, observer));
-            Assert.True(session.IsObserver(6) && !session.TryGetApprovedPlayer(6, out _));
+            string watcher = ObserverTicket(lobbyId, 50, "arena test secret");
+            Assert.False(Admit(6, ObserverTicket(lobbyId, 50, "another secret")));
+            Assert.False(Admit(7, ObserverTicket(lobbyId, -1, "arena test secret")));
+            Assert.False(Admit(8, ObserverTicket(Guid.NewGuid().ToString("N"), 50, "arena test secret")));
+            Assert.True(Admit(9, watcher));
+            Assert.False(Admit(10, watcher));
+            Assert.True(session.IsObserver(9) && !session.IsObserver(10) && !session.TryGetApprovedPlayer(9, out _));
         }
         finally { manager.Shutdown(); UnityEngine.Object.DestroyImmediate(holder); }
     }
