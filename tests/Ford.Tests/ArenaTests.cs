@@ -35,10 +35,7 @@ public class ArenaTests
         public string Game => Path.Combine(game, "UnityPlayer.dll");
         public Lobby()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             var output = new DirectoryInfo(AppContext.BaseDirectory);
             string stubs = Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs");
             string player = Path.Combine(stubs, "UnityPlayer", "bin", output.Parent.Name, output.Name);
