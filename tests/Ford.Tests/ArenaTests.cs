@@ -27,13 +27,13 @@ public class ArenaTests
     static readonly HttpClient http = new();
 
     // The lobby stand-in on a free port, and a copy of the player whose lobby settings name that port.
-    sealed class Lobby : IDisposable
+    internal sealed class Lobby : IDisposable
     {
         readonly Process process;
         readonly string game = Directory.CreateTempSubdirectory().FullName;
         public readonly string Api;
         public string Game => Path.Combine(game, "UnityPlayer.dll");
-        public Lobby()
+        public Lobby(Dictionary<string, string> environment = null)
         {
             int port = FreePort();
             var output = new DirectoryInfo(AppContext.BaseDirectory);
@@ -48,12 +48,15 @@ public class ArenaTests
             string settings = Path.Combine(game, "Resources", "Arena", "LobbyClientSettings.asset.json");
             File.WriteAllText(settings, File.ReadAllText(settings).Replace(":5080", ":" + port));
             Api = $"http://127.0.0.1:{port}/api/v1/lobbies";
-            process = Process.Start(new ProcessStartInfo("dotnet")
+            var start = new ProcessStartInfo("dotnet")
             {
                 ArgumentList = { Path.Combine(stubs, "ArenaLobby", "bin", output.Parent.Name, output.Name, "ArenaLobby.dll"), "--port", port.ToString(),
                     "--player", Path.Combine(game, "UnityPlayer.dll") },
                 RedirectStandardOutput = true, UseShellExecute = false
-            });
+            };
+            // The lobby hands its environment (the game servers' settings) to the game servers it starts.
+            foreach (var pair in environment ?? new()) start.Environment[pair.Key] = pair.Value;
+            process = Process.Start(start);
             Assert.StartsWith("lobby on", process.StandardOutput.ReadLine());
             process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
         }
@@ -94,10 +97,12 @@ public class ArenaTests
         }
 
         // A player on the lobby scene, with its own PlayerPrefs (the tutorial already seen).
-        public Task<string> Player(int frames, string keys, params string[] args) => Start(frames, keys, new(), args.Prepend("-batchmode").ToArray());
+        public Task<string> Player(int frames, string keys, params string[] args) => Player(frames, keys, out _, args);
+        public Task<string> Player(int frames, string keys, out Process player, params string[] args) => Start(frames, keys, new(), out player, args.Prepend("-batchmode").ToArray());
+        public Task<string> Start(int frames, string keys, Dictionary<string, string> environment, params string[] args) => Start(frames, keys, environment, out _, args);
 
         // A player with more environment; without -batchmode it draws (a broadcast observer presents only what it draws).
-        public Task<string> Start(int frames, string keys, Dictionary<string, string> environment, params string[] args)
+        public Task<string> Start(int frames, string keys, Dictionary<string, string> environment, out Process player, params string[] args)
         {
             string prefs = Directory.CreateTempSubdirectory().FullName, script = Path.Combine(prefs, "keys.txt");
             File.WriteAllText(Path.Combine(prefs, "PlayerPrefs.json"), "{\"Arena.TutorialSeen\": 1}");
@@ -107,24 +112,9 @@ public class ArenaTests
                 "--keys", script, "--realtime" }.Concat(args)) start.ArgumentList.Add(arg);
             start.Environment["UNITY_PERSISTENT_DATA_PATH"] = prefs;
             foreach (var pair in environment) start.Environment[pair.Key] = pair.Value;
-            var player = Process.Start(start);
-            return Task.Run(() => { string text = player.StandardOutput.ReadToEnd(); player.WaitForExit(); Directory.Delete(prefs, true); return text; });
+            var process = player = Process.Start(start);
+            return Task.Run(() => { string text = process.StandardOutput.ReadToEnd(); process.WaitForExit(); Directory.Delete(prefs, true); return text; });
         }
-    }
-
-    // A player on the lobby scene, with its own PlayerPrefs (the tutorial already seen).
-    internal static Task<string> Player(int frames, string keys, params string[] args) => Player(frames, keys, out _, args);
-    internal static Task<string> Player(int frames, string keys, out Process player, params string[] args)
-    {
-        string prefs = Directory.CreateTempSubdirectory().FullName, script = Path.Combine(prefs, "keys.txt");
-        File.WriteAllText(Path.Combine(prefs, "PlayerPrefs.json"), "{\"Arena.TutorialSeen\": 1}");
-        File.WriteAllText(script, keys);
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-        foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"), "--scene", "ArenaLobby", "--frames", frames.ToString(),
-            "--keys", script, "--realtime", "-batchmode" }.Concat(args)) start.ArgumentList.Add(arg);
-        start.Environment["UNITY_PERSISTENT_DATA_PATH"] = prefs;
-        var process = player = Process.Start(start);
-        return Task.Run(() => { string text = process.StandardOutput.ReadToEnd(); process.WaitForExit(); return text; });
     }
 
     internal static string Click(int frame, int x, int y) => $"{frame} mouse {x} {y}\n{frame + 1} mousedown left\n{frame + 2} mouseup left\n";

@@ -12,13 +12,11 @@ using Xunit;
 [Collection("players")]
 public class SocialTests
 {
-    const string Api = "http://127.0.0.1:5080/api/v1/lobbies";
     const string Config = "{\"KillCooldownMs\":1000,\"DiscussionDurationMs\":4000,\"VotingDurationMs\":6000,\"WorkDurationMs\":2000,\"CalibrationStepMs\":500," +
         "\"SensorSampleDelayMs\":1000,\"SabotageCooldownMs\":1000,\"SabotageTimeoutMs\":30000,\"EmergencyCooldownMs\":1000,\"ReconnectGraceMs\":8000}";
     static readonly HttpClient http = new();
     static readonly string[] Names = { "Ann", "Bee", "Cat", "Dan" };
 
-    static string Output(string name) { var output = new DirectoryInfo(AppContext.BaseDirectory); return Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", name, "bin", output.Parent.Name, output.Name, name + ".dll"); }
 
     // The match: the lobby and its room, the fixture written as the room is made, then the four players a second and a half apart
     // (so the join order holds), each with its key script; their screens, and the summary directory.
@@ -26,26 +24,13 @@ public class SocialTests
     static string[] Match(int frames, out string settings, Action<Process[]> meanwhile, params string[] keys)
     {
         settings = Directory.CreateTempSubdirectory().FullName;
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
-        foreach (var arg in new[] { Output("ArenaLobby"), "--player", Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll") }) start.ArgumentList.Add(arg);
-        start.Environment["ACTOR_SOCIAL_CONFIG"] = Config;
-        start.Environment["ACTOR_SOCIAL_FIXTURE_DIRECTORY"] = start.Environment["ACTOR_SOCIAL_SUMMARY_DIRECTORY"] = settings;
-        using var lobby = Process.Start(start);
-        try
-        {
-            Assert.StartsWith("lobby on", lobby.StandardOutput.ReadLine());
-            lobby.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
-            var body = new StringContent("{\"displayName\":\"Social room\",\"gameMode\":\"SocialDeduction\",\"maxPlayers\":6,\"gameVersion\":\"0.10.0\",\"protocolVersion\":\"4\"}");
-            var room = JsonNode.Parse(http.PostAsync(Api, body).Result.Content.ReadAsStringAsync().Result);
-            File.WriteAllText(Path.Combine(settings, (string)room["lobbyId"] + ".json"), "{\"seed\":7}");
-            string code = (string)room["roomCode"];
-            for (int i = 0; i < 120 && (string)JsonNode.Parse(http.GetStringAsync(Api + "/" + code).Result)["status"] != "Ready"; i++) Thread.Sleep(250);
-            var players = new Process[4];
-            var screens = Names.Select((name, i) => { Thread.Sleep(i > 0 ? 1500 : 0); return ArenaTests.Player(frames, keys[i], out players[i], "--auto-room", code, "--player-name", name); }).ToArray();
-            meanwhile?.Invoke(players);
-            return screens.Select(screen => screen.Result).ToArray();
-        }
-        finally { lobby.Kill(true); }
+        using var lobby = new ArenaTests.Lobby(new() { ["ACTOR_SOCIAL_CONFIG"] = Config, ["ACTOR_SOCIAL_FIXTURE_DIRECTORY"] = settings, ["ACTOR_SOCIAL_SUMMARY_DIRECTORY"] = settings });
+        string code = lobby.Room("SocialDeduction");
+        File.WriteAllText(Path.Combine(settings, (string)JsonNode.Parse(http.GetStringAsync(lobby.Api + "/" + code).Result)["lobbyId"] + ".json"), "{\"seed\":7}");
+        var players = new Process[4];
+        var screens = Names.Select((name, i) => { Thread.Sleep(i > 0 ? 1500 : 0); return lobby.Player(frames, keys[i], out players[i], "--auto-room", code, "--player-name", name); }).ToArray();
+        meanwhile?.Invoke(players);
+        return screens.Select(screen => screen.Result).ToArray();
     }
 
     static string Click(int frame, int x, int y) => ArenaTests.Click(frame, x, y);
