@@ -119,7 +119,7 @@ public class ArenaTests
 
     internal static string Click(int frame, int x, int y) => $"{frame} mouse {x} {y}\n{frame + 1} mousedown left\n{frame + 2} mouseup left\n";
 
-    static int FreePort()
+    internal static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -483,10 +483,7 @@ public class ArenaTests
         var session = holder.AddComponent<MatchSession>();
         typeof(MatchSession).GetField("settings", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(session, settings);
         holder.SetActive(true);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = FreePort();
         session.Serve(new MatchSession.ServerSetting { lobbyId = lobbyId, roomCode = "ABCDEF", host = "127.0.0.1", gameMode = "SocialDeduction", port = port, maxPlayers = 4 });
         try
         {

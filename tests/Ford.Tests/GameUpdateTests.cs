@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -42,10 +40,7 @@ public class GameUpdateTests
     // Serves the release (at `rate` bytes a second if given) and plays the keys in the install's game: its output, the server's.
     static (string game, string server) Play(string install, string keys, int frames, string rate = "0")
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port.ToString();
-        probe.Stop();
+        var port = ArenaTests.FreePort().ToString();
         using var server = Updates("serve", install + "/../server", "--port", port, "--rate", rate);
         Assert.StartsWith("updates on", server.StandardOutput.ReadLine());
         var script = Path.GetTempFileName();

@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -37,10 +35,7 @@ public class OnlineTests
     // The rooms stand-in on a free port, its worlds started with the further arguments; its output carries the worlds' logs.
     static Process Rooms(out string server, params string[] worldArguments)
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = ArenaTests.FreePort();
         var output = new DirectoryInfo(AppContext.BaseDirectory);
         var roomsDll = Path.Combine(output.Parent.Parent.Parent.Parent.Parent.FullName, "stubs", "FordRooms", "bin", output.Parent.Name, output.Name, "FordRooms.dll");
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, UseShellExecute = false };
