@@ -1,7 +1,7 @@
 // Stands in for the arena's lobby HTTP API (the address LobbyClientSettings names): rooms kept in memory, each served by a
 // game server it starts on this machine (the player on the match scene, in batch mode, with ACTOR_GAME_SERVER), Starting
 // until that server listens, then Ready. Join tickets and resume credentials are 002's, signed with ACTOR_JOIN_SECRET (the
-// game servers get the same secret; a random one when it is unset).
+// game servers get the same secret; a random one when it is unset). A seat the game server logs as connected is not resumed.
 // ArenaLobby --player <UnityPlayer.dll> [--port 5080] [--host 127.0.0.1] [--scene MainHallMultiplayer] [--max-rooms 8]
 //   GET  /api/v1/lobbies               {lobbies:[LobbyInfo]}
 //   GET  /api/v1/lobbies/CODE          LobbyInfo
@@ -30,6 +30,7 @@ static class Program
         public string Id, Code, Name, Mode, GameVersion, ProtocolVersion, Created, Status = "Starting";
         public int Capacity, Port;
         public readonly HashSet<string> Players = new();
+        public readonly HashSet<string> Seated = new();
         public Process Server;
     }
 
@@ -119,6 +120,9 @@ static class Program
             if (line.Data == null) return;
             Console.WriteLine($"[{room.Code}] {line.Data}");
             if (line.Data.Contains("ACTOR_GAME_SERVER listening")) lock (rooms) room.Status = "Ready";
+            string[] seat = line.Data.Split(' ');
+            if (seat.Length >= 4 && seat[^4].EndsWith("ACTOR_GAME_SERVER") && seat[^3] == "seat")
+                lock (rooms) { if (seat[^2] == "connected") room.Seated.Add(seat[^1]); else room.Seated.Remove(seat[^1]); }
         };
         room.Server.BeginOutputReadLine();
         rooms[room.Code] = room;
@@ -144,6 +148,7 @@ static class Program
             JsonSerializer.Deserialize<ResumeCredentialClaims>(json, fields) is not { } claims ||
             !ResumeCredentialCodec.ClaimsMatch(claims, room.Id, room.GameVersion, room.ProtocolVersion, DateTimeOffset.UtcNow.ToUnixTimeSeconds()))
             throw new Refusal(403, "resume_unavailable", "The reconnect credential is no longer valid.");
+        if (room.Seated.Contains(claims.actorId)) throw new Refusal(409, "seat_connected", "This player is still connected to the room.");
         return Admission(room, new JoinTicketClaims { playerName = claims.playerName, actorId = claims.actorId, connectionGeneration = claims.generation + 1,
             resume = true, resumeGeneration = claims.generation, resumeCredentialId = claims.credentialId }, true);
     }

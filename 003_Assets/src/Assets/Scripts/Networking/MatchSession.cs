@@ -122,6 +122,8 @@ namespace Actor.Networking
             }
             if (!joinOrder.ContainsKey(binding.Actor)) joinOrder[binding.Actor] = joinOrder.Count;
             approved[request.ClientNetworkId] = player;
+            // The lobby reads the seats held by a connection from this log and refuses to resume them.
+            Debug.Log("ACTOR_GAME_SERVER seat connected " + binding.Actor);
             response.Approved = response.CreatePlayerObject = true;
         }
 
@@ -262,6 +264,7 @@ namespace Actor.Networking
             if (!approved.Remove(clientId, out var claims)) return;
             var binding = registry.Find(claims.actorId);
             registry.Disconnected(clientId, NowMs, GameMode != "SocialDeduction");
+            Debug.Log("ACTOR_GAME_SERVER seat released " + claims.actorId);
             // A dropped player's character stays (owned by the server, halted) while its seat can be resumed.
             if (binding != null && binding.GraceUntil > NowMs && bodies.TryGetValue(claims.actorId, out var body) && body != null && body.IsSpawned)
             {
