@@ -1,6 +1,6 @@
 // What the arena's two scenes share (Unity keeps these as the NetworkManager object of ArenaLobby.unity and the Player
 // prefab): the network manager's object with MatchSession (in the lobby also its menu and the operator's MultiplayerProbe),
-// the lobby settings (Resources/Arena/LobbyClientSettings), and the player prefab with its network transform, character,
+// the lobby settings (Resources/Arena/LobbyClientSettings), and the player prefab with its network transform and rigidbody, character,
 // motor, prediction, room membership, nameplate, animation view, input source and the per-player network behaviours and UIs.
 // Inspector fields are set as Unity's serializer would, before the objects wake.
 using System.Reflection;
@@ -41,7 +41,6 @@ namespace Scenes
                 var menu = holder.AddComponent<LobbyMenuController>();
                 holder.AddComponent<MultiplayerProbe>();
                 Set(menu, "settings", Settings); Set(menu, "view", view); Set(menu, "session", session);
-                holder.AddComponent<MultiplayerProbe>();
             }
             holder.SetActive(true);
             return holder;
@@ -59,6 +58,7 @@ namespace Scenes
             feet.size = new Vector2(0.5f, 0.3f);
             player.AddComponent<NetworkObject>();
             player.AddComponent<NetworkTransform>();
+            player.AddComponent<NetworkRigidbody2D>();
             var actions = ScriptableObject.CreateInstance<InputActionAsset>();
             actions.AddActionMap("Player").AddAction("Move", InputActionType.Value).AddCompositeBinding("2DVector")
                 .With("Up", "<Keyboard>/w").With("Down", "<Keyboard>/s").With("Left", "<Keyboard>/a").With("Right", "<Keyboard>/d")

@@ -42,7 +42,12 @@ namespace UnityEngine
 
     public static class Debug
     {
+        // A Debug build of the player is Unity's Development Build.
+#if DEBUG
+        public static bool isDebugBuild => true;
+#else
         public static bool isDebugBuild => false;
+#endif
         public static void Log(object message) => Write(LogType.Log, message);
         public static void Log(object message, Object context) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
