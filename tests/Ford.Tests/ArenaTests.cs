@@ -129,7 +129,7 @@ public class ArenaTests
     }
 
     // The ACTOR runtime stand-in on a free port: the lines it prints, and commands typed into it.
-    sealed class Runtime : IDisposable
+    internal sealed class Runtime : IDisposable
     {
         readonly Process process;
         readonly List<string> lines = new();
@@ -461,10 +461,30 @@ public class ArenaTests
             "--probe-relay-port", ((IPEndPoint)relay.LocalEndpoint).Port.ToString(), "--auto-room", code, "--player-name", "Ann").Result;
         dropped.Wait();
         relay.Stop();
+        // The probe found the client's body kinematic, its motor off: the server alone simulates it.
+        Assert.True((bool)JsonNode.Parse(File.ReadAllText(probe))["checks"].AsArray().First(c => (string)c["name"] == "Client physics remains non-authoritative")["passed"]);
         File.Delete(probe);
         int lost = seen.IndexOf("[ui] The connection to the game server was lost.");
         Assert.True(lost > 0 && seen.IndexOf($"[ui] ROOM {code}  ·  Ann", lost) > lost);
         Assert.Single(Players(seen).Last());
+    }
+
+    // The operator's two-client probe (--probe-role A and B, in a development build): each spawns with its name and moves its own
+    // character, and B sees A's movement.
+    [Fact]
+    public void TheTwoClientProbeSeesBothPlayersMove()
+    {
+        using var lobby = new Lobby();
+        string code = lobby.Room("Sandbox"), files = Directory.CreateTempSubdirectory().FullName;
+        var ann = lobby.Player(1200, "", "--probe-role", "A", "--probe-output", Path.Combine(files, "A.json"), "--auto-room", code, "--player-name", "Ann");
+        Thread.Sleep(1000);
+        lobby.Player(1200, "", "--probe-role", "B", "--probe-output", Path.Combine(files, "B.json"), "--auto-room", code, "--player-name", "Bee").Wait();
+        ann.Wait();
+        var checks = new[] { "A", "B" }.SelectMany(role => JsonNode.Parse(File.ReadAllText(Path.Combine(files, role + ".json")))["checks"].AsArray())
+            .Where(c => (bool)c["passed"]).Select(c => (string)c["name"]).ToList();
+        Assert.Equal(2, checks.Count(c => c == "Owned input moves an independent character"));
+        Assert.Contains("Remote authoritative movement is visible", checks);
+        Directory.Delete(files, true);
     }
 
     // The admission MatchSession gives a Social game server: 002's signed join tickets, each fresh one once, in join order;

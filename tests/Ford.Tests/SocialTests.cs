@@ -21,14 +21,15 @@ public class SocialTests
     // The match: the lobby and its room, the fixture written as the room is made, then the four players a second and a half apart
     // (so the join order holds), each with its key script; their screens, and the summary directory.
     static string[] Match(int frames, out string settings, params string[] keys) => Match(frames, out settings, null, keys);
-    static string[] Match(int frames, out string settings, Action<Process[]> meanwhile, params string[] keys)
+    static string[] Match(int frames, out string settings, Action<Process[]> meanwhile, params string[] keys) => Match(frames, out settings, Config, _ => Array.Empty<string>(), meanwhile, keys);
+    static string[] Match(int frames, out string settings, string config, Func<int, string[]> args, Action<Process[]> meanwhile, params string[] keys)
     {
         settings = Directory.CreateTempSubdirectory().FullName;
-        using var lobby = new ArenaTests.Lobby(new() { ["ACTOR_SOCIAL_CONFIG"] = Config, ["ACTOR_SOCIAL_FIXTURE_DIRECTORY"] = settings, ["ACTOR_SOCIAL_SUMMARY_DIRECTORY"] = settings });
+        using var lobby = new ArenaTests.Lobby(new() { ["ACTOR_SOCIAL_CONFIG"] = config, ["ACTOR_SOCIAL_FIXTURE_DIRECTORY"] = settings, ["ACTOR_SOCIAL_SUMMARY_DIRECTORY"] = settings });
         string code = lobby.Room("SocialDeduction");
         File.WriteAllText(Path.Combine(settings, (string)JsonNode.Parse(http.GetStringAsync(lobby.Api + "/" + code).Result)["lobbyId"] + ".json"), "{\"seed\":7}");
         var players = new Process[4];
-        var screens = Names.Select((name, i) => { Thread.Sleep(i > 0 ? 1500 : 0); return lobby.Player(frames, keys[i], out players[i], "--auto-room", code, "--player-name", name); }).ToArray();
+        var screens = Names.Select((name, i) => { Thread.Sleep(i > 0 ? 1500 : 0); return lobby.Player(frames, keys[i], out players[i], new[] { "--auto-room", code, "--player-name", name }.Concat(args(i)).ToArray()); }).ToArray();
         meanwhile?.Invoke(players);
         return screens.Select(screen => screen.Result).ToArray();
     }
@@ -131,5 +132,44 @@ public class SocialTests
         Assert.Matches(@"\[ui\] Crew\n(.*\n)*\[ui\] The connection to the game server was lost.\n(.*\n)*\[ui\] \[Try reconnect · credential \d+s\] @640,623\n(.*\n)*\[ui\] Explore\n\[ui\] Crew\n", screens[1]);
         Assert.Contains("[ui] The seat could not be resumed.", screens[2]);
         Assert.DoesNotContain("The seat could not be resumed.", screens[1]);
+    }
+
+    // The operator's resume probe (--social-resume-report) on Ann, with a kill cooldown long enough for it: once it reports being
+    // ready, her connection drops; the lobby refused her resume while she was still connected, she comes back to her seat.
+    [Fact]
+    public void TheResumeProbeVerifiesAResumeAfterADroppedConnection()
+    {
+        string report = Path.Combine(Directory.CreateTempSubdirectory().FullName, "resume.json");
+        Match(6000, out _, Config.Replace("\"KillCooldownMs\":1000", "\"KillCooldownMs\":120000"), i => i == 0 ? new[] { "--social-resume-report", report } : Array.Empty<string>(), players =>
+        {
+            for (int i = 0; i < 600 && !(File.Exists(report) && File.ReadAllText(report).Contains("ready_for_udp_blackhole")); i++) Thread.Sleep(250);
+            Drop(players[0]);
+            for (int i = 0; i < 240 && !File.ReadAllText(report).Contains("\"completed\": true"); i++) Thread.Sleep(250);
+            foreach (var player in players) player.Kill();
+        }, Ready, Ready, Ready, Ready);
+        var written = JsonNode.Parse(File.ReadAllText(report));
+        Assert.Equal((true, true, "authoritative_resume_verified"), ((bool)written["connected_resume_rejected"], (bool)written["passed"], (string)written["reason_code"]));
+    }
+
+    // The privacy probe (--social-privacy-report) on Bee, whose character the ACTOR runtime drives (it readies her): Ann eliminates
+    // two crewmates and the match ends; the probe saw the game's and the adapter's messages and no private or out-of-sight fact.
+    [Fact]
+    public void ThePrivacyProbeAuditsAMatchPlayedToItsEndUnderTheActorRuntime()
+    {
+        string token = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(24));
+        Environment.SetEnvironmentVariable("ACTOR_BRIDGE_TOKEN", token);
+        using var runtime = new ArenaTests.Runtime(token);
+        string report = Path.Combine(Directory.CreateTempSubdirectory().FullName, "privacy.json");
+        var screens = Match(1800, out _, Config, i => i == 1 ? new[] { "--control-mode", "actor", "--actor-endpoint", runtime.Endpoint, "--social-privacy-report", report } : Array.Empty<string>(), _ =>
+        {
+            var state = JsonNode.Parse(runtime.Await("observation", runtime.Lines.Length, "SOCIAL_PHASE_WAITING_FOR_PLAYERS").line.Substring("observation ".Length))["observations"].AsArray()
+                .First(o => (string)o["capabilityId"] == "quabetra.social-match")["payload"];
+            runtime.Send($"{{\"capabilityId\": \"quabetra.social-ready\", \"payload\": {{\"context\": {{\"matchId\": \"{(string)state["matchId"]}\", \"phaseRevision\": {(string)state["phaseRevision"] ?? "0"}, " +
+                $"\"expiresAtUnixMs\": {DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 10000}, \"connectionGeneration\": 1, \"correlationId\": \"r1\"}}, \"ready\": true}}}}");
+        }, Ready + Key(1300, "E") + Click(1320, 640, 533) + Click(1450, 640, 518), "", Ready, Ready);
+        Assert.Contains("[ui] Impostor victory", screens[0]);
+        var written = JsonNode.Parse(File.ReadAllText(report));
+        Assert.True((bool)written["passed"], written.ToJsonString());
+        Assert.True((long)written["adapterWorldFrames"] > 0);
     }
 }

@@ -208,10 +208,11 @@ namespace Actor.Networking
         IEnumerator Resume()
         {
             IsResuming = true;
-            JoinInfo join = null; string error = null;
-            yield return new LobbyApiClient(settings).Resume(RoomCode, credential, value => join = value, message => error = message);
+            JoinInfo join = null; string error = null, code = null;
+            yield return new LobbyApiClient(settings).Resume(RoomCode, credential, value => join = value, message => error = message, value => code = value);
             IsResuming = false;
-            if (join == null) { credential = null; Disconnected?.Invoke(error); yield break; }
+            // A seat the game server has not yet seen dropped can be tried again.
+            if (join == null) { if (code != "seat_connected") credential = null; Disconnected?.Invoke(error); yield break; }
             try { Connect(join); } catch (InvalidOperationException e) { Disconnected?.Invoke(e.Message); }
         }
 
