@@ -172,4 +172,21 @@ public class SocialTests
         Assert.True((bool)written["passed"], written.ToJsonString());
         Assert.True((long)written["adapterWorldFrames"] > 0);
     }
+
+    // Two probes in one match. Bee's (--social-protocol-fault-report) sends forged, expired, stale, self-targeted, replayed and
+    // conflicting requests, starts and cancels the maintenance hold where she stands and, in the meeting she calls at the console,
+    // tries to change her ballot. Ann's (--social-out-of-sight-kill-report), the Impostor, 90 s in, tries to eliminate one of the
+    // crewmates seen at the start who has since gone west out of her sight.
+    [Fact]
+    public void TheProtocolFaultAndOutOfSightKillProbesSeeTheServerRefuse()
+    {
+        string reports = Directory.CreateTempSubdirectory().FullName, fault = Path.Combine(reports, "fault.json"), sight = Path.Combine(reports, "sight.json");
+        Match(7200, out _, Config, i => i switch { 0 => new[] { "--social-out-of-sight-kill-report", sight }, 1 => new[] { "--social-protocol-fault-report", fault }, _ => Array.Empty<string>() }, players =>
+        {
+            for (int i = 0; i < 720 && !new[] { fault, sight }.All(f => File.Exists(f) && File.ReadAllText(f).Contains("\"completed\": true")); i++) Thread.Sleep(250);
+            foreach (var player in players) player.Kill();
+        }, Ready, Ready + Key(810, "A", 97) + Key(910, "W", 40) + Key(1200, "E") + Key(1300, "D", 100) + Click(1900, 640, 548), Ready + Key(720, "A", 120), Ready + Key(630, "A", 120));
+        foreach (var report in new[] { fault, sight }) Assert.True((bool)JsonNode.Parse(File.ReadAllText(report))["passed"], File.ReadAllText(report));
+        Assert.Equal("authoritative_rejection_verified", (string)JsonNode.Parse(File.ReadAllText(sight))["outcome"]);
+    }
 }
