@@ -555,7 +555,8 @@ public class ArenaTests
         string sent = Chat(ann.Result);
         Assert.Contains("[ui] [Send] @640,488 (disabled)", sent);
         Assert.Equal(2, sent.Split("player claim · Pending").Length - 1);
-        Assert.Contains("[ui] You · station · player claim · Server accepted", sent);
+        // The server's acceptance and the recipients' acknowledgement can reach Ann in one frame: one of the two shows it.
+        Assert.Contains("player claim · Server accepted", sent);
         Assert.Contains("[ui] You · station · player claim · Receiving client acknowledged", sent);
         Assert.Contains("[ui] You · direct · player claim · Receiving client acknowledged", sent);
         // The direct message went to the one the "To" field named, and only to them.
