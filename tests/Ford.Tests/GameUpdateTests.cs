@@ -11,7 +11,7 @@ using Xunit;
 [Collection("players")]
 public class GameUpdateTests
 {
-    static string Click(int frame, int x, int y) => $"{frame} mouse {x} {y}\n{frame + 1} mousedown left\n{frame + 2} mouseup left\n";
+    static string Click(int frame, int x, int y) => ArenaTests.Click(frame, x, y);
     // The Updates tab of the rooms page (its opening checks), then the page's action button (download, or check again).
     static readonly string Check = "5 down F4\n6 up F4\n" + Click(60, 842, 622), Action = Click(150, 640, 201);
 
