@@ -113,7 +113,7 @@ namespace Actor.Presentation
             {
                 string name = Encoding.UTF8.GetString(request.Payload ?? Array.Empty<byte>()).Trim();
                 bool returning = names.Any(n => n.Value == name && leftAt.ContainsKey(n.Key));
-                response.Approved = name.Length > 0 && (returning || seats.Count < capacity);
+                response.Approved = name.Length > 0 && (returning || seats.Count + leftAt.Count < capacity);
                 response.Reason = name.Length == 0 ? "Нужно имя путника" : "Комната заполнена";
                 if (response.Approved) approvedNames.Add((request.ClientNetworkId, name));
             };
