@@ -404,5 +404,10 @@ public class VillageTests
         Assert.Equal(3, bag.Active);
         Assert.Equal(2, bag.RemoveAt(3, 5));
         Assert.Equal(-1, bag.Active);
+        bag.RestorePocket(3, FordItem.Flour, 2);
+        bag.RestorePocket(0, FordItem.Flour, 1);
+        bag.Select(0);
+        bag.Move(0, 3);
+        Assert.Equal((3, 3, FordItem.None), (bag.Active, bag.Count(3), bag.Item(0)));
     }
 }

@@ -116,8 +116,8 @@ namespace Actor.Presentation
             {
                 int put = Math.Min(counts[from], Limit(items[to]) - counts[to]);
                 counts[to] += put;
+                if (Active == from && counts[from] == put) Active = to;
                 RemoveAt(from, put);
-                if (Active == from && counts[from] == 0) Active = to;
                 return;
             }
             (items[from], items[to]) = (items[to], items[from]);
