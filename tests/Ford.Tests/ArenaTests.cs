@@ -534,6 +534,14 @@ public class ArenaTests
             Assert.True(Admit(9, watcher));
             Assert.False(Admit(10, watcher));
             Assert.True(session.IsObserver(9) && !session.IsObserver(10) && !session.TryGetApprovedPlayer(9, out _));
+            // A seat given up is free again, however many players have come and gone.
+            var seats = new ResumeAdmissionRegistry(2, 1000);
+            for (ulong client = 1; client <= 33; client++)
+            {
+                var fresh = new JoinTicketClaims { actorId = Guid.NewGuid().ToString("N"), playerName = "Ann", connectionGeneration = 1, resumeCredentialId = "" };
+                Assert.True(seats.TryAdmit(fresh, client, 0, out _, out _));
+                seats.Disconnected(client, 0, forfeited: true);
+            }
         }
         finally { manager.Shutdown(); UnityEngine.Object.DestroyImmediate(holder); }
     }

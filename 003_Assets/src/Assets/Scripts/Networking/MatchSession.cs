@@ -154,7 +154,7 @@ namespace Actor.Networking
             double now = Time.realtimeSinceStartupAsDouble;
             // A dropped player's character goes once its grace period is over.
             foreach (var kept in RetainedSocialPlayers.ToArray())
-                if (registry.Find(kept.AuthoritativeActorId) is { Connected: false } left && left.GraceUntil <= NowMs) { bodies.Remove(left.Actor); kept.NetworkObject.Despawn(true); }
+                if (registry.Find(kept.AuthoritativeActorId) is not { } left || !left.Connected && left.GraceUntil <= NowMs) { bodies.Remove(kept.AuthoritativeActorId); kept.NetworkObject.Despawn(true); }
             foreach (var pair in approved)
             {
                 var binding = registry.Find(pair.Value.actorId);

@@ -44,6 +44,7 @@ namespace Actor.Networking
             if (!claims.resume)
             {
                 if (claims.connectionGeneration != 1 || claims.resumeGeneration != 0 || !string.IsNullOrEmpty(claims.resumeCredentialId)) return false;
+                foreach (string stale in bindings.Where(x => !x.Value.Connected && x.Value.GraceUntil <= now).Select(x => x.Key).ToList()) bindings.Remove(stale);
                 if (bindings.ContainsKey(claims.actorId) || bindings.Count >= 32 ||
                     bindings.Values.Count(x => x.Connected || x.GraceUntil > now) >= capacity) { reason = "room_full"; return false; }
                 int seat = Enumerable.Range(0, capacity).First(i => !bindings.Values.Any(x => x.Slot == i && (x.Connected || x.GraceUntil > now)));
