@@ -93,7 +93,7 @@ namespace Actor.Networking
         internal CommunicationPeersObservation Peers()
         {
             var view = new CommunicationPeersObservation { MatchId = match, ServerRevision = rosterRevision };
-            view.AllowedChannels.Add(Channels);
+            view.AllowedChannels.Add(recipientPolicy == null ? Channels : new[] { "direct", "proximity", "discussion" });
             view.Peers.Add(actors.Values.OrderBy(p => p.Id).Select(p => new CommunicationPeer { ActorId = p.Id, DisplayName = p.Name ?? "" }));
             return view;
         }
