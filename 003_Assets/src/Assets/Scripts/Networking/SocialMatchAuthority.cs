@@ -917,6 +917,7 @@ namespace Actor.Networking
             waitingRevision++;
             if (IsTerminal) return;
             p.Ready = false;
+            if (!Started) { players.Remove(p.Pose.Id); visibleRevisions.Remove(p.Pose.Id); Record("disconnect", p.Pose.Id, "", reason); return; }
             if (p.Life == SocialLife.Alive) { Eliminate(p, SocialLife.Disconnected, output); Record("disconnect", p.Pose.Id, "", reason); }
             else if (works.TryGetValue(p.Pose.Id, out var work)) EndWork(work, false, "control_unavailable", output);
         }
