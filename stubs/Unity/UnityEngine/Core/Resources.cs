@@ -35,6 +35,12 @@ namespace UnityEngine
             return null;
         }
 
+        // Every asset of the type in the folder: each file's name before its first dot, as Load would find it.
+        public static T[] LoadAll<T>(string path) where T : Object =>
+            Engine.ResourceRoots.Select(root => Path.Combine(root, path)).Where(Directory.Exists).SelectMany(Directory.EnumerateFiles)
+                .Select(file => Path.Combine(Path.GetDirectoryName(file), Path.GetFileName(file).Split('.')[0])).Distinct()
+                .Select(file => Find(file, typeof(T))).OfType<T>().ToArray();
+
         // An asset exists when its file does: text (.json/.txt/.bytes...), a picture (.png: a blank texture of its size), a
         // ScriptableObject (.asset.json) or a shader (.shader).
         static Object Find(string file, Type type)

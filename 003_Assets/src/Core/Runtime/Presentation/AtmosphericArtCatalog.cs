@@ -16,7 +16,7 @@ namespace Actor.Presentation
             if (loaded != null) return loaded;
             loaded = CreateInstance<AtmosphericArtCatalog>();
             loaded.paletteMaterial = new Material(Shader.Find("Sprites/Default"));
-            loaded.characterController = new RuntimeAnimatorController();
+            loaded.characterController = System.Array.Find(Resources.LoadAll<RuntimeAnimatorController>("Arena"), c => c != null);
             loaded.identityMarks = new Sprite[6];
             for (int i = 0; i < 6; i++) loaded.identityMarks[i] = Resources.Load<Sprite>("Arena/Mark" + i);
             loaded.folds = new Sprite[3];
