@@ -291,7 +291,7 @@ namespace Actor.Presentation
                 if (PatrolSees(guard, route, guard.target, false, 114f))
                 {
                     guard.lastSeen = guard.target.at;
-                    if (now - guard.phaseAt >= .32f && PatrolSees(guard, route, guard.target, true, BellCooldown))
+                    if (now - guard.phaseAt >= .32f && PatrolSees(guard, route, guard.target, true, PatrolSightRange))
                     { SetPatrolPhase(guard, PatrolPhase.Aim, now); return; }
                 }
             }
@@ -522,7 +522,7 @@ namespace Actor.Presentation
             float halfArc = Mathf.Acos(PatrolSightCos);
             for (int edge = 0; edge <= SightEdges; edge++)
             {
-                float angle = Mathf.Lerp(-halfArc, halfArc, edge / VoteSeconds);
+                float angle = Mathf.Lerp(-halfArc, halfArc, edge / (float)SightEdges);
                 float cos = Mathf.Cos(angle), sin = Mathf.Sin(angle);
                 Vector2 direction = new Vector2(look.x * cos - look.y * sin, look.x * sin + look.y * cos);
                 ink.fan[edge] = PatrolSightTip(guard, direction) - guard.position;
