@@ -25,7 +25,7 @@ namespace Actor.Presentation
 
         internal sealed class Package
         {
-            /// <summary>True when the release on the server is no newer than this client: nothing to install.</summary>
+            /// <summary>True when the release on the server is newer than this client: an update to install.</summary>
             internal bool Available;
             internal string Url;
             internal long Bytes;
@@ -80,7 +80,7 @@ namespace Actor.Presentation
             Debug.Log($"Update server offers {document.version}; this client is {Version}.");
             return new Package
             {
-                Available = offered <= System.Version.Parse(Version),
+                Available = offered > System.Version.Parse(Version),
                 Url = url.AbsoluteUri,
                 Bytes = document.bytes,
                 Sha256 = document.sha256.ToLowerInvariant()

@@ -76,7 +76,7 @@ namespace Actor.Presentation
                 package = FordRelease.ParseVersion(check.downloadHandler.text);
             }
             if (package == null) { Fail("Сервер обновлений отдал некорректную версию."); yield break; }
-            if (package.Available)
+            if (!package.Available)
             {
                 State = Stage.Current;
                 Message = "Установлена последняя версия.";
