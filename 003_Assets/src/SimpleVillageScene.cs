@@ -156,17 +156,17 @@ namespace Actor.Presentation
                 {
                     if (!stone.remains)
                         stone.remains = Place("Осколки алтаря", cairn.Find("Remains").frames[0], at);
-                    PoseFigure(stone.remains, at + Vector2.right * TalkSeconds - FromScreen(Vector2.right * 17f), 0f, -3);
+                    PoseFigure(stone.remains, at + Vector2.right * 23f - FromScreen(Vector2.right * 17f), 0f, -3);
                 }
                 if (stone.phase == StonePhase.Dormant)
                     continue;
-                Sprite sprite = (stone.phase == StonePhase.Charged ? cairn.Find("Lit") : stone.phase == StonePhase.Falling ? cairn.Find("Fall") : age < cairn.Find("Taken").length ? cairn.Find("Taken") : cairn.Find("Empty")).At(stone.phase == StonePhase.Charged ? time + i * PatrolDusk : age);
+                Sprite sprite = (stone.phase == StonePhase.Charged ? cairn.Find("Lit") : stone.phase == StonePhase.Falling ? cairn.Find("Fall") : age < cairn.Find("Taken").length ? cairn.Find("Taken") : cairn.Find("Empty")).At(stone.phase == StonePhase.Charged ? time + i * 0.73f : age);
                 if (!stone.figure)
                     stone.figure = Place("Рунный алтарь", sprite, at);
                 stone.figure.enabled = true;
                 SetDrawing(stone.figure, sprite);
                 float fall = stone.phase == StonePhase.Falling ? Mathf.SmoothStep(0f, 1f, age / cairn.Find("Fall").length) : 0f;
-                PoseFigure(stone.figure, at + fall * (Vector2.right * TalkSeconds - FromScreen(Vector2.right * 17f)));
+                PoseFigure(stone.figure, at + fall * (Vector2.right * 23f - FromScreen(Vector2.right * 17f)));
             }
         }
 
@@ -188,9 +188,9 @@ namespace Actor.Presentation
 
             void Plaque(float x, float y, float width, string caption)
             {
-                Wash(new Rect(x, y, width, BreadSeconds), new Color32(31, 32, 37, 219));
-                Wash(new Rect(x, y, 2f, BreadSeconds), new Color32(139, 134, 106, 255));
-                GUI.Label(new Rect(x + 8f, y, width - 10f, BreadSeconds), caption, journeyText);
+                Wash(new Rect(x, y, width, 22f), new Color32(31, 32, 37, 219));
+                Wash(new Rect(x, y, 2f, 22f), new Color32(139, 134, 106, 255));
+                GUI.Label(new Rect(x + 8f, y, width - 10f, 22f), caption, journeyText);
             }
 
             if (!Application.isPlaying || wildMap == null)
@@ -199,7 +199,7 @@ namespace Actor.Presentation
             Matrix4x4 retained = GUI.matrix;
             GUI.matrix = Matrix4x4.Scale(new Vector3(zoom, zoom, 1f));
             float width = Screen.width / zoom, high = Screen.height / zoom;
-            journeyText ??= new GUIStyle(GUI.skin.label) { fontSize = PrintsPerResident, alignment = TextAnchor.MiddleLeft, normal = { textColor = new Color32(228, 218, 192, 255) } };
+            journeyText ??= new GUIStyle(GUI.skin.label) { fontSize = 12, alignment = TextAnchor.MiddleLeft, normal = { textColor = new Color32(228, 218, 192, 255) } };
             if (carriesWolfMark)
             {
                 string title = wolfForm ? (vampireNight ? "Облик вампира" : "Облик оборотня") : "Руны   " + runeCount + " / 3";
@@ -210,7 +210,7 @@ namespace Actor.Presentation
                         float x = 99f + i * 10f;
                         Color32 colour = i < runeCount ? new Color32(173, 207, 178, 255) : new Color32(100, 98, 89, 255);
                         Wash(new Rect(x, 16f, 1f, 10f), colour);
-                        Wash(new Rect(x - 1f, VoteSeconds, 1f, 2f), colour);
+                        Wash(new Rect(x - 1f, 18f, 1f, 2f), colour);
                         Wash(new Rect(x - 2f, 17f, 1f, 2f), colour);
                         Wash(new Rect(x + 1f, 20f, 1f, 2f), colour);
                         Wash(new Rect(x + 2f, 19f, 1f, 2f), colour);
@@ -392,15 +392,15 @@ namespace Actor.Presentation
                 thunder.Stop();
             nightSelected = night;
             float wave = -Mathf.Cos(timeOfDay * 2f * Mathf.PI);
-            float nightlight = 1f - Ramp(-0.38f, MillBandHalf, wave);
+            float nightlight = 1f - Ramp(-0.38f, 0.11f, wave);
             Vector4 target = Vector4.zero;
             if (night)
                 target[(int)nightWeather] = nightlight;
-            weatherWeights = night ? Vector4.MoveTowards(weatherWeights, target, dt * BellCloses) : Vector4.zero;
+            weatherWeights = night ? Vector4.MoveTowards(weatherWeights, target, dt * 0.75f) : Vector4.zero;
             if ((!NetGuest || !netHasWeather) & night && nightWeather == NightWeather.Thunderstorm && weatherWeights.w > 0.45f && time >= nextStrike)
             {
                 float side = weather.Next(2) == 0 ? -1f : 1f;
-                Vector2 screen = new Vector2(side * Between(30f, BellCooldown), Between(-26f, 40f));
+                Vector2 screen = new Vector2(side * Between(30f, 90f), Between(-26f, 40f));
                 float pan = side * 0.32f;
                 if (flatView)
                 {
@@ -408,7 +408,7 @@ namespace Actor.Presentation
                     float high = villageCamera.orthographicSize * map.pixelsPerUnit;
                     float wide = high * villageCamera.aspect;
                     aim.x = Mathf.Clamp(aim.x, -0.88f * wide, 0.88f * wide);
-                    aim.y = Mathf.Clamp(aim.y, -0.78f * high, SunStunSeconds * high);
+                    aim.y = Mathf.Clamp(aim.y, -0.78f * high, 0.85f * high);
                     strikeGround = cameraFocus + FromScreen(aim);
                     pan = 0.55f * aim.x / wide;
                 }
@@ -425,7 +425,7 @@ namespace Actor.Presentation
                 nextStrike = time + Between(9f, 19f);
             }
             float age = time - strikeAt;
-            float flash = age >= 0f && age < SunStunSeconds ? Mathf.Min(1f, age * PatrolChaseSpeed) * Mathf.Exp(-age * 6f) * weatherWeights.w : 0f;
+            float flash = age >= 0f && age < 0.85f ? Mathf.Min(1f, age * 48f) * Mathf.Exp(-age * 6f) * weatherWeights.w : 0f;
             Shader.SetGlobalVector(AirId, weatherWeights);
             Shader.SetGlobalVector(StrikeId, new Vector4(strikeGround.x, strikeGround.y, flash, strikeSeed));
             skyMaterial.SetFloat("_DriftClock", time + airSeed);
@@ -477,12 +477,12 @@ namespace Actor.Presentation
 
         bool TryWildSpawn(Vector2 centre, bool nearby, Species species, float time)
         {
-            for (int attempt = 0; attempt < RecipeSlotWidth; attempt++)
+            for (int attempt = 0; attempt < 36; attempt++)
             {
-                Vector2 candidate = nearby ? centre + FromScreen(new Vector2(Between(-1f, 1f) * (ViewHalf.x + 95f), Between(-1f, 1f) * (ViewHalf.y + 85f))) : new Vector2(Between(38f, map.width - PocketWidth), Between(38f, map.height - PocketWidth));
+                Vector2 candidate = nearby ? centre + FromScreen(new Vector2(Between(-1f, 1f) * (ViewHalf.x + 95f), Between(-1f, 1f) * (ViewHalf.y + 85f))) : new Vector2(Between(38f, map.width - 38), Between(38f, map.height - 38));
                 int node = Node(candidate);
                 candidate = TrailPoint(node);
-                if (trail[node] == 0 || !Outskirts(candidate) || !OutsideView(candidate, VoteSeconds) || AltarBlocks(candidate))
+                if (trail[node] == 0 || !Outskirts(candidate) || !OutsideView(candidate, 18f) || AltarBlocks(candidate))
                     continue;
                 int crowded = 0;
                 foreach (Animal animal in fauna)
@@ -534,7 +534,7 @@ namespace Actor.Presentation
         Vector2 EscapeCorner(Vector2 at, int alternate = 0)
         {
             Vector2 local = ToScreen(at - cameraFocus);
-            Vector2 half = ViewHalf + new Vector2(CouncilRowPitch, CouncilRowPitch);
+            Vector2 half = ViewHalf + new Vector2(43f, 43f);
             Vector2 corner = new Vector2(local.x < 0f ? -half.x : half.x, local.y < 0f ? -half.y : half.y);
             bool xNear = Mathf.Abs(local.x) * half.x < Mathf.Abs(local.y) * half.y;
             if (alternate == 3 || alternate == (xNear ? 1 : 2)) corner.x = -corner.x;

@@ -347,7 +347,7 @@ namespace Actor.Presentation
                 float ahead = Vector2.Dot(offset, towards);
                 if (ahead > 0f && offset.sqrMagnitude < 33f * 33f)
                     speed = Mathf.Min(speed, Mathf.Max(0f, ahead - 24f + 4f) * 10f);
-                else if (ahead > RoostReach && partner.phase is PatrolPhase.Walk or PatrolPhase.Reload) speed += 6f;
+                else if (ahead > 33f && partner.phase is PatrolPhase.Walk or PatrolPhase.Reload) speed += 6f;
             }
             if (speed <= 0f || dt <= 0f) return;
             if (MovePatrol(guard, route, want, speed, dt)) { guard.blockedSince = -1f; return; }
@@ -397,7 +397,7 @@ namespace Actor.Presentation
             {
                 if (!NetInRange(viewpoint, guard.position)) continue;
                 writer.Write(guard.id);
-                writer.Write((byte)((byte)guard.phase | (guard.moving ? CouncilBearings : 0)));
+                writer.Write((byte)((byte)guard.phase | (guard.moving ? 128 : 0)));
                 writer.Write((byte)Mathf.Clamp(Mathf.RoundToInt((now - guard.phaseAt) * 60f), 0, 255));
                 WritePatrolPoint(writer, guard.position);
                 float angle = Mathf.Atan2(guard.look.y, guard.look.x);
@@ -434,7 +434,7 @@ namespace Actor.Presentation
                 guard.snapshotAt = now; guard.onSnapshot = true;
                 guard.from = guard.position; guard.to = at; guard.toLook = look;
                 guard.phaseAt = now - age / 60f;
-                guard.phase = phase; guard.moving = (state & CouncilBearings) != 0; guard.shotPoint = shot;
+                guard.phase = phase; guard.moving = (state & 128) != 0; guard.shotPoint = shot;
             }
             for (int index = patrols.Count - 1; index >= 0; index--)
                 if ((seen & (1 << patrols[index].id)) == 0) patrols.RemoveAt(index);

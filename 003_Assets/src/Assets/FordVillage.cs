@@ -108,18 +108,18 @@ namespace Actor.Presentation
             if (!CanUseVillageJob || card == null) return;
             float panelWidth = Mathf.Min(width - 24f, 273f);
             float x = Mathf.Round((width - panelWidth) * .5f);
-            var panel = new Rect(x, 38f, panelWidth, card.completedToday >= 2 ? BreadSeconds : 38f);
+            var panel = new Rect(x, 38f, panelWidth, card.completedToday >= 2 ? 22f : 38f);
             HudPanel(panel);
             if (card.completedToday >= 2)
             {
-                HudCenter(width * .5f, BatCooldown, "Работа на сегодня закончена", HudMuted);
+                HudCenter(width * .5f, 42f, "Работа на сегодня закончена", HudMuted);
                 return;
             }
             var order = OrderFor(card);
             var stage = StopFor(card);
             string dutyPrefix = WatchRunning && FieldOrderRequired && !carriesWolfMark ? "Дозор · " : "";
             string heading = dutyPrefix + order.title + " · " + (card.stage + 1) + "/" + order.stops.Length + " · +" + order.wage;
-            HudCenter(width * .5f, BatCooldown, FitInk(heading, panelWidth - 14f), HudGold);
+            HudCenter(width * .5f, 42f, FitInk(heading, panelWidth - 14f), HudGold);
             bool near = JobCanApproach(feet, JobWaypoint(stage));
             string detail = !near ? VillageJobSites[(int)stage.place].title
                 : stage.work == JobWork.Inspect && card.readyAt > Time.timeSinceLevelLoad ? "Осмотр…"
@@ -288,10 +288,10 @@ namespace Actor.Presentation
         private Supply RollSalvage()
         {
             int roll = marketRandom.Next(100);
-            if (roll < CouncilPortraitSize) return new Supply(FordItem.Resin, marketRandom.Next(1, 3));
+            if (roll < 24) return new Supply(FordItem.Resin, marketRandom.Next(1, 3));
             if (roll < 46) return new Supply(FordItem.Cloth, marketRandom.Next(1, 3));
             if (roll < 65) return new Supply(FordItem.Copper, 1);
-            if (roll < CouncilDraftLimit) return new Supply(FordItem.Glass, 1);
+            if (roll < 80) return new Supply(FordItem.Glass, 1);
             if (roll < 87) return new Supply(FordItem.SilverDust, 1);
             if (roll < 93) return new Supply(FordItem.Oil, 1);
             if (roll < 97) return new Supply(FordItem.Flour, 1);
@@ -366,7 +366,7 @@ namespace Actor.Presentation
         {
             w.Write((ushort)Owner(recipient).coins);
             foreach (var cache in villageSalvage)
-                w.Write(cache == null || cache.site < 0 ? (byte)255 : (byte)(cache.site | (cache.emptied ? CouncilBearings : 0)));
+                w.Write(cache == null || cache.site < 0 ? (byte)255 : (byte)(cache.site | (cache.emptied ? 128 : 0)));
         }
 
         private void NetReadMarketState(BinaryReader r)
@@ -380,7 +380,7 @@ namespace Actor.Presentation
                 {
                     int site = b & 127;
                     cache.site = site < SalvageSites[i].Length ? site : -1;
-                    cache.emptied = (b & CouncilBearings) != 0;
+                    cache.emptied = (b & 128) != 0;
                 }
             }
         }
@@ -428,7 +428,7 @@ namespace Actor.Presentation
             float width = Mathf.Min(416f, w - 14f);
             return new Rect(Mathf.Floor((w - width) * .5f), Mathf.Max(4f, Mathf.Floor((h - 210f) * .5f)), width, 210f);
         }
-        private static Rect MarketClose(Rect p) => new Rect(p.xMax - SaltSeconds, p.y + 7f, 19f, VoteSeconds);
+        private static Rect MarketClose(Rect p) => new Rect(p.xMax - 27f, p.y + 7f, 19f, 18f);
         private static Rect MarketPrevious(Rect p) => new Rect(p.x + 13f, p.yMax - 29f, 25f, 20f);
         private static Rect MarketNext(Rect p) => new Rect(p.xMax - 38f, p.yMax - 29f, 25f, 20f);
         private static Rect MarketRow(Rect p, int i) => new Rect(p.x + 10f, p.y + 41f + 32 * i, p.width - 20f, 30f);
@@ -461,7 +461,7 @@ namespace Actor.Presentation
                 if (row.Contains(pointer)) HudPanel(row);
                 HudIcon(row.x + 5f, row.y + 5f, order.item);
                 string name = ItemName(order.item) + (order.pieces > 1 ? $" ×{order.pieces}" : "");
-                float price = row.xMax - PatrolChaseSpeed - 117f, start = row.x + 32f, nameWidth = order.ingredients.Length != 0 ? price - row.x - 37f : row.width - 82f;
+                float price = row.xMax - 48f - 117f, start = row.x + 32f, nameWidth = order.ingredients.Length != 0 ? price - row.x - 37f : row.width - 82f;
                 HudText(start, row.y + 6f, FitInk(name, nameWidth), HudPaper, 16);
                 if (row.Contains(pointer) && HudMeasure(name, 16) > nameWidth) Hover(name, openMarket.name);
                 for (int part = 0; part < order.ingredients.Length; part++)

@@ -251,7 +251,7 @@ namespace Actor.Presentation
             writingField = field;
             if (field != LobbyField.None && OpenPhoneKeyboard(LobbyValue(field),
                 field == LobbyField.Room ? "Название комнаты" : field == LobbyField.Name ? "Имя путника" : "Код комнаты",
-                field == LobbyField.Room ? 32 : field == LobbyField.Name ? SightEdges : 6, field == LobbyField.Code))
+                field == LobbyField.Room ? 32 : field == LobbyField.Name ? 18 : 6, field == LobbyField.Code))
                 lobbyKeyboard = null;
             else
             {
@@ -281,7 +281,7 @@ namespace Actor.Presentation
             else
             {
                 LoadLettering();
-                if (text.Length >= (writingField == LobbyField.Name ? SightEdges : 32) || !glyphs.ContainsKey(ch)) return;
+                if (text.Length >= (writingField == LobbyField.Name ? 18 : 32) || !glyphs.ContainsKey(ch)) return;
             }
             SetLobbyValue(text + ch);
         }
@@ -409,7 +409,7 @@ namespace Actor.Presentation
                 for (int i = 0; i < s.Peers.Length; i++)
                 {
                     int peer = s.Peers[i];
-                    HudText(i < 4 ? p.x + 16 : p.center.x + 4, p.y + rosterY + i % 4 * 20, FitInk(s.GetName(peer), p.width * 0.5f - BreadSeconds), peer == s.LocalPeer ? HudJade : HudPaper, 16);
+                    HudText(i < 4 ? p.x + 16 : p.center.x + 4, p.y + rosterY + i % 4 * 20, FitInk(s.GetName(peer), p.width * 0.5f - 22f), peer == s.LocalPeer ? HudJade : HudPaper, 16);
                 }
                 bool start = NetGuest && s.IsClientReady && !WatchRunning && s.LocalPeer == s.OwnerPeer && s.Peers.Length >= 2;
                 LobbyButton(L.Start, WatchRunning ? "Дозор идёт" : s.LocalPeer != s.OwnerPeer ? "Дозор созывает хозяин" : s.Peers.Length < 2 ? "Ждём второго путника" : "Начать дозор", start);
@@ -439,11 +439,11 @@ namespace Actor.Presentation
                     Bar(r.x, r.y, r.width, r.height, HudSocket);
                     float yy = MobileTouchActive ? r.center.y - 8 : r.y + 2;
                     HudText(r.x + 5, yy, FitInk(room.name, r.width - 107), HudPaper, 16);
-                    HudText(r.xMax - PatrolSightRange, yy, room.code, HudMuted, 16); HudText(r.xMax - 38, yy, room.players + "/" + room.capacity, room.started ? HudMuted : HudJade, 16);
+                    HudText(r.xMax - 100f, yy, room.code, HudMuted, 16); HudText(r.xMax - 38, yy, room.players + "/" + room.capacity, room.started ? HudMuted : HudJade, 16);
                 }
                 if (s.Rooms.Count > rows) LobbyButton(L.Next, "Дальше");
             }
-            if (!String.IsNullOrEmpty(s.Status)) HudText(p.x + 12, p.yMax - BreadSeconds, FitInk(s.Status, p.width - 24), HudMuted, 16);
+            if (!String.IsNullOrEmpty(s.Status)) HudText(p.x + 12, p.yMax - 22f, FitInk(s.Status, p.width - 24), HudMuted, 16);
         }
 
         private static void NetPoint(BinaryWriter w, Vector2 v) { w.Write(v.x); w.Write(v.y); }

@@ -101,9 +101,9 @@ public sealed partial class FordVillage
     // tray along the foot.
 
     private static Rect CouncilBark(float w, float h) => new(
-        Mathf.Floor((w - Mathf.Min(w - VoteSeconds, 472f)) * 0.5f),
+        Mathf.Floor((w - Mathf.Min(w - 18f, 472f)) * 0.5f),
         h - (MobileTouchActive ? 86f : 67f),
-        Mathf.Min(w - VoteSeconds, 472f),
+        Mathf.Min(w - 18f, 472f),
         MobileTouchActive ? 78f : 57f);
 
     private static Rect CouncilLine(Rect r) => new(
@@ -235,7 +235,7 @@ public sealed partial class FordVillage
         => new(Mathf.Round(centerX - 12f), Mathf.Round(top), 24f, 24f);
 
     private static Rect CouncilIdentityPortrait(Rect badge)
-        => CouncilPortraitAt(badge.x + VoteSeconds, badge.center.y - 12f);
+        => CouncilPortraitAt(badge.x + 18f, badge.center.y - 12f);
 
     private static Rect CouncilBallotPortrait(Rect card)
         => CouncilPortraitAt(card.center.x, card.y + 5f);
@@ -272,7 +272,7 @@ public sealed partial class FordVillage
     }
 
     private static Rect CouncilCastButton(Rect tray) => new(
-        tray.xMax - 117f, tray.yMax - (MobileTouchActive ? 37f : CouncilPortraitSize),
+        tray.xMax - 117f, tray.yMax - (MobileTouchActive ? 37f : 24),
         111f, MobileTouchActive ? 32f : 19f);
 
     private Vector3 CouncilScreenPoint(Vector3 world) => villageCamera.WorldToScreenPoint(world);
@@ -418,7 +418,7 @@ public sealed partial class FordVillage
         HudText(line.x + 26f, MobileTouchActive ? line.center.y - 8f : line.y + 3f,
             shown, open ? HudPaper : HudMuted, 16);
         if (open && (Mathf.FloorToInt(Time.unscaledTime * 2f) & 1) == 0)
-            Bar(line.x + SaltSeconds + HudMeasure(shown, 16), line.y + 6f, 1f, 11f, HudGold);
+            Bar(line.x + 27f + HudMeasure(shown, 16), line.y + 6f, 1f, 11f, HudGold);
         if (MobileTouchActive && councilDraft.Length > 0)
             HudCenter(send.center.x, line.center.y - 8f, "Сказать", HudGold);
         else KeyCap(send.center.x, line.y + 4f, "Enter");
@@ -500,7 +500,7 @@ public sealed partial class FordVillage
         string result = cast + " / " + seats;
         HudText(tray.x + 30f, cast_.y + 1f, result, HudGold, 16);
         string state = decided ? "Ждём остальных" : mark == Uncast ? "Кому отдать камень?" : mark < 0 ? "Оставить всех" : "За изгнание · " + CouncilSeats[mark].name;
-        float stateLeft = tray.x + BatCooldown + HudMeasure(result, 16);
+        float stateLeft = tray.x + 42f + HudMeasure(result, 16);
         HudText(stateLeft, cast_.y + 1f, FitInk(state, cast_.x - stateLeft - 6f), HudMuted, 16);
     }
 
@@ -516,7 +516,7 @@ public sealed partial class FordVillage
         foreach (var seat in CouncilSeats) if (seat.ballot == Abstain) white++;
         string headline = condemned == null ? "Деревня оставляет всех"
             : "Изгнание · " + condemned.name;
-        float verdictText = band.x + PatrolChaseSpeed;
+        float verdictText = band.x + 48f;
         HudText(verdictText, band.y + 6f, FitInk(headline, band.width - 53f),
             HudPaper, 16);
         string tally = condemned == null ? "Белых камней · " + white
@@ -566,22 +566,22 @@ public sealed partial class FordVillage
     {
         var rect = new Rect(0f, 0f, width, height);
         float score = float.PositiveInfinity;
-        float floor = Mathf.Max(CouncilRowPitch, bottom - height);
+        float floor = Mathf.Max(43f, bottom - height);
         for (int lift = -2; lift <= 2; lift++)
             for (int spot = -3; spot <= 3; spot++)
             {
                 float left = Mathf.Clamp(head.x - width * 0.5f + spot * (width * 0.52f + 4f),
                     4f, Mathf.Max(4f, w - width - 4f));
                 float top = Mathf.Clamp(head.y - height - 5f + lift
-                    * (height * 0.55f + 3f), CouncilRowPitch, floor);
+                    * (height * 0.55f + 3f), 43f, floor);
                 var candidate = new Rect(Mathf.Round(left), Mathf.Round(top), width, height);
                 float value = (new Vector2(
                     Mathf.Clamp(head.x, candidate.xMin, candidate.xMax),
                     Mathf.Clamp(head.y, candidate.yMin, candidate.yMax)) - head).sqrMagnitude
                     + 0.05f * (candidate.center - head).sqrMagnitude;
                 if (candidate.center.y > head.y) value += 45f;
-                value += IntersectionArea(candidate, councilFlameBounds) * BellCooldown;
-                foreach (var other in councilFaces) value += IntersectionArea(candidate, other) * BellCooldown;
+                value += IntersectionArea(candidate, councilFlameBounds) * 90f;
+                foreach (var other in councilFaces) value += IntersectionArea(candidate, other) * 90f;
                 foreach (var other in councilBubbles) value += IntersectionArea(candidate, other) * 120f;
                 if (value >= score) continue;
                 rect = candidate;
@@ -599,14 +599,14 @@ public sealed partial class FordVillage
             CouncilHead(seat, out var head, out var sole);
             float bodyH = Mathf.Max(10f, sole.y - head.y);
             councilFaces.Add(new Rect(head.x - bodyH * 0.37f - 2f,
-                head.y - 3f, bodyH * 0.74f + 4f, bodyH * SunStunSeconds + 4f));
+                head.y - 3f, bodyH * 0.74f + 4f, bodyH * 0.85f + 4f));
         }
         // The mural projection fixes both the campfire's screen place and how many
         // device pixels one world unit covers (the fire is a ~1.4-unit column).
         var firePoint = CouncilScreenPoint(this.World(councilFireAt));
         float unitPx = Screen.height * 1.4f / (2f * villageCamera.orthographicSize * HudScale);
         var fireSlot = HudPoint(firePoint, HudScale);
-        councilFlameBounds = new Rect(fireSlot.x - unitPx * BellOpens, fireSlot.y - unitPx,
+        councilFlameBounds = new Rect(fireSlot.x - unitPx * 0.62f, fireSlot.y - unitPx,
             unitPx * 1.24f, unitPx + 6f);
     }
 }

@@ -152,7 +152,7 @@ namespace Actor.Presentation
             CouncilSeat speaker = CouncilLocalSeat;
             if (councilPhase != CouncilPhase.Discussion || speaker == null || string.IsNullOrWhiteSpace(text) || Time.timeSinceLevelLoad < speaker.speechUntil - 3.4f)
                 return false;
-            if (NetGuest) { NetSendCommand(PrintsPerResident, w => w.Write(text)); return true; }
+            if (NetGuest) { NetSendCommand(NetSpeak, w => w.Write(text)); return true; }
             StringBuilder safe = new StringBuilder();
             foreach (char c in text.Trim())
                 if (safe.Length < 90 && !char.IsControl(c) && c != '<' && c != '>') safe.Append(c);
@@ -328,6 +328,6 @@ namespace Actor.Presentation
             }
             GUI.DrawTextureWithTexCoords(new Rect(Mathf.Round(x), Mathf.Round(y), 20, 20), councilStamps, new Rect(stamp / 7f, 0, 1 / 7f, 1));
         }
-        private static Rect BellDial(float w) { return new Rect(w - 102, PatrolChaseSpeed, 66, 26); }
+        private static Rect BellDial(float w) { return new Rect(w - 102, 48f, 66, 26); }
     }
 }

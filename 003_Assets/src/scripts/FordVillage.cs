@@ -34,7 +34,7 @@ public sealed partial class FordVillage : MonoBehaviour {
             foreach (WatchStain s in watchStains) {
                 if (s.born <= 0f || now - s.born >= 4.5f) continue;
                 int a = Mathf.RoundToInt(175f * (1f - (now - s.born) / 4.5f));
-                Color32 color = new Color32(114, 37, (byte)PocketPitch, (byte)Mathf.Clamp(a, 0, 255));
+                Color32 color = new Color32(114, 37, 42, (byte)Mathf.Clamp(a, 0, 255));
                 Vector2 spot = new Vector2(Mathf.Round(s.at.x), Mathf.Round(s.at.y));
                 WatchStroke(spot - Vector2.right, spot + Vector2.right, 1.7f, color);
             }
@@ -201,7 +201,7 @@ public sealed partial class FordVillage : MonoBehaviour {
                 HudText(bell.x + 30f, bell.y + 5f, "К лесному костру", HudGold, 16);
                 return;
             }
-            float panelW = Mathf.Min(424f, w - BreadSeconds);
+            float panelW = Mathf.Min(424f, w - 22f);
             Rect panel = new Rect(Mathf.Round((w - panelW) * .5f), h - 69f, panelW, 57f);
             HudPanel(panel);
             string body = councilTime < 4f
@@ -215,7 +215,7 @@ public sealed partial class FordVillage : MonoBehaviour {
                     Mathf.Clamp(Mathf.Round(plate.y - 17f), 4f, panel.y - 21f));
             }
             HudCenter(panel.center.x, panel.y + 4f, "Ночная дружина", HudGold);
-            DrawWrapped(panel.x + 11f, panel.y + VoteSeconds, body, panel.width - BreadSeconds, HudPaper);
+            DrawWrapped(panel.x + 11f, panel.y + 18f, body, panel.width - 22f, HudPaper);
             float scheduled = Mathf.Clamp01(CouncilElapsed / 8f);
             Bar(panel.x + 6f, panel.yMax - 4f, (panel.width - 12f) * (1f - scheduled), 1f, HudRim);
         }
@@ -309,7 +309,7 @@ public sealed partial class FordVillage : MonoBehaviour {
             Vector2 start = feet;
             for (int i = 0; i < 16; i++) {
                 float angle = i * Mathf.PI / 8f;
-                Vector2 candidate = feet + VoteSeconds * new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
+                Vector2 candidate = feet + 18f * new Vector2(Mathf.Cos(angle), Mathf.Sin(angle));
                 if (CanStand(candidate) && Vector2.Distance(WalkOnPaths(feet, candidate - feet), candidate) <= .1f) {
                     start = candidate;
                     break;

@@ -79,7 +79,7 @@ namespace Actor.Presentation
             if (!CanStand(at)) { layout.destination = p.at; return; }
             p.at = at;
             p.facing = FacingFire(ToScreen(toWork));
-            layout.walkingClock += step / CouncilRowPitch;
+            layout.walkingClock += step / 43f;
             Motion walk = p.role.Find("Walk" + p.facing);
             if (walk != null) SetDrawing(p.figure, walk.At(layout.walkingClock));
             PoseFigure(p.figure, p.at, 0f);
@@ -99,7 +99,7 @@ namespace Actor.Presentation
             string facing = ReferenceEquals(p, localResident) ? heading : p.facing;
             int sign = facing == "West" || facing == "North" ? -1 : 1;
             float stride = p == localResident && (feet - previousFeet).sqrMagnitude > .01f
-                ? Mathf.Sin(gaitTime * VoteSeconds) * .65f : 0f;
+                ? Mathf.Sin(gaitTime * 18f) * .65f : 0f;
             float wind = held == FordItem.Crossbow
                 ? Mathf.Clamp01((owner.shotReady - Time.timeSinceLevelLoad - 1.3f) / .2f) : 0f;
             Vector2 hand = FromScreen(new Vector2(sign * (7f - wind * 2f), -11f - stride - wind));

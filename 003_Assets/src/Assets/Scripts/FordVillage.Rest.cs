@@ -49,7 +49,7 @@ namespace Actor.Presentation
             public Rect Start => LobbyRow(p, p.height - 78f);
             public Rect Leave => LobbyRow(p, p.height - 50f);
             public Rect Next => MobileTouchActive ? List(p.height - 46f, 0f, ColWidth) : LobbyCol(Header, Header.width - 163f, 80f);
-            public int Count => Mathf.Max(1, Mathf.FloorToInt((p.height - (MobileTouchActive ? 129f : 177f)) / (MobileTouchActive ? RecipeSlotWidth : CouncilPortraitSize)));
+            public int Count => Mathf.Max(1, Mathf.FloorToInt((p.height - (MobileTouchActive ? 129f : 177f)) / (MobileTouchActive ? 36 : 24)));
         }
     }
 }

@@ -129,7 +129,7 @@ namespace Actor.Presentation
 
         private static float TrackLife(FordItem kind)
         {
-            return kind == FordItem.WispSalt ? SaltPrintLife : kind == FordItem.None ? SunSlowSeconds : PrintLife;
+            return kind == FordItem.WispSalt ? SaltPrintLife : kind == FordItem.None ? 4.2f : PrintLife;
         }
 
         private static Color TrackTint(FordItem kind, float age)
@@ -145,7 +145,7 @@ namespace Actor.Presentation
         {
             const float heelsAlongRoad = -2f;
             int depth = ViewDepth(print.at, heelsAlongRoad);
-            float angle = Mathf.Atan2(-print.direction.y, print.direction.x) * Mathf.Rad2Deg - BellCooldown;
+            float angle = Mathf.Atan2(-print.direction.y, print.direction.x) * Mathf.Rad2Deg - 90f;
             print.ink.transform.SetLocalPositionAndRotation(
                 World(print.at) + DepthOffset(depth), Quaternion.Euler(0f, 0f, angle));
             print.ink.sortingOrder = depth;
@@ -224,7 +224,7 @@ namespace Actor.Presentation
                     if ((p.at - circle.at).sqrMagnitude < 16f * 16f && OpenSegment(circle.at, p.at))
                     { circle.touched.Add(p); PlaceMark(p, circle.sower, FordItem.Flour, now, 10f); }
                 PoseFigure(circle.ink, circle.at, 0f, -3);
-                circle.ink.color = new Color(1f, 1f, 1f, .78f * (1f - Ramp(VoteSeconds, 28f, now - circle.sown)));
+                circle.ink.color = new Color(1f, 1f, 1f, .78f * (1f - Ramp(18f, 28f, now - circle.sown)));
             }
             for (int i = watchBolts.Count - 1; i >= 0; i--)
             {

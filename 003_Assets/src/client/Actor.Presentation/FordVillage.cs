@@ -48,7 +48,7 @@ public sealed partial class FordVillage : MonoBehaviour
                 else if (work.pouring)
                 {
                     work.pouring = false;
-                    if (Mathf.Abs(work.measure - work.oilMark) <= SightRefresh)
+                    if (Mathf.Abs(work.measure - work.oilMark) <= 0.09f)
                     {
                         if (++work.stage == 2) { FinishWork(); return; }
                         else { work.oilMark = work.oilMark < 0.55f ? 0.76f : 0.35f; ShowWorkHint("Второй фитиль"); }
@@ -114,8 +114,8 @@ public sealed partial class FordVillage : MonoBehaviour
 
     float MillStream { get { return MillStreamAt(work.millTick * MillStep); } }
     bool MillInBand { get { return Mathf.Abs(work.millGate - MillStream) <= MillBandHalf; } }
-    float MillStreamAt(float t) { return 0.5f + 0.21f * Mathf.Sin(t * 0.86f + work.millSeed * 0.27f) + SightRefresh * Mathf.Sin(t * 1.57f + work.millSeed); }
-    float MillSwayAt(float t) { return 0.072f * Mathf.Sin(2.05f * t + work.millSeed) + 0.18f * (Mathf.PerlinNoise(work.millSeed, t * HuntStarts) - 0.5f); }
+    float MillStreamAt(float t) { return 0.5f + 0.21f * Mathf.Sin(t * 0.86f + work.millSeed * 0.27f) + 0.09f * Mathf.Sin(t * 1.57f + work.millSeed); }
+    float MillSwayAt(float t) { return 0.072f * Mathf.Sin(2.05f * t + work.millSeed) + 0.18f * (Mathf.PerlinNoise(work.millSeed, t * 0.82f) - 0.5f); }
 
     void AdvanceSluice(float lever, float elapsed)
     {
@@ -124,10 +124,10 @@ public sealed partial class FordVillage : MonoBehaviour
         {
             float t = ++work.millTick * MillStep;
             float sway = MillSwayAt(t);
-            work.millHandle = Mathf.Clamp(work.millHandle + lever * PatrolDusk * MillStep, -sway, 1f - sway);
+            work.millHandle = Mathf.Clamp(work.millHandle + lever * 0.73f * MillStep, -sway, 1f - sway);
             work.millGate = Mathf.Clamp01(work.millHandle + sway);
             bool inBand = Mathf.Abs(work.millGate - MillStreamAt(t)) <= MillBandHalf;
-            work.grist = Mathf.Clamp01(work.grist + MillStep * (inBand ? PatrolShotDuration : -0.145f));
+            work.grist = Mathf.Clamp01(work.grist + MillStep * (inBand ? 0.23f : -0.145f));
         }
     }
 
@@ -267,7 +267,7 @@ public sealed partial class FordVillage : MonoBehaviour
                 SpriteRenderer held = Owner(councilCaller).hand; if (held) held.enabled = false;
             }
             int stroke = Mathf.FloorToInt((elapsed - ring.times[1]) / ring.length);
-            if (stroke >= 0 && stroke != councilStroke) { councilStroke = stroke; if (councilToll) BellAudio().PlayOneShot(councilToll, SunFlashSeconds); }
+            if (stroke >= 0 && stroke != councilStroke) { councilStroke = stroke; if (councilToll) BellAudio().PlayOneShot(councilToll, 1.75f); }
         }
         else councilStroke = -1;
         SetDrawing(bellArt, swinging ? ring.At(elapsed) : belfry.Find("Still").frames[0]);
@@ -461,7 +461,7 @@ public sealed partial class FordVillage : MonoBehaviour
     bool JobCanApproach(Vector2 from, Vector2 to)
     {
         if ((to - from).sqrMagnitude > 576f) return false;
-        return CanStand(Vector2.Lerp(from, to, .25f)) && CanStand(Vector2.Lerp(from, to, .5f)) && CanStand(Vector2.Lerp(from, to, BellCloses));
+        return CanStand(Vector2.Lerp(from, to, .25f)) && CanStand(Vector2.Lerp(from, to, .5f)) && CanStand(Vector2.Lerp(from, to, 0.75f));
     }
 
     bool CanUseVillageJob

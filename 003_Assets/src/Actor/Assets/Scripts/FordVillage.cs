@@ -64,8 +64,8 @@ namespace Actor.Presentation
             }
             if (animal.species == Species.Firefly)
             {
-                Vector2 direction = (animal.at - feet + new Vector2(Between(-18f, VoteSeconds), Between(-18f, VoteSeconds))).normalized;
-                animal.drift = direction * Between(VoteSeconds, 36f);
+                Vector2 direction = (animal.at - feet + new Vector2(Between(-18f, 18f), Between(-18f, 18f))).normalized;
+                animal.drift = direction * Between(18f, 36f);
             }
         }
         private static float JumpProgress(float phase) =>
@@ -187,7 +187,7 @@ namespace Actor.Presentation
             }
             if (animal.boundDistance > 0) AdvanceBound(animal, time, dt);
             if (animal.fleeing && !OutsideView(animal.at, 9f) && time - animal.fright > 1f && animal.route.Count == animal.waypoint
-                && (animal.at.x <= VoteSeconds || animal.at.y <= VoteSeconds || animal.at.x >= map.width - 18 || animal.at.y >= map.height - 18))
+                && (animal.at.x <= 18f || animal.at.y <= 18f || animal.at.x >= map.width - 18 || animal.at.y >= map.height - 18))
                 animal.fade -= dt * 2f;
         }
         private void UpdateWildlife(float time, float dt)

@@ -22,11 +22,11 @@ namespace Actor.Presentation
                 case ProofStage.PrivateRole: qa.actor = rivalPeer; break;
                 case ProofStage.SelectPocket: ProofPlace(seat, flatView.StartAt); ProofPlace(visitor, DropSpot(seat.at, Vector2.up, 3f)); Owner(seat).bag.RestorePocket(4, FordItem.Flour, 2); Owner(seat).bag.Stow(); break;
                 case ProofStage.ShareItem: qa.actor = other; var cake = looseItems.Find(x => x.kind == FordItem.Flour && Vector2.Distance(x.at, seat.at) < 26f); if (cake != null) ProofPlace(visitor, cake.at); break;
-                case ProofStage.LightTorch: qa.index = 0; SetTorchLit(torches[0], false); ProofPlace(seat, DropSpot(torches[0].position, Vector2.up, 12f)); ProofPlace(visitor, DropSpot(torches[0].position, Vector2.right, PatrolChaseSpeed)); break;
+                case ProofStage.LightTorch: qa.index = 0; SetTorchLit(torches[0], false); ProofPlace(seat, DropSpot(torches[0].position, Vector2.up, 12f)); ProofPlace(visitor, DropSpot(torches[0].position, Vector2.right, 48f)); break;
                 case ProofStage.EatBread: ProofPlace(seat, flatView.StartAt); Owner(seat).bag.RestorePocket(4, FordItem.Bread, 1); Owner(seat).bag.RestoreSelection(4); break;
-                case ProofStage.ShootBolt: ProofPlace(seat, flatView.StartAt); ProofPlace(victim, DropSpot(seat.at, Vector2.right, BatCooldown)); ProofPlace(visitor, DropSpot(seat.at, Vector2.left, 35f)); Owner(seat).bag.RestorePocket(4, FordItem.Crossbow, 1); Owner(seat).bag.RestorePocket(3, FordItem.Bolt, 1); Owner(seat).bag.RestoreSelection(4); break;
+                case ProofStage.ShootBolt: ProofPlace(seat, flatView.StartAt); ProofPlace(victim, DropSpot(seat.at, Vector2.right, 42f)); ProofPlace(visitor, DropSpot(seat.at, Vector2.left, 35f)); Owner(seat).bag.RestorePocket(4, FordItem.Crossbow, 1); Owner(seat).bag.RestorePocket(3, FordItem.Bolt, 1); Owner(seat).bag.RestoreSelection(4); break;
                 case ProofStage.CastTrackingSalt:
-                case ProofStage.LayTrap: ProofPlace(seat, flatView.StartAt); ProofPlace(visitor, DropSpot(seat.at, Vector2.right, TalkSeconds)); Owner(seat).bag.RestorePocket(4, next == ProofStage.LayTrap ? FordItem.Snare : FordItem.WispSalt, 1); Owner(seat).bag.RestoreSelection(4); qa.subject = NetResidentId(visitor); break;
+                case ProofStage.LayTrap: ProofPlace(seat, flatView.StartAt); ProofPlace(visitor, DropSpot(seat.at, Vector2.right, 23f)); Owner(seat).bag.RestorePocket(4, next == ProofStage.LayTrap ? FordItem.Snare : FordItem.WispSalt, 1); Owner(seat).bag.RestoreSelection(4); qa.subject = NetResidentId(visitor); break;
                 case ProofStage.TriggerTrap: qa.subject = NetResidentId(visitor); if (watchSnares.Count > 0) ProofPlace(visitor, watchSnares[watchSnares.Count - 1].at); break;
                 case ProofStage.CollectOne: case ProofStage.CollectTwo: case ProofStage.CollectThree:
                     qa.actor = rivalPeer; Owner(visitor).snareEnd = 0; qa.index = stones.FindIndex(s => s.phase == StonePhase.Charged);
@@ -35,10 +35,10 @@ namespace Actor.Presentation
                         ProofPlace(netSeats[rivalActor], DropSpot(expected, Vector2.right, 32f)); }
                     timeOfDay = 0.48f; break;
                 case ProofStage.ResumePrivateSeat: qa.actor = rivalPeer; qa.resumeResident = NetPeerResident(rivalPeer); break;
-                case ProofStage.DayTransformDenied: case ProofStage.NightTransform: qa.actor = rivalPeer; timeOfDay = next == ProofStage.NightTransform ? 0.83f : 0.48f; if (next == ProofStage.NightTransform) { nightWeather = NightWeather.Thunderstorm; nightSelected = true; ProofPlace(netSeats[rivalActor], DropSpot(netSeats[rivalPeer].at, Vector2.right, PatrolChaseSpeed)); } break;
+                case ProofStage.DayTransformDenied: case ProofStage.NightTransform: qa.actor = rivalPeer; timeOfDay = next == ProofStage.NightTransform ? 0.83f : 0.48f; if (next == ProofStage.NightTransform) { nightWeather = NightWeather.Thunderstorm; nightSelected = true; ProofPlace(netSeats[rivalActor], DropSpot(netSeats[rivalPeer].at, Vector2.right, 48f)); } break;
                 case ProofStage.HiddenWolf:
                     qa.actor = rivalPeer; var clearing = netSeats[rivalPeer].at; foreach (var fixture in wildMap.sites) if ((fixture.Point - netSeats[rivalPeer].at).sqrMagnitude > (clearing - netSeats[rivalPeer].at).sqrMagnitude) clearing = fixture.Point;
-                    ProofPlace(netSeats[rivalActor], DropSpot(clearing, Vector2.up, VoteSeconds)); break;
+                    ProofPlace(netSeats[rivalActor], DropSpot(clearing, Vector2.up, 18f)); break;
                 case ProofStage.Wound: qa.actor = rivalPeer; ProofPlace(netSeats[rivalActor], DropSpot(flatView.StartAt, Vector2.left, 52f)); ProofPlace(netSeats[rivalPeer], flatView.StartAt); ProofPlace(victim, DropSpot(flatView.StartAt, Vector2.right, 5f)); break;
                 case ProofStage.Rescue: qa.actor = rivalActor; ProofPlace(netSeats[rivalActor], victim.at); break;
                 case ProofStage.NightBellDenied: case ProofStage.EarlyBellDenied: case ProofStage.Ring: qa.actor = rivalActor; ProofPlace(netSeats[rivalActor], CouncilBellDoor); timeOfDay = next == ProofStage.EarlyBellDenied ? 0.34f : next == ProofStage.NightBellDenied ? 0.84f : 0.66f; break;
@@ -71,7 +71,7 @@ namespace Actor.Presentation
                 case ProofStage.Rescue: if (actor) NetSendCommand(8, null); break;
                 case ProofStage.NightBellDenied: case ProofStage.EarlyBellDenied: case ProofStage.Ring: case ProofStage.SecondBell: if (actor) NetSendCommand(11, null); break;
                 case ProofStage.Speak:
-                    if (councilPhase == CouncilPhase.Discussion) NetSendCommand(PrintsPerResident, w => w.Write("У брода " + net.LocalPeer)); break;
+                    if (councilPhase == CouncilPhase.Discussion) NetSendCommand(NetSpeak, w => w.Write("У брода " + net.LocalPeer)); break;
                 case ProofStage.SealBallot: case ProofStage.ExileWolf:
                     if (councilPhase == CouncilPhase.Voting)
                     {
@@ -224,7 +224,7 @@ namespace Actor.Presentation
                 if ((leg & 3) == 0)
                 {
                     Vector2 next = net.LocalPeer % 2 == 0 ? Vector2.up : Vector2.right; if ((leg & 4) != 0) next = new Vector2(-next.y, next.x); proof.axis = next;
-                    float best = -1f; for (int i = 0; i < 4; i++) { float gain = Vector2.Distance(feet, WalkOnPaths(feet, next * BatCooldown)); if (gain > best) { best = gain; proof.axis = next; } next = new Vector2(-next.y, next.x); }
+                    float best = -1f; for (int i = 0; i < 4; i++) { float gain = Vector2.Distance(feet, WalkOnPaths(feet, next * 42f)); if (gain > best) { best = gain; proof.axis = next; } next = new Vector2(-next.y, next.x); }
                 }
                 NetTestDirection = (leg & 3) == 0 ? proof.axis : (leg & 3) == 2 ? -proof.axis : Vector2.zero;
                 if (proof.firstInput < 0d) proof.firstInput = now;

@@ -24,7 +24,7 @@ namespace Actor.Presentation
                 Vector2 target = PartyCameraTarget(dt);
                 if (flatView && councilPhase == CouncilPhase.Ringing)
                 {
-                    target = CouncilBellDoor + FromScreen(Vector2.down * BreadSeconds);
+                    target = CouncilBellDoor + FromScreen(Vector2.down * 22f);
                 }
                 cameraFocus = Vector2.SmoothDamp(cameraFocus, target + lead, ref cameraVelocity,
                     0.19f, float.PositiveInfinity, dt);
@@ -298,10 +298,10 @@ namespace Actor.Presentation
         {
             AdvanceDay(delta, skip);
             float elevation = -Mathf.Cos(timeOfDay * Mathf.PI * 2f);
-            float night = 1f - Ramp(-0.25f, PatrolShotDuration, elevation);
-            Color sky = new Color(PatrolShotDuration, 0.32f, 0.56f);
+            float night = 1f - Ramp(-0.25f, 0.23f, elevation);
+            Color sky = new Color(0.23f, 0.32f, 0.56f);
             Color horizon = timeOfDay < 0.5f ? new Color(1.04f, 0.88f, 0.98f) :
-                new Color(1.12f, 0.87f, HuntStarts);
+                new Color(1.12f, 0.87f, 0.82f);
             Color day = new Color(1.7f, 1.57f, 1.41f);
             Color tint = Color.Lerp(Color.Lerp(sky, horizon, Ramp(-0.49f, -0.045f, elevation)),
                 day, Ramp(0.04f, 0.55f, elevation));
@@ -506,11 +506,11 @@ namespace Actor.Presentation
                 if (heat != person.hearth) person.waitAtFire = 0f;
                 person.hearth = heat;
                 person.waitAtFire = heat == null ? 0f : person.waitAtFire + dt;
-                bool warmed = person.waitAtFire >= PatrolChaseSeconds;
+                bool warmed = person.waitAtFire >= 2.8f;
                 if (moving || heat != null) person.coldAt = -20f;
                 if (time >= person.nextShiver)
                 {
-                    person.nextShiver = time + Between(10f, TalkSeconds);
+                    person.nextShiver = time + Between(10f, 23f);
                     if (!moving && heat == null &&
                         weather.NextDouble() < 0.66 + 0.2 * weatherWeights.z)
                         person.coldAt = time;
@@ -518,13 +518,13 @@ namespace Actor.Presentation
                 string toward = warmed ? FacingFire(ToScreen((Vector2)heat.position - person.at)) : person.facing;
                 if (warmed)
                     SetDrawing(person.figure, person.winter.Find("Warm" + toward)
-                        .At(person.waitAtFire - PatrolChaseSeconds));
+                        .At(person.waitAtFire - 2.8f));
                 else if (!moving && time - person.coldAt < 1.1f)
                     SetDrawing(person.figure, person.winter.Find("Cold" + toward).At(time - person.coldAt));
                 float obscured = weatherWeights.y + weatherWeights.z * 0.9f +
                     weatherWeights.w * 0.78f + weatherWeights.x * 0.42f;
                 float understanding = local ? 0f :
-                    Ramp(PatrolChaseSpeed, 119f,
+                    Ramp(48f, 119f,
                         Vector2.Distance(feet, person.at)) * obscured;
                 person.figure.color = new Color(1f, 1f, 1f, 1f - understanding);
                 UpdateBreath(person, time, toward, understanding);
@@ -534,14 +534,14 @@ namespace Actor.Presentation
         {
             if (time >= person.nextBreath)
             {
-                person.nextBreath = time + Between(PatrolChaseSeconds, 6.2f);
+                person.nextBreath = time + Between(2.8f, 6.2f);
                 if (weather.NextDouble() < 0.76 + 0.16 * weatherWeights.z)
                 {
                     bool sawholder = IsMonsterDrawing(person.role);
                     bool aside = face == "East" || face == "West";
                     float sign = face == "West" ? -1f : 1f;
                     float across = aside ? sign * (sawholder ? 25f : 5f) : face == "North" ? (sawholder ? 11f : -3f) : 0f;
-                    float rise = sawholder ? (aside ? 26f : face == "South" ? 17f : RecipeSlotWidth) : 23f;
+                    float rise = sawholder ? (aside ? 26f : face == "South" ? 17f : 36f) : 23f;
                     person.plumeOrigin = person.at + FromScreen(new Vector2(across + sign * 7f, 6f - rise));
                     person.drift = FromScreen(new Vector2(sign * (aside ? 6f : 2f) + 3f * weatherWeights.z, -4f));
                     person.exhaleAt = time;

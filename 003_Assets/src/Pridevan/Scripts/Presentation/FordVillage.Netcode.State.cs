@@ -534,7 +534,7 @@ namespace Actor.Presentation
             foreach (DustCircle circle in dustCircles)
             {
                 PoseFigure(circle.ink, circle.at, 0f, -3);
-                circle.ink.color = new Color(1f, 1f, 1f, .78f * (1f - Ramp(VoteSeconds, 28f, t - circle.sown)));
+                circle.ink.color = new Color(1f, 1f, 1f, .78f * (1f - Ramp(18f, 28f, t - circle.sown)));
             }
             foreach (WatchBolt bolt in watchBolts)
                 PoseFlyingBolt(bolt, (t - bolt.fired) / bolt.duration);

@@ -314,7 +314,7 @@ namespace Actor.Presentation
         }
 
         bool CanHold(Resident person) => ResidentCanAct(person) && !ResidentIsWolf(person) &&
-            !(person == localResident && ChangingShape) && person.waitAtFire < PatrolChaseSeconds;
+            !(person == localResident && ChangingShape) && person.waitAtFire < 2.8f;
 
         bool ResidentFallen(Resident p) => p != null && pocketOwners.TryGetValue(p, out var bag) && bag.lost;
 
@@ -375,7 +375,7 @@ namespace Actor.Presentation
         {
             if (!WolfCanLunge) return false;
             Resident victim = WolfPreyNear();
-            Owner(localResident).lungeReady = Time.timeSinceLevelLoad + PatrolWindup;
+            Owner(localResident).lungeReady = Time.timeSinceLevelLoad + 1.2f;
             if (!WoundResident(victim)) return false;
             RememberCouncilWitness(localResident, CouncilSight.Attack);
             ItemNotice(TradespersonName(victim) + " ранен · помощь до рассвета");

@@ -87,7 +87,7 @@ namespace Actor.Presentation
                     FordNetSession session = FordNetSession.Active;
                     DrawLobbyTab();
                     string status = session.IsClientReady ? "Ждём деревню…" : session.Status;
-                    FloatingCaption(w / 2f, h - CouncilBayPitch,
+                    FloatingCaption(w / 2f, h - 44f,
                         string.IsNullOrEmpty(status) ? "Открываем ворота…" : status,
                         HudGold, w - 24f);
                     return;
@@ -139,8 +139,8 @@ namespace Actor.Presentation
                 Vector2 offset = target - feet;
                 if (offset.sqrMagnitude < 0.001f) return;
                 float deviation = CompassDeviation(viewAngle, offset);
-                int x = Mathf.RoundToInt(middle + Mathf.Clamp(deviation / BellCooldown, -1f, 1f) * 69f);
-                if (Mathf.Abs(deviation) > BellCooldown)
+                int x = Mathf.RoundToInt(middle + Mathf.Clamp(deviation / 90f, -1f, 1f) * 69f);
+                if (Mathf.Abs(deviation) > 90f)
                 {   // a chevron at the rose's edge, pointing the way round
                     int side = deviation < 0f ? -1 : 1;
                     Bar(x, y - 1, 1, 3, color);
@@ -163,8 +163,8 @@ namespace Actor.Presentation
             for (int i = 0; i < 32; i++)
             {
                 float deviation = Mathf.DeltaAngle(yaw, i * 11.25f);
-                if (Mathf.Abs(deviation) > BellCooldown) continue;
-                float tick = Mathf.Round(middle + deviation / BellCooldown * 69f);
+                if (Mathf.Abs(deviation) > 90f) continue;
+                float tick = Mathf.Round(middle + deviation / 90f * 69f);
                 bool cardinal = (i & 3) == 0;
                 Bar(tick, 32 - (cardinal ? 8 : 6), 1, cardinal ? 3 : 2, cardinal ? HudMuted : HudRim);
                 if (cardinal && Mathf.Abs(deviation) < 81f)
@@ -192,18 +192,18 @@ namespace Actor.Presentation
         {
             // Upper-left: who you are. A found face that carries the duty itself.
             DrawFitting(FaceFittings[wolfForm ? 6 : profession], 8f, 6f, 1);
-            if (new Rect(8f, 6f, 49f, BatCooldown).Contains(pointer))
+            if (new Rect(8f, 6f, 49f, 42f).Contains(pointer))
                 Hover(wolfForm ? MonsterTitle : CraftRole, wolfForm ? "До рассвета" : CraftTitle + " · " + CraftDestination);
 
             // Upper-right: the sun's notched dial with its own rising body, and the named hour itself.
             float disk = w - 70f;
             float diskY = 26f;
-            DrawFitting("Dial", disk - VoteSeconds, diskY - 20f, 1);
+            DrawFitting("Dial", disk - 18f, diskY - 20f, 1);
             float angle = timeOfDay * Mathf.PI * 2f;
             float icx = Mathf.Round(disk + Mathf.Sin(angle) * 7f);
             float icy = Mathf.Round(diskY + Mathf.Cos(angle) * 7f);
             MoonIcon(icx - 4f, icy - 4f, MoonIsUp);
-            if (new Rect(disk - VoteSeconds, 6f, 36f, 39f).Contains(pointer))
+            if (new Rect(disk - 18f, 6f, 36f, 39f).Contains(pointer))
                 Hover(DayCaption(), "Солнечный круг");
 
             var help = HelpTab(w);
@@ -216,10 +216,10 @@ namespace Actor.Presentation
             {
                 float card = Mathf.Min(w - 20f, Mathf.Max(192f, HudMeasure(watchResult, 16) + 28f));
                 float cardX = Mathf.Floor((w - card) / 2f);
-                float cardY = Mathf.Max(68f, Mathf.Floor(h * PatrolShotDuration));
+                float cardY = Mathf.Max(68f, Mathf.Floor(h * 0.23f));
                 HudPanel(new Rect(cardX, cardY, card, 59f));
                 HudCenter(w / 2f, cardY + 5f, WatchCaption, HudGold);
-                HudCenter(w / 2f, cardY + BreadSeconds, FitInk(watchResult, card - 14f), HudPaper);
+                HudCenter(w / 2f, cardY + 22f, FitInk(watchResult, card - 14f), HudPaper);
                 HudCenter(w / 2f, cardY + 39f, FitInk(NextWatchHint, card - 14f), HudMuted);
             }
             else if (WatchRunning)
@@ -232,14 +232,14 @@ namespace Actor.Presentation
                 string counted = carriesWolfMark
                     ? string.Format("{0}/3", runeCount)
                     : string.Format("{0}/2", WatchOrdersShown);
-                Tag(margin + TalkSeconds, marginY + 3f, counted, HudGold);
-                if (new Rect(margin, marginY, 70f, SaltSeconds).Contains(pointer))
+                Tag(margin + 23f, marginY + 3f, counted, HudGold);
+                if (new Rect(margin, marginY, 70f, 27f).Contains(pointer))
                     Hover(WatchCaption, WatchObjective);
             }
 
             if (secondTraveller != null)
             {
-                var swap = new Rect(57f, 13f, 28f, SaltSeconds);
+                var swap = new Rect(57f, 13f, 28f, 27f);
                 DrawFitting("Focus", swap.x + 3f, swap.y, 1);
                 KeyCap(swap.center.x, swap.y + 16f, "F2");
                 if (swap.Contains(pointer))
@@ -280,7 +280,7 @@ namespace Actor.Presentation
             if (string.IsNullOrEmpty(text)) return;
             float width = HudMeasure(text, 16) + 12f;
             Bar(x, y + 1f, width, 16f, HudPanelBase);
-            Bar(x + 1f, y, width - 2f, VoteSeconds, HudPanelBase);
+            Bar(x + 1f, y, width - 2f, 18f, HudPanelBase);
             HudText(x + 6f, y + 1f, text, color, 16);
         }
 
@@ -309,7 +309,7 @@ namespace Actor.Presentation
                     {
                         string amount = CountAt(slot).ToString();
                         float amountWidth = HudMeasure(amount, 16);
-                        Bar(pocket.xMax - amountWidth - 7f, y + BreadSeconds, amountWidth + 2f, 11f, HudInk);
+                        Bar(pocket.xMax - amountWidth - 7f, y + 22f, amountWidth + 2f, 11f, HudInk);
                         HudText(pocket.xMax - amountWidth - 6f, y + 20f, amount, HudPaper, 16);
                     }
                 }
@@ -325,7 +325,7 @@ namespace Actor.Presentation
             }
             if (pocketHighlight > 0.02f && pocketFocus >= 0f)
             {
-                float shelf = Mathf.Round(belt.x + BatCooldown * pocketFocus);
+                float shelf = Mathf.Round(belt.x + 42f * pocketFocus);
                 Color corner = HudGold;
                 corner.a = pocketHighlight;
                 for (int i = 0; i < 2; i++)
@@ -340,7 +340,7 @@ namespace Actor.Presentation
             if (InspectingPocket && ItemAt(hudPointerSlot) != FordItem.None)
             {
                 FordItem inspected = ItemAt(hudPointerSlot);
-                FloatingCaption(belt.center.x, belt.y - TalkSeconds, ItemName(inspected) + " · " + ItemVerb(inspected), HudPaper, belt.width + 88f);
+                FloatingCaption(belt.center.x, belt.y - 23f, ItemName(inspected) + " · " + ItemVerb(inspected), HudPaper, belt.width + 88f);
             }
 
             if (carriesWolfMark)
@@ -407,11 +407,11 @@ namespace Actor.Presentation
             {
                 SatchelStatus(i, out string name, out float remaining, out float total, out FordItem art);
                 Rect chip = MobileTouchActive
-                    ? new Rect(belt.x + (i % 4) * 52f, belt.y - 28f - (i / 4) * 27f, PatrolChaseSpeed, 24f)
-                    : new Rect(belt.xMax + 12f, belt.y + 5f - 27 * i, PatrolChaseSpeed, 24f);
+                    ? new Rect(belt.x + (i % 4) * 52f, belt.y - 28f - (i / 4) * 27f, 48f, 24f)
+                    : new Rect(belt.xMax + 12f, belt.y + 5f - 27 * i, 48f, 24f);
                 HudPanel(chip);
                 HudIcon(chip.x + 1f, chip.y + 1f, art);
-                HudText(chip.x + BreadSeconds, chip.y + 3f, Mathf.CeilToInt(remaining).ToString(), HudJade, 16);
+                HudText(chip.x + 22f, chip.y + 3f, Mathf.CeilToInt(remaining).ToString(), HudJade, 16);
                 Bar(chip.x + 5f, chip.y + 20f, 38f, 1f, HudRim);
                 Bar(chip.x + 5f, chip.y + 20f, Mathf.Ceil(38f * Mathf.Clamp01(remaining / Mathf.Max(0.01f, total))), 1f, HudJade);
                 if (chip.Contains(pointer)) Hover(name, Mathf.CeilToInt(remaining).ToString() + " секунд");
@@ -422,7 +422,7 @@ namespace Actor.Presentation
         {
             if (MobileTouchActive) return;
             bool wide = key == "Space";
-            float width = wide ? VoteSeconds : Mathf.Max(12f, HudMeasure(key, 16) + 5f);
+            float width = wide ? 18f : Mathf.Max(12f, HudMeasure(key, 16) + 5f);
             float x = Mathf.Round(center - width / 2f);
             Bar(x + 1f, y, width - 2f, 13f, HudInk);
             Bar(x, y + 1f, width, 10f, HudInk);
@@ -447,7 +447,7 @@ namespace Actor.Presentation
         {
             if (MobileTouchActive) return;
             if (string.IsNullOrEmpty(tipName)) return;
-            float noteWidth = Mathf.Min(w - 16f, Mathf.Max(HudMeasure(tipName, 16), HudMeasure(tipDescription, 16)) + VoteSeconds);
+            float noteWidth = Mathf.Min(w - 16f, Mathf.Max(HudMeasure(tipName, 16), HudMeasure(tipDescription, 16)) + 18f);
             float noteHeight = string.IsNullOrEmpty(tipDescription) ? 23f : 41f;
             float x = Mathf.Round(Mathf.Clamp(pointer.x - noteWidth / 2f, 8f, w - 8f - noteWidth));
             float y = pointer.y > h / 2f ? pointer.y - noteHeight - 12f : pointer.y + 17f;
@@ -544,7 +544,7 @@ namespace Actor.Presentation
             {
                 HearthAction action = hearthActions[i];
                 float x = start + i * 37f;
-                HudPanel(new Rect(x + 1f, y + 1f, 32f, TalkSeconds));
+                HudPanel(new Rect(x + 1f, y + 1f, 32f, 23f));
                 if (action.art.StartsWith("Face", System.StringComparison.Ordinal))
                 {
                     var f = fittings[action.art];
@@ -556,7 +556,7 @@ namespace Actor.Presentation
                 else if (action.art == "CouncilBell")
                     DrawCouncilStamp(1, x + 7f, y + 2f);
                 else if (action.art == "BatFlight")
-                    DrawBatStamp(x + VoteSeconds, y + 13f, HudPaper);
+                    DrawBatStamp(x + 18f, y + 13f, HudPaper);
                 else
                     DrawFitting(action.art, x + 7f, y + 2f);
                 KeyCap(x + 28f, y + 14f, action.key);
@@ -574,7 +574,7 @@ namespace Actor.Presentation
 
         private static Rect HelpCloseRect(Rect p)
         {
-            return new Rect(p.xMax - CouncilRowPitch, p.y + (MobileTouchActive ? 7f : 10f),
+            return new Rect(p.xMax - 43f, p.y + (MobileTouchActive ? 7f : 10f),
                 34f, MobileTouchActive ? 34f : 21f);
         }
 

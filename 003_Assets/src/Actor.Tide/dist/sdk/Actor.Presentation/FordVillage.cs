@@ -120,7 +120,7 @@ namespace Actor.Presentation
                 if (hunterWaypoint >= hunterPath.Count) return;
                 next = hunterPath[hunterWaypoint];
             }
-            float reach = (hunterIsWolf ? BellCooldown : 68f) * ResidentMovementScale(watchHunter);
+            float reach = (hunterIsWolf ? 90f : 68f) * ResidentMovementScale(watchHunter);
             Vector2 moved = WalkOnPaths(from, Vector2.ClampMagnitude(next - from, reach * Mathf.Min(0.1f, dt)));
             if ((next - moved).sqrMagnitude < 1f) hunterWaypoint++;
             else if ((moved - from).sqrMagnitude < 0.001f) hunterWaypoint = hunterPath.Count;
@@ -251,7 +251,7 @@ namespace Actor.Presentation
                 WorkKey(WorkHelpButton.x, 14, "?");
                 WorkKey(WorkCloseButton.x, 14, "Esc");
             }
-            GUI.BeginGroup(new Rect(13, CouncilRowPitch, 440, 112));
+            GUI.BeginGroup(new Rect(13, 43f, 440, 112));
             GUI.DrawTextureWithTexCoords(new Rect(0f, 0f, 440f, 112f), workbenches,
                 new Rect(0f, (5 - work.bench.trade) / 6f, 1f, 1f / 6f), true);
             switch (work.bench.trade)
@@ -267,7 +267,7 @@ namespace Actor.Presentation
             {
                 float hintWidth = HudMeasure(work.workHint, 16) + 12f;
                 HudFill(new Rect(435f - hintWidth, 94f, hintWidth, 15f), HudInk);
-                HudText(440f - hintWidth, 94, work.workHint, HudGold, PrintsPerResident);
+                HudText(440f - hintWidth, 94, work.workHint, HudGold, 12);
             }
             GUI.EndGroup();
             if (MobileTouchActive) HudText(17, 167, work.workHelp ? WorkBenefit() : Instructions[work.bench.trade], HudPaper, 16);
@@ -276,7 +276,7 @@ namespace Actor.Presentation
             {
                 HudFill(new Rect(14f, 190f, 438f, 1f), WorkPlank);
                 HudText(16, 194, Instructions[work.bench.trade], HudPaper, 16);
-                HudText(16, 212, WorkBenefit(), HudMuted, PrintsPerResident);
+                HudText(16, 212, WorkBenefit(), HudMuted, 12);
             }
             GUI.matrix = original;
         }
@@ -299,10 +299,10 @@ namespace Actor.Presentation
 
         static float WorkKey(float x, float y, string key)
         {
-            float width = Mathf.Max(VoteSeconds, HudMeasure(key, 16) + 8f);
+            float width = Mathf.Max(18f, HudMeasure(key, 16) + 8f);
             HudFill(new Rect(x, y, width, 17f), WorkPlank);
             HudFill(new Rect(x + 1f, y, width - 2f, 14f), WorkCarve);
-            HudText(x + (width - HudMeasure(key, 16)) / 2f, y, key, HudPaper, PrintsPerResident);
+            HudText(x + (width - HudMeasure(key, 16)) / 2f, y, key, HudPaper, 12);
             return x + width;
         }
 
@@ -375,7 +375,7 @@ namespace Actor.Presentation
 
         void DrawOilMeasure()
         {
-            WorkInk(0, BatCooldown, -2, 2, Color.white);
+            WorkInk(0, 42f, -2, 2, Color.white);
             int bottom = 91;
             int height = 49;
             int x = 78;
@@ -383,21 +383,21 @@ namespace Actor.Presentation
             HudFill(new Rect(x - 4, 37, 41, 2), HudMuted);
             HudFill(new Rect(x - 2, 39, 2, 52), WorkBronze);
             HudFill(new Rect(x + 32, 39, 2, 52), WorkBronze);
-            HudFill(new Rect(x, BellCooldown, 32, 3), WorkBronze);
+            HudFill(new Rect(x, 90f, 32, 3), WorkBronze);
             int filled = Mathf.RoundToInt(height * work.measure);
             HudFill(new Rect(x, bottom - filled, 32, filled), WorkHoney);
             if (filled > 0) HudFill(new Rect(x, bottom - filled, 32, 2), HudGold);
             if (work.pouring)
             {
                 int drip = (int)(work.workAge * 45f) % 8;
-                for (int y = RecipeSlotPitch + drip; y < bottom - filled; y += 8) HudFill(new Rect(x + 16, y, 2, 4), HudGold);
+                for (int y = 39 + drip; y < bottom - filled; y += 8) HudFill(new Rect(x + 16, y, 2, 4), HudGold);
             }
-            HudFill(new Rect(x + 26, line, VoteSeconds, 2), HudGold);
-            HudFill(new Rect(x + RecipeSlotWidth, line - 2, 6, 6), HudGold);
+            HudFill(new Rect(x + 26, line, 18f, 2), HudGold);
+            HudFill(new Rect(x + 36, line - 2, 6, 6), HudGold);
             for (int i = 0; i < 2; i++)
             {
                 int wick = 216 + i * 72;
-                WorkInk(8, wick, 17, 2, i == work.stage ? Color.white : new Color(0.78f, BellCloses, 0.69f));
+                WorkInk(8, wick, 17, 2, i == work.stage ? Color.white : new Color(0.78f, 0.75f, 0.69f));
                 if (i < work.stage)
                 {
                     int flame = 6 + (int)(work.workAge * 4f) % 3;
@@ -454,7 +454,7 @@ namespace Actor.Presentation
                     HudFill(new Rect(x, 69, 88, 2), HudGold);
                 }
                 WorkInk(2 + cell, x + 10, 5, 2, Color.white);
-                HudText(x + 13, 73, HerbNames[cell], cell == work.choice ? HudPaper : HudMuted, PrintsPerResident);
+                HudText(x + 13, 73, HerbNames[cell], cell == work.choice ? HudPaper : HudMuted, 12);
                 for (int note = 0; note < Mathf.Max(work.herbWanted[cell], work.herbIn[cell]); note++)
                 {
                     bool wanted = note < work.herbWanted[cell];
@@ -467,7 +467,7 @@ namespace Actor.Presentation
             WorkInk(10, 309, 12, 3, Color.white);
             int have = work.herbIn[0] + work.herbIn[1] + work.herbIn[2];
             int need = work.herbWanted[0] + work.herbWanted[1] + work.herbWanted[2];
-            WorkBar(333, 95, PatrolChaseSpeed, have / (float)need, HudJade);
+            WorkBar(333, 95, 48f, have / (float)need, HudJade);
         }
 
         void DrawSluice()
@@ -478,15 +478,15 @@ namespace Actor.Presentation
             WorkInk(11, left - 13, 0, 1, Color.white);
             HudFill(new Rect(left, 31, width, 12), WorkCarve);
             HudFill(new Rect(left, 40, width, 3), WorkRiver);
-            for (int note = 1; note < PrintsPerResident; note++) HudFill(new Rect(left + note * width / PrintsPerResident, 32, 1, 6), WorkPlank);
+            for (int note = 1; note < 12; note++) HudFill(new Rect(left + note * width / 12, 32, 1, 6), WorkPlank);
             int stream = Mathf.RoundToInt(left + width * (MillStream - MillBandHalf));
             int bandWidth = Mathf.RoundToInt(width * 2 * MillBandHalf);
-            HudFill(new Rect(stream, RoostReach, bandWidth, 6), WorkRiver);
+            HudFill(new Rect(stream, 33f, bandWidth, 6), WorkRiver);
             HudFill(new Rect(stream, 31, 2, 10), HudJade);
             HudFill(new Rect(stream + bandWidth - 2, 31, 2, 10), HudJade);
             int gate = left + Mathf.RoundToInt(work.millGate * width);
             HudFill(new Rect(gate - 3, 25, 7, 24), WorkBronze);
-            HudFill(new Rect(gate - 1, 24, 3, BreadSeconds), HudPaper);
+            HudFill(new Rect(gate - 1, 24, 3, 22f), HudPaper);
             HudIcon(left - 4, 57, FordItem.Flour, 1);
             bool inBand = MillInBand;
             WorkBar(left + 26, 69, width - 26, work.grist, inBand ? HudGold : WorkBronze);
@@ -494,7 +494,7 @@ namespace Actor.Presentation
             int grainX = left + 26 + Mathf.RoundToInt((width - 26) * work.grist);
             for (int grain = 0; grain < 3; grain++)
             {
-                int drop = (work.millTick / 8 + grain * 4) % PrintsPerResident;
+                int drop = (work.millTick / 8 + grain * 4) % 12;
                 int x = inBand ? left + 11 + grain % 2 * 3 : grainX - drop / 3;
                 int y = inBand ? 49 + drop : 73 + drop;
                 HudFill(new Rect(x, y, 2, 2), grain == 1 ? WorkHoney : HudPaper);
@@ -510,7 +510,7 @@ namespace Actor.Presentation
                     work.workAge - work.struckAt < 0.24f && work.lastBell == rope;
                 int x = 29 + rope * 91;
                 HudFill(new Rect(x + 33, 0, 2, 10), WorkBronze);
-                WorkInk(6, x, ringing ? 10 : 6, 2, ringing ? new Color(1f, 0.99f, HuntStarts) : new Color(0.76f, PatrolDusk, 0.72f));
+                WorkInk(6, x, ringing ? 10 : 6, 2, ringing ? new Color(1f, 0.99f, 0.82f) : new Color(0.76f, 0.73f, 0.72f));
                 WorkKey(x + 21, 81, MobileTouchActive ? (rope + 1).ToString() : rope == 0 ? "A" : rope == 1 ? "S" : "D");
                 if (ringing)
                 {
@@ -518,7 +518,7 @@ namespace Actor.Presentation
                     HudFill(new Rect(x + 57, 38, 3, 13), HudGold);
                 }
             }
-            WorkInk(PrintsPerResident, 306, 0, 3, Color.white);
+            WorkInk(12, 306, 0, 3, Color.white);
             HudText(323, 84, listening ? "Слушай…" : "Повтори", listening ? HudMuted : HudGold, 16);
             for (int note = 0; note < work.cutLength; note++)
             {
@@ -530,18 +530,18 @@ namespace Actor.Presentation
         void DrawTenons()
         {
             int left = 143;
-            WorkInk(7, RoostReach, 9, 2, Color.white);
+            WorkInk(7, 33f, 9, 2, Color.white);
             WorkInk(13, 52, 52, 1, Color.white);
             HudFill(new Rect(left, 10, 144, 9), WorkPlank);
             for (int shoulder = 0; shoulder < 4; shoulder++)
             {
                 int topMortise = work.mortise[(shoulder + work.choice) % 4] * 6;
                 int lowerMortise = work.mortise[(shoulder + work.pattern[work.stage]) % 4] * 6;
-                int x = left + RecipeSlotWidth * shoulder;
-                HudFill(new Rect(x, 19, RoostReach, topMortise), WorkHoney);
+                int x = left + 36 * shoulder;
+                HudFill(new Rect(x, 19, 33f, topMortise), WorkHoney);
                 HudFill(new Rect(x + 4, 19, 2, topMortise - 1), WorkBronze);
-                HudFill(new Rect(x, 56 + lowerMortise, RoostReach, 32 - lowerMortise), WorkPlank);
-                HudFill(new Rect(x, 56 + lowerMortise, RoostReach, 2), HudGold);
+                HudFill(new Rect(x, 56 + lowerMortise, 33f, 32 - lowerMortise), WorkPlank);
+                HudFill(new Rect(x, 56 + lowerMortise, 33f, 2), HudGold);
                 HudFill(new Rect(x + 33, 57, 3, 31), WorkPlank);
             }
             HudFill(new Rect(left, 88, 144, 4), WorkBronze);

@@ -10,7 +10,7 @@ namespace Actor.Presentation
 {
 public sealed partial class FordVillage : MonoBehaviour
 {
-    private static readonly Color32 HudInk = new Color32(40, 33, (byte)RecipeSlotPitch, 255);
+    private static readonly Color32 HudInk = new Color32(40, 33, 39, 255);
 
     private static readonly Color32 HudPanelBase = new Color32(48, 40, 44, 249);
 
@@ -85,7 +85,7 @@ public sealed partial class FordVillage : MonoBehaviour
     {
         new Color32(230, 180, 106, 255),
         new Color32(168, 196, 162, 255),
-        new Color32(208, (byte)PrintCapacity, 117, 255),
+        new Color32(208, 144, 117, 255),
         new Color32(153, 181, 197, 255),
         new Color32(205, 164, 190, 255),
         new Color32(216, 200, 157, 255),
@@ -534,9 +534,9 @@ public sealed partial class FordVillage : MonoBehaviour
         new MarketOrder(FordItem.Snare, 1, 5),
         new MarketOrder(FordItem.WispSalt, 1, 7),
         new MarketOrder(FordItem.SunPowder, 1, 10),
-        new MarketOrder(FordItem.Crossbow, 1, PrintsPerResident),
+        new MarketOrder(FordItem.Crossbow, 1, 12),
         new MarketOrder(FordItem.MirrorCharm, 1, 13),
-        new MarketOrder(FordItem.AshSeal, 1, SightEdges),
+        new MarketOrder(FordItem.AshSeal, 1, 18),
     };
 
     private static readonly MarketOrder[] EngineerRecipes = new MarketOrder[]
@@ -605,7 +605,7 @@ public sealed partial class FordVillage : MonoBehaviour
     private static readonly Vector2[] BatLensPaths = new Vector2[]
     {
         new Vector2(-0.82f, -0.29f), new Vector2(0.48f, -0.66f), new Vector2(-0.38f, 0.69f),
-        new Vector2(0.65f, 0.41f), new Vector2(MillBandHalf, -0.48f), new Vector2(-0.13f, 0.2f),
+        new Vector2(0.65f, 0.41f), new Vector2(0.11f, -0.48f), new Vector2(-0.13f, 0.2f),
     };
 
     private static readonly string[] NetIdle = new string[]
@@ -680,13 +680,13 @@ public sealed partial class FordVillage : MonoBehaviour
 
     private static readonly Color32 SightThread = new Color32(235, 197, 129, 112);
 
-    private static readonly Color32 AimWash = new Color32(233, (byte)CouncilBearings, 84, 25);
+    private static readonly Color32 AimWash = new Color32(233, 128, 84, 25);
 
     private static readonly Color32 AimThread = new Color32(255, 171, 114, 170);
 
     private static readonly Color32 WorkPlank = new Color32(109, 77, 62, 255);
 
-    private static readonly Color32 WorkHoney = new Color32(183, 132, (byte)CouncilDraftLimit, 255);
+    private static readonly Color32 WorkHoney = new Color32(183, 132, 80, 255);
 
     private static readonly Color32 WorkBronze = new Color32(143, 106, 74, 255);
 

@@ -29,7 +29,7 @@ namespace Actor.Presentation
             Vector2 exit = new Vector2(Mathf.Clamp(head.x, bark.xMin + 1f, bark.xMax - 1f),
                                        Mathf.Clamp(head.y, bark.yMin + 1f, bark.yMax - 1f));
             float distance = Vector2.Distance(exit, head);
-            if (distance > VoteSeconds) return;
+            if (distance > 18f) return;
             int dashes = Mathf.CeilToInt(distance);
             Vector2 stride = (head - exit).normalized;
             for (int slot = dashes; slot >= 1; slot--)
@@ -118,7 +118,7 @@ namespace Actor.Presentation
             foreach (CouncilBay bay in councilBays)
             {
                 c = p - bay.at;
-                if (Mathf.Abs(c.x) < VoteSeconds && Mathf.Abs(c.y) < 11f) return true; // gallows and planks
+                if (Mathf.Abs(c.x) < 18f && Mathf.Abs(c.y) < 11f) return true; // gallows and planks
             }
             return false;
         }
@@ -129,9 +129,9 @@ namespace Actor.Presentation
             fireSheet = new CouncilSheet("Fire", 60, 66, 6, 30f, 55f);
             deckSheet = new CouncilSheet("Planks", 48, 48, 16, 24f, 28f);
             postSheet = new CouncilSheet("Upright", 20, 66, 16, 10f, 59f);
-            beamSheet = new CouncilSheet("Lintel", 52, CouncilDraftLimit, 16, 26f, 75f);
+            beamSheet = new CouncilSheet("Lintel", 52, 80, 16, 26f, 75f);
             leverSheet = new CouncilSheet("Latch", 26, 32, 16, 13f, 25f);
-            memorySheet = new CouncilSheet("Remembered", RecipeSlotWidth, 44, 8, VoteSeconds, 39f);
+            memorySheet = new CouncilSheet("Remembered", 36, 44, 8, 18f, 39f);
             councilRing = CouncilInk("Круг из речного камня", ringSheet, councilFireAt);
             councilFlame = CouncilInk("Огонь лесного схода", fireSheet, councilFireAt);
             councilFlame.sharedMaterial.SetFloat("_FordSurface", 3f);
@@ -324,8 +324,8 @@ namespace Actor.Presentation
             if (CouncilClearingOccupied) return true;
             float halfHeight = villageCamera.orthographicSize * map.pixelsPerUnit;
             Vector2 onScreen = ToScreen(councilFireAt - cameraFocus);
-            return Mathf.Abs(onScreen.x) < halfHeight * villageCamera.aspect + PatrolSafeRadius
-                && Mathf.Abs(onScreen.y) < halfHeight + PatrolSafeRadius;
+            return Mathf.Abs(onScreen.x) < halfHeight * villageCamera.aspect + 150f
+                && Mathf.Abs(onScreen.y) < halfHeight + 150f;
         }
 
         static string CouncilMotion(bool walk, string facing)
@@ -388,7 +388,7 @@ namespace Actor.Presentation
         {
             int facing = Mathf.RoundToInt(flatView.CameraAngle * 128f / 360f) & 127;
             PoseCouncilInk(councilRing, ringSheet, facing, councilFireAt, 0f, -3);
-            PoseCouncilInk(councilFlame, fireSheet, Mathf.FloorToInt(time * 10f) % PrintsPerResident, councilFireAt, 0f, 1);
+            PoseCouncilInk(councilFlame, fireSheet, Mathf.FloorToInt(time * 10f) % 12, councilFireAt, 0f, 1);
             foreach (CouncilBay bay in councilBays)
             {
                 float held = bay.exile == null ? 0f : Mathf.Max(0f, time - bay.started);
@@ -413,9 +413,9 @@ namespace Actor.Presentation
                         "West" => 3,
                         _ => 0
                     };
-                    int cell = (bay.bones ? CouncilPortraitSize : 0) + bay.job * 4 + pose;
+                    int cell = (bay.bones ? 24 : 0) + bay.job * 4 + pose;
                     bay.memory.enabled = true;
-                    PoseCouncilInk(bay.memory, memorySheet, cell, risen + FromScreen(new Vector2(shock * SunStunSeconds, 0f)),
+                    PoseCouncilInk(bay.memory, memorySheet, cell, risen + FromScreen(new Vector2(shock * 0.85f, 0f)),
                                    Mathf.Lerp(15f, 12.5f, remember), 1);
                     bay.memory.transform.localRotation = upright * Quaternion.Euler(0f, 0f, shock * 2.2f);
                 }

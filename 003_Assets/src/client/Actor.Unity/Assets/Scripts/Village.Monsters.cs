@@ -212,7 +212,7 @@ namespace Actor.Presentation
                 point.y += Mathf.Sin(life * 10 + i * 2) * h * .025f; var size = h * (.036f + life * life * (i == BatLensPaths.Length - 1 ? 1.35f : .64f));
                 var frame = flight.At((age * 1.26f + i * .095f) % flight.length);
                 var source = frame.textureRect;
-                GUI.color = new Color(0.81f, 0.76f, 0.89f, Mathf.Min(1f, life * 6f) * (1f - Ramp(HuntStarts, 1f, life)));
+                GUI.color = new Color(0.81f, 0.76f, 0.89f, Mathf.Min(1f, life * 6f) * (1f - Ramp(0.82f, 1f, life)));
                 var uv = new Rect(source.x / frame.texture.width, source.y / frame.texture.height, source.width / frame.texture.width, source.height / frame.texture.height);
                 var heightOnScreen = size * source.height / source.width;
                 GUI.DrawTextureWithTexCoords(new Rect(Mathf.Round(point.x - size * .5f), Mathf.Round(point.y - heightOnScreen * .5f), Mathf.Round(size), Mathf.Round(heightOnScreen)), frame.texture, uv);

@@ -177,7 +177,7 @@ namespace Actor.Presentation
             public Rect Code { get { return MobileTouchActive ? Form(218f, 0f, ColWidth - 85f) : Slice(89f, 62f, 143f); } }
             public Rect Header { get { return MobileTouchActive ? List(45f, 0f, ColWidth) : LobbyRow(p, 120f); } }
             public Rect Refresh { get { return MobileTouchActive ? List(45f, ColWidth - 82f, 82f) : LobbyCol(Header, Header.width - 79f, 79f); } }
-            public Rect RoomAt(int i) { return MobileTouchActive ? List(83 + i * RecipeSlotWidth, 0f, ColWidth) : LobbyRow(p, 147 + i * CouncilPortraitSize); }
+            public Rect RoomAt(int i) { return MobileTouchActive ? List(83 + i * 36, 0f, ColWidth) : LobbyRow(p, 147 + i * 24); }
             public Rect Invite { get { return MobileTouchActive ? Form(57f, 0f, ColWidth) : LobbyRow(p, 55f); } }
         }
         sealed class CouncilSeat

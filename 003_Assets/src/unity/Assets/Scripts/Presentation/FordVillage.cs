@@ -253,10 +253,10 @@ namespace Actor.Presentation
                     gusts.Add(new Gust
                     {
                         start = nextGust, speed = speed, slant = slant, lifetime = life,
-                        pace = Between(HuntStarts, 1.24f), east = weather.Next(2) == 0
+                        pace = Between(0.82f, 1.24f), east = weather.Next(2) == 0
                     });
                 // Scheduled on the clock, never chained off the last gust.
-                nextGust += Between(8f, BreadSeconds);
+                nextGust += Between(8f, 22f);
             }
         }
 
@@ -296,7 +296,7 @@ namespace Actor.Presentation
                 if (age < 0f || age >= 1f) continue;
                 float bell = MathF.Sin(MathF.PI * age);
                 wind += (gust.east ? 1 : -1) * bell * bell
-                    * (plant.woody ? PatrolReloadSeconds : 3.3f);
+                    * (plant.woody ? 3.8f : 3.3f);
             }
             // Contact with the traveller's feet, strongest at the plant's base.
             Vector2 offset = feet - (plant.pixel + Vector2.up * (plant.contactBelow - 4f));
@@ -319,7 +319,7 @@ namespace Actor.Presentation
             float bending = Mathf.Clamp(wind + brush, -cap, cap);
             float focused = plant.bend;
             plant.bend = Mathf.SmoothDamp(focused, bending,
-                ref plant.bendVelocity, plant.woody ? 0.15f : MillBandHalf, float.PositiveInfinity, dt);
+                ref plant.bendVelocity, plant.woody ? 0.15f : 0.11f, float.PositiveInfinity, dt);
             if (Mathf.Abs(plant.bend) + Mathf.Abs(bending) < 0.008f)
                 plant.bend = plant.bendVelocity = 0f;
             if (focused == plant.bend) return;

@@ -25,7 +25,7 @@ namespace Actor.Presentation
                         bdf = new FordVillage.kk();
                         bdf.directory = directory;
                         System.IO.Directory.CreateDirectory(bdf.directory);
-                        bdg = UnityEngine.Time.realtimeSinceStartup + PatrolSightRange;
+                        bdg = UnityEngine.Time.realtimeSinceStartup + 100f;
                         return WaitForPeers(b);
                     case 1:
                         bdc = -1;

@@ -102,9 +102,9 @@ namespace Actor.Presentation {
                 int observed = inbox == null || inbox.residenceMs < 0f
                     ? 65535
                     : Mathf.Clamp(Mathf.RoundToInt(inbox.residenceMs * 4f), 0, 65534);
-                motionFrame[SightEdges] = (byte)observed;
+                motionFrame[18] = (byte)observed;
                 motionFrame[19] = (byte)(observed >> 8);
-                session.SendMoveState(peer, motionFrame, 20 + PrintsPerResident * rows);
+                session.SendMoveState(peer, motionFrame, 20 + 12 * rows);
             }
         }
         void DrawMovingResident(Resident person, int id, Vector2 at, Vector2 face, float time, float dt) {
