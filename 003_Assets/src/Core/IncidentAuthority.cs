@@ -316,8 +316,8 @@ namespace Actor.Networking
         private string Holder(CrewRole role) => roles.FirstOrDefault(p => p.Value == role).Key ?? "";
         private static bool At(Participant p, Terminal t, string room) => t.Available && p.Room == room && Finite(p.X) && Finite(p.Y) && (p.X - t.X) * (p.X - t.X) + (p.Y - t.Y) * (p.Y - t.Y) <= t.Radius * t.Radius;
         private static bool Finite(double x) => !double.IsNaN(x) && !double.IsInfinity(x);
-        private static bool Identifier(string s) => !string.IsNullOrWhiteSpace(s) && s.Length <= MaxHistoryEntries;
-        private static string Bound(string s) => s != null && s.Length > MaxHistoryEntries ? s.Substring(0, MaxHistoryEntries) : s ?? "";
+        private static bool Identifier(string s) => !string.IsNullOrWhiteSpace(s) && s.Length <= 64;
+        private static string Bound(string s) => s != null && s.Length > 64 ? s.Substring(0, 64) : s ?? "";
         private static bool ContainsReference(string text, string id) => text != null && id != null && id.Length == 32 && text.IndexOf(id, StringComparison.OrdinalIgnoreCase) >= 0;
         private bool Rate(string actor, long now)
         {
@@ -340,10 +340,10 @@ namespace Actor.Networking
         private IMessage Rejection(string actor, IMessage command, string reason) => command is SelectRoleCommand ? new RoleResultEvent { CorrelationId = Bound(Correlation(command)), Accepted = false, ReasonCode = reason, State = OwnRole(actor), MatchId = match, ServerRevision = revision } : command is InspectCoolingCommand ? DiagnosticReply(Bound(Correlation(command)), actor, reason) : command is InspectSecurityRecordsCommand ? SecurityReply(Bound(Correlation(command)), actor, reason) : command is RepairCoolingCommand ? Repair(Bound(Correlation(command)), false, reason, false) : command is SubmitInvestigationReportCommand ? Investigation(Bound(Correlation(command)), false, reason) : (IMessage)ActionResult(command, reason);
         private static string Bounds(IMessage command)
         {
-            if (command.CalculateSize() > 4096 || RequestedIncident(command).Length > MaxHistoryEntries) return "invalid_identifier";
-            if (command is RepairCoolingCommand repair && repair.DiagnosticEvidenceId.Length > MaxHistoryEntries) return "invalid_identifier";
+            if (command.CalculateSize() > 4096 || RequestedIncident(command).Length > 64) return "invalid_identifier";
+            if (command is RepairCoolingCommand repair && repair.DiagnosticEvidenceId.Length > 64) return "invalid_identifier";
             if (command is MaintenanceOverrideCommand maintenance && maintenance.CircuitRef.Length > 32) return "invalid_identifier";
-            if (command is SubmitInvestigationReportCommand report && (report.SupportingEvidenceIds.Count > 8 || report.SupportingEvidenceIds.Any(id => !Identifier(id)) || Encoding.UTF8.GetByteCount(report.Explanation) > MaxReplayEntries)) return "invalid_report_payload";
+            if (command is SubmitInvestigationReportCommand report && (report.SupportingEvidenceIds.Count > 8 || report.SupportingEvidenceIds.Any(id => !Identifier(id)) || Encoding.UTF8.GetByteCount(report.Explanation) > 512)) return "invalid_report_payload";
             return "";
         }
         private static string Correlation(IMessage m) => m is SelectRoleCommand s ? s.CorrelationId : m is InspectCoolingCommand i ? i.CorrelationId : m is InspectSecurityRecordsCommand v ? v.CorrelationId : m is RepairCoolingCommand r ? r.CorrelationId : m is CancelCoolingRepairCommand ce ? ce.CorrelationId : m is CancelInvestigationCommand ci ? ci.CorrelationId : m is MaintenanceOverrideCommand mo ? mo.CorrelationId : m is SubmitInvestigationReportCommand sr ? sr.CorrelationId : "";

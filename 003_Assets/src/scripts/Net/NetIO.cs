@@ -45,7 +45,7 @@ namespace Actor.Presentation
 
             internal bool Offer(byte[] b, int n, int epoch, double now = 0)
             {
-                if (b == null || n > b.Length || n < Row || b[0] != Version || GetInt(b, 6) != epoch) return false;
+                if (b == null || n > b.Length || n < 12 || b[0] != Version || GetInt(b, 6) != epoch) return false;
                 int first = GetInt(b, 1), repeat = b[5];
                 if (first <= ack || first > 0x7FFFFF7F || repeat < 1 || repeat > RecoveryHistory || repeat > first ||
                     n != InputHeader + repeat * 2 || latest > 0 && first > latest + 512) return false;
@@ -54,7 +54,7 @@ namespace Actor.Presentation
                 {
                     int seq = first - i;
                     if (seq > ack && seq > latest - History && ring[seq % History].seq != seq)
-                        ring[seq % History] = new Input { seq = seq, at = now, axis = new Axis((sbyte)b[InputHeader + i * 2], (sbyte)b[11 + i * 2]) };
+                        ring[seq % History] = new Input { seq = seq, at = now, axis = new Axis((sbyte)b[InputHeader + i * 2], (sbyte)b[InputHeader + 1 + i * 2]) };
                 }
                 latest = Math.Max(latest, first);
                 return true;
@@ -110,19 +110,19 @@ namespace Actor.Presentation
             for (int i = 0; i < count; i++)
             {
                 var axis = ring[(seq - i) % History].axis;
-                data[10 + i * 2] = (byte)axis.x; data[11 + i * 2] = (byte)axis.y;
+                data[InputHeader + i * 2] = (byte)axis.x; data[InputHeader + 1 + i * 2] = (byte)axis.y;
             }
             return InputHeader + count * 2;
         }
         internal static void BeginState(byte[] b, int tick, int count, int epoch)
         {
-            b[0] = Version; PutInt(b, 1, tick); b[9] = (byte)count; PutInt(b, InputHeader, epoch);
+            b[0] = Version; PutInt(b, 1, tick); b[9] = (byte)count; PutInt(b, 10, epoch);
         }
 
         /// <summary>State prefix: version, tick, newest acknowledged sequence, row count and epoch. Each row is 12 bytes:
         /// actor id, float x and y, quantized facing and a moving flag.</summary>
         internal static bool ReadHeader(byte[] b, int n, int epoch, out int tick, out int ack, out int count)
-        { tick = ack = count = 0; if (b == null || n < Header || n > b.Length || b[0] != Version || GetInt(b, InputHeader) != epoch) return false; tick = GetInt(b, 1); ack = GetInt(b, 5); count = b[9]; return tick > 0 && ack >= 0 && count <= MaxActors && n == Header + count * Row; }
+        { tick = ack = count = 0; if (b == null || n < Header || n > b.Length || b[0] != Version || GetInt(b, 10) != epoch) return false; tick = GetInt(b, 1); ack = GetInt(b, 5); count = b[9]; return tick > 0 && ack >= 0 && count <= MaxActors && n == Header + count * Row; }
         internal static void WriteRow(byte[] b, int i, Pose p)
         { int o = Header + i * Row; var a = Axis.Of(p.face); b[o] = (byte)p.id; PutFloat(b, o + 1, p.at.x); PutFloat(b, o + 5, p.at.y); b[o + 9] = (byte)a.x; b[o + 10] = (byte)a.y; b[o + 11] = (byte)(p.moving ? 1 : 0); }
         internal static bool ReadRow(byte[] b, int i, int tick, out Pose pose)

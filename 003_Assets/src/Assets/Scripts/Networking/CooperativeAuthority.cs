@@ -167,7 +167,7 @@ namespace Actor.Networking
             else if (command.TtlMs < 1000 || command.TtlMs > 300000) rejection = "invalid_ttl";
             else if (command.ChannelId == "direct" && (!actors.ContainsKey(command.RecipientActorId) || command.RecipientActorId == actor)) rejection = "recipient_unavailable";
             else if (command.ChannelId != "direct" && command.RecipientActorId.Length > 0) rejection = "invalid_recipient";
-            else if (command.RecipientActorId.Length > MaxPending || command.TaskId.Length > MaxPending) rejection = "invalid_identifier";
+            else if (command.RecipientActorId.Length > 64 || command.TaskId.Length > 64) rejection = "invalid_identifier";
             else if (command.Sensitive && command.ChannelId != "direct") rejection = "sensitive_requires_direct";
             else if (pending.Count >= MaxPending) rejection = "delivery_capacity";
             else if (command.TaskId.Length > 0 && (command.TaskId != task.TaskId || !ParticipantOfTask(actor)) && !(additionalTaskScope?.Invoke(actor, command.TaskId) ?? false)) rejection = "task_not_assigned";
@@ -223,7 +223,7 @@ namespace Actor.Networking
             string reason = "";
             CalibrationAction action = Action(command);
             var deliveries = new List<Delivery>();
-            if (TaskId(command).Length > MaxPending || (command is SubmitCalibrationCommand submission && submission.AuthorizationCode.Length > MaxPending)) return new List<Delivery> { new Delivery(caller.Id, Rejection(command, correlation, "invalid_identifier", now)) };
+            if (TaskId(command).Length > 64 || (command is SubmitCalibrationCommand submission && submission.AuthorizationCode.Length > 64)) return new List<Delivery> { new Delivery(caller.Id, Rejection(command, correlation, "invalid_identifier", now)) };
             if (command is StartCalibrationCommand start)
             {
                 if (Active)
@@ -326,7 +326,7 @@ namespace Actor.Networking
         private bool AtDiagnostic(Participant p) => p.Room == "main-hall" && Within(p, diagnosticX, diagnosticY, 1.6);
         private bool AtCalibration(Participant p) => p.Room == "engineering" && Within(p, calibrationX, calibrationY, 1.25);
         private static bool Within(Participant p, double x, double y, double radius) { return !double.IsNaN(p.X) && !double.IsNaN(p.Y) && !double.IsInfinity(p.X) && !double.IsInfinity(p.Y) && (p.X - x) * (p.X - x) + (p.Y - y) * (p.Y - y) <= radius * radius; }
-        private static bool Identifier(string value) { return !string.IsNullOrWhiteSpace(value) && value.Length <= MaxPending; }
+        private static bool Identifier(string value) { return !string.IsNullOrWhiteSpace(value) && value.Length <= 64; }
         private static bool SecretEquals(string a, string b)
         {
             if (a.Length != b.Length || a.Length == 0) return false;
@@ -335,7 +335,7 @@ namespace Actor.Networking
             return difference == 0;
         }
         private static IMessage Clone(IMessage value) { return value.Descriptor.Parser.ParseFrom(value.ToByteArray()); }
-        private static string Bound(string value) { return value.Length > MaxPending ? value.Substring(0, MaxPending) : value; }
+        private static string Bound(string value) { return value.Length > 64 ? value.Substring(0, 64) : value; }
         private IMessage Rejection(IMessage command, string correlation, string reason, long now)
         {
             if (command is SendMessageCommand send) return new MessageDeliveryResultEvent { CorrelationId = Bound(correlation), AcceptedByServer = false, ReasonCode = reason, Stage = MessageDeliveryStage.Rejected, ServerUnixMs = now, RecipientActorId = Bound(send.RecipientActorId), TaskId = Bound(send.TaskId), MatchId = match };

@@ -611,7 +611,7 @@ namespace Actor.Networking
             assignmentOrder[0].Duty = CrewRole.Engineer;
             assignmentOrder[1].Duty = CrewRole.Sheriff;
             Record("match_started", "", "", "assigned");
-            Transition(SocialPhase.RoleAssignment, now + 1000, output);
+            Transition(SocialPhase.RoleAssignment, now + AssignmentDurationMs, output);
         }
 
         private SocialActionResultEvent Kill(Player attacker, SocialKillCommand command, List<Delivery> output)
@@ -709,7 +709,7 @@ namespace Actor.Networking
                 Eliminate(players[ranked[0].Key], SocialLife.Ejected, output);
                 Record("ejection", ranked[0].Key, "", "ejected");
             }
-            Transition(SocialPhase.VoteResolution, deadline + 1000, output);
+            Transition(SocialPhase.VoteResolution, deadline + ResolutionDurationMs, output);
             EvaluateVictory(output);
         }
 
