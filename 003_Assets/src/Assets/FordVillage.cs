@@ -14,7 +14,7 @@ namespace Actor.Presentation
             var card = LocalVillageJob;
             if (NetGuest)
             {
-                NetSendCommand(49, w =>
+                NetSendCommand(JobCommand, w =>
                 {
                     w.Write((byte)card.trade);
                     w.Write((byte)card.offer);
@@ -326,7 +326,7 @@ namespace Actor.Presentation
 
         private void RequestMarket(MarketOperation action, int choice = 0)
         {
-            if (NetGuest) NetSendCommand(50, w => { w.Write((byte)action); w.Write((byte)choice); });
+            if (NetGuest) NetSendCommand(NetMarketCommand, w => { w.Write((byte)action); w.Write((byte)choice); });
             else ApplyMarket(action, choice);
         }
 

@@ -118,7 +118,7 @@ namespace Actor.Presentation
             if (!CraftOpen)
             {
                 if (keyboard != null && !OnlineMenuOpen && !CouncilActive && CraftNear && keyboard.gKey.wasPressedThisFrame)
-                    NetSendCommand(40, w => w.Write((byte)WorkMessage.River));
+                    NetSendCommand(CraftCommand, w => w.Write((byte)WorkMessage.River));
                 return;
             }
             if (!netHadBench) { netHadBench = true; netLastHeld = 0; }
@@ -129,9 +129,9 @@ namespace Actor.Presentation
             }
             int touched = Mouse.current?.leftButton.wasPressedThisFrame == true ? WorkPanelButton() : -1;
             if (keyboard.escapeKey.wasPressedThisFrame || touched == 2)
-                NetSendCommand(40, w => w.Write((byte)WorkMessage.Close));
+                NetSendCommand(CraftCommand, w => w.Write((byte)WorkMessage.Close));
             else if (keyboard.hKey.wasPressedThisFrame || touched == 1)
-                NetSendCommand(40, w => w.Write((byte)WorkMessage.Help));
+                NetSendCommand(CraftCommand, w => w.Write((byte)WorkMessage.Help));
             else
             {
                 var held = ReadCraftHeld(keyboard);
@@ -159,7 +159,7 @@ namespace Actor.Presentation
         private void SendToolKeys(CraftButtons edges, CraftHeld held)
         {
             netLastHeld = held;
-            NetSendCommand(40, w =>
+            NetSendCommand(CraftCommand, w =>
             {
                 w.Write((byte)WorkMessage.Controls); w.Write((byte)edges); w.Write((byte)held);
             });
@@ -341,7 +341,7 @@ namespace Actor.Presentation
                 EditLobbyField(LobbyField.None);
                 if (hit(lobby.Invite)) GUIUtility.systemCopyBuffer = s.RoomCode;
                 if (hit(lobby.Start) && NetGuest && s.IsClientReady && s.Peers.Length >= 2 && s.LocalPeer == s.OwnerPeer && !WatchRunning)
-                { NetSendCommand(1, null); CloseOnlineMenu(); }
+                { NetSendCommand(NetStart, null); CloseOnlineMenu(); }
                 if (hit(lobby.Leave)) { s.LeaveRoom(); lobbyPage = 0; }
                 return true;
             }

@@ -54,7 +54,7 @@ namespace Actor.Presentation
         private bool TryRingCouncil()
         {
             if (!CouncilCanRing) return false;
-            if (NetGuest) { NetSendCommand(11, null); return true; }
+            if (NetGuest) { NetSendCommand(NetRing, null); return true; }
             CouncilSeats.Clear();
             int[] traded = new int[TradeNames.Length];
             foreach (Resident person in residents)
@@ -134,7 +134,7 @@ namespace Actor.Presentation
             CouncilSeat seat = CouncilLocalSeat;
             if (councilPhase != CouncilPhase.Voting || seat == null || seat.ballot != -2 || seatIndex < -1 ||
                 seatIndex >= CouncilSeats.Count || seatIndex == seat.number - 1) return false;
-            if (NetGuest) { NetSendCommand(13, w => w.Write((sbyte)seatIndex)); return true; }
+            if (NetGuest) { NetSendCommand(NetVote, w => w.Write((sbyte)seatIndex)); return true; }
             seat.ballot = seatIndex;
             return true;
         }

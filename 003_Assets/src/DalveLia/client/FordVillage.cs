@@ -262,7 +262,7 @@ namespace Actor.Presentation
             int wanted = follower ? 1 : craftProvedCount;
             if (profession != wanted)
             {
-                NetSendCommand(14, null);
+                NetSendCommand(NetTrade, null);
                 craftProofNext = realTime + Mathf.Max(.4f, net.RttMs * .001f + .25f);
                 return;
             }
@@ -286,7 +286,7 @@ namespace Actor.Presentation
                 else if (CraftNear)
                 {
                     proofCraftOrder = currentOrders;
-                    NetSendCommand(40, w => w.Write((byte)WorkMessage.River));
+                    NetSendCommand(CraftCommand, w => w.Write((byte)WorkMessage.River));
                 }
                 return;
             }
@@ -295,7 +295,7 @@ namespace Actor.Presentation
             {
                 if ((!craftSawHelp && !work.workHelp) || (craftSawHelp && work.workHelp))
                 {
-                    NetSendCommand(40, w => w.Write((byte)3));
+                    NetSendCommand(CraftCommand, w => w.Write((byte)3));
                     craftProofNext = realTime + Mathf.Max(.5f, net.RttMs * .001f + .25f);
                 }
                 if (work.workHelp) craftSawHelp = true;

@@ -59,24 +59,24 @@ namespace Actor.Presentation
             bool actor = qa.actor == net.LocalPeer;
             switch (qa.stage)
             {
-                case ProofStage.StartWatch: if (actor) NetSendCommand(1, null); break;
+                case ProofStage.StartWatch: if (actor) NetSendCommand(NetStart, null); break;
                 case ProofStage.SelectPocket: if (actor) SelectItemSlot(4); break;
                 case ProofStage.MovePocket: if (actor) MoveItemSlot(4, 3); break;
                 case ProofStage.DropOne: if (actor) DropItemSlot(3, false); break;
-                case ProofStage.ShareItem: if (actor) NetSendCommand(5, null); break;
-                case ProofStage.LightTorch: if (actor) NetSendCommand(10, null); break;
-                case ProofStage.EatBread: case ProofStage.ShootBolt: case ProofStage.CastTrackingSalt: case ProofStage.LayTrap: if (actor) NetSendCommand(6, w => w.Write((ushort)qa.subject)); break;
-                case ProofStage.CollectOne: case ProofStage.CollectTwo: case ProofStage.CollectThree: case ProofStage.Wound: if (actor) NetSendCommand(7, null); break;
-                case ProofStage.DayTransformDenied: case ProofStage.NightTransform: if (actor) NetSendCommand(9, null); break;
-                case ProofStage.Rescue: if (actor) NetSendCommand(8, null); break;
-                case ProofStage.NightBellDenied: case ProofStage.EarlyBellDenied: case ProofStage.Ring: case ProofStage.SecondBell: if (actor) NetSendCommand(11, null); break;
+                case ProofStage.ShareItem: if (actor) NetSendCommand(NetPickup, null); break;
+                case ProofStage.LightTorch: if (actor) NetSendCommand(NetTorch, null); break;
+                case ProofStage.EatBread: case ProofStage.ShootBolt: case ProofStage.CastTrackingSalt: case ProofStage.LayTrap: if (actor) NetSendCommand(NetUse, w => w.Write((ushort)qa.subject)); break;
+                case ProofStage.CollectOne: case ProofStage.CollectTwo: case ProofStage.CollectThree: case ProofStage.Wound: if (actor) NetSendCommand(NetInteract, null); break;
+                case ProofStage.DayTransformDenied: case ProofStage.NightTransform: if (actor) NetSendCommand(NetTransform, null); break;
+                case ProofStage.Rescue: if (actor) NetSendCommand(NetRescue, null); break;
+                case ProofStage.NightBellDenied: case ProofStage.EarlyBellDenied: case ProofStage.Ring: case ProofStage.SecondBell: if (actor) NetSendCommand(NetRing, null); break;
                 case ProofStage.Speak:
                     if (councilPhase == CouncilPhase.Discussion) NetSendCommand(NetSpeak, w => w.Write("У брода " + net.LocalPeer)); break;
                 case ProofStage.SealBallot: case ProofStage.ExileWolf:
                     if (councilPhase == CouncilPhase.Voting)
                     {
                         var target = SeatFor(NetResident(qa.subject));
-                        if (target != null) NetSendCommand(13, w => w.Write((sbyte)(actor ? target.number - 1 : -1)));
+                        if (target != null) NetSendCommand(NetVote, w => w.Write((sbyte)(actor ? target.number - 1 : -1)));
                     }
                     break;
             }
@@ -207,7 +207,7 @@ namespace Actor.Presentation
             {
                 if (now - proof.waitAt > 100d) { FinishMotionProof("Timed out waiting for two players and a running watch", now); return; }
                 if (!motionSpawned || net.Peers.Length < proof.quorum) return;
-                if (!WatchRunning) { if (net.OwnerPeer == net.LocalPeer && !proof.askedStart) { NetSendCommand(1, null); proof.askedStart = true; } return; }
+                if (!WatchRunning) { if (net.OwnerPeer == net.LocalPeer && !proof.askedStart) { NetSendCommand(NetStart, null); proof.askedStart = true; } return; }
                 if (OnlineMotionStats.acknowledged < 3) return;
                 proof.began = now; proof.last = feet; proof.inputsAt = clientMotionSeq;
                 proof.bytesIn = OnlineMotionStats.receivedBytes; proof.bytesOut = OnlineMotionStats.sentBytes; proof.receipt.peer = net.LocalPeer;

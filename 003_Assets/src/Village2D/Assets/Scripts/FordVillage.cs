@@ -34,7 +34,7 @@ namespace Actor.Presentation
         {
             if (NetGuest)
             {
-                NetSendCommand(2, w => w.Write((byte)slot));
+                NetSendCommand(NetSelect, w => w.Write((byte)slot));
                 return;
             }
             if (!satchelReady || !CanHold(localResident)) return;
@@ -46,7 +46,7 @@ namespace Actor.Presentation
         {
             if (NetGuest)
             {
-                NetSendCommand(3, w =>
+                NetSendCommand(NetMoveSlot, w =>
                 {
                     w.Write((byte)from);
                     w.Write((byte)to);
@@ -62,7 +62,7 @@ namespace Actor.Presentation
         {
             if (NetGuest)
             {
-                NetSendCommand(4, w =>
+                NetSendCommand(NetDrop, w =>
                 {
                     w.Write((byte)from);
                     w.Write(wholeStack);

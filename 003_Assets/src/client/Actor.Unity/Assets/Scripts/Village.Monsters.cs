@@ -70,7 +70,7 @@ namespace Actor.Presentation
             if (!keys.xKey.wasPressedThisFrame || batDestination < 0) return;
             if (NetGuest)
             {
-                NetSendCommand(51, w => w.Write((byte)batDestination));
+                NetSendCommand(NetBatFlight, w => w.Write((byte)batDestination));
                 return;
             }
             StartBatFlight(batDestination);

@@ -563,11 +563,11 @@ namespace Actor.Presentation {
                         return;
                     }
                     try {
-                        if (op == 1) {
+                        if (op == NetStart) {
                             if (peer == net.OwnerPeer) {
                                 NetStartWatch();
                             }
-                        } else if (op == 40) {
+                        } else if (op == CraftCommand) {
                             NetCraftCommand(peer, reader);
                         } else {
                             WithNetPeer(peer, () => NetAction(peer, op, reader));
@@ -581,10 +581,10 @@ namespace Actor.Presentation {
         }
         void NetAction(int peer, byte op, BinaryReader r) {
             if (CouncilActive) {
-                if (op == 12) {
+                if (op == NetSpeak) {
                     CouncilSpeak(r.ReadString());
                 }
-                if (op == 13) {
+                if (op == NetVote) {
                     CouncilVote(r.ReadSByte());
                 }
                 return;
@@ -594,38 +594,38 @@ namespace Actor.Presentation {
             }
             float now = Time.timeSinceLevelLoad;
             switch (op) {
-            case 14:
+            case NetTrade:
                 if (!WatchRunning) {
                     profession = (profession + 1) % 6;
                     localResident.role = library[Professions[profession]];
                     localResident.winter = library[localResident.role.name + "Winter"];
                 }
                 break;
-            case 51:
+            case NetBatFlight:
                 StartBatFlight(r.ReadByte());
                 break;
-            case 50:
+            case NetMarketCommand:
                 ApplyMarket((MarketOperation)r.ReadByte(), r.ReadByte());
                 break;
-            case 11:
+            case NetRing:
                 TryRingCouncil();
                 break;
-            case 2:
+            case NetSelect:
                 SelectItemSlot(r.ReadByte());
                 break;
-            case 3:
+            case NetMoveSlot:
                 MoveItemSlot(r.ReadByte(), r.ReadByte());
                 break;
-            case 4:
+            case NetDrop:
                 DropItemSlot(r.ReadByte(), r.ReadBoolean());
                 break;
-            case 5:
+            case NetPickup:
                 PickUpItem();
                 break;
-            case 49:
+            case JobCommand:
                 NetVillageJobCommand(r);
                 break;
-            case 6: {
+            case NetUse: {
                 Resident target = NetResident(r.ReadUInt16());
                 PocketOwner holder = Owner(localResident);
                 if (IsValidFocus(target, UseRadius(holder.bag.Equipped), holder.bag.Equipped)) {
@@ -634,13 +634,13 @@ namespace Actor.Presentation {
                 UseActiveItem();
                 break;
             }
-            case 8:
+            case NetRescue:
                 if (TryRescueNearby()) {
                     action = CurrentBody.Find(wolfForm ? "Idle" + heading : "Rescue");
                     actionStart = now;
                 }
                 break;
-            case 7:
+            case NetInteract:
                 FindStones();
                 if (carriesWolfMark && !wolfForm && nearbyStone >= 0 && runeCount < 3) {
                     stones[nearbyStone].phase = StonePhase.Spent;
@@ -655,7 +655,7 @@ namespace Actor.Presentation {
                     }
                 }
                 break;
-            case 9:
+            case NetTransform:
                 if (carriesWolfMark && !wolfForm && MoonIsUp && runeCount == 3) {
                     RememberCouncilWitness(localResident, CouncilSight.Change);
                     wolfForm = true;
@@ -663,7 +663,7 @@ namespace Actor.Presentation {
                     action = null;
                 }
                 break;
-            case 10: {
+            case NetTorch: {
                 Fixture nearby = null;
                 float nearest = 900f;
                 foreach (Fixture lamp in torches) {
