@@ -251,10 +251,10 @@ namespace Actor.World
                     ? "Sampling / settling · ready in " + SocialViewModel.Seconds(state.NotBeforeUnixMs, Now) + "s"
                     : "Choose before the timer expires · " + SocialViewModel.Seconds(state.DeadlineUnixMs, Now) + "s";
             if (workTime != null) workTime.text = time;
-            var now = Now >= state.NotBeforeUnixMs;
-            if (ReferenceEquals(renderedWork, state) && renderedSettled == now) { instrument?.SetClock(Now); return; }
+            var settled = Now >= state.NotBeforeUnixMs;
+            if (ReferenceEquals(renderedWork, state) && renderedSettled == settled) { instrument?.SetClock(Now); return; }
             renderedWork = state;
-            renderedSettled = now;
+            renderedSettled = settled;
             work.Clear(); workTime = null; instrument = null;
             if (state.WorkId.Length == 0) return;
             var task = owner.Tasks.Tasks.FirstOrDefault(t => t.TaskId == state.TaskId);

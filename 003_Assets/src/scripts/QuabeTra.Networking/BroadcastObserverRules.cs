@@ -18,7 +18,7 @@ namespace Actor.Networking
         internal bool Admit(ulong client, BroadcastScope scope, string nonce, long expiresSeconds, long nowSeconds)
         {
             var expired = nonces.Where(p => p.Value <= nowSeconds).Select(p => p.Key).ToArray();
-            foreach (var agent in expired) nonces.Remove(agent);
+            foreach (var stale in expired) nonces.Remove(stale);
             if (!ValidScope(scope) || !Id(nonce) || expiresSeconds <= nowSeconds || expiresSeconds > nowSeconds + 60 ||
                 revokedSessions.Contains(scope.BroadcastSessionId) || revokedSessions.Count >= 128 || active.Count >= 2 || active.ContainsKey(client) ||
                 nonces.ContainsKey(nonce) || nonces.Count >= 128 ||

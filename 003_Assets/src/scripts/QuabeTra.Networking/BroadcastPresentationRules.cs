@@ -127,11 +127,11 @@ namespace Actor.Networking
             foreach (var fact in view.Facts.Where(f => !confirmed.TryGetValue(f.EvidenceId, out var version) || version != f.Version)
                 .OrderBy(f => f.Priority).ThenBy(f => f.ObservedAtUnixMs).ThenBy(f => f.EvidenceId))
             {
-                var item = System.Text.Encoding.UTF8.GetByteCount(fact.Text + fact.Label + fact.RoomId);
+                var factBytes = System.Text.Encoding.UTF8.GetByteCount(fact.Text + fact.Label + fact.RoomId);
                 if (selected.Count == 3) break;
-                if (selected.Count > 0 && length + item > 512) break;
+                if (selected.Count > 0 && length + factBytes > 512) break;
                 selected.Add(fact);
-                length += item;
+                length += factBytes;
             }
             return selected.ToArray();
         }

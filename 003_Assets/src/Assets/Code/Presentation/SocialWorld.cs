@@ -172,9 +172,9 @@ namespace Actor.World
 
                 float elapsed = (float)(now - previousRefresh);
                 previousRefresh = now;
-                bool teleported = initialized && sightEpoch == previousEpoch &&
+                bool continuous = initialized && sightEpoch == previousEpoch &&
                     (eye - previousEye).sqrMagnitude <= 0.25f && presented;
-                bool reset = !teleported;
+                bool reset = !continuous;
                 if (viewCamera == null || !viewCamera.isActiveAndEnabled) viewCamera = Camera.main;
                 float feather = viewCamera != null && viewCamera.orthographic
                     ? FeatherWorldWidth(

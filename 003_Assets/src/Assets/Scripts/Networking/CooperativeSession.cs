@@ -35,15 +35,15 @@ namespace Actor.Networking
             authority ??= new CooperativeAuthority(match.MatchId,
                 (actor, task) => IncidentSession.Current?.AllowsTaskMessage(actor, task) == true,
                 (actor, message) => IncidentSession.Current?.ValidateEvidenceMessage(actor, message) ?? "");
-            CooperativeTerminal2D? door = null, lever = null;
+            CooperativeTerminal2D? diagnostic = null, calibration = null;
             foreach (var terminal in UnityEngine.Object.FindObjectsByType<CooperativeTerminal2D>())
             {
                 var entity = terminal.GetComponent<WorldEntity>();
                 if (!terminal.isActiveAndEnabled || entity == null || entity.EntityId != terminal.EntityId) continue;
-                if (terminal.Kind == CooperativeTerminalKind.Diagnostic) door = terminal; else lever = terminal;
+                if (terminal.Kind == CooperativeTerminalKind.Diagnostic) diagnostic = terminal; else calibration = terminal;
             }
-            authority.SetTerminals(door != null, door != null ? door.InteractionPoint.x : 0, door != null ? door.InteractionPoint.y : 0,
-                lever != null, lever != null ? lever.InteractionPoint.x : 0, lever != null ? lever.InteractionPoint.y : 0);
+            authority.SetTerminals(diagnostic != null, diagnostic != null ? diagnostic.InteractionPoint.x : 0, diagnostic != null ? diagnostic.InteractionPoint.y : 0,
+                calibration != null, calibration != null ? calibration.InteractionPoint.x : 0, calibration != null ? calibration.InteractionPoint.y : 0);
             var participants = new List<CooperativeAuthority.Participant>();
             endpoints.Clear();
             foreach (var client in manager.ConnectedClients)

@@ -96,24 +96,24 @@ namespace Actor.Networking
             }
             if(authority!=null)
             {
-                IncidentTerminal2D activeTerminal = null;
-                IncidentTerminal2D repairTerminal = null;
+                IncidentTerminal2D coolingTerminal = null;
+                IncidentTerminal2D securityTerminal = null;
                 foreach (var terminal in UnityEngine.Object.FindObjectsByType<IncidentTerminal2D>())
                 {
                     var entity = terminal.GetComponent<WorldEntity>();
                     if (!terminal.isActiveAndEnabled || entity == null ||
                         entity.EntityId != terminal.EntityId || entity.RoomId != terminal.RoomId)
                         continue;
-                    if (terminal.Kind == IncidentTerminal2D.TerminalKind.File) activeTerminal = terminal;
-                    else repairTerminal = terminal;
+                    if (terminal.Kind == IncidentTerminal2D.TerminalKind.File) coolingTerminal = terminal;
+                    else securityTerminal = terminal;
                 }
                 authority.SetTerminals(
-                    activeTerminal != null, activeTerminal != null ? activeTerminal.InteractionPoint.x : 0f,
-                    activeTerminal != null ? activeTerminal.InteractionPoint.y : 0f,
-                    activeTerminal != null ? activeTerminal.Radius : 0f,
-                    repairTerminal != null, repairTerminal != null ? repairTerminal.InteractionPoint.x : 0f,
-                    repairTerminal != null ? repairTerminal.InteractionPoint.y : 0f,
-                    repairTerminal != null ? repairTerminal.Radius : 0f);
+                    coolingTerminal != null, coolingTerminal != null ? coolingTerminal.InteractionPoint.x : 0f,
+                    coolingTerminal != null ? coolingTerminal.InteractionPoint.y : 0f,
+                    coolingTerminal != null ? coolingTerminal.Radius : 0f,
+                    securityTerminal != null, securityTerminal != null ? securityTerminal.InteractionPoint.x : 0f,
+                    securityTerminal != null ? securityTerminal.InteractionPoint.y : 0f,
+                    securityTerminal != null ? securityTerminal.Radius : 0f);
                 Dispatch(authority.Refresh(participants,Now));
                 foreach(var pair in endpoints)
                 {

@@ -237,10 +237,10 @@ namespace Actor.Networking
                 while (!owner.ExplicitLeaveAcknowledged && IsConnected && Time.realtimeSinceStartupAsDouble < until) yield return null;
             }
             credential = null; ResumeExpiresAtUnixMs = 0;
-            bool was = manager.IsListening;
+            bool wasListening = manager.IsListening;
             manager.Shutdown();
             IsReturningToLobby = false; IsBroadcastObserver = false;
-            if (was) Disconnected?.Invoke("You left room " + RoomCode + ".");
+            if (wasListening) Disconnected?.Invoke("You left room " + RoomCode + ".");
             ReturnToLobby();
         }
 

@@ -696,8 +696,8 @@ namespace Actor.Networking
         private void ResolveVote(long deadline, List<Delivery> output)
         {
             var tallies = ballots.Values.GroupBy(p => p).ToDictionary(p => p.Key, p => p.Count());
-            int skip, dummy;
-            skip = tallies.TryGetValue("", out dummy) ? dummy : 0;
+            int skip, skipVotes;
+            skip = tallies.TryGetValue("", out skipVotes) ? skipVotes : 0;
             var ranked = tallies.Where(p => p.Key.Length > 0 && TargetAlive(p.Key)).OrderByDescending(p => p.Value).ThenBy(p => p.Key).ToArray();
             meeting.Result.Clear();
             foreach (var item in tallies.OrderBy(p => p.Key)) meeting.Result.Add(new SocialVoteTally { CandidateActorId = item.Key, Votes = (uint)item.Value });

@@ -63,7 +63,7 @@ namespace Actor.Presentation
         void Update()
         {
             if (!available) return;
-            var permitted = PresentationSight.TryGet(out _, out _, out var emergencyView, strict: true);
+            var permitted = PresentationSight.TryGet(out _, out _, out var viewEpoch, strict: true);
             var showEmergency = false;
             var scope = default(StationAtmosphereScope);
             if (permitted && PresentationSight.Observer)
@@ -71,11 +71,11 @@ namespace Actor.Presentation
                 var frame = BroadcastViewPresenter.Current?.Applied;
                 var session = NetworkManager.Singleton?.GetComponent<BroadcastSession>();
                 permitted = frame?.Scope is not null && session != null && session.Fresh
-                    && frame.Scope.ViewEpoch == emergencyView
+                    && frame.Scope.ViewEpoch == viewEpoch
                     && BroadcastPresentationRules.SameIdentity(frame.Scope, session.ExpectedScope);
                 if (permitted)
                 {
-                    scope = new StationAtmosphereScope(frame.Scope.MatchId, frame.Scope.ConnectionGeneration, emergencyView, true, frame.Scope.BroadcastSessionId, frame.Scope.ObserverId);
+                    scope = new StationAtmosphereScope(frame.Scope.MatchId, frame.Scope.ConnectionGeneration, viewEpoch, true, frame.Scope.BroadcastSessionId, frame.Scope.ObserverId);
                     showEmergency = frame.EmergencyActive && frame.Phase != SocialPhase.GameOver;
                 }
             }
@@ -86,7 +86,7 @@ namespace Actor.Presentation
                     && StationAtmosphereRules.SamePublicMatch(match.State.MatchId, match.Emergency.MatchId);
                 if (permitted)
                 {
-                    scope = new StationAtmosphereScope(match.State.MatchId, match.Own.ConnectionGeneration, emergencyView, false, "", "");
+                    scope = new StationAtmosphereScope(match.State.MatchId, match.Own.ConnectionGeneration, viewEpoch, false, "", "");
                     showEmergency = match.Emergency.Active && match.State.Phase != SocialPhase.GameOver;
                 }
             }
