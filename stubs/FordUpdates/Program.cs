@@ -57,7 +57,7 @@ static class Program
         File.SetUnixFileMode(game, (UnixFileMode)0x1ED);
         var list = new StringBuilder("Ford Windows player files v1");
         foreach (string file in Directory.GetFiles(install, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
-            list.Append('\n').Append(Hex(File.ReadAllBytes(file))).Append('\t').Append(Path.GetRelativePath(install, file).Replace('\\', '/'));
+            list.Append('\n').Append(Sha256Hex(File.ReadAllBytes(file))).Append('\t').Append(Path.GetRelativePath(install, file).Replace('\\', '/'));
         File.WriteAllText(Path.Combine(install, "FordReleaseFiles.txt"), list.ToString());
         Console.WriteLine($"install in {install}");
     }
@@ -75,13 +75,13 @@ static class Program
         var document = new JsonObject
         {
             ["version"] = version, ["platform"] = "windows-x64", ["url"] = "release.zip",
-            ["bytes"] = new FileInfo(archive).Length, ["sha256"] = Hex(File.ReadAllBytes(archive)),
+            ["bytes"] = new FileInfo(archive).Length, ["sha256"] = Sha256Hex(File.ReadAllBytes(archive)),
         };
         File.WriteAllText(Path.Combine(root, "version.json"), document.ToJsonString());
         Console.WriteLine($"{version}: {document["bytes"]} bytes, sha256 {document["sha256"]}");
     }
 
-    static string Hex(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
+    static string Sha256Hex(byte[] data) => Convert.ToHexStringLower(SHA256.HashData(data));
 
     static int Serve(string[] args)
     {

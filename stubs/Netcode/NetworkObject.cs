@@ -74,7 +74,7 @@ namespace Unity.Netcode
                 if (SpawnWithObservers)
                     foreach (ulong client in network.ConnectedClientsIds)
                         if (CheckObjectVisibility == null || CheckObjectVisibility(client)) Observers.Add(client);
-                if (player && network.ConnectedClients.TryGetValue(owner, out NetworkClient client2)) client2.PlayerObject = this;
+                if (player && network.ConnectedClients.TryGetValue(owner, out NetworkClient ownerClient)) ownerClient.PlayerObject = this;
             }
             IsSpawned = true;
             network.SpawnManager.SpawnedObjects[id] = this;

@@ -14,7 +14,7 @@ public class UpdaterTests
     const string SilentGame = "#!/bin/sh\nexit 0\n";
     const string OldGame = "#!/bin/sh\necho started > ../old-started\n";
 
-    static string Hex(byte[] data) => Convert.ToHexString(SHA256.HashData(data));
+    static string Sha256Hex(byte[] data) => Convert.ToHexString(SHA256.HashData(data));
 
     static void WriteRelease(string root, string game, string version)
     {
@@ -24,7 +24,7 @@ public class UpdaterTests
             var full = Path.Combine(root, path);
             Directory.CreateDirectory(Path.GetDirectoryName(full));
             File.WriteAllBytes(full, data);
-            list.Append(Hex(data)).Append('\t').Append(path).Append('\n');
+            list.Append(Sha256Hex(data)).Append('\t').Append(path).Append('\n');
         }
         Add("Bell at the Ford 2D.exe", Encoding.ASCII.GetBytes(game));
         File.SetUnixFileMode(Path.Combine(root, "Bell at the Ford 2D.exe"), (UnixFileMode)0x1ED);
@@ -74,7 +74,7 @@ public class UpdaterTests
     public void InstallsTheUpdateAndKeepsThePrevious()
     {
         var (install, archive) = Prepare(NewGame);
-        var (code, output) = RunUpdater(install, archive, Hex(File.ReadAllBytes(archive)));
+        var (code, output) = RunUpdater(install, archive, Sha256Hex(File.ReadAllBytes(archive)));
         Assert.Equal((0, "READY"), (code, output));
         Assert.Equal("v2 UnityPlayer.dll", Version(install));
         Assert.Equal("v1 UnityPlayer.dll", Version(install + ".previous"));
@@ -85,7 +85,7 @@ public class UpdaterTests
     public void RollsBackWhenTheNewVersionNeverConfirms()
     {
         var (install, archive) = Prepare(SilentGame);
-        var (code, output) = RunUpdater(install, archive, Hex(File.ReadAllBytes(archive)));
+        var (code, output) = RunUpdater(install, archive, Sha256Hex(File.ReadAllBytes(archive)));
         Assert.Equal((1, "READY"), (code, output));
         Assert.Equal("v1 UnityPlayer.dll", Version(install));
         Assert.False(Directory.Exists(install + ".previous"));
