@@ -50,10 +50,10 @@ public class TicketTests
         Assert.True(ObserverTicketCodec.TryVerify(observer, Secret, out _));
         Assert.True(ResumeCredentialCodec.TryVerify(resume, Secret, out _));
         Assert.False(ObserverTicketCodec.TryVerify(join, Secret, out _));
-        Assert.False(ObserverTicketCodec.TryVerify("observer-v1." + join, Secret, out _));
+        Assert.False(ObserverTicketCodec.TryVerify(ObserverTicketCodec.WirePrefix + join, Secret, out _));
         Assert.False(ResumeCredentialCodec.TryVerify("ar1." + join, Secret, out _));
-        Assert.False(ResumeCredentialCodec.TryVerify("ar1." + observer.Substring(12), Secret, out _));
-        Assert.False(JoinTicketCodec.TryVerify(observer.Substring(12), Secret, out _));
+        Assert.False(ResumeCredentialCodec.TryVerify("ar1." + observer.Substring(ObserverTicketCodec.WirePrefix.Length), Secret, out _));
+        Assert.False(JoinTicketCodec.TryVerify(observer.Substring(ObserverTicketCodec.WirePrefix.Length), Secret, out _));
     }
 
     [Fact]

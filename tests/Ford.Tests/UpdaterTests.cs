@@ -44,7 +44,7 @@ public class UpdaterTests
         using (var zip = ZipFile.Open(archive, ZipArchiveMode.Create))
             foreach (var file in Directory.GetFiles(next, "*", SearchOption.AllDirectories))
                 zip.CreateEntryFromFile(file, "Bell at the Ford/" + Path.GetRelativePath(next, file))
-                    .ExternalAttributes = (int)(0x81ED << 16);
+                    .ExternalAttributes = 0x81ED << 16;
         Directory.Delete(Path.Combine(home, "build"), true);
         return (install, archive);
     }

@@ -301,9 +301,8 @@ internal static class FordUpdater
     private static void CleanupDownload(string archive)
     {
         var directory = Directory.GetParent(archive);
-        Guid token;
         if (directory != null && directory.Name == "ford-updates" && Path.GetExtension(archive) == ".zip" &&
-            Guid.TryParseExact(Path.GetFileNameWithoutExtension(archive), "N", out token))
+            Guid.TryParseExact(Path.GetFileNameWithoutExtension(archive), "N", out _))
         {
             try { File.Delete(archive); }
             catch (IOException) { }

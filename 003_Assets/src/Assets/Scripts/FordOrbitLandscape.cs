@@ -225,7 +225,7 @@ namespace Actor.Presentation.FordOrbit
                 FordOrbitLandscape.PlantType type = meadow.types[plant.k];
                 Vector3 feet = new Vector3(plant.x, LandHeight(plant.x, plant.z) + 0.009f,
                     plant.z);
-                float width = plant.h * type.w / (float)type.h;
+                float width = plant.h * type.w / type.h;
                 float face = plant.mirror ? -1f : 1f;
                 float lean = type.name == "Boulder" ? 0f : plant.h * 0.020f;
                 int first = vertices.Count;

@@ -34,9 +34,8 @@ namespace Actor.Networking
             if (!consoleAvailable) return Rejection.Unavailable;
             if (!approvedOwner || !inMainHall) return Rejection.NotAuthorized;
             if (kind != 1 && kind != 2) return Rejection.InvalidAction;
-            const double Radius = InteractionRadius;
             if (!Finite(squaredDistance) || squaredDistance < 0 ||
-                squaredDistance > Radius * Radius) return Rejection.TooFar;
+                squaredDistance > InteractionRadius * InteractionRadius) return Rejection.TooFar;
             if (!Finite(now) || !Finite(ownerReadyAt) || !Finite(stationReadyAt) ||
                 now < ownerReadyAt || now < stationReadyAt) return Rejection.Cooldown;
             return Rejection.None;

@@ -271,7 +271,7 @@ namespace Actor.Sdk
                         continue;
                     }
                     int size = msg.CalculateSize();
-                    if (size > 1048576)
+                    if (size > ActorProtocol.MaxMessageBytes)
                     {
                         Fail(session, "MessageTooLarge", "Outgoing message exceeds the message size limit.", false);
                         return;
@@ -300,7 +300,7 @@ namespace Actor.Sdk
                     if (!IsActive(session)) break;
                     if (msg == null) { Fail(session, "TransportClosed", "ACTOR Runtime closed its stream.", true); break; }
                     int size = msg.CalculateSize();
-                    if (size > 1048576)
+                    if (size > ActorProtocol.MaxMessageBytes)
                     { Fail(session, "MessageTooLarge", "Incoming message exceeds the message size limit.", false); break; }
                     if (msg.SessionId != session.Id || msg.Sequence == 0 || msg.Sequence <= session.IncomingSequence)
                     { Fail(session, "InvalidStreamOrder", "Runtime session/sequence is invalid.", false); break; }
@@ -315,8 +315,8 @@ namespace Actor.Sdk
                     {
                         case RuntimeToGame.BodyOneofCase.Hello:
                             if (session.Accepted || !msg.Hello.Accepted || msg.Hello.ProtocolVersion == null ||
-                                msg.Hello.ProtocolVersion.Major != 1u ||
-                                msg.Hello.ProtocolVersion.Minor != 0u)
+                                msg.Hello.ProtocolVersion.Major != ActorProtocol.Major ||
+                                msg.Hello.ProtocolVersion.Minor != ActorProtocol.Minor)
                             { Fail(session, "HandshakeRejected", "ACTOR Runtime rejected or repeated the protocol handshake.", false); return; }
                             lock (session.Gate) session.Accepted = true;
                             lock (stateGate) if (current == session && IsActive(session)) state = ActorConnectionState.Connected;

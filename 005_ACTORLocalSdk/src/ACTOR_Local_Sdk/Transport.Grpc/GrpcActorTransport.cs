@@ -26,7 +26,7 @@ public sealed class GrpcActorTransport:IActorTransport,System.IDisposable{
             if(Interlocked.CompareExchange(ref workersConfigured,1,0)==0)YetAnotherHttpHandler.SetWorkerThreads(1);
             lifetime=CancellationTokenSource.CreateLinkedTokenSource(cancellation);
             handler=new(){Http2Only=true,ConnectTimeout=System.TimeSpan.FromSeconds(3),Http2KeepAliveInterval=System.TimeSpan.FromSeconds(10),Http2KeepAliveTimeout=System.TimeSpan.FromSeconds(3)};
-            channel=GrpcChannel.ForAddress(endpoint.Address,new GrpcChannelOptions{HttpHandler=handler,MaxReceiveMessageSize=1024*1024,MaxSendMessageSize=1024*1024});
+            channel=GrpcChannel.ForAddress(endpoint.Address,new GrpcChannelOptions{HttpHandler=handler,MaxReceiveMessageSize=ActorProtocol.MaxMessageBytes,MaxSendMessageSize=ActorProtocol.MaxMessageBytes});
             var client=new ActorBridge.ActorBridgeClient(channel);
             var metadata = new Metadata{{"x-actor-bridge-token",endpoint.Token}};
             stream=client.Connect(metadata,cancellationToken:lifetime.Token);

@@ -286,10 +286,10 @@ namespace Actor.GameAdapter
                 socialPhase = isSocial ? social?.State.Phase.ToString() : "",
                 socialLife = isSocial ? social?.Own.Life.ToString() : "",
                 socialAssigned = isSocial && social != null && social.Own.Assigned,
-                socialPhaseRevision = (ulong)(isSocial ? (long)(social?.State.PhaseRevision ?? 0) : 0),
-                socialPublicRevision = (ulong)(isSocial ? (long)(social?.State.ServerRevision ?? 0) : 0),
-                socialOwnRevision = (ulong)(isSocial && social?.State.Phase == SocialPhase.GameOver
-                    ? (long)(social?.Own.ServerRevision ?? 0) : 0),
+                socialPhaseRevision = isSocial ? (social?.State.PhaseRevision ?? 0) : 0,
+                socialPublicRevision = isSocial ? (social?.State.ServerRevision ?? 0) : 0,
+                socialOwnRevision = isSocial && social?.State.Phase == SocialPhase.GameOver
+                    ? (social?.Own.ServerRevision ?? 0) : 0,
                 socialWinningSide = isSocial && social?.State.Phase == SocialPhase.GameOver
                     ? social.State.WinningSide.ToString() : "",
                 socialWinReason = isSocial ? social?.State.WinReason : "",
@@ -319,7 +319,7 @@ namespace Actor.GameAdapter
                 maxPumpMs = bridgeDiagnostics?.MaxPumpMilliseconds ?? 0,
                 elapsedSeconds = elapsed, meanFps = elapsed > 0 ? frames / elapsed : 0,
                 managedHeapStart = heapStart, managedHeapCurrent = GC.GetTotalMemory(false),
-                stationSignals = (ulong)(signals != null ? (long)signals.ReceivedSignalCount : 0),
+                stationSignals = signals != null ? signals.ReceivedSignalCount : 0,
                 lastSignalId = latestSignal?.SignalId,
                 lastSignalKind = latestSignal?.SignalKind.ToString(),
                 lastSignalSourceActorId = latestSignal?.SourceActorId,
@@ -335,7 +335,7 @@ namespace Actor.GameAdapter
                 calibrationTaskId = cooperation?.TaskState.TaskId,
                 calibrationStatus = cooperation?.TaskState.Status.ToString(),
                 publicCalibrationStatus = cooperation?.Progress.Status.ToString(),
-                calibrationRevision = (ulong)(cooperation?.TaskState.ServerRevision ?? 0),
+                calibrationRevision = cooperation?.TaskState.ServerRevision ?? 0,
                 ownCalibrationAssignment = cooperation != null && cooperation.TaskState.TaskId.Length > 0,
                 meanMessageLatencyMs = cooperation?.MeanMessageLatencyMs ?? 0,
                 crewRole = investigation?.Role.Role.ToString(),

@@ -882,7 +882,7 @@ namespace Actor.Networking
                 WorkId = work.Id,
                 PhaseRevision = state.PhaseRevision
             };
-            result.TaskStepRevision = (ulong)(work != null ? (long)work.StepRevision : 0);
+            result.TaskStepRevision = work != null ? work.StepRevision : 0;
             result.TaskStepIndex = (uint)(work != null ? work.Step : 0);
             if (replays.TryGetValue(work.Actor + ":" + work.Correlation, out var replay)) replay.Reply = result.Clone();
             output.Add(new Delivery(work.Actor, result));
@@ -1148,7 +1148,7 @@ namespace Actor.Networking
         private SocialActionResultEvent Result(IMessage command, bool accepted, string reason, bool completed = false, Work? work = null)
         {
             var result = new SocialActionResultEvent { MatchId = match, CorrelationId = Bound(Context(command)?.CorrelationId), Action = Action(command), Accepted = accepted, Completed = completed, ReasonCode = reason, PhaseRevision = state.PhaseRevision, WorkId = work?.Id ?? "", WorkEndsAtUnixMs = work?.Ends ?? 0 };
-            result.TaskStepRevision = (ulong)(work != null ? (long)work.StepRevision : 0);
+            result.TaskStepRevision = work != null ? work.StepRevision : 0;
             result.TaskStepIndex = (uint)(work != null ? work.Step : 0);
             return result;
         }

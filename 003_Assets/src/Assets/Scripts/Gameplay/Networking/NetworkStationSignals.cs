@@ -28,8 +28,7 @@ namespace Actor.Networking
         {
             get
             {
-                Bounds bounds = capsule.bounds;
-                return bounds.center;
+                return capsule.bounds.center;
             }
         }
 

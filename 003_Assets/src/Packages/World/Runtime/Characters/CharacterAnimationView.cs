@@ -30,8 +30,7 @@ namespace Actor.Characters
             if (facing == FacingDirection.UpLeft) facing = FacingDirection.UpRight;
             if (facing == FacingDirection.DownLeft) facing = FacingDirection.DownRight;
             var walking = state.IsMoving;
-            var holdReducedIdle = false;
-            holdReducedIdle = RespectReducedIdleMotion && !walking && Actor.UI.ArenaUI.ReducedMotion;
+            var holdReducedIdle = RespectReducedIdleMotion && !walking && Actor.UI.ArenaUI.ReducedMotion;
             if (facing != currentFacing || walking != currentWalking || holdReducedIdle && !idleWasHeld)
             {
                 var hash = Animator.StringToHash("Base Layer." + (walking ? "Walk_" : "Idle_") + facing);

@@ -20,7 +20,7 @@ namespace Actor.Networking
         // locally VISIBLE subset is arranged, so too-crowded labels become
         // hidden rather than overlapped.
         static readonly NameplateLayoutRules.Entry[] Layout =
-            new NameplateLayoutRules.Entry[8];
+            new NameplateLayoutRules.Entry[NameplateLayoutRules.Capacity];
 
         // Arrange once per frame, whichever nameplate's LateUpdate runs first.
         static int layoutFrame = -1;

@@ -56,8 +56,7 @@ namespace Actor.Networking
             membership.OnValueChanged += OnMembershipChanged;
             if (IsServer)
             {
-                var bounds = feet.bounds;
-                var room = RoomVolume2D.TryResolve(bounds.center, null, out var resolved) ? resolved : "main-hall";
+                var room = RoomVolume2D.TryResolve(feet.bounds.center, null, out var resolved) ? resolved : "main-hall";
                 membership.Value = new Membership(room, 0);
             }
 

@@ -95,7 +95,7 @@ public sealed class BroadcastSession : MonoBehaviour
                 if(transport.LastSentAt>=0)sendIntervalsMs.Add((sentAt-transport.LastSentAt)*1000);transport.LastSentAt=sentAt;viewsSent++;payloadBytes+=bytes.Length;}
             }}
     internal ulong[] AttackWitnesses(float ax,float ay,float vx,float vy,string attacker,string victim,long now)=>projectors.Where(p=>p.Value.Witnesses(attacker,victim,ax,ay,vx,vy,now)).Select(p=>p.Key).ToArray();
-    internal void AttackCompleted(ulong[] witnesses,string attacker,string victim,string bodyId,long now){string evidence=bodyId;foreach(var id in witnesses)if(projectors.TryGetValue(id,out var projector))projector.Note("attack-witnessed",evidence,attacker,victim,"","",now,0,bodyId,0);}
+    internal void AttackCompleted(ulong[] witnesses,string attacker,string victim,string bodyId,long now){foreach(var id in witnesses)if(projectors.TryGetValue(id,out var projector))projector.Note("attack-witnessed",bodyId,attacker,victim,"","",now,0,bodyId,0);}
     internal void VisibleActivity(float x,float y,string actor,string terminal,string activity,long now){
         string id=Guid.NewGuid().ToString("N");
         foreach(var projector in projectors.Values)

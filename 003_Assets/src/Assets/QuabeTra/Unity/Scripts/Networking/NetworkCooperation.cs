@@ -62,13 +62,13 @@ namespace Actor.Networking
                 case MessageReceivedEvent message:if(message.RecipientActorId!=GetComponent<NetworkCharacter>().AuthoritativeActorId)return;
                     AcknowledgeRpc(message.MessageId,message.MatchId);if(!seen.Add(message.MessageId))return;seenOrder.Enqueue(message.MessageId);while(seenOrder.Count>256)seen.Remove(seenOrder.Dequeue());
                     if(message.ExpiresAtUnixMs<=System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())return;
-                    long count=MessageCount+1;MessageCount=count;Inbox.Enqueue(message);while(Inbox.Count>64)Inbox.Dequeue();LastMessageId=message.MessageId;
+                    MessageCount++;Inbox.Enqueue(message);while(Inbox.Count>64)Inbox.Dequeue();LastMessageId=message.MessageId;
                     LastMessageSender=message.SenderActorId;LastMessageTask=message.TaskId;latencyTotal+=System.Math.Clamp(System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()-message.ServerUnixMs,0,300_000);LastAction="Message from "+DisplayName(message.SenderActorId);break;
-                case MessageDeliveryResultEvent receipt:if(receipt.Stage==MessageDeliveryStage.ServerAccepted){long accepted=ServerAcceptedCount+1;ServerAcceptedCount=accepted;}
-                    if(receipt.Stage==MessageDeliveryStage.ClientReceived){long delivered=ClientReceivedCount+1;ClientReceivedCount=delivered;}
-                    if(receipt.Stage==MessageDeliveryStage.Rejected){long rejected=RejectedCount+1;RejectedCount=rejected;}
+                case MessageDeliveryResultEvent receipt:if(receipt.Stage==MessageDeliveryStage.ServerAccepted)ServerAcceptedCount++;
+                    if(receipt.Stage==MessageDeliveryStage.ClientReceived)ClientReceivedCount++;
+                    if(receipt.Stage==MessageDeliveryStage.Rejected)RejectedCount++;
                     LastAction=receipt.ReasonCode+" · "+receipt.Stage;break;
-                case DiagnosticResultEvent diagnostic:{long diagnostics=DiagnosticCount+1;DiagnosticCount=diagnostics;if(diagnostic.Accepted&&diagnostic.TaskId==TaskState.TaskId&&diagnostic.ServerRevision>=taskStateRevision&&(TaskState.Status==CalibrationStatus.AwaitingAuthorization||TaskState.Status==CalibrationStatus.AwaitingDiagnostic)
+                case DiagnosticResultEvent diagnostic:{DiagnosticCount++;if(diagnostic.Accepted&&diagnostic.TaskId==TaskState.TaskId&&diagnostic.ServerRevision>=taskStateRevision&&(TaskState.Status==CalibrationStatus.AwaitingAuthorization||TaskState.Status==CalibrationStatus.AwaitingDiagnostic)
                     &&diagnostic.ExpiresAtUnixMs>System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds())PrivateDiagnostic=diagnostic;LastAction=diagnostic.Accepted?"Private diagnostic authorization received":diagnostic.ReasonCode;break;}
                 case CalibrationResultEvent result:LastAction=result.Action+" · "+result.ReasonCode;break;
                 case CalibrationAssignmentEvent assignment:LastAction="Assigned "+assignment.Role;break;

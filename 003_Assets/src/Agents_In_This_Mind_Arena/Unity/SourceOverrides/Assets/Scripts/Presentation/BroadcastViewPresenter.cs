@@ -40,7 +40,7 @@ namespace Actor.Presentation {
         private readonly Dictionary<string, BodyProxy> bodies = new Dictionary<string, BodyProxy>();
         private readonly HashSet<string> seenAttacks = new HashSet<string>(StringComparer.Ordinal);
         private readonly Queue<string> attackOrder = new Queue<string>();
-        private readonly NameplateLayoutRules.Entry[] labels = new NameplateLayoutRules.Entry[8];
+        private readonly NameplateLayoutRules.Entry[] labels = new NameplateLayoutRules.Entry[NameplateLayoutRules.Capacity];
         private readonly List<Proxy> labelSources = new List<Proxy>();
         private readonly Label[] factLabels = new Label[3];
         private BroadcastEditorialFact[] displayedFacts = Array.Empty<BroadcastEditorialFact>();
