@@ -301,7 +301,7 @@ public class ArenaRulesTests
         Assert.Equal("invalid_authorization", Submit("w4", code + "0", T0 + 1000).ReasonCode);
         Assert.Equal(2u, coop.StateFor(technician).AttemptsRemaining);
         Assert.Equal("attempt_cooldown", Submit("w5", code, T0 + 2000).ReasonCode);
-        Assert.Equal("invalid_authorization", Submit("w6", "0" + code.Substring(1), T0 + 3000).ReasonCode);
+        Assert.Equal("invalid_authorization", Submit("w6", (code[0] == '0' ? "1" : "0") + code.Substring(1), T0 + 3000).ReasonCode);
         var last = Submit("w7", "", T0 + 5000);
         Assert.Equal((CalibrationStatus.Failed, "attempts_exhausted"), (last.Status, coop.StateFor(coordinator).ReasonCode));
 
