@@ -1,745 +1,693 @@
+using System;
 using System.Collections.Generic;
-using Actor.Sdk;
-using Unity.Collections;
+using System.IO;
 using UnityEngine;
+using Unity.Netcode;
+using UnityEngine.Rendering.Universal;
 using UnityEngine.InputSystem;
-using UnityEngine.SceneManagement;
-using UnityEngine.UIElements;
 
 namespace Actor.Presentation
 {
-public sealed partial class FordVillage : MonoBehaviour
-{
-    private static readonly Color32 HudInk = new Color32(40, 33, 39, 255);
-
-    private static readonly Color32 HudPanelBase = new Color32(48, 40, 44, 249);
-
-    private static readonly Color32 HudLeather = new Color32(78, 58, 55, 255);
-
-    private static readonly Color32 HudRim = new Color32(112, 84, 70, 255);
-
-    private static readonly Color32 HudPaper = new Color32(239, 222, 188, 255);
-
-    private static readonly Color32 HudMuted = new Color32(193, 173, 151, 255);
-
-    private static readonly Color32 HudGold = new Color32(223, 173, 107, 255);
-
-    private static readonly Color32 HudJade = new Color32(169, 204, 168, 255);
-
-    private static readonly Color32 HudSocket = new Color32(55, 46, 48, 255);
-
-    private static readonly string[] WindNames = new string[] { "С", "СВ", "В", "ЮВ", "Ю", "ЮЗ", "З", "СЗ" };
-
-    private static readonly int[] PocketStamps = new int[] { 11415, 25255, 25230, 23497, 31118 };
-
-    private static readonly Dictionary<char, int> glyphs = new Dictionary<char, int>();
-
-    private static readonly Dictionary<string, Fitting> fittings = new Dictionary<string, Fitting>();
-
-    private static readonly string[] FaceFittings = new string[] { "Face0", "Face1", "Face2", "Face3", "Face4", "Face5", "Face6" };
-
-    private static readonly string[] GearFittings = new string[] { "", "Oil", "Bread", "Bandage", "Flour", "Crossbow", "Bolt", "Snare", "WispSalt" };
-
-    private static readonly Color32 FolioPaper = new Color32(204, 178, 140, 255);
-
-    private static readonly Color32 FolioInk = new Color32(63, 46, 47, 255);
-
-    private static readonly Color32 FolioRust = new Color32(119, 72, 56, 255);
-
-    private static readonly Color32 FolioRule = new Color32(158, 119, 86, 255);
-
-    private static readonly string[] NetSpecies = new string[] { "Hare", "Robin", "Tit", "Magpie", "Glowworm" };
-
-    private static readonly string[][] CouncilNames = new string[][]
+    public sealed partial class FordVillage : MonoBehaviour
     {
-        new string[] { "Илья", "Фадей", "Тихон" },
-        new string[] { "Лука", "Тимофей", "Емельян" },
-        new string[] { "Марта", "Дарья", "Алёна" },
-        new string[] { "Савва", "Матвей", "Лавр" },
-        new string[] { "Прохор", "Фрол", "Мирон" },
-        new string[] { "Глеб", "Кузьма", "Данила" },
-    };
+        #region Interface
 
-    private static readonly string[] CouncilAlibis = new string[]
-    {
-        "У двора ещё осталось масло.",
-        "Печь остыла перед первым звоном.",
-        "Повязки у меня в сумке.",
-        "Вода у мельницы сегодня поднялась.",
-        "На верхней площадке было тихо.",
-        "Я вернулся с переправы к сумеркам.",
-    };
+        bool hudHelp;
+        bool hudDragged;
+        int guideLeaf;
+        float pocketPressedAt;
+        string tipName;
+        string tipDescription;
+        const string HearthArt = "FordFlat/Hearth/";
+        const int BeltSlots = 5;
+        const int PocketWidth = 38;
+        const int PocketPitch = 42;
+        const int BeltWidth = 206;
 
-    private static readonly string[] ReplyLabels = new string[] { "У брода", "Слышал вой", "Нет улик" };
 
-    private static readonly string[] ReplyWords = new string[]
-    {
-        "Я был у брода. Кто шёл за мной?",
-        "За мельницей слышался вой.",
-        "Сегодня я никого не заподозрил.",
-    };
 
-    private static readonly string[] ReplyIcons = new string[] { "Focus", "Fang", "Hand" };
 
-    private static readonly Color32[] CouncilSeals = new Color32[]
-    {
-        new Color32(230, 180, 106, 255),
-        new Color32(168, 196, 162, 255),
-        new Color32(208, 144, 117, 255),
-        new Color32(153, 181, 197, 255),
-        new Color32(205, 164, 190, 255),
-        new Color32(216, 200, 157, 255),
-        new Color32(151, 192, 185, 255),
-    };
+        static HearthAlphabet lettering;
+        static Texture2D letterAtlas;
 
-    private static readonly Vector2 councilFireAt = new Vector2(914f, 1124f);
+        #endregion
 
-    private static readonly Vector2 CouncilFrontBay = new Vector2(912f, 1057f);
+        #region Fitting
 
-    private static readonly string[] TradeNames = new string[] { "Фонарщик", "Пекарь", "Травница", "Мельник", "Звонарь", "Плотник" };
+        static Texture2D fittingsInk;
 
-    private static readonly string[] Workshops = new string[] { "OilHouse", "Bakehouse", "HerbCottage", "Watermill", "Belfry", "Carpentry" };
+        Vector2 hudPress;
+        float pocketHighlight;
+        float runeImprint;
+        Resident hudTraveller;
 
-    private static readonly string[] TradePlaces = new string[]
-    {
-        "Масляный двор",
-        "Пекарня",
-        "Дом травницы",
-        "Водяная мельница",
-        "Звонница",
-        "Плотницкий двор",
-    };
+        #endregion
 
-    private static readonly string[] WorkTitles = new string[]
-    {
-        "Мера на фитиль",
-        "Печать на каравае",
-        "Сбор в ступке",
-        "Держать воду",
-        "Перезвон дозора",
-        "Ласточкин хвост",
-    };
+        #region Folio
 
-    private static readonly string[] Instructions = new string[]
-    {
-        "Придержи кран и отпусти у латунной метки.",
-        "Веди нож от точки по меткам на образце.",
-        "Растолки сбор в пропорциях с бирки.",
-        "Держи затвор в полосе течения, иначе помол убывает.",
-        "Послушай звон и повтори на трёх верёвках.",
-        "Сдвигай гребёнку, пока шипы не войдут в гнёзда.",
-    };
+        SpriteRenderer targetSeal;
+        bool satchelReady;
+        FordGameUpdate gameUpdate;
+        bool updatePage;
 
-    private static readonly string[] HerbNames = new string[] { "Полынь", "Рябина", "Дягиль" };
+        #endregion
 
-    private static readonly (string title, Vector2)[] VillageJobSites = new (string, Vector2)[]
-    {
-        ("Масляный двор", new Vector2(659f, 631f)),
-        ("Западный масляный двор", new Vector2(343f, 1103f)),
-        ("Южный масляный двор", new Vector2(726f, 923f)),
-        ("Пекарня у площади", new Vector2(820f, 722f)),
-        ("Восточная пекарня", new Vector2(1485f, 691f)),
-        ("Лесной дом травницы", new Vector2(352f, 431f)),
-        ("Южный дом травницы", new Vector2(1002f, 880f)),
-        ("Водяная мельница", new Vector2(1215f, 733f)),
-        ("Звонница", new Vector2(964f, 751f)),
-        ("Плотницкий двор", new Vector2(850f, 949f)),
-        ("Западная мастерская", new Vector2(477f, 565f)),
-        ("Восточный амбар", new Vector2(1727f, 487f)),
-        ("Лесная часовня", new Vector2(846f, 221f)),
-        ("Переправа", new Vector2(1352f, 1054f)),
-        ("Северный мост", new Vector2(1234f, 305f)),
-        ("Каменный брод", new Vector2(1283f, 1130f)),
-        ("Колодец у площади", new Vector2(886f, 799f)),
-    };
+        #region Watch
 
-    private static readonly VillageOrder[][] VillageJobBook = new VillageOrder[][]
-    {
-        new VillageOrder[]
+        const float SaltSeconds = 27f;
+        const float BreadSeconds = 22f;
+        const float MarkStep = 8f;
+        const float PrintLife = 6.4f;
+        const float SaltPrintLife = 9.5f;
+        const int PrintsPerResident = 12;
+        const int PrintCapacity = PrintsPerResident * 12;
+        const float SnareSeconds = 7f;
+        const float BoltSeconds = 4f;
+
+        Sprite waxSeal, bootPrint, bootHeel, pawPrint, pawPad;
+        Sprite trapSet, trapClosing, trapShut, chalkDust, flightBolt;
+
+        #endregion
+
+        #region Craft
+
+        bool craftProofFlags, craftFixture;
+        bool craftProved, craftEntered, craftSawHelp, craftClosedHelp;
+        int craftProvedCount, proofCraftOrder;
+        float craftProofStart, craftProofNext, craftProofTrace;
+        string craftReceipt;
+        const byte ProofWire = 242;
+        bool qaOptionsRead;
+        FordVillage.GameProofState qa;
+        bool motionProbeChecked;
+        MotionProbe proof;
+
+        #endregion
+
+        #region Online.Craft
+
+        const byte CraftCommand = 40;
+        FordVillage.CraftHeld netLastHeld;
+        bool netHadBench;
+
+        #endregion
+
+        #region Online.Menu
+
+        bool onlineMenu;
+        LobbyField writingField = LobbyField.None;
+        Keyboard lobbyKeyboard;
+        int lobbyPage;
+        bool netHasWeather;
+        bool netFaunaInitialized;
+        int netAnimalOrigin;
+        TouchScreenKeyboard phoneKeyboard;
+        bool phoneCouncil;
+
+        #endregion
+
+        #region Council
+
+        const int Uncast = -2;
+        const int Abstain = -1;
+        const float BellOpens = 0.62f;
+        const float BellCloses = 0.75f;
+        const float BellCooldown = 90f;
+        const float RingSeconds = 3f;
+        const float TalkSeconds = 23f;
+        const float VoteSeconds = 18f;
+        const float VerdictSeconds = 6f;
+        const float HuntStarts = 0.82f;
+        CouncilPhase councilPhase;
+        CouncilSeat CouncilCondemned;
+        Resident councilCaller;
+        int councilLastDay;
+        int councilSpeaker;
+        int councilBallot;
+        int councilDawns;
+        int spectatorIndex;
+        float councilTime;
+        float councilReadyAt;
+        float councilBeganAt;
+        bool councilTied;
+        static Texture2D councilStamps;
+        static Texture2D councilPortraits;
+        const int CouncilPortraitSize = 24;
+        const int CouncilPortraitColumns = 6;
+        const int CouncilPortraitRows = 3;
+        const int CouncilDraftLimit = 80;
+        float councilWaitForVoice;
+        Keyboard councilPen;
+        CouncilPhase councilHudPhase;
+        CouncilSeat councilHudOwner;
+        Rect councilFlameBounds;
+        const int CouncilBearings = 128;
+        const float CouncilBayPitch = 44f;
+        const float CouncilRowPitch = 43f;
+        CouncilSheet ringSheet, fireSheet, deckSheet, postSheet, beamSheet, leverSheet, memorySheet;
+        SpriteRenderer councilRing;
+        SpriteRenderer councilFlame;
+        Fixture councilHearth;
+        bool councilLightVisible;
+        CouncilBay enactedBay;
+        Resident leverActor;
+        float councilWalkLength;
+        float councilSavedZoom;
+        Vector2 councilSavedFocus;
+
+        #endregion
+
+        #region Work
+
+        Worksite workTarget = Worksite.None;
+        Vector2 bridgePivot;
+        SpriteRenderer bridgeArt;
+        SpriteRenderer bellArt;
+        bool bridgeMended;
+        float craftTime;
+        float bellUntil;
+        const float MillStep = 0.008333334f;
+        const float MillBandHalf = 0.11f;
+        AudioSource chimes;
+        AudioClip councilToll;
+        byte netBellClue;
+        Vector2 netBellPoint;
+        bool netBellKnown;
+
+        #endregion
+
+        #region Jobs
+
+        const byte JobCommand = 49;
+        const byte VillageExtensionVersion = 177;
+        const int DailyOrderLimit = 2;
+        const float VillageJobReach = 24f;
+        JobCard remoteJob;
+        bool villageJobsReady;
+        bool villageFieldOrderDone;
+
+        #endregion
+
+        #region Market
+
+        const byte NetMarketCommand = 50;
+        const int StartingCoins = 3;
+        const float MarketReach = 34f;
+        MarketKeeper witchKeeper;
+        MarketKeeper engineerKeeper;
+        MarketKeeper openMarket;
+        Sprite salvageFull;
+        Sprite salvageEmpty;
+        bool marketReady;
+        bool marketWasNight;
+        const int MarketRows = 4;
+        const int RecipeSlotWidth = 36;
+        const int RecipeSlotPitch = 39;
+        int marketPage;
+
+        #endregion
+
+        #region Bats
+
+        const byte NetBatFlight = 51;
+        const float BatFlightSeconds = 1.8f;
+        const float BatCooldown = 42f;
+        const float RoostReach = 33f;
+        const float BatHandoff = 0.93f;
+        const float SunFlashSeconds = 1.75f;
+        const float SunStunSeconds = 0.85f;
+        const float SunSlowSeconds = 4.2f;
+        bool vampireNight;
+
+        #endregion
+
+        #region Motion
+
+        FordNetSession motionSession;
+        int serverMotionTick, clientMotionSeq, clientMotionAck;
+        float motionAccumulator;
+        Vector2 predictedGround;
+        Vector2 displayCorrection;
+        double lastMotionPacket;
+        double lastMotionAckTime;
+        bool motionSpawned;
+
+        #endregion
+
+        #region Net
+
+        FordNetSession net;
+        BinaryWriter netWriter;
+        int netRound, netSerial;
+        int netLocalSequence, netSnapshotSequence;
+        int netBaseCount;
+        bool netReceived, netStartedHere;
+        float netNextState;
+        int netActingPeer = -1;
+
+        const byte NetStart = 1, NetSelect = 2, NetMoveSlot = 3, NetDrop = 4;
+        const byte NetPickup = 5, NetUse = 6, NetInteract = 7, NetRescue = 8;
+        const byte NetTransform = 9, NetTorch = 10, NetRing = 11, NetSpeak = 12;
+        const byte NetVote = 13, NetTrade = 14;
+
+        #endregion
+
+        #region Patrol
+
+        const float PatrolSightRange = 100f, PatrolSightCos = 0.6691306f; // cos 48°
+        const float PatrolWalkSpeed = 34f, PatrolChaseSpeed = 48f;
+        const float PatrolReleaseGrace = 8f, PatrolSafeRadius = 150f;
+        const float PatrolWindup = 1.2f, PatrolShotDuration = 0.23f;
+        const float PatrolChaseSeconds = 2.8f, PatrolReloadSeconds = 3.8f;
+
+        const float PatrolPairGap = 24f;
+        const float PatrolSpawnGap = 105f;
+
+        float patrolAlertAt = -1000f;
+
+        #endregion
+
+        #region Patrol.Local
+
+        const int SightEdges = 18;
+        const float SightRefresh = 0.09f;
+
+        int nextStain;
+        float nextBloodSample;
+        Mesh patrolMesh;
+        Material patrolLineMaterial;
+        MeshRenderer patrolRenderer;
+
+        const float PatrolDusk = 0.73f;
+        const double PatrolNightChance = 0.24;
+        const float PatrolBriefingSeconds = 8f;
+
+        int patrolRolledDay, patrolNightSeed;
+        SpriteRenderer patrolBellRinger;
+        Resident patrolRingingPerson;
+        bool patrolRingerWasVisible;
+
+        #endregion
+
+        #region Presence
+
+        Resident secondTraveller;
+        bool secondMoving;
+        float showTravellerUntil, sharedLook;
+        SpriteRenderer travellerBadge;
+        TravellerPose otherPose;
+
+        #endregion
+
+        #region Watch.Rules
+
+        Vigil vigil;
+        string watchResult = "";
+        int watchJobs, watchDay;
+        int hunterRunes, hunterWaypoint = -1;
+        bool hunterIsWolf;
+        Resident watchHunter;
+        bool hunterMoving;
+        Vector2 hunterDestination, hunterDirection;
+        float hunterRepath, hunterStrike, hunterTransform, hunterGait;
+        Drawing hunterCivilian;
+        Resident rivalTraveller;
+        static bool replayWatch, replayPair, replayDuel;
+        static int replayJob = -1, replayOtherJob = -1;
+
+        #endregion
+
+        #region Work.Rules
+
+        const int BoardWidth = 466, BoardHeight = 198;
+        Texture2D workInstruments, workbenches;
+
+
+        #endregion
+
+        #region Reality
+
+        public TextAsset layout;
+        public Sprite ground;
+        public Sprite lanternLight;
+        public Texture2D paths;
+        public Camera villageCamera;
+        public Drawing[] drawings;
+        public Material pixelMaterial;
+
+        FordFlatVillage flatView;
+        MaterialPropertyBlock bendProperties;
+        float lastSceneryTime;
+
+        Layout map;
+        [SerializeField, HideInInspector] Transform renderedVillage;
+        SpriteRenderer player;
+        Vector2 feet, previousFeet;
+        Vector2 cameraFocus, cameraVelocity;
+        Vector2 lead, leadVelocity;
+        float nextGust, gaitTime, idleTime;
+        int profession;
+        Motion action;
+        float actionStart;
+        bool netHeadlessWorld;
+        Sprite trackedPose;
+        bool trackedFlip;
+
+
+        #endregion
+
+        #region Art
+
+        public TextAsset villageGeometry;
+        public Texture2D joinery;
+        public Texture2D lightOwners;
+
+        int torchCount;
+        bool torchLightsDirty;
+        Fixture nearestTorch;
+        GUIStyle torchPrompt;
+
+        #endregion
+
+        #region Actions
+
+        Resident localResident;
+        Motion exhale;
+
+        #endregion
+
+        #region Wild
+
+        public TextAsset runeClearings, hareTrails;
+        [SerializeField, HideInInspector] int runeCount;
+        [SerializeField, HideInInspector] bool wolfForm;
+        [SerializeField, HideInInspector] float morph;
+        TrailMap wildMap;
+        Drawing cairn;
+        bool usedAltar;
+        string runeMessage;
+        float messageUntil;
+        GUIStyle journeyText;
+        Vector2? facadeRoot;
+
+        [SerializeField, HideInInspector] int quarterTurn;
+        float viewAngle, turnStart, turnTarget, turnVelocity, initialTurnVelocity;
+        float viewSin;
+
+        public Shader weatherShader;
+        public AudioClip thunderClip;
+        AudioSource thunder;
+        [SerializeField, HideInInspector] FordVillage.NightWeather nightWeather;
+        [SerializeField, HideInInspector] bool nightSelected;
+        Vector4 weatherWeights = new Vector4(1f, 0f, 0f, 0f);
+        Material skyMaterial;
+        SpriteRenderer weatherVeil;
+        float nextStrike = 4f, strikeSeed, airSeed = 0.41f;
+        Vector2 strikeGround;
+
+        int nextAnimalIdentity;
+
+        byte[] trail;
+        int trailWidth, trailHeight;
+        int searchId;
+        int[] queue;
+        int[] parentNode;
+        int[] visited;
+        float nextWildSpawn;
+
+
+        #endregion
+
+        #region Interface.Input
+
+        bool InspectingPocket =>
+            MobileTouchActive && hudPointerSlot >= 0 && !hudDragged &&
+            Time.unscaledTime - pocketPressedAt >= 0.34f;
+        bool HudConsumesInput =>
+            OnlineMenuOpen || MarketOpen || hudHelp || hudClosedOn == Time.frameCount;
+        void OnApplicationFocus(bool focused)
         {
-            new VillageOrder(
-                "Огни над водой",
-                5,
-                FordItem.Oil,
-                CollectJobItem(JobPlace.OilYard, "Возьми смоляной фитиль"),
-                LightJobTorch(JobPlace.Ferry, "Зажги огонь для паромщика"),
-                DeliverJobItem(JobPlace.Belfry, "Оставь отметку о переправе")),
-            new VillageOrder(
-                "Свет на дальнем амбаре",
-                5,
-                FordItem.Resin,
-                CollectJobItem(JobPlace.SouthOil, "Возьми кожаный колпак"),
-                InspectJobSite(JobPlace.Granary, "Вычисти копоть из фонаря"),
-                LightJobTorch(JobPlace.Granary, "Запали вычищенный фонарь")),
-            new VillageOrder(
-                "Лампа для часовни",
-                6,
-                FordItem.SilverDust,
-                CollectJobItem(JobPlace.WestOil, "Забери восковую обмотку"),
-                InspectJobSite(JobPlace.Shrine, "Подгони обмотку под чашу"),
-                LightJobTorch(JobPlace.Shrine, "Зажги огонь на тропе")),
-            new VillageOrder(
-                "Смоляная мерка",
-                4,
-                FordItem.Resin,
-                CollectJobItem(JobPlace.WestCarpentry, "Собери сосновую смолу"),
-                InspectJobSite(JobPlace.OilYard, "Сверь густоту смеси"),
-                DeliverJobItem(JobPlace.Bakehouse, "Отдай пекарю смолу для печи")),
-            new VillageOrder(
-                "Фонарь у брода",
-                6,
-                FordItem.Glass,
-                CollectJobItem(JobPlace.HerbHouse, "Возьми сухой дягиль для дыма"),
-                LightJobTorch(JobPlace.Ford, "Подай огонь на камнях"),
-                DeliverJobItem(JobPlace.Ferry, "Предупреди о мелководье")),
-            new VillageOrder(
-                "Масло и мука",
-                4,
-                FordItem.Bread,
-                SupplyJobItem(JobPlace.Watermill, FordItem.Oil, "Смажь ось одной склянкой масла"),
-                InspectJobSite(JobPlace.Watermill, "Послушай холостой ход"),
-                RushJobItem(JobPlace.EastBakehouse, "Доставь пробу тёплого масла")),
-            new VillageOrder(
-                "Два сторожевых огня",
-                7,
-                FordItem.Glass,
-                CollectJobItem(JobPlace.OilYard, "Возьми сухую лучину"),
-                LightJobTorch(JobPlace.NorthBridge, "Освети северный настил"),
-                LightJobTorch(JobPlace.Granary, "Освети амбарную тропу"),
-                DeliverJobItem(JobPlace.Shrine, "Оставь лучину путникам")),
-            new VillageOrder(
-                "Стекло перед дождём",
-                5,
-                FordItem.Copper,
-                CollectJobItem(JobPlace.EastBakehouse, "Забери отогретое стекло"),
-                InspectJobSite(JobPlace.Ferry, "Проверь стекло по раме"),
-                DeliverJobItem(JobPlace.SouthOil, "Верни старую вставку фонарщику")),
-        },
-        new VillageOrder[]
+            if (!focused)
+            {
+                ForgetHudPress();
+                if (phoneKeyboard == null) CloseCouncilDraft();
+            }
+        }
+        static Rect HudSurface
         {
-            new VillageOrder(
-                "Хлеб с восточного поля",
-                5,
-                FordItem.Bread,
-                CollectJobItem(JobPlace.Granary, "Возьми мешок с печатью"),
-                InspectJobSite(JobPlace.Watermill, "Проверь тонкость помола"),
-                DeliverJobItem(JobPlace.Bakehouse, "Выгрузи муку у печи")),
-            new VillageOrder(
-                "Каравай сторожу",
-                5,
-                FordItem.Cloth,
-                SupplyJobItem(JobPlace.Bakehouse, FordItem.Bread, "Заверни один каравай"),
-                DeliverJobItem(JobPlace.NorthBridge, "Оставь свёрток сторожу"),
-                DeliverJobItem(JobPlace.Belfry, "Занеси дощечку в учёт")),
-            new VillageOrder(
-                "Пряная корка",
-                5,
-                FordItem.Bandage,
-                CollectJobItem(JobPlace.HerbClearing, "Собери сушёный дягиль"),
-                InspectJobSite(JobPlace.EastBakehouse, "Отмерь пряности у печи"),
-                RushJobItem(JobPlace.Ferry, "Доставь тёплый пряный хлеб")),
-            new VillageOrder(
-                "Пирог для плотников",
-                5,
-                FordItem.Resin,
-                CollectJobItem(JobPlace.SouthOil, "Возьми горшочек постного масла"),
-                DeliverJobItem(JobPlace.EastBakehouse, "Смажь форму и забери пирог"),
-                RushJobItem(JobPlace.Carpentry, "Доставь горячий пирог")),
-            new VillageOrder(
-                "Чистая закваска",
-                4,
-                FordItem.Flour,
-                CollectJobItem(JobPlace.Well, "Набери свежую воду"),
-                InspectJobSite(JobPlace.Bakehouse, "Сверь густоту закваски"),
-                DeliverJobItem(JobPlace.EastBakehouse, "Поделись закваской")),
-            new VillageOrder(
-                "Амбарная печать",
-                6,
-                FordItem.Copper,
-                CollectJobItem(JobPlace.Belfry, "Возьми учётную дощечку"),
-                InspectJobSite(JobPlace.Granary, "Сверь печати мешков"),
-                DeliverJobItem(JobPlace.EastBakehouse, "Сдай оттиски пекарю")),
-            new VillageOrder(
-                "Хлеб на тропе",
-                7,
-                FordItem.SilverDust,
-                SupplyJobItem(JobPlace.EastBakehouse, FordItem.Bread, "Заверни дорожный каравай"),
-                DeliverJobItem(JobPlace.Shrine, "Оставь хлеб под навесом"),
-                InspectJobSite(JobPlace.Shrine, "Закрой ящик от сырости"),
-                DeliverJobItem(JobPlace.HerbClearing, "Сообщи о запасе травнице")),
-            new VillageOrder(
-                "Жаровня паромщика",
-                4,
-                FordItem.Oil,
-                CollectJobItem(JobPlace.Ferry, "Возьми остывшую жаровню"),
-                InspectJobSite(JobPlace.Bakehouse, "Проверь тягу жаровни"),
-                DeliverJobItem(JobPlace.Ford, "Оставь жаровню у брода")),
-        },
-        new VillageOrder[]
+            get
+            {
+                Rect safe = new Rect(0, 0, Screen.width, Screen.height);
+                if (!MobileTouchActive) return safe;
+                Rect area = Screen.safeArea;
+                return area.width > 0 && area.height > 0 ? area : safe;
+            }
+        }
+        static Vector2 HudPoint(Vector2 screen, float scale)
         {
-            new VillageOrder(
-                "Чистая вода для настоя",
-                4,
-                FordItem.Bandage,
-                CollectJobItem(JobPlace.Well, "Набери воды для отвара"),
-                InspectJobSite(JobPlace.HerbHouse, "Проверь настой на осадок"),
-                RushJobItem(JobPlace.Bakehouse, "Отнеси тёплый настой пекарю")),
-            new VillageOrder(
-                "Перевязь у брода",
-                5,
-                FordItem.Cloth,
-                SupplyJobItem(JobPlace.HerbHouse, FordItem.Bandage, "Подготовь одну перевязь"),
-                DeliverJobItem(JobPlace.Ford, "Оставь перевязь на сухом камне"),
-                DeliverJobItem(JobPlace.Ferry, "Сообщи о запасе паромщику")),
-            new VillageOrder(
-                "Рябина под звон",
-                5,
-                FordItem.WispSalt,
-                CollectJobItem(JobPlace.Shrine, "Сними рябину у часовни"),
-                InspectJobSite(JobPlace.HerbClearing, "Отбери целые ягоды"),
-                DeliverJobItem(JobPlace.Belfry, "Разложи рябину у звонницы")),
-            new VillageOrder(
-                "Полынь от мучных жуков",
-                6,
-                FordItem.Flour,
-                CollectJobItem(JobPlace.HerbClearing, "Возьми горькую полынь"),
-                InspectJobSite(JobPlace.Granary, "Осмотри сырые мешки"),
-                DeliverJobItem(JobPlace.Watermill, "Отдай сбор мельнику")),
-            new VillageOrder(
-                "Соль для переправы",
-                7,
-                FordItem.WispSalt,
-                SupplyJobItem(JobPlace.HerbHouse, FordItem.WispSalt, "Запечатай щепоть светосоли"),
-                InspectJobSite(JobPlace.Ford, "Сверь глубину по камням"),
-                DeliverJobItem(JobPlace.Ferry, "Оставь щепоть паромщику")),
-            new VillageOrder(
-                "Дым для сырого двора",
-                5,
-                FordItem.Resin,
-                CollectJobItem(JobPlace.SouthOil, "Забери смоляную лепёшку"),
-                InspectJobSite(JobPlace.HerbHouse, "Сверь состав благовония"),
-                LightJobTorch(JobPlace.HerbClearing, "Зажги огонь рядом с навесом")),
-            new VillageOrder(
-                "Сад у плотника",
-                5,
-                FordItem.Copper,
-                CollectJobItem(JobPlace.WestCarpentry, "Подбери сухой рассадный короб"),
-                InspectJobSite(JobPlace.HerbClearing, "Отбери корни для посадки"),
-                DeliverJobItem(JobPlace.HerbHouse, "Поставь короб у грядки")),
-            new VillageOrder(
-                "Три сухих пакета",
-                7,
-                FordItem.Glass,
-                CollectJobItem(JobPlace.HerbClearing, "Раздели аптечный запас"),
-                DeliverJobItem(JobPlace.Bakehouse, "Оставь пакет у печи"),
-                DeliverJobItem(JobPlace.Ferry, "Оставь пакет у лодки"),
-                DeliverJobItem(JobPlace.Granary, "Убери последний пакет на полку")),
-        },
-        new VillageOrder[]
+            return HudPointOn(HudSurface, screen, scale);
+        }
+        static Vector2 HudPointOn(Rect safe, Vector2 screen, float scale)
         {
-            new VillageOrder(
-                "Сухое зерно",
-                5,
-                FordItem.Flour,
-                InspectJobSite(JobPlace.Granary, "Проверь зерно на сырость"),
-                RushJobItem(JobPlace.Watermill, "Доставь пробу до отсыревания"),
-                DeliverJobItem(JobPlace.EastBakehouse, "Отнеси пробу муки пекарю")),
-            new VillageOrder(
-                "Стук оси",
-                5,
-                FordItem.Copper,
-                CollectJobItem(JobPlace.Carpentry, "Забери новый деревянный клин"),
-                InspectJobSite(JobPlace.Watermill, "Послушай ось после подгонки"),
-                DeliverJobItem(JobPlace.WestCarpentry, "Сдай мерку старой посадки")),
-            new VillageOrder(
-                "Вода по зарубку",
-                6,
-                FordItem.Oil,
-                CollectJobItem(JobPlace.Watermill, "Возьми мерную рейку"),
-                InspectJobSite(JobPlace.NorthBridge, "Сними верхнюю отметку воды"),
-                InspectJobSite(JobPlace.Ford, "Сними нижнюю отметку воды"),
-                DeliverJobItem(JobPlace.Ferry, "Передай обе отметки паромщику")),
-            new VillageOrder(
-                "Мука из запаса",
-                4,
-                FordItem.Bread,
-                SupplyJobItem(JobPlace.Watermill, FordItem.Flour, "Отложи один мешок муки"),
-                DeliverJobItem(JobPlace.Bakehouse, "Отнеси отложенную муку"),
-                DeliverJobItem(JobPlace.Belfry, "Передай дощечку с расходом")),
-            new VillageOrder(
-                "Масло на подшипник",
-                4,
-                FordItem.Resin,
-                CollectJobItem(JobPlace.OilYard, "Забери горшочек машинного масла"),
-                InspectJobSite(JobPlace.Watermill, "Сверь шум смазанной оси"),
-                RushJobItem(JobPlace.Ferry, "Доставь остаток масла до загустения")),
-            new VillageOrder(
-                "Лодка за мешками",
-                6,
-                FordItem.Cloth,
-                CollectJobItem(JobPlace.Ferry, "Забери запасную стропу"),
-                InspectJobSite(JobPlace.Granary, "Подгони стропу под мешок"),
-                DeliverJobItem(JobPlace.EastBakehouse, "Доставь груз у восточной печи")),
-            new VillageOrder(
-                "Тихий жернов",
-                5,
-                FordItem.SilverDust,
-                CollectJobItem(JobPlace.Shrine, "Забери каменный пробник"),
-                InspectJobSite(JobPlace.Watermill, "Сверь звук жернова с пробником"),
-                DeliverJobItem(JobPlace.HerbHouse, "Передай каменную пыль травнице")),
-            new VillageOrder(
-                "Счёт двух печей",
-                7,
-                FordItem.Flour,
-                CollectJobItem(JobPlace.Bakehouse, "Сними западный заказ"),
-                CollectJobItem(JobPlace.EastBakehouse, "Сними восточный заказ"),
-                InspectJobSite(JobPlace.Granary, "Сверь запас для обеих печей"),
-                DeliverJobItem(JobPlace.Watermill, "Повесь на стену общий счёт")),
-        },
-        new VillageOrder[]
+            return new Vector2(screen.x - safe.xMin, safe.yMax - screen.y) / scale;
+        }
+        static float PhoneHudScale(Rect safe)
         {
-            new VillageOrder(
-                "Испытание эха",
-                5,
-                FordItem.Copper,
-                CollectJobItem(JobPlace.Belfry, "Возьми дощечку для нот"),
-                InspectJobSite(JobPlace.Shrine, "Выслушай лесное эхо"),
-                RushJobItem(JobPlace.HerbClearing, "Передай время сигнала без задержки")),
-            new VillageOrder(
-                "Звон при паводке",
-                6,
-                FordItem.Oil,
-                CollectJobItem(JobPlace.Ferry, "Забери отметку паводка"),
-                InspectJobSite(JobPlace.Ford, "Проверь, ушла ли вода"),
-                DeliverJobItem(JobPlace.Belfry, "Занеси уровень в книгу")),
-            new VillageOrder(
-                "Тревога на севере",
-                6,
-                FordItem.WispSalt,
-                CollectJobItem(JobPlace.Belfry, "Возьми северный сигнальный клин"),
-                LightJobTorch(JobPlace.NorthBridge, "Зажги сигнальную чашу"),
-                DeliverJobItem(JobPlace.Granary, "Объясни амбарный условный огонь")),
-            new VillageOrder(
-                "Ремень колокола",
-                5,
-                FordItem.Cloth,
-                CollectJobItem(JobPlace.WestCarpentry, "Забери крепёж для языка"),
-                InspectJobSite(JobPlace.Belfry, "Проверь натяжение крепежа"),
-                DeliverJobItem(JobPlace.SouthOil, "Сдай старый крепёж во двор")),
-            new VillageOrder(
-                "Мягкий вечерний звон",
-                4,
-                FordItem.Bread,
-                CollectJobItem(JobPlace.HerbHouse, "Возьми мягкую набивку"),
-                InspectJobSite(JobPlace.Belfry, "Проверь слабый звон"),
-                DeliverJobItem(JobPlace.Bakehouse, "Предупреди печь о тихом сигнале")),
-            new VillageOrder(
-                "Ответ часовни",
-                6,
-                FordItem.SilverDust,
-                SupplyJobItem(JobPlace.Belfry, FordItem.Oil, "Заправь сигнальную лампу"),
-                LightJobTorch(JobPlace.Shrine, "Повтори огонь у часовни"),
-                DeliverJobItem(JobPlace.NorthBridge, "Осмотри огонь с северного поста")),
-            new VillageOrder(
-                "Перекличка дворов",
-                7,
-                FordItem.Glass,
-                CollectJobItem(JobPlace.OilYard, "Возьми метку масляного двора"),
-                CollectJobItem(JobPlace.EastBakehouse, "Возьми метку восточной печи"),
-                CollectJobItem(JobPlace.Carpentry, "Возьми метку плотников"),
-                DeliverJobItem(JobPlace.Belfry, "Перенеси три метки в книгу")),
-            new VillageOrder(
-                "След на меди",
-                5,
-                FordItem.Copper,
-                CollectJobItem(JobPlace.Watermill, "Возьми точильный порошок"),
-                InspectJobSite(JobPlace.Belfry, "Осмотри трещину под ободком"),
-                DeliverJobItem(JobPlace.WestCarpentry, "Передай оттиск для оправы")),
-        },
-        new VillageOrder[]
+            return Mathf.Max(
+                0.1f,
+                Mathf.Min(5f, Mathf.Min(safe.width / 560f, safe.height / 310f)));
+        }
+        static float HudScale =>
+            MobileTouchActive ? PhoneHudScale(HudSurface)
+                : Mathf.Clamp(Mathf.Floor(Mathf.Min(Screen.width / 620f, Screen.height / 360f)), 1, 4);
+
+        static Rect BeltBounds(float w, float h) =>
+            new Rect(Mathf.Floor((w - BeltWidth) * 0.5f), h - 57, BeltWidth, PocketWidth);
+        static Rect PocketBounds(Rect belt, int slot) =>
+            new Rect(belt.x + slot * PocketPitch, belt.y, PocketWidth, PocketWidth);
+        static Rect HelpTab(float w) => new Rect(w - 41, 7, 32, 42);
+        static Rect HelpWindow(float w, float h)
         {
-            new VillageOrder(
-                "Тихий настил",
-                6,
-                FordItem.Resin,
-                CollectJobItem(JobPlace.Carpentry, "Забери два сухих клина"),
-                InspectJobSite(JobPlace.NorthBridge, "Найди скрип у подхода"),
-                DeliverJobItem(JobPlace.Belfry, "Назови дозору безопасный подход")),
-            new VillageOrder(
-                "Ворот колодца",
-                4,
-                FordItem.Copper,
-                CollectJobItem(JobPlace.WestCarpentry, "Возьми берёзовую втулку"),
-                InspectJobSite(JobPlace.Well, "Проверь люфт ворота"),
-                DeliverJobItem(JobPlace.OilYard, "Отдай старую втулку на смазку")),
-            new VillageOrder(
-                "Лодочный шпангоут",
-                6,
-                FordItem.Cloth,
-                CollectJobItem(JobPlace.WestCarpentry, "Возьми рейку для лодки"),
-                InspectJobSite(JobPlace.Ferry, "Подгони изгиб рейки"),
-                DeliverJobItem(JobPlace.Ford, "Отметь место посадки")),
-            new VillageOrder(
-                "Стойка для мешков",
-                5,
-                FordItem.Flour,
-                CollectJobItem(JobPlace.Granary, "Сними размер амбарной стойки"),
-                InspectJobSite(JobPlace.Carpentry, "Сверь стойку по шаблону"),
-                RushJobItem(JobPlace.Watermill, "Отнеси распорку до высыхания клея")),
-            new VillageOrder(
-                "Подставка для печи",
-                5,
-                FordItem.Bread,
-                CollectJobItem(JobPlace.WestOil, "Забери смоляную прокладку"),
-                InspectJobSite(JobPlace.EastBakehouse, "Сверь ножки подставки"),
-                DeliverJobItem(JobPlace.Bakehouse, "Оставь второй комплект у печи")),
-            new VillageOrder(
-                "Фонарь с новым крюком",
-                5,
-                FordItem.Glass,
-                CollectJobItem(JobPlace.Carpentry, "Возьми выструганный крюк"),
-                SupplyJobItem(JobPlace.OilYard, FordItem.Oil, "Добавь склянку в комплект"),
-                LightJobTorch(JobPlace.Ferry, "Испытай подвес над водой")),
-            new VillageOrder(
-                "Навес над травами",
-                6,
-                FordItem.Bandage,
-                CollectJobItem(JobPlace.HerbClearing, "Сними размеры навеса"),
-                InspectJobSite(JobPlace.WestCarpentry, "Подгони рейки по мерке"),
-                DeliverJobItem(JobPlace.HerbHouse, "Отнеси комплект к грядке")),
-            new VillageOrder(
-                "Шаблон двух берегов",
-                7,
-                FordItem.SilverDust,
-                CollectJobItem(JobPlace.NorthBridge, "Сними северную мерку"),
-                InspectJobSite(JobPlace.Ford, "Сними мерку каменного брода"),
-                InspectJobSite(JobPlace.Ferry, "Сверь глубину у причала"),
-                DeliverJobItem(JobPlace.Carpentry, "Перенеси три мерки на шаблон")),
-        },
-    };
-
-    private static readonly Vector2 WitchStallAt = new Vector2(535f, 349f);
-
-    private static readonly MarketOrder[] WitchStock = new MarketOrder[]
-    {
-        new MarketOrder(FordItem.Resin, 1, 2),
-        new MarketOrder(FordItem.Cloth, 1, 2),
-        new MarketOrder(FordItem.Copper, 1, 3),
-        new MarketOrder(FordItem.Glass, 1, 3),
-        new MarketOrder(FordItem.SilverDust, 1, 4),
-        new MarketOrder(FordItem.Oil, 1, 2),
-        new MarketOrder(FordItem.Bread, 1, 2),
-        new MarketOrder(FordItem.Bandage, 1, 3),
-        new MarketOrder(FordItem.Bolt, 3, 4),
-        new MarketOrder(FordItem.Snare, 1, 5),
-        new MarketOrder(FordItem.WispSalt, 1, 7),
-        new MarketOrder(FordItem.SunPowder, 1, 10),
-        new MarketOrder(FordItem.Crossbow, 1, 12),
-        new MarketOrder(FordItem.MirrorCharm, 1, 13),
-        new MarketOrder(FordItem.AshSeal, 1, 18),
-    };
-
-    private static readonly MarketOrder[] EngineerRecipes = new MarketOrder[]
-    {
-        new MarketOrder(FordItem.Bandage, 2, 1, new Supply(FordItem.Cloth, 1)),
-        new MarketOrder(FordItem.Bolt, 3, 1, new Supply(FordItem.Copper, 1)),
-        new MarketOrder(FordItem.Snare, 1, 1, new Supply(FordItem.Cloth, 1), new Supply(FordItem.Resin, 1)),
-        new MarketOrder(FordItem.WispSalt, 1, 1, new Supply(FordItem.Resin, 1), new Supply(FordItem.SilverDust, 1)),
-        new MarketOrder(
-            FordItem.SunPowder,
-            1,
-            2,
-            new Supply(FordItem.Glass, 1),
-            new Supply(FordItem.Resin, 1),
-            new Supply(FordItem.Oil, 1)),
-        new MarketOrder(
-            FordItem.Crossbow,
-            1,
-            3,
-            new Supply(FordItem.Copper, 2),
-            new Supply(FordItem.Resin, 1)),
-        new MarketOrder(
-            FordItem.MirrorCharm,
-            1,
-            3,
-            new Supply(FordItem.Glass, 1),
-            new Supply(FordItem.Copper, 1),
-            new Supply(FordItem.SilverDust, 1)),
-        new MarketOrder(
-            FordItem.AshSeal,
-            1,
-            3,
-            new Supply(FordItem.SilverDust, 2),
-            new Supply(FordItem.Resin, 1),
-            new Supply(FordItem.Cloth, 1)),
-    };
-
-    private static readonly Vector2[][] SalvageSites = new Vector2[][]
-    {
-        new Vector2[] { new Vector2(409f, 459f), new Vector2(388f, 462f), new Vector2(405f, 480f), new Vector2(369f, 452f) },
-        new Vector2[] { new Vector2(639f, 657f), new Vector2(705f, 662f), new Vector2(606f, 651f), new Vector2(722f, 651f) },
-        new Vector2[] { new Vector2(901f, 806f), new Vector2(920f, 815f), new Vector2(882f, 820f), new Vector2(911f, 782f) },
-        new Vector2[] { new Vector2(1240f, 748f), new Vector2(1260f, 748f), new Vector2(1220f, 748f), new Vector2(1220f, 768f) },
-        new Vector2[] { new Vector2(905f, 957f), new Vector2(920f, 982f), new Vector2(926f, 959f), new Vector2(896f, 938f) },
-        new Vector2[] { new Vector2(1454f, 1056f), new Vector2(1443f, 1082f), new Vector2(1470f, 1071f), new Vector2(1461f, 1096f) },
-    };
-
-    private static readonly Dictionary<string, Sprite> marketHudInks = new Dictionary<string, Sprite>();
-
-    private static readonly HashSet<string> marketHudNames = new HashSet<string>
-    {
-        "Resin", "Cloth", "Copper", "Glass", "SilverDust", "SunPowder", "AshSeal", "MirrorCharm", "Trade", "Salvage",
-    };
-
-    private static readonly string[] RoostNames = new string[]
-    {
-        "Старая часовня", "Мельница", "Лесная опушка", "Переправа", "Северный мост",
-    };
-
-    private static readonly Vector2[] RoostPositions = new Vector2[]
-    {
-        new Vector2(851f, 253f), new Vector2(1168f, 739f), new Vector2(397f, 442f),
-        new Vector2(1331f, 1073f), new Vector2(1245f, 331f),
-    };
-
-    private static readonly Vector2[] BatLensPaths = new Vector2[]
-    {
-        new Vector2(-0.82f, -0.29f), new Vector2(0.48f, -0.66f), new Vector2(-0.38f, 0.69f),
-        new Vector2(0.65f, 0.41f), new Vector2(0.11f, -0.48f), new Vector2(-0.13f, 0.2f),
-    };
-
-    private static readonly string[] NetIdle = new string[]
-    {
-        "IdleNorth", "IdleEast", "IdleSouth", "IdleWest",
-    };
-
-    private static readonly string[] NetWalk = new string[]
-    {
-        "WalkNorth", "WalkEast", "WalkSouth", "WalkWest",
-    };
-
-    private static readonly string[] NetRun = new string[]
-    {
-        "RunNorth", "RunEast", "RunSouth", "RunWest",
-    };
-
-    private static readonly float NetSightRadius = 560f;
-
-    private static readonly PatrolRoute[] PatrolRoutes = new PatrolRoute[]
-    {
-        new PatrolRoute(258f, 300f, 620f, 610f, new Vector2[]
+            float width = Mathf.Min(482f, w - 16);
+            return new Rect(Mathf.Floor((w - width) * 0.5f),
+                Mathf.Floor((h - 254f) * 0.5f), width, 254f);
+        }
+        static int PocketUnder(Rect belt, Vector2 pointer)
         {
-            new Vector2(384f, 408f), new Vector2(404f, 400f), new Vector2(480f, 356f), new Vector2(564f, 388f),
-            new Vector2(556f, 416f), new Vector2(560f, 484f), new Vector2(592f, 500f), new Vector2(604f, 544f),
-            new Vector2(584f, 560f), new Vector2(488f, 584f), new Vector2(452f, 556f), new Vector2(368f, 552f),
-            new Vector2(300f, 468f), new Vector2(364f, 428f),
-        }),
-        new PatrolRoute(743f, 132f, 1162f, 517f, new Vector2[]
+            for (int slot = 0; slot < BeltSlots; slot++)
+                if (PocketBounds(belt, slot).Contains(pointer)) return slot;
+            return -1;
+        }
+        void ForgetHudPress() { hudPointerSlot = -1; hudDragged = false; }
+
+        void UpdateFlatHudInput()
         {
-            new Vector2(804f, 284f), new Vector2(852f, 328f), new Vector2(956f, 368f), new Vector2(980f, 368f),
-            new Vector2(1000f, 476f), new Vector2(1096f, 408f), new Vector2(1136f, 316f), new Vector2(1092f, 228f),
-            new Vector2(1080f, 216f), new Vector2(1068f, 224f), new Vector2(956f, 196f), new Vector2(932f, 184f),
-            new Vector2(924f, 180f), new Vector2(904f, 180f), new Vector2(872f, 200f), new Vector2(860f, 204f),
-            new Vector2(856f, 204f), new Vector2(824f, 220f),
-        }),
-        new PatrolRoute(660f, 614f, 1198f, 900f, new Vector2[]
+            int target = wolfForm ? 3 : runeCount;
+            if (hudTraveller != localResident)
+            {
+                hudTraveller = localResident;
+                runeImprint = target;
+                pocketFocus = ActiveSlot;
+                pocketHighlight = ActiveSlot >= 0 ? 1f : 0f;
+                ForgetHudPress();
+            }
+            runeImprint = Mathf.MoveTowards(runeImprint, target, Time.unscaledDeltaTime * 4.5f);
+            Keyboard keyboard = Keyboard.current;
+            Mouse mouse = Mouse.current;
+            float scale = HudScale;
+            Rect phoneSpace = HudSurface;
+            float w = phoneSpace.width / scale;
+            float h = phoneSpace.height / scale;
+            if (HandleOnlineMenu(FordNetSession.Active, w, h, keyboard, mouse))
+            {
+                CloseMarket();
+                ForgetHudPress();
+                return;
+            }
+            if (UpdateCouncilHudInput(keyboard, mouse, w, h, scale))
+            {
+                CloseMarket();
+                hudHelp = false;
+                ForgetHudPress();
+                return;
+            }
+            if (CraftOpen)
+            {
+                CloseMarket();
+                hudHelp = false;
+                ForgetHudPress();
+                return;
+            }
+            Vector2 pointer = mouse == null ? new Vector2(-1000f, -1000f)
+                : HudPoint(mouse.position.ReadValue(), scale);
+            bool press = mouse?.leftButton.wasPressedThisFrame ?? false;
+            if (UpdateMarketInput(w, h, pointer, keyboard, press))
+            {
+                ForgetHudPress();
+                return;
+            }
+            // A click lands on whatever was printed. Guide first — F1's chrome
+            // is always above the inventory, including from inside Help.
+            bool chrome = press &&
+                (!hudHelp ? HelpTab(w).Contains(pointer)
+                          : !HelpWindow(w, h).Contains(pointer) ||
+                            HelpCloseRect(HelpWindow(w, h)).Contains(pointer));
+            if ((keyboard?.f1Key.wasPressedThisFrame ?? false) ||
+                (hudHelp && (keyboard?.escapeKey.wasPressedThisFrame ?? false)) || chrome)
+            {
+                hudHelp = !hudHelp;
+                hudClosedOn = Time.frameCount;
+                ForgetHudPress();
+                return;
+            }
+            if (hudHelp)
+            {
+                if (keyboard?.leftArrowKey.wasPressedThisFrame ?? false) guideLeaf = (guideLeaf + 2) % 3;
+                if (keyboard?.rightArrowKey.wasPressedThisFrame ?? false) guideLeaf = (guideLeaf + 1) % 3;
+                if (press) for (int leaf = 0; leaf < 3; leaf++)
+                    if (LeafTab(HelpWindow(w, h), leaf).Contains(pointer)) guideLeaf = leaf;
+                ForgetHudPress();
+                return;
+            }
+            if ((keyboard?.f2Key.wasPressedThisFrame ?? false) || WatchFinished || !ResidentCanAct(localResident))
+            {
+                ForgetHudPress();
+                return;
+            }
+
+            if (keyboard != null)
+                for (int slot = 0; slot < BeltSlots; slot++)
+                    if (keyboard[(Key)((int)Key.Digit1 + slot)].wasPressedThisFrame)
+                    {
+                        SelectItemSlot(slot);
+                        ForgetHudPress();
+                    }
+
+            Rect belt = BeltBounds(w, h);
+            int pressed = PocketUnder(belt, pointer);
+            if (press && pressed >= 0)
+            {
+                hudPointerSlot = pressed;
+                hudPress = pointer;
+                pocketPressedAt = Time.unscaledTime;
+                hudDragged = false;
+            }
+            if (hudPointerSlot >= 0 && (pointer - hudPress).sqrMagnitude >= (MobileTouchActive ? 49f : 16f))
+                hudDragged = true;
+            if (hudPointerSlot >= 0 && (mouse?.leftButton.wasReleasedThisFrame ?? false))
+            {
+                if (hudDragged)
+                {
+                    if (pressed >= 0 && pressed != hudPointerSlot)
+                    {
+                        MoveItemSlot(hudPointerSlot, pressed);
+                    }
+                    else
+                    {
+                        Rect keep = new Rect(belt.x - 8, belt.y - 5, belt.width + 16, belt.height + 10);
+                        if (!keep.Contains(pointer)) DropItemSlot(hudPointerSlot, true);
+                    }
+                }
+                else if (pressed == hudPointerSlot && !InspectingPocket) SelectItemSlot(pressed);
+                ForgetHudPress();
+            }
+            else if (hudPointerSlot >= 0 && !(mouse?.leftButton.isPressed ?? false))
+                ForgetHudPress();
+
+            float pocketBlend = 1f - Mathf.Exp(-Time.unscaledDeltaTime * 19f);
+            if (ActiveSlot >= 0)
+            {
+                if (pocketFocus < 0f || pocketHighlight < 0.03f) pocketFocus = ActiveSlot;
+                pocketFocus = Mathf.Lerp(pocketFocus, ActiveSlot, pocketBlend);
+            }
+            pocketHighlight = Mathf.Lerp(pocketHighlight, ActiveSlot >= 0 ? 1f : 0f, pocketBlend);
+        }
+
+        static void LoadLettering()
         {
-            new Vector2(852f, 700f), new Vector2(928f, 688f), new Vector2(932f, 716f), new Vector2(936f, 716f),
-            new Vector2(948f, 732f), new Vector2(984f, 748f), new Vector2(960f, 776f), new Vector2(952f, 776f),
-            new Vector2(944f, 784f), new Vector2(944f, 792f), new Vector2(944f, 856f), new Vector2(912f, 836f),
-            new Vector2(904f, 836f), new Vector2(848f, 816f), new Vector2(848f, 820f), new Vector2(852f, 792f),
-            new Vector2(848f, 760f), new Vector2(836f, 748f), new Vector2(852f, 708f),
-        }),
-        new PatrolRoute(1470f, 325f, 1840f, 718f, new Vector2[]
+            if (letterAtlas) return;
+            letterAtlas = Resources.Load<Texture2D>(HearthArt + "Lettering");
+            lettering = JsonUtility.FromJson<HearthAlphabet>(
+                Resources.Load<TextAsset>(HearthArt + "LetteringMetrics").text);
+            glyphs.Clear();
+            for (int slot = 0; slot < lettering.alphabet.Length; slot++)
+                glyphs[lettering.alphabet[slot]] = slot;
+        }
+
+        static int Glyph(char c) =>
+            glyphs.TryGetValue(c, out int slot) ? slot : glyphs['?'];
+        static float LetterScale(int size) => Mathf.Max(1, Mathf.Round(size / 16f));
+
+        static float HudMeasure(string text, int size = 16)
         {
-            new Vector2(1492f, 356f), new Vector2(1596f, 368f), new Vector2(1668f, 428f), new Vector2(1688f, 452f),
-            new Vector2(1700f, 456f), new Vector2(1768f, 488f), new Vector2(1772f, 504f), new Vector2(1788f, 524f),
-            new Vector2(1788f, 540f), new Vector2(1772f, 560f), new Vector2(1772f, 564f), new Vector2(1768f, 564f),
-            new Vector2(1764f, 580f), new Vector2(1764f, 620f), new Vector2(1780f, 636f), new Vector2(1764f, 676f),
-            new Vector2(1600f, 692f), new Vector2(1640f, 664f), new Vector2(1640f, 656f), new Vector2(1636f, 648f),
-            new Vector2(1600f, 608f), new Vector2(1496f, 528f), new Vector2(1496f, 360f),
-        }),
-        new PatrolRoute(1360f, 795f, 1750f, 1245f, new Vector2[]
+            if (string.IsNullOrEmpty(text)) return 0;
+            LoadLettering();
+            int advance = 0;
+            foreach (char c in text) advance += lettering.widths[Glyph(c)];
+            return advance * LetterScale(size);
+        }
+
+        static void HudText(float x, float y, string text, Color color, int size = 16)
         {
-            new Vector2(1528f, 1016f), new Vector2(1540f, 1032f), new Vector2(1612f, 1032f), new Vector2(1632f, 1024f),
-            new Vector2(1640f, 1004f), new Vector2(1644f, 1072f), new Vector2(1640f, 1076f), new Vector2(1696f, 1136f),
-            new Vector2(1700f, 1200f), new Vector2(1676f, 1232f), new Vector2(1668f, 1236f), new Vector2(1596f, 1236f),
-            new Vector2(1564f, 1204f), new Vector2(1556f, 1204f), new Vector2(1552f, 1208f), new Vector2(1464f, 1180f),
-            new Vector2(1440f, 1184f), new Vector2(1380f, 1128f), new Vector2(1392f, 1092f), new Vector2(1420f, 1092f),
-            new Vector2(1524f, 1016f),
-        }),
-        new PatrolRoute(220f, 805f, 650f, 1215f, new Vector2[]
+            if (string.IsNullOrEmpty(text)) return;
+            LoadLettering();
+            x = Mathf.Round(x); y = Mathf.Round(y);
+            Color saved = GUI.color;
+            GUI.color = HudPigment(color);
+            float scale = LetterScale(size);
+            float cell = 16f / letterAtlas.height;
+            foreach (char c in text)
+            {
+                int slot = Glyph(c);
+                if (c != ' ')
+                {
+                    Rect uv = new Rect((slot % 16) / 16f, 1f - (slot / 16 + 1) * cell, 1f / 16, cell);
+                    GUI.DrawTextureWithTexCoords(new Rect(x, y, 16 * scale, 16 * scale), letterAtlas, uv);
+                }
+                x += lettering.widths[slot] * scale;
+            }
+            GUI.color = saved;
+        }
+
+        static void HudCenter(float x, float y, string text, Color color) =>
+            HudText(x - HudMeasure(text, 16) / 2f, y, text, color, 16);
+
+        static Color HudPigment(Color color) =>
+            QualitySettings.activeColorSpace == ColorSpace.Linear ? color.linear : color;
+
+        static void HudFill(Rect area, Color color)
         {
-            new Vector2(300f, 832f), new Vector2(400f, 852f), new Vector2(492f, 920f), new Vector2(528f, 972f),
-            new Vector2(444f, 1020f), new Vector2(368f, 1008f), new Vector2(344f, 1008f), new Vector2(308f, 1012f),
-            new Vector2(268f, 1056f), new Vector2(244f, 1000f), new Vector2(248f, 932f),
-        }),
-    };
+            Color saved = GUI.color;
+            GUI.color = HudPigment(color);
+            GUI.DrawTexture(area, Texture2D.whiteTexture);
+            GUI.color = saved;
+        }
 
-    private static readonly Color32 SightWash = new Color32(217, 169, 99, 15);
+        static void Bar(float x, float y, float w, float h, Color color) =>
+            HudFill(new Rect(x, y, w, h), color);
 
-    private static readonly Color32 SightThread = new Color32(235, 197, 129, 112);
+        static void HudPanel(Rect area)
+        {
+            float ex = area.x, y = area.y, w = area.width, h = area.height;
+            // Stepped outer edge with chamfered corners.
+            Bar(ex + 2, y, w - 4, h, HudInk);
+            Bar(ex, y + 2, w, h - 4, HudInk);
+            Bar(ex + 2, y + 2, w - 4, h - 4, HudPanelBase);
+            Bar(ex + 3, y + 1, w - 6, 1, HudRim);
+            Bar(ex + 1, y + 3, 1, h - 6, HudLeather);
+            Bar(ex + w - 2, y + 3, 1, h - 6, HudLeather);
+            Bar(ex + 3, y + h - 3, w - 6, 1, HudLeather);
+        }
 
-    private static readonly Color32 AimWash = new Color32(233, 128, 84, 25);
+        static void Rivet(float x, float y) { Bar(x, y, 2, 2, HudLeather); Bar(x, y, 1, 1, HudGold); }
 
-    private static readonly Color32 AimThread = new Color32(255, 171, 114, 170);
+        static void Diamond(float x, float y, Color color)
+        {
+            Bar(x - 1, y - 2, 2, 6, color);
+            Bar(x - 2, y - 1, 4, 4, color);
+            Bar(x - 3, y, 6, 2, color);
+        }
 
-    private static readonly Color32 WorkPlank = new Color32(109, 77, 62, 255);
-
-    private static readonly Color32 WorkHoney = new Color32(183, 132, 80, 255);
-
-    private static readonly Color32 WorkBronze = new Color32(143, 106, 74, 255);
-
-    private static readonly Color32 WorkRiver = new Color32(96, 131, 132, 255);
-
-    private static readonly Color32 WorkCarve = new Color32(65, 49, 52, 255);
-
-    private static readonly int[] ToolCells = new int[] { 0, 1, 2, 5, 6, 7 };
-
-    private static readonly int BendId = Shader.PropertyToID("_FordBend");
-
-    private static readonly string[] Professions = new string[] { "Lamplighter", "Baker", "Herbalist", "Miller", "BellKeeper", "Carpenter", "Wolf" };
-
-    private static readonly int PoseTextureId = Shader.PropertyToID("_FordTravellerTex");
-
-    private static readonly int PoseAnchorId = Shader.PropertyToID("_FordPoseAnchor");
-
-    private static readonly int PoseRectId = Shader.PropertyToID("_FordPoseRect");
-
-    private static readonly int SourceFrameId = Shader.PropertyToID("_FordSourceFrame");
-
-    private static readonly int SolidViewId = Shader.PropertyToID("_FordRelief");
-
-    private static readonly int FlipSolidId = Shader.PropertyToID("_FordMirror");
-
-    private static readonly int SkyId = Shader.PropertyToID("_FordSky");
-
-    private static readonly int ViewerId = Shader.PropertyToID("_FordViewer");
-
-    private static readonly int TorchLightsId = Shader.PropertyToID("_FordTorches");
-
-    private static readonly int TorchCountId = Shader.PropertyToID("_FordTorchCount");
-
-    private static readonly string[] CompassNames = new string[] { "С", "З", "Ю", "В" };
-
-    private static readonly string[] FlatCompassNames = new string[] { "С", "СЗ", "З", "ЮЗ", "Ю", "ЮВ", "В", "СВ" };
-
-    private static readonly int ViewAxesId = Shader.PropertyToID("_FordViewAxes");
-
-    private static readonly int AirId = Shader.PropertyToID("_FordAir");
-
-    private static readonly int StrikeId = Shader.PropertyToID("_FordStrike");
-
-    private static readonly string[] BirdNames = new string[] { "Robin", "Tit", "Magpie" };
-
-    private static readonly Vector2Int[] TrailSteps = new Vector2Int[]
-    {
-        Vector2Int.left, Vector2Int.right, Vector2Int.up, Vector2Int.down,
-        new Vector2Int(-1, -1), new Vector2Int(1, -1), new Vector2Int(-1, 1), new Vector2Int(1, 1),
-    };
-
-    private static readonly int WildLightsId = Shader.PropertyToID("_FordWildLights");
-
-    private static readonly int WildCountId = Shader.PropertyToID("_FordWildCount");
-}
+        #endregion
+    }
 }
