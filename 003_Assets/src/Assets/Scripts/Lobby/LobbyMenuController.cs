@@ -261,12 +261,12 @@ namespace Actor.Lobby
         {
             var r=context.visualElement.contentRect;if(r.width<=0f||r.height<=0f)return;
             var opaque=new Color32(6,42,36,255);var clear=new Color32(6,42,36,0);
-            var o=context.Allocate(4,6);
-            o.SetNextVertex(new Vertex{position=new Vector3(0,0,Vertex.nearZ),tint=opaque});
-            o.SetNextVertex(new Vertex{position=new Vector3(r.width,0,Vertex.nearZ),tint=clear});
-            o.SetNextVertex(new Vertex{position=new Vector3(r.width,r.height,Vertex.nearZ),tint=clear});
-            o.SetNextVertex(new Vertex{position=new Vector3(0,r.height,Vertex.nearZ),tint=opaque});
-            o.SetNextIndex(0);o.SetNextIndex(1);o.SetNextIndex(2);o.SetNextIndex(2);o.SetNextIndex(3);o.SetNextIndex(0);
+            var mesh=context.Allocate(4,6);
+            mesh.SetNextVertex(new Vertex{position=new Vector3(0,0,Vertex.nearZ),tint=opaque});
+            mesh.SetNextVertex(new Vertex{position=new Vector3(r.width,0,Vertex.nearZ),tint=clear});
+            mesh.SetNextVertex(new Vertex{position=new Vector3(r.width,r.height,Vertex.nearZ),tint=clear});
+            mesh.SetNextVertex(new Vertex{position=new Vector3(0,r.height,Vertex.nearZ),tint=opaque});
+            mesh.SetNextIndex(0);mesh.SetNextIndex(1);mesh.SetNextIndex(2);mesh.SetNextIndex(2);mesh.SetNextIndex(3);mesh.SetNextIndex(0);
         }
     }
 }

@@ -143,9 +143,9 @@ namespace Actor.Networking
             { deliveries.Add(new Delivery(actor, Rejection(command, correlation, replay.Count >= MaxReplays ? "request_capacity" : "rate_limited", now))); return deliveries; }
             List<Delivery> produced = command is SendMessageCommand send ? Send(actor, send, now) : Calibrate(caller, command, now);
             deliveries.AddRange(produced);
-            Delivery sender = produced.LastOrDefault(d => d.Recipient == actor && (d.Payload is MessageDeliveryResultEvent || d.Payload is CalibrationResultEvent || d.Payload is DiagnosticResultEvent));
-            if (command is InspectDiagnosticCommand) sender = produced.LastOrDefault(d => d.Recipient == actor && d.Payload is DiagnosticResultEvent) ?? sender;
-            if (sender != null) replay[key] = new Replay { Hash = hash, Reply = Clone(sender.Payload), Expires = now + 300000 };
+            Delivery reply = produced.LastOrDefault(d => d.Recipient == actor && (d.Payload is MessageDeliveryResultEvent || d.Payload is CalibrationResultEvent || d.Payload is DiagnosticResultEvent));
+            if (command is InspectDiagnosticCommand) reply = produced.LastOrDefault(d => d.Recipient == actor && d.Payload is DiagnosticResultEvent) ?? reply;
+            if (reply != null) replay[key] = new Replay { Hash = hash, Reply = Clone(reply.Payload), Expires = now + 300000 };
             return deliveries;
         }
 

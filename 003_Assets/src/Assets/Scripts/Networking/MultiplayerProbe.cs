@@ -328,11 +328,11 @@ namespace Actor.Networking
         {
             var directory = Path.GetDirectoryName(config!.outputPath!);
             if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
-            var status = GetComponent<MatchSession>();
+            var session = GetComponent<MatchSession>();
             var report = new Report
             {
                 role = config.role, playerName = config.playerName,
-                connected = status.IsConnected, completed = completed,
+                connected = session.IsConnected, completed = completed,
                 peers = peers, checks = checks.ToArray(), maxSpeed = maxSpeed,
                 visualResponseMs = visualResponseMs,
                 authoritativeResponseMs = authoritativeResponseMs,

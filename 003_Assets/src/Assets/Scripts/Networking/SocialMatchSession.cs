@@ -415,7 +415,7 @@ namespace Actor.Networking
             if (authority == null || refreshing || broadcast == null || !broadcast.BeginObserverTick()) return;
             var session = manager.GetComponent<MatchSession>();
             if (session == null || session.MatchId != authority.MatchId) return;
-            var actors = endpoints.Values
+            var projectedActors = endpoints.Values
                 .Where(p => p != null && p.IsSpawned)
                 .Select(p => p.GetComponent<NetworkCharacter>())
                 .Concat(session.RetainedSocialPlayers)
@@ -442,7 +442,7 @@ namespace Actor.Networking
                 X = body.X, Y = body.Y,
                 Cosmetic = (uint)session.CosmeticIndexForActor(body.VictimActorId)
             }).ToArray();
-            broadcast.Publish(authority.State(), authority.Emergency(), authority.Meeting(""), actors, bodies,
+            broadcast.Publish(authority.State(), authority.Emergency(), authority.Meeting(""), projectedActors, bodies,
                 authority.IsTerminal ? authority.Summary() : null, Now);
         }
 

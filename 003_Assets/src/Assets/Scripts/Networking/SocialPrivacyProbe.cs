@@ -30,9 +30,9 @@ namespace Actor.Networking {
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         private static void Bootstrap() {
             if (Argument("--social-privacy-report") == null) return;
-            var pass = new GameObject("Passive Social Privacy Auditor");
-            DontDestroyOnLoad(pass);
-            pass.AddComponent<SocialPrivacyProbe>();
+            var host = new GameObject("Passive Social Privacy Auditor");
+            DontDestroyOnLoad(host);
+            host.AddComponent<SocialPrivacyProbe>();
         }
         private static string Argument(string flag) {
             string[] values = Environment.GetCommandLineArgs();

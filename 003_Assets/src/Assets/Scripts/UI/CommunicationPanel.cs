@@ -190,10 +190,10 @@ namespace Actor.UI
         }
         private void RefreshPeers()
         {
-            var signature = string.Join("|", owner.Peers.AllowedChannels)
+            var peers = string.Join("|", owner.Peers.AllowedChannels)
                 + "|" + string.Join("|", owner.Peers.Peers.Select(p => p.ActorId + p.DisplayName));
-            if (signature == peersSignature) return;
-            peersSignature = signature;
+            if (peers == peersSignature) return;
+            peersSignature = peers;
             string previousChannel = channel.value;
             channel.choices = owner.Peers.AllowedChannels.ToList();
             if (!channel.choices.Contains(previousChannel))

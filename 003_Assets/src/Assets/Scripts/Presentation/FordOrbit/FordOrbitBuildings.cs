@@ -91,14 +91,14 @@ namespace Actor.Presentation.FordOrbit
             {
                 float end = r * w * 0.5f;
                 Vector3 foot = P(end, eave, -d * 0.5f);
-                Vector3 gi = P(end, eave, d * 0.5f);
+                Vector3 backFoot = P(end, eave, d * 0.5f);
                 Vector3 high = P(end, peak, 0f);
-                m.Tri(foot, gi, high, Vector3.right * r, Paint.Lime);
+                m.Tri(foot, backFoot, high, Vector3.right * r, Paint.Lime);
                 Vector3 drop = Vector3.down * 0.105f;
                 m.Beam(foot + drop, high + drop, 0.1f, Paint.Oak, 0f, 255);
-                m.Beam(gi + drop, high + drop, 0.1f, Paint.Oak, 0f, 255);
-                Vector3 go = P(end, eave, 0f);
-                m.Beam(go, high + drop, 0.1f, Paint.Oak, 0f, 255);
+                m.Beam(backFoot + drop, high + drop, 0.1f, Paint.Oak, 0f, 255);
+                Vector3 midFoot = P(end, eave, 0f);
+                m.Beam(midFoot, high + drop, 0.1f, Paint.Oak, 0f, 255);
                 m.Beam(P(end, eave, -d * 0.29f), P(end, eave + (peak - eave) * 0.55f, 0f), 0.082f, Paint.Oak, 0f, 255);
                 m.Beam(P(end, eave, d * 0.29f), P(end, eave + (peak - eave) * 0.55f, 0f), 0.082f, Paint.Oak, 0f, 255);
             }

@@ -204,22 +204,22 @@ namespace Actor.Presentation.FordOrbit
             }
 
             if (vertices.Count == 0) return null;
-            GameObject found = new GameObject("Paint beyond the silhouette");
-            found.transform.SetParent(site, false);
-            FordOrbitCelTrim at = found.AddComponent<FordOrbitCelTrim>();
-            at.mesh = new Mesh { name = site.name + " – painted silhouette" };
-            if (vertices.Count > ushort.MaxValue) at.mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
-            at.mesh.SetVertices(vertices);
-            at.mesh.SetNormals(normals);
-            at.mesh.SetUVs(0, uvs);
-            at.mesh.SetUVs(1, nearbySurfaces);
-            at.mesh.SetTriangles(triangles, 0);
-            found.AddComponent<MeshFilter>().sharedMesh = at.mesh;
-            MeshRenderer paint = found.AddComponent<MeshRenderer>();
+            GameObject trimObject = new GameObject("Paint beyond the silhouette");
+            trimObject.transform.SetParent(site, false);
+            FordOrbitCelTrim trim = trimObject.AddComponent<FordOrbitCelTrim>();
+            trim.mesh = new Mesh { name = site.name + " – painted silhouette" };
+            if (vertices.Count > ushort.MaxValue) trim.mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+            trim.mesh.SetVertices(vertices);
+            trim.mesh.SetNormals(normals);
+            trim.mesh.SetUVs(0, uvs);
+            trim.mesh.SetUVs(1, nearbySurfaces);
+            trim.mesh.SetTriangles(triangles, 0);
+            trimObject.AddComponent<MeshFilter>().sharedMesh = trim.mesh;
+            MeshRenderer paint = trimObject.AddComponent<MeshRenderer>();
             paint.sharedMaterial = ink;
             paint.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             paint.receiveShadows = false;
-            return found;
+            return trimObject;
         }
 
         void OnDestroy()
@@ -285,10 +285,10 @@ namespace Actor.Presentation.FordOrbit
             bounds.Expand(5);
             stream.puffs.bounds = bounds;
             stream.gameObject.AddComponent<MeshFilter>().sharedMesh = stream.puffs;
-            MeshRenderer mark = stream.gameObject.AddComponent<MeshRenderer>();
+            MeshRenderer smokeRenderer = stream.gameObject.AddComponent<MeshRenderer>();
             stream.ink = new Material(Resources.Load<Shader>("FordOrbit/Smoke"));
-            mark.sharedMaterial = stream.ink;
-            mark.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            smokeRenderer.sharedMaterial = stream.ink;
+            smokeRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         }
 
         void OnDestroy()

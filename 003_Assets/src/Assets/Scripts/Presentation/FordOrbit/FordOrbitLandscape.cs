@@ -411,7 +411,7 @@ namespace Actor.Presentation.FordOrbit
                               Vector3 normal, Color32 tint)
             {
                 int start = vertices.Count;
-                float x0 = (a.x + a.y) * 0.18f;
+                float u0 = (a.x + a.y) * 0.18f;
                 float v0 = (a.z + a.y) * 0.41f;
                 float u = Vector3.Distance(a, b) * 0.43f;
                 float v = Vector3.Distance(b, c) * 0.86f;
@@ -421,10 +421,10 @@ namespace Actor.Presentation.FordOrbit
                     normals.Add(normal.normalized);
                     colors.Add(tint);
                 }
-                uv.Add(new Vector2(x0, v0));
-                uv.Add(new Vector2(x0 + u, v0));
-                uv.Add(new Vector2(x0 + u, v0 + v));
-                uv.Add(new Vector2(x0, v0 + v));
+                uv.Add(new Vector2(u0, v0));
+                uv.Add(new Vector2(u0 + u, v0));
+                uv.Add(new Vector2(u0 + u, v0 + v));
+                uv.Add(new Vector2(u0, v0 + v));
                 indices.Add(start); indices.Add(start + 1); indices.Add(start + 2);
                 indices.Add(start); indices.Add(start + 2); indices.Add(start + 3);
             }

@@ -46,9 +46,9 @@ namespace Actor.Presentation.FordOrbit
             var sheet = GameObject.CreatePrimitive(PrimitiveType.Quad);
             sheet.name = "Village print";
             sheet.layer = PaperLayer;
-            Collider convex = sheet.GetComponent<Collider>();
-            convex.enabled = false;
-            Object.Destroy(convex);
+            Collider quadCollider = sheet.GetComponent<Collider>();
+            quadCollider.enabled = false;
+            Object.Destroy(quadCollider);
             paper = sheet.transform;
             paper.SetParent(display.transform, false);
             var quad = sheet.GetComponent<MeshRenderer>();

@@ -148,17 +148,17 @@ namespace Actor.Presentation.FordOrbit
 
         private void Update()
         {
-            Keyboard key = Keyboard.current;
+            Keyboard keyboard = Keyboard.current;
             Vector2 input = default;
-            if (key != null)
+            if (keyboard != null)
             {
-                int held = (key.eKey.isPressed ? 1 : 0) - (key.qKey.isPressed ? 1 : 0);
-                int pressed = (key.eKey.wasPressedThisFrame ? 1 : 0) - (key.qKey.wasPressedThisFrame ? 1 : 0);
+                int held = (keyboard.eKey.isPressed ? 1 : 0) - (keyboard.qKey.isPressed ? 1 : 0);
+                int pressed = (keyboard.eKey.wasPressedThisFrame ? 1 : 0) - (keyboard.qKey.wasPressedThisFrame ? 1 : 0);
                 if (pressed != 0) { Turn(pressed); heldSince = Time.unscaledTime; }
                 else if (held != 0 && held == heldTurn && Time.unscaledTime - heldSince >= .26f) { Turn(held); heldSince = Time.unscaledTime; }
                 heldTurn = held;
-                input.x = (key.dKey.isPressed || key.rightArrowKey.isPressed ? 1 : 0) - (key.aKey.isPressed || key.leftArrowKey.isPressed ? 1 : 0);
-                input.y = (key.wKey.isPressed || key.upArrowKey.isPressed ? 1 : 0) - (key.sKey.isPressed || key.downArrowKey.isPressed ? 1 : 0);
+                input.x = (keyboard.dKey.isPressed || keyboard.rightArrowKey.isPressed ? 1 : 0) - (keyboard.aKey.isPressed || keyboard.leftArrowKey.isPressed ? 1 : 0);
+                input.y = (keyboard.wKey.isPressed || keyboard.upArrowKey.isPressed ? 1 : 0) - (keyboard.sKey.isPressed || keyboard.downArrowKey.isPressed ? 1 : 0);
             }
             float scroll = Mouse.current?.scroll.ReadValue().y ?? 0f;
             if (scroll != 0f) targetZoom = Mathf.Clamp(targetZoom - Mathf.Clamp(scroll, -1f, 1f) * 1.3f, NearDistance, FarDistance);
@@ -242,8 +242,8 @@ namespace Actor.Presentation.FordOrbit
         {
             Vector3 cameraSpace = Quaternion.Euler(0, -yaw, 0) * facing;
             int heading = (Mathf.RoundToInt(Mathf.Atan2(cameraSpace.x, cameraSpace.z) * Mathf.Rad2Deg / 45f) + 8) % 8;
-            int step = moving ? 4 + (int)(stride * 8f) % 6 : (int)(idle * 3.3f) % 4;
-            traveller.sprite = hiddenRim.sprite = poses[heading, step];
+            int frame = moving ? 4 + (int)(stride * 8f) % 6 : (int)(idle * 3.3f) % 4;
+            traveller.sprite = hiddenRim.sprite = poses[heading, frame];
             // The hand light sits beside the lamplighter, slightly ahead of him.
             Vector3 foot = Player.position;
             Vector3 rightReach = foot - Vector3.Cross(Vector3.up, facing).normalized * .29f + facing * .075f;
