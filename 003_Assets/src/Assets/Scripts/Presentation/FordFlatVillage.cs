@@ -15,7 +15,7 @@ namespace Actor.Presentation
         [SerializeField] private Vector2 startAt = new(894f, 714f);
         private readonly Dictionary<string, Plate> plates = new();
         private readonly Dictionary<Texture, Plate> sheets = new();
-        private readonly Dictionary<Sprite, (Plate plate, int clip)> sourceFrames = new();
+        private readonly Dictionary<Sprite, (Plate plate, int phase)> sourceFrames = new();
         private readonly Dictionary<SpriteRenderer, Placed> byRenderer = new();
         private readonly List<Placed> placements = new();
         private readonly Dictionary<SpriteRenderer, SpriteRenderer> paintEdges = new();
@@ -226,7 +226,7 @@ namespace Actor.Presentation
                 placed = new Placed { body = ink, plate = item.plate };
                 byRenderer.Add(ink, placed);
             }
-            placed.phase = item.clip;
+            placed.phase = item.phase;
             return Choose(placed);
         }
 
