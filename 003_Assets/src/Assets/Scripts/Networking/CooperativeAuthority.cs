@@ -48,6 +48,8 @@ namespace Actor.Networking
         }
 
         internal static readonly string[] Channels = { "direct", "station" };
+        // The channels of an authority with a recipient policy (the social match).
+        internal static readonly string[] PolicyChannels = { "direct", "proximity", "discussion" };
 
         internal CooperativeAuthority(string matchId, Func<string, string, bool> additionalTaskScope = null, Func<string, SendMessageCommand, string> additionalMessagePolicy = null, Func<string, string, string, bool> recipientPolicy = null)
         {
@@ -93,7 +95,7 @@ namespace Actor.Networking
         internal CommunicationPeersObservation Peers()
         {
             var view = new CommunicationPeersObservation { MatchId = match, ServerRevision = rosterRevision };
-            view.AllowedChannels.Add(recipientPolicy == null ? Channels : new[] { "direct", "proximity", "discussion" });
+            view.AllowedChannels.Add(recipientPolicy == null ? Channels : PolicyChannels);
             view.Peers.Add(actors.Values.OrderBy(p => p.Id).Select(p => new CommunicationPeer { ActorId = p.Id, DisplayName = p.Name ?? "" }));
             return view;
         }
@@ -161,7 +163,7 @@ namespace Actor.Networking
         private List<Delivery> Send(string actor, SendMessageCommand command, long now)
         {
             string rejection = "";
-            bool validChannel = recipientPolicy == null ? command.ChannelId == "direct" || command.ChannelId == "station" : command.ChannelId == "direct" || command.ChannelId == "proximity" || command.ChannelId == "discussion";
+            bool validChannel = (recipientPolicy == null ? Channels : PolicyChannels).Contains(command.ChannelId);
             if (!validChannel) rejection = "channel_unavailable";
             else if (string.IsNullOrWhiteSpace(command.Text) || Encoding.UTF8.GetByteCount(command.Text) > MaxTextBytes) rejection = "invalid_text";
             else if (command.TtlMs < 1000 || command.TtlMs > 300000) rejection = "invalid_ttl";
